@@ -19,13 +19,6 @@ namespace Cloud.Public
         static readonly string[] Starts = { "SELECT", "INSERT", "UPDATE", "DELETE", "MERGE", "DROP", "CREATE", "ALTER" };
         static readonly string[] Continues = { "UNION", "ALL", "EXCEPT", "INTERSECT", "THEN", "AS" };
 
-        // SQL Server column types in CREATE/ALTER TABLE that PostgreSQL names otherwise
-        static readonly Dictionary<string, string> Types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            ["nvarchar"] = "varchar", ["nchar"] = "char", ["ntext"] = "text", ["bit"] = "smallint", ["tinyint"] = "smallint",
-            ["uniqueidentifier"] = "varchar(36)", ["money"] = "numeric(19,4)",
-        };
-
         public static string Translate(string sql)
         {
             var raw = Tokens.Matches(sql).Select(m => m.Value).ToList();
@@ -126,14 +119,12 @@ namespace Cloud.Public
                 // MERGE ... WHEN MATCHED THEN UPDATE SET alias.col = ...  ->  UPDATE SET col = ...
                 t.RemoveRange(n, 2);
             }
-            else if (Types.TryGetValue(s, out string type) && InCreate(t, i))
+            else if ((Is(s, "varchar") || Is(s, "nvarchar")) && InCreate(t, i))
             {
-                t[i] = type;
-            }
-            else if (s == "(" && Is(next, "max") && InCreate(t, i))
-            {
-                // varchar(max) -> varchar
-                t.RemoveRange(i, Sig(t, n + 1, 1) - i + 1);
+                // column type (n)varchar(n) -> text: an untyped parameter that is both compared with a column and
+                // stored into one is then deduced as one type (varchar columns compare as text)
+                t[i] = "text";
+                if (next == "(") { Args(t, n, out int end); t.RemoveRange(i + 1, end - i); }
             }
         }
 
