@@ -12,12 +12,11 @@ namespace Cloud.Public
     public static class SqlDialect
     {
         static readonly Regex Tokens = new Regex(
-            @"--[^\r\n]*|/\*.*?\*/|'(?:[^']|'')*'|\[(?:[^\]]|\]\])*\]|[#@]*[\p{L}_][\w@$#]*|\d+(?:\.\d+)?|\s+|[<>!=]+|.",
-            RegexOptions.Singleline);
+            @"--[^\r\n]*|'(?:[^']|'')*'|""[^""]*""|\[(?:[^\]]|\]\])*\]|[#@]*[\p{L}_][\w@$#]*|\d+(?:\.\d+)?|\s+|[<>!=]+|.");
 
         // words that start a statement, and words after which they go on the statement before
-        static readonly string[] Starts = { "SELECT", "INSERT", "UPDATE", "DELETE", "MERGE", "DROP", "CREATE", "ALTER" };
-        static readonly string[] Continues = { "UNION", "ALL", "EXCEPT", "INTERSECT", "THEN", "AS" };
+        static readonly string[] Starts = { "SELECT", "INSERT", "UPDATE", "DELETE", "MERGE", "CREATE" };
+        static readonly string[] Continues = { "UNION", "ALL", "THEN" };
 
         public static string Translate(string sql)
         {
@@ -26,7 +25,7 @@ namespace Cloud.Public
             for (int i = 0; i < raw.Count; i++)
             {
                 string s = raw[i];
-                if (s.StartsWith("--") || s.StartsWith("/*")) s = " ";
+                if (s.StartsWith("--")) s = " ";
                 else if ((Is(s, "dbo") || Is(s, "[dbo]")) && i + 1 < raw.Count && raw[i + 1] == ".")
                 {
                     // [dbo]. and database.dbo. prefixes: one database and one schema here
@@ -65,7 +64,7 @@ namespace Cloud.Public
                 if (s == "(") depth++;
                 else if (s == ")") depth--;
                 if (depth != 0 || string.IsNullOrWhiteSpace(s)) continue;
-                if (s == ";" || Is(s, "GO")) { t[i] = ";"; first = -1; continue; }
+                if (s == ";") { first = -1; continue; }
                 bool insertSelect = Is(s, "SELECT") && first >= 0 && Is(t[first], "INSERT") && !select;
                 if (first >= 0 && Starts.Any(k => Is(s, k)) && !Continues.Any(k => Is(Prev(t, i), k)) && !insertSelect)
                 {
@@ -131,7 +130,7 @@ namespace Cloud.Public
         static bool InCreate(List<string> t, int i)
         {
             for (; i >= 0 && t[i] != ";"; i--)
-                if (Is(t[i], "CREATE") || Is(t[i], "ALTER")) return true;
+                if (Is(t[i], "CREATE")) return true;
             return false;
         }
 
