@@ -81,6 +81,21 @@ namespace CALNOTO.GyDataSync.DataAccess
             this.GYOrder = _JDStyleID;
             this.OpJson = _OpJson;
         }
+        public en_Progress(string _ProgressID, string _AllWork, string _NowWork, int _AllNum, int _NowNum, int _NowStatus)
+            : this(_ProgressID, _AllWork, _NowWork, _AllNum, _NowNum, _NowStatus, null) { }
+        public en_Progress(string _ProgressID, string _AllWork, string _NowWork, int _AllNum, int _NowNum, EnumStatus _NowStatus, string _WorkInfo)
+            : this(_ProgressID, _AllWork, _NowWork, _AllNum, _NowNum, (int)_NowStatus, _WorkInfo) { }
+        public en_Progress(string _ProgressID, string _AllWork, string _NowWork, int _AllNum, int _NowNum, EnumStatus _NowStatus, string _WorkInfo, string _F22StyleID, string _JDStyleID, string _OpJson)
+            : this(_ProgressID, _AllWork, _NowWork, _AllNum, _NowNum, (int)_NowStatus, _WorkInfo, _F22StyleID, _JDStyleID, _OpJson) { }
+        /// <summary>
+        /// 工作状态(NowStatus 的取值)
+        /// </summary>
+        public enum EnumStatus
+        {
+            NowRuning = 0,
+            Successed = 1,
+            Faled = -1
+        }
         /// <summary>
         /// 进度ID
         /// </summary>
