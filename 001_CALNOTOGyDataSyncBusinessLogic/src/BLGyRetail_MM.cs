@@ -81,7 +81,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             OneAddDE = OneAdd_GYSellRetail(troj);
                             trPro.WorkInfo = OneAddDE.MessageInfo;
                             trPro.ZhxOrder = OneAddDE.Data;
-                            trPro.NowStatus = OneAddDE.Success ? en_Progress.EnumStatus.Successed : en_Progress.EnumStatus.Faled;
+                            trPro.NowStatus = OneAddDE.Success ? (int)en_Progress.EnumStatus.Successed : (int)en_Progress.EnumStatus.Faled;
 
                             if (OneAddDE.Success)
                             {
@@ -101,7 +101,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         catch (Exception ex)
                         {
 
-                            trPro.NowStatus = en_Progress.EnumStatus.Faled;
+                            trPro.NowStatus = (int)en_Progress.EnumStatus.Faled;
                             trPro.WorkInfo = "生成出错:" + ex.Message;
                             W_ErrorCount++;
                         }
@@ -111,7 +111,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         // threw, has its row reset to isretail "0" with an empty retailid. This
                         // puts it back in the unprocessed state. The reset runs on the loop's own
                         // DB connection, outside the per-order transaction in OneAdd_GYSellRetail.
-                        if (trPro.NowStatus != en_Progress.EnumStatus.Successed)
+                        if (trPro.NowStatus != (int)en_Progress.EnumStatus.Successed)
                         {
                             DbObject pDBobj = new DbObject();
                             pDBobj.Set("order_key", W_order_key);

@@ -4,6 +4,7 @@ using Cloud.Public;
 using Cloud.Public.Entity;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.BusinessLogic.system;
+using Cloud.Domain.BusinessLogic;
 using Cloud.Domain.BusinessLogic.business;
 using CALNOTO.GyDataSync.DataAccess;
 
