@@ -303,7 +303,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var paramdc = new
                     {
                         id = self.NewId,
-                        retailid = retailid,
+                        code = retailid,
                         b_u_retailstyle_id = olistCur.GetValue(dm.GetString("style_id")),
                         clothing_id = dm.GetValue("clothing_id"),
                         nums = dm.GetValue("nums"),

@@ -508,7 +508,8 @@ CREATE TABLE [dbo].[u_retail] (
     [jcsums] decimal(18,4) NULL,
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
-    [totalsums] decimal(18,4) NULL
+    [totalsums] decimal(18,4) NULL,
+    [sclass] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -522,7 +523,9 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [retailid] varchar(50) NULL,
+    [boxbarcode] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -542,7 +545,8 @@ CREATE TABLE [dbo].[u_retailsub] (
     [ecsorderid] int NULL,
     [f_price] decimal(18,4) NULL,
     [f_sums] decimal(18,4) NULL,
-    [f_discount] decimal(18,4) NULL
+    [f_discount] decimal(18,4) NULL,
+    [b_u_retailstyle_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (

@@ -178,7 +178,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                 xpsums =  dt.Rows[0]["xpsums"],
                 jpsums =  dt.Rows[0]["jpsums"],
                 totalsums=dt.Rows[0]["spsums"]
-            },new {code=code});//增加总金额字段
+            },new {id=code});//增加总金额字段
         }
         //修改单据状态
         public void EditGYRetailState(DbBase db, object data)
