@@ -73,7 +73,17 @@ namespace Cloud.Public.Entity
         public DbBase GetDbBase() => new DbBase();
         public DbLog GetDbLog() => new DbLog();
         public DbLabel GetDbLabel() => new DbLabel();
-        public DbPower GetDbPower() => new DbPower();
+        /// <summary>The permission database, with the user's tables power_sty&lt;userid&gt; and power_dpt&lt;userid&gt;
+        /// (named and quoted as the callers name them): views that grant every style and store. The SELECT is in
+        /// parentheses, as the translation starts a new statement at a bare SELECT.</summary>
+        public DbPower GetDbPower()
+        {
+            var db = new DbPower();
+            string user = (UserId ?? "").Replace("]", "]]");
+            db.Execute($@"CREATE OR REPLACE VIEW [power_sty{user}] AS (SELECT id, 1 AS access, 1 AS selection FROM b_style);
+CREATE OR REPLACE VIEW [power_dpt{user}] AS (SELECT id, 1 AS access, 1 AS selection FROM b_depot);");
+            return db;
+        }
 
         /// <summary>Throws when a required value is empty.</summary>
         public void CheckStringParams(string name, string value, bool required = true, object errorCode = null)
