@@ -298,7 +298,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     da.Add_u_retailsub(db, new
                     {
                         u_retail_sub_id = u_retail_sub_id,
-                        u_retail_id = u_retail_id,
+                        code = u_retail_id,
                         u_retail_style_l_id = rdj.GetValue(sdj.GetString("style_id")),
                         clothing_id = sdj.GetValue("clothing_id"),
                         nums = sdj.GetValue("nums"),
@@ -489,7 +489,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     da.Add_u_retailsub(db, new
                     {
                         u_retail_sub_id = u_retail_sub_id,
-                        u_retail_id = u_retail_id,
+                        code = u_retail_id,
                         u_retail_style_l_id = rdj.GetValue(sdj.GetString("style_id")),
                         clothing_id = sdj.GetValue("clothing_id"),
                         nums = sdj.GetValue("nums"),

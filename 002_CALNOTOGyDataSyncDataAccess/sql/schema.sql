@@ -509,7 +509,16 @@ CREATE TABLE [dbo].[u_retail] (
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
     [totalsums] decimal(18,4) NULL,
-    [sclass] int NULL
+    [sclass] int NULL,
+    [u_retail_id] varchar(50) NULL,
+    [status] int NULL,
+    [u_retail_code] varchar(50) NULL,
+    [sales_id] varchar(50) NULL,
+    [up_date] datetime NULL,
+    [cw_flag] int NULL,
+    [creg_flag] int NULL,
+    [pfsums] decimal(18,4) NULL,
+    [sjsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -525,7 +534,9 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
     [retailid] varchar(50) NULL,
-    [boxbarcode] varchar(50) NULL
+    [boxbarcode] varchar(50) NULL,
+    [u_retail_style_l_id] varchar(50) NULL,
+    [u_retail_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -546,7 +557,12 @@ CREATE TABLE [dbo].[u_retailsub] (
     [f_price] decimal(18,4) NULL,
     [f_sums] decimal(18,4) NULL,
     [f_discount] decimal(18,4) NULL,
-    [b_u_retailstyle_id] varchar(50) NULL
+    [b_u_retailstyle_id] varchar(50) NULL,
+    [u_retail_sub_id] varchar(50) NULL,
+    [u_retail_style_l_id] varchar(50) NULL,
+    [real_price] decimal(18,4) NULL,
+    [total_amount] decimal(18,4) NULL,
+    [isover] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (

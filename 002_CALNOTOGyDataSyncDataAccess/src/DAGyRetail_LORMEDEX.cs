@@ -250,7 +250,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
                 sjsums = dt.Rows[0]["spsums"]
             }, new
             {
-                code = code
+                u_retail_id = code
             });
         }
 
