@@ -286,7 +286,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var dobj_sub = new
                     {
                         id = base.self.NewId,
-                        d_id = id,
+                        code = id,
                         u_d_styleid = retail_style.GetValue(dbo_u_sellsub.GetString("style_id")),
                         clothing_id = dbo_u_sellsub.GetValue("clothing_id"),
                         nums = dbo_u_sellsub.GetValue("nums"),
@@ -479,7 +479,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var dobj_sub = new
                     {
                         id = base.self.NewId,
-                        d_id = id,
+                        code = id,
                         u_d_styleid = retail_style.GetValue(dbo_u_msellsub.GetString("style_id")),
                         clothing_id = dbo_u_msellsub.GetValue("clothing_id"),
                         nums = dbo_u_msellsub.GetValue("nums"),

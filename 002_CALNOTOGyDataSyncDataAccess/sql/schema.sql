@@ -518,7 +518,17 @@ CREATE TABLE [dbo].[u_retail] (
     [cw_flag] int NULL,
     [creg_flag] int NULL,
     [pfsums] decimal(18,4) NULL,
-    [sjsums] decimal(18,4) NULL
+    [sjsums] decimal(18,4) NULL,
+    [isprint] int NULL,
+    [v_retail_no] varchar(50) NULL,
+    [inputno] varchar(50) NULL,
+    [warehouse_id] varchar(50) NULL,
+    [issure] int NULL,
+    [islog] int NULL,
+    [audit_date] datetime NULL,
+    [audit_user] varchar(50) NULL,
+    [audit_name] nvarchar(50) NULL,
+    [jsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -536,7 +546,9 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [retailid] varchar(50) NULL,
     [boxbarcode] varchar(50) NULL,
     [u_retail_style_l_id] varchar(50) NULL,
-    [u_retail_id] varchar(50) NULL
+    [u_retail_id] varchar(50) NULL,
+    [d_id] varchar(50) NULL,
+    [s_boxid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -562,7 +574,11 @@ CREATE TABLE [dbo].[u_retailsub] (
     [u_retail_style_l_id] varchar(50) NULL,
     [real_price] decimal(18,4) NULL,
     [total_amount] decimal(18,4) NULL,
-    [isover] int NULL
+    [isover] int NULL,
+    [u_d_styleid] varchar(50) NULL,
+    [v_dis_price] decimal(18,4) NULL,
+    [sum_money] decimal(18,4) NULL,
+    [sale_num] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (

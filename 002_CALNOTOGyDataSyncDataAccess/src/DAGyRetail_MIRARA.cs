@@ -210,7 +210,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
             };
             var where = new
             {
-                code = code
+                id = code
             };
             db.Update("u_retail", data, where);
         }
