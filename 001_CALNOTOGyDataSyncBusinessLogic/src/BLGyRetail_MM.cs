@@ -283,7 +283,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             DAGyRetail.Add_u_retailsub(DB, new
                             {
                                 u_retailsubid = self.NewId,
-                                retailid = W_FormID,
+                                code = W_FormID,
                                 u_retailstyleid = U_retailstyleKeys.GetValue(rt.GetString("style_id")),
                                 clothing_id = rt.GetValue("clothing_id"),
                                 nums = rt.GetValue("nums"),
@@ -523,7 +523,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             var U_retailsubObj = new
                             {
                                 u_retailsubid = self.NewId,
-                                retailid = W_FormID,
+                                code = W_FormID,
                                 u_retailstyleid = U_retailstyleKeys.GetValue(rt.GetString("style_id")),
                                 clothing_id = rt.GetValue("clothing_id"),
                                 nums = rt.GetValue("nums"),

@@ -528,7 +528,19 @@ CREATE TABLE [dbo].[u_retail] (
     [audit_date] datetime NULL,
     [audit_user] varchar(50) NULL,
     [audit_name] nvarchar(50) NULL,
-    [jsums] decimal(18,4) NULL
+    [jsums] decimal(18,4) NULL,
+    [retailid] varchar(50) NULL,
+    [isover] int NULL,
+    [originalorderinfo_code] varchar(50) NULL,
+    [accounting_date] datetime NULL,
+    [ischecked] int NULL,
+    [isshadow] int NULL,
+    [nums] int NULL,
+    [total] decimal(18,4) NULL,
+    [j_cost] decimal(18,4) NULL,
+    [x_price] decimal(18,4) NULL,
+    [j_price] decimal(18,4) NULL,
+    [after_amount] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -548,7 +560,9 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [u_retail_style_l_id] varchar(50) NULL,
     [u_retail_id] varchar(50) NULL,
     [d_id] varchar(50) NULL,
-    [s_boxid] varchar(50) NULL
+    [s_boxid] varchar(50) NULL,
+    [u_retailstyleid] varchar(50) NULL,
+    [ticket_code] nvarchar(500) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -578,7 +592,13 @@ CREATE TABLE [dbo].[u_retailsub] (
     [u_d_styleid] varchar(50) NULL,
     [v_dis_price] decimal(18,4) NULL,
     [sum_money] decimal(18,4) NULL,
-    [sale_num] int NULL
+    [sale_num] int NULL,
+    [u_retailsubid] varchar(50) NULL,
+    [u_retailstyleid] varchar(50) NULL,
+    [realprice] decimal(18,4) NULL,
+    [realprice_sum] decimal(18,4) NULL,
+    [ticket_code] nvarchar(500) NULL,
+    [batchcode] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (
@@ -729,7 +749,12 @@ CREATE TABLE [dbo].[tm_formlist] (
     [nums] int NULL,
     [operator] nvarchar(50) NULL,
     [cr_date] datetime NULL,
-    [chk] int NULL
+    [chk] int NULL,
+    [u_formlistid] varchar(50) NULL,
+    [formtype] int NULL,
+    [formid] varchar(50) NULL,
+    [formproperty] nvarchar(50) NULL,
+    [deletetag] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

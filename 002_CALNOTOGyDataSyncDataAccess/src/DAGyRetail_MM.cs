@@ -217,7 +217,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
         }
 
         /// <summary>
-        /// Writes the line totals back onto the u_retail header keyed by code. total and
+        /// Writes the line totals back onto the u_retail header keyed by retailid. total and
         /// after_amount are both the sales sum, since no header-level discount is applied here.
         /// Rows[0] always exists because an aggregate without GROUP BY yields one row.
         /// </summary>
@@ -225,7 +225,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
         {
             DataTable dt = GetSummany(db, code);
             object data = new { nums = dt.Rows[0]["znums"], total = dt.Rows[0]["spsums"], j_cost = dt.Rows[0]["jcsums"], x_price = dt.Rows[0]["xpsums"], j_price = dt.Rows[0]["jpsums"], after_amount = dt.Rows[0]["spsums"] };
-            db.Update("u_retail", data, new { code = code });
+            db.Update("u_retail", data, new { retailid = code });
         }
 
         /// <summary>
