@@ -311,7 +311,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     DbObject m_u_retailsub = new DbObject();
                     m_u_retailsub.Set("id", self.NewId);
-                    m_u_retailsub.Set("retail_id", retailid);
+                    m_u_retailsub.Set("code", retailid);
                     // The parent style row is found through the style_id map built in the style
                     // loop above.
                     m_u_retailsub.Set("retailstyle_id", dobj_style.GetValue(item.GetString("style_id")));
@@ -546,7 +546,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     DbObject m_u_retailsub = new DbObject();
                     m_u_retailsub.Set("id", self.NewId);
-                    m_u_retailsub.Set("retail_id", retailid);
+                    m_u_retailsub.Set("code", retailid);
                     m_u_retailsub.Set("retailstyle_id", dobj_style.GetValue(item.GetString("style_id")));
                     m_u_retailsub.Set("clothing_id", item.GetValue("clothing_id"));
                     m_u_retailsub.Set("nums", item.GetValue("nums"));

@@ -540,7 +540,13 @@ CREATE TABLE [dbo].[u_retail] (
     [j_cost] decimal(18,4) NULL,
     [x_price] decimal(18,4) NULL,
     [j_price] decimal(18,4) NULL,
-    [after_amount] decimal(18,4) NULL
+    [after_amount] decimal(18,4) NULL,
+    [idtype] int NULL,
+    [idcode] varchar(50) NULL,
+    [c_order_code] varchar(50) NULL,
+    [u_sure_date] datetime NULL,
+    [u_sure] int NULL,
+    [u_tally] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -562,7 +568,8 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [d_id] varchar(50) NULL,
     [s_boxid] varchar(50) NULL,
     [u_retailstyleid] varchar(50) NULL,
-    [ticket_code] nvarchar(500) NULL
+    [ticket_code] nvarchar(500) NULL,
+    [retail_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -598,7 +605,10 @@ CREATE TABLE [dbo].[u_retailsub] (
     [realprice] decimal(18,4) NULL,
     [realprice_sum] decimal(18,4) NULL,
     [ticket_code] nvarchar(500) NULL,
-    [batchcode] int NULL
+    [batchcode] int NULL,
+    [retailstyle_id] varchar(50) NULL,
+    [o_real_price] decimal(18,4) NULL,
+    [o_bc_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (
@@ -754,7 +764,13 @@ CREATE TABLE [dbo].[tm_formlist] (
     [formtype] int NULL,
     [formid] varchar(50) NULL,
     [formproperty] nvarchar(50) NULL,
-    [deletetag] int NULL
+    [deletetag] int NULL,
+    [type] int NULL,
+    [labelid] varchar(50) NULL,
+    [styleid] varchar(50) NULL,
+    [user] nvarchar(50) NULL,
+    [date] datetime NULL,
+    [_system] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

@@ -193,7 +193,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
         {
             DataTable dt = GetSummany(db, code);
             object data = new { nums = dt.Rows[0]["znums"], total = dt.Rows[0]["spsums"], j_cost = dt.Rows[0]["jcsums"], x_price = dt.Rows[0]["xpsums"], j_price = dt.Rows[0]["jpsums"], after_amount = dt.Rows[0]["spsums"] };
-            db.Update("u_retail", data, new { code = code });
+            db.Update("u_retail", data, new { id = code });
         }
 
         public void EditGYRetailState(DbBase db, object data)
