@@ -509,7 +509,44 @@ CREATE TABLE [dbo].[u_retail] (
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
     [totalsums] decimal(18,4) NULL,
-    [sclass] int NULL
+    [sclass] int NULL,
+    [u_retail_id] varchar(50) NULL,
+    [status] int NULL,
+    [u_retail_code] varchar(50) NULL,
+    [sales_id] varchar(50) NULL,
+    [up_date] datetime NULL,
+    [cw_flag] int NULL,
+    [creg_flag] int NULL,
+    [pfsums] decimal(18,4) NULL,
+    [sjsums] decimal(18,4) NULL,
+    [isprint] int NULL,
+    [v_retail_no] varchar(50) NULL,
+    [inputno] varchar(50) NULL,
+    [warehouse_id] varchar(50) NULL,
+    [issure] int NULL,
+    [islog] int NULL,
+    [audit_date] datetime NULL,
+    [audit_user] varchar(50) NULL,
+    [audit_name] nvarchar(50) NULL,
+    [jsums] decimal(18,4) NULL,
+    [retailid] varchar(50) NULL,
+    [isover] int NULL,
+    [originalorderinfo_code] varchar(50) NULL,
+    [accounting_date] datetime NULL,
+    [ischecked] int NULL,
+    [isshadow] int NULL,
+    [nums] int NULL,
+    [total] decimal(18,4) NULL,
+    [j_cost] decimal(18,4) NULL,
+    [x_price] decimal(18,4) NULL,
+    [j_price] decimal(18,4) NULL,
+    [after_amount] decimal(18,4) NULL,
+    [idtype] int NULL,
+    [idcode] varchar(50) NULL,
+    [c_order_code] varchar(50) NULL,
+    [u_sure_date] datetime NULL,
+    [u_sure] int NULL,
+    [u_tally] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -525,7 +562,14 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
     [retailid] varchar(50) NULL,
-    [boxbarcode] varchar(50) NULL
+    [boxbarcode] varchar(50) NULL,
+    [u_retail_style_l_id] varchar(50) NULL,
+    [u_retail_id] varchar(50) NULL,
+    [d_id] varchar(50) NULL,
+    [s_boxid] varchar(50) NULL,
+    [u_retailstyleid] varchar(50) NULL,
+    [ticket_code] nvarchar(500) NULL,
+    [retail_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -546,7 +590,25 @@ CREATE TABLE [dbo].[u_retailsub] (
     [f_price] decimal(18,4) NULL,
     [f_sums] decimal(18,4) NULL,
     [f_discount] decimal(18,4) NULL,
-    [b_u_retailstyle_id] varchar(50) NULL
+    [b_u_retailstyle_id] varchar(50) NULL,
+    [u_retail_sub_id] varchar(50) NULL,
+    [u_retail_style_l_id] varchar(50) NULL,
+    [real_price] decimal(18,4) NULL,
+    [total_amount] decimal(18,4) NULL,
+    [isover] int NULL,
+    [u_d_styleid] varchar(50) NULL,
+    [v_dis_price] decimal(18,4) NULL,
+    [sum_money] decimal(18,4) NULL,
+    [sale_num] int NULL,
+    [u_retailsubid] varchar(50) NULL,
+    [u_retailstyleid] varchar(50) NULL,
+    [realprice] decimal(18,4) NULL,
+    [realprice_sum] decimal(18,4) NULL,
+    [ticket_code] nvarchar(500) NULL,
+    [batchcode] int NULL,
+    [retailstyle_id] varchar(50) NULL,
+    [o_real_price] decimal(18,4) NULL,
+    [o_bc_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (
@@ -697,7 +759,18 @@ CREATE TABLE [dbo].[tm_formlist] (
     [nums] int NULL,
     [operator] nvarchar(50) NULL,
     [cr_date] datetime NULL,
-    [chk] int NULL
+    [chk] int NULL,
+    [u_formlistid] varchar(50) NULL,
+    [formtype] int NULL,
+    [formid] varchar(50) NULL,
+    [formproperty] nvarchar(50) NULL,
+    [deletetag] int NULL,
+    [type] int NULL,
+    [labelid] varchar(50) NULL,
+    [styleid] varchar(50) NULL,
+    [user] nvarchar(50) NULL,
+    [date] datetime NULL,
+    [_system] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
