@@ -253,9 +253,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 var u_retailsub = new
                                 {
                                     id = self.NewId,
-                                    fid = Retailid,
+                                    code = Retailid,
                                     fsid = dbstyleary.GetValue(dobjone.GetString("style_id")),
-                                    clothingid = dobjone.GetValue("clothing_id"),
+                                    clothing_id = dobjone.GetValue("clothing_id"),
                                     nums = dobjone.GetValue("nums"),
                                     j_cost = dobjone.GetValue("j_cost"),
                                     j_price = dobjone.GetValue("j_price"),
@@ -371,7 +371,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                         decimal styletjprice = dbo.GetDecimal("s_price");
 
                                         //5:修改价格
-                                        dagy.EditRetailSub(db, new { zjjg = zjjg1, s_price = styletjprice }, new { fid = u_retail.id, clothingid = itemEntity.GetString("clothing_id") });
+                                        dagy.EditRetailSub(db, new { zjjg = zjjg1, s_price = styletjprice }, new { code = u_retail.id, clothing_id = itemEntity.GetString("clothing_id") });
                                     }
                                 }
                             }

@@ -303,7 +303,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var paramdc = new
                     {
                         id = self.NewId,
-                        retailid = retailid,
+                        code = retailid,
                         b_u_retailstyle_id = olistCur.GetValue(dm1.GetString("style_id")),
                         clothing_id = dm1.GetValue("clothing_id"),
                         nums = dm1.GetValue("nums"),

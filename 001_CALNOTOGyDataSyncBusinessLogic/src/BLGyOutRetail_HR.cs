@@ -268,7 +268,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var dbItem = new
                     {
                         id = self.NewId,
-                        u_retail_id = retailID,
+                        code = retailID,
                         u_retailstyle_id = dbobj.GetValue(item.GetString("style_id")),
                         clothing_id = item.GetValue("clothing_id"),
                         nums = item.GetValue("nums"),

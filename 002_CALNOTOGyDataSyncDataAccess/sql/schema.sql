@@ -509,7 +509,23 @@ CREATE TABLE [dbo].[u_retail] (
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
     [totalsums] decimal(18,4) NULL,
-    [sclass] int NULL
+    [sclass] int NULL,
+    [u_outset_code] varchar(50) NULL,
+    [u_outset_id] nvarchar(100) NULL,
+    [termno] nvarchar(100) NULL,
+    [outtype] int NULL,
+    [get_date] datetime NULL,
+    [haveplugin] int NULL,
+    [local] int NULL,
+    [ystsums] decimal(18,4) NULL,
+    [ysum] decimal(18,4) NULL,
+    [file_status] int NULL,
+    [scode] varchar(50) NULL,
+    [u_selltype_id] nvarchar(100) NULL,
+    [u_sales_type_id] nvarchar(100) NULL,
+    [zm_date] datetime NULL,
+    [is_virtual_retail] int NULL,
+    [integral] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -525,7 +541,12 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
     [retailid] varchar(50) NULL,
-    [boxbarcode] varchar(50) NULL
+    [boxbarcode] varchar(50) NULL,
+    [fid] varchar(50) NULL,
+    [styleid] varchar(50) NULL,
+    [u_retail_id] varchar(50) NULL,
+    [box_id] varchar(50) NULL,
+    [clothing_style_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -546,7 +567,17 @@ CREATE TABLE [dbo].[u_retailsub] (
     [f_price] decimal(18,4) NULL,
     [f_sums] decimal(18,4) NULL,
     [f_discount] decimal(18,4) NULL,
-    [b_u_retailstyle_id] varchar(50) NULL
+    [b_u_retailstyle_id] varchar(50) NULL,
+    [fsid] varchar(50) NULL,
+    [cxzk] decimal(18,4) NULL,
+    [zjg] decimal(18,4) NULL,
+    [totalmoney] decimal(18,4) NULL,
+    [cyxz] int NULL,
+    [zjjg] decimal(18,4) NULL,
+    [u_retailstyle_id] varchar(50) NULL,
+    [r_s_price] decimal(18,4) NULL,
+    [total_money] decimal(18,4) NULL,
+    [is_virtual_retail] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (
@@ -697,7 +728,15 @@ CREATE TABLE [dbo].[tm_formlist] (
     [nums] int NULL,
     [operator] nvarchar(50) NULL,
     [cr_date] datetime NULL,
-    [chk] int NULL
+    [chk] int NULL,
+    [code] varchar(50) NULL,
+    [termno] varchar(50) NULL,
+    [clothingcode] varchar(50) NULL,
+    [cr_user] nvarchar(50) NULL,
+    [sendcode] int NULL,
+    [type] varchar(50) NULL,
+    [scode] varchar(50) NULL,
+    [isdelete] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

@@ -271,7 +271,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
                 jpsums = u_retail.Rows[0]["jpsums"],
                 ystsums = u_retail.Rows[0]["spsums"],
             };
-            (db as DbFactory).Update("u_retail", data, new { code = code });
+            (db as DbFactory).Update("u_retail", data, new { id = code });
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
 
         /// <summary>
         /// Reads a return-specific price (d_type 4) for the depot, style and colour, valid today
-        /// with the bounds inclusive. It gives null when no price applies.
+        /// with the bounds inclusive. It gives an empty row when no price applies.
         /// </summary>
         public DbObject getStylecolorTjPricejg(DbFactory db, string depot_id, string style_id, string color_id)
         {

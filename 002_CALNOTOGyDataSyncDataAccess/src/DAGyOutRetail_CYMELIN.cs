@@ -193,7 +193,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                 + "sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where code=@code", new { code = code });
         }
         /// <summary>
-        /// Same totals update as the MM class, and it must be given the retail code; a record with
+        /// Same totals update as the MM class, and it must be given the retail id; a record with
         /// no lines gets DBNull totals.
         /// </summary>
         public void updatesummany(DbBase db, string code)
@@ -208,7 +208,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                 jpsums = dt.Rows[0]["jpsums"],
                 ysum = dt.Rows[0]["spsums"]
             };
-            db.Update("u_retail", data, new { code = code });
+            db.Update("u_retail", data, new { id = code });
         }
 
         /// <summary>

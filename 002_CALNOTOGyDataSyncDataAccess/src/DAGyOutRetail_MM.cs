@@ -213,8 +213,8 @@ namespace CALNOTO.GyDataSync.DataAccess
         }
         /// <summary>
         /// GetSummany always returns one aggregate row, so Rows[0] exists; on a record with no
-        /// lines every value is DBNull. ysum copies spsums. Rows are matched by code, so the
-        /// argument must be the retail code, whatever the wrapper's parameter is named.
+        /// lines every value is DBNull. ysum copies spsums. The lines are matched by code and the
+        /// header by id, so the argument must be the retail id.
         /// </summary>
         public void updatesummany(DbBase db, string code)
         {
@@ -228,7 +228,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                 jpsums = dt.Rows[0]["jpsums"],
                 ysum = dt.Rows[0]["spsums"]
             };
-            db.Update("u_retail", data, new { code = code });
+            db.Update("u_retail", data, new { id = code });
         }
         /// <summary>
         /// 更新管易零售单状态

@@ -86,7 +86,8 @@ namespace Cloud.Public
         /// <summary>The first row, or null when there is none.</summary>
         public DbObject Single(string sql, params object[] args) => Query(sql, args).FirstOrDefault();
 
-        public DbObject QueryItem(string sql, params object[] args) => Single(sql, args);
+        /// <summary>The first row, or an empty one when there is none.</summary>
+        public DbObject QueryItem(string sql, params object[] args) => Single(sql, args) ?? new DbObject();
 
         public bool ExistsSql(string sql, params object[] args) => QueryTable(sql, args).Rows.Count > 0;
 
@@ -207,7 +208,8 @@ namespace Cloud.Public
             return new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = text };
         }
 
-        private static string Quote(string name) => "\"" + name.ToLowerInvariant() + "\"";
+        /// <summary>A dbo. prefix names the one schema here.</summary>
+        private static string Quote(string name) => "\"" + name.Substring(name.StartsWith("dbo.") ? 4 : 0).ToLowerInvariant() + "\"";
 
         private static string UniqueName(DataTable table, string name)
         {
