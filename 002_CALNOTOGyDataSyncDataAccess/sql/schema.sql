@@ -546,7 +546,23 @@ CREATE TABLE [dbo].[u_retail] (
     [c_order_code] varchar(50) NULL,
     [u_sure_date] datetime NULL,
     [u_sure] int NULL,
-    [u_tally] int NULL
+    [u_tally] int NULL,
+    [u_outset_code] varchar(50) NULL,
+    [u_outset_id] nvarchar(100) NULL,
+    [termno] nvarchar(100) NULL,
+    [outtype] int NULL,
+    [get_date] datetime NULL,
+    [haveplugin] int NULL,
+    [local] int NULL,
+    [ystsums] decimal(18,4) NULL,
+    [ysum] decimal(18,4) NULL,
+    [file_status] int NULL,
+    [scode] varchar(50) NULL,
+    [u_selltype_id] nvarchar(100) NULL,
+    [u_sales_type_id] nvarchar(100) NULL,
+    [zm_date] datetime NULL,
+    [is_virtual_retail] int NULL,
+    [integral] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -569,7 +585,11 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [s_boxid] varchar(50) NULL,
     [u_retailstyleid] varchar(50) NULL,
     [ticket_code] nvarchar(500) NULL,
-    [retail_id] varchar(50) NULL
+    [retail_id] varchar(50) NULL,
+    [fid] varchar(50) NULL,
+    [styleid] varchar(50) NULL,
+    [box_id] varchar(50) NULL,
+    [clothing_style_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -608,7 +628,17 @@ CREATE TABLE [dbo].[u_retailsub] (
     [batchcode] int NULL,
     [retailstyle_id] varchar(50) NULL,
     [o_real_price] decimal(18,4) NULL,
-    [o_bc_price] decimal(18,4) NULL
+    [o_bc_price] decimal(18,4) NULL,
+    [fsid] varchar(50) NULL,
+    [cxzk] decimal(18,4) NULL,
+    [zjg] decimal(18,4) NULL,
+    [totalmoney] decimal(18,4) NULL,
+    [cyxz] int NULL,
+    [zjjg] decimal(18,4) NULL,
+    [u_retailstyle_id] varchar(50) NULL,
+    [r_s_price] decimal(18,4) NULL,
+    [total_money] decimal(18,4) NULL,
+    [is_virtual_retail] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (
@@ -770,7 +800,14 @@ CREATE TABLE [dbo].[tm_formlist] (
     [styleid] varchar(50) NULL,
     [user] nvarchar(50) NULL,
     [date] datetime NULL,
-    [_system] int NULL
+    [_system] int NULL,
+    [code] varchar(50) NULL,
+    [termno] varchar(50) NULL,
+    [clothingcode] varchar(50) NULL,
+    [cr_user] nvarchar(50) NULL,
+    [sendcode] int NULL,
+    [scode] varchar(50) NULL,
+    [isdelete] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
