@@ -224,7 +224,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     id = FIDFormat,
                     isdel = 0, //--删除标识
-                    sellid = FBillID, //--单号
+                    code = FBillID, //--单号
                     bill = cdobj.GetValue("bill"), //--boss单号
                     selltype = cdobj.GetValue("selltype"),
                     salestype = cdobj.GetValue("salestype"),
@@ -276,7 +276,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var addfhdgstyle = new
                     {
                         id = FIDstyleCC,
-                        pid = FIDFormat,
+                        code = FIDFormat,
                         boxid = "L"+r.GetString("boxid").PadLeft(5,'0'),
                         style_id = r.GetValue("style_id"),//款式
                         nums = r.GetValue("nums"),//数量                            
@@ -302,7 +302,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var addfhdgsub = new
                     {
                         id = self.NewId,
-                        pid = FIDFormat,
+                        code = FIDFormat,
                         sellstyle_id = sellstyles.GetValue(r.GetString("style_id")),//款式
                         clothing_id = r.GetValue("clothing_id"),//颜色尺码                            
                         nums = r.GetValue("nums"),//数量 

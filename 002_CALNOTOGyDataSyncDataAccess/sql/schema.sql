@@ -148,7 +148,7 @@ CREATE TABLE [dbo].[LZJ_LM_Order] (
     [depotid] varchar(50) NULL,
     [warehouseid] varchar(50) NULL,
     [zhx_user] varchar(50) NULL,
-    [modifytime] datetime NULL,
+    [modifytime] varchar(50) NULL,
     [crdate] datetime NULL,
     [issell] int NULL,
     [selldate] datetime NULL,
@@ -182,7 +182,7 @@ CREATE TABLE [dbo].[LZJ_LM_Rrefund] (
     [depotid] varchar(50) NULL,
     [warehouseid] varchar(50) NULL,
     [zhx_user] varchar(50) NULL,
-    [modifytime] datetime NULL,
+    [modifytime] varchar(50) NULL,
     [crdate] datetime NULL,
     [isout] int NULL,
     [outdate] datetime NULL,
@@ -318,7 +318,13 @@ CREATE TABLE [dbo].[u_sell] (
     [cr_user] varchar(50) NULL,
     [cr_name] nvarchar(50) NULL,
     [cz_id] varchar(50) NULL,
-    [cz_code] varchar(50) NULL
+    [cz_code] varchar(50) NULL,
+    [isdel] int NULL,
+    [up_date] datetime NULL,
+    [ischeck] int NULL,
+    [issure] int NULL,
+    [issend] int NULL,
+    [isget] int NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -346,7 +352,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [sellstyle_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (

@@ -1,0 +1,126 @@
+using System;
+using Cloud.Public;
+using Cloud.Public.Entity;
+using Xunit;
+
+namespace CALNOTO.GyDataSync.Tests
+{
+    /// <summary>The second shop source (BLLmSell_HS, BLLmRetail_HS, BLLmOutindent_HS, BLLmOutRetail_HS), the brand
+    /// transfer BLGyMovByBand_ATA and Class1.add.</summary>
+    public class LmTests
+    {
+        private static readonly DateTime Day = new DateTime(2026, 12, 1);
+        private const string Long = "2026-12-01 10:00:00";   // modifyTime is text; this one is long past
+
+        public LmTests()
+        {
+            Db.Clear("LZJ_LM_Order", "LZJ_LM_OrderSub", "LZJ_LM_Rrefund", "LZJ_LM_RrefundSub", "b_depot", "b_style", "b_clothing",
+                "b_looksub", "plat_user", "view_b_stock", "view_skfs", "u_sell", "u_sellstyle", "u_sellsub", "u_retail", "u_retailstyle",
+                "u_retailsub", "u_retailskfs", "u_outindentset", "u_outindentsetstyle", "u_outindentsetsub", "u_outindent",
+                "u_outindentstyle", "u_outindentsub", "u_move", "u_movestyle", "u_movesub");
+            Db.Add("b_depot", new { id = "DW", depotid = "W1", merchant_id = "MW" }, new { id = "DS", depotid = "S1", merchant_id = "MS" },
+                new { id = "DA", depotid = "99010001", merchant_id = "MA" }, new { id = "DB", depotid = "99010010", merchant_id = "MB" });
+            Db.Add("b_style", new { id = "ST1", styleid = "A1", brand_id = "BR1", st_brand = "VIMAGE", j_cost = 5, j_price = 8, x_price = 20 },
+                new { id = "ST2", styleid = "A2", brand_id = "BR1", st_brand = "VIMAGE", j_cost = 6, j_price = 9, x_price = 30 },
+                new { id = "ST3", styleid = "A3", brand_id = "BR2", st_brand = "OTHER" });
+            Db.Add("b_clothing", new { id = "C1", clothingid = "SKU1", styleid = "A1", style_id = "ST1", j_cost = 5, x_price = 20 },
+                new { id = "C2", clothingid = "SKU2", styleid = "A1", style_id = "ST1", j_cost = 5, x_price = 20 },
+                new { id = "C3", clothingid = "SKU3", styleid = "A2", style_id = "ST2", j_cost = 6, x_price = 30 },
+                new { id = "C4", clothingid = "SKU4", styleid = "A3", style_id = "ST3", j_cost = 1, x_price = 10 });
+            Db.Add("plat_user", new { userid = "u1", username = "User" });
+            Db.Add("view_skfs", new { id = "K1", name = "现金", value_bit = 1 });
+        }
+
+        private static (CloudDataEntity res, string printed) Run(string job) =>
+            Db.Run(job, "ProgressID=p1", "Post_feeCheck=0", "SellSureDate=0", "UserId=u1");
+
+        private static DbObject Progress(string gyOrder) => Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE GYOrder=@g", new { g = gyOrder });
+
+        private static int Count(string table, string column, string value) =>
+            Db.Rows("SELECT * FROM " + table + " WHERE " + column + "=@v", new { v = value }).Count;
+
+        /// <summary>A staged shop order: SKU1 2 pieces for 30, and a second line (SKU3 1 piece for 30).</summary>
+        private static void Order(string key, string sn, string user = "u1", object issell = null, string modified = Long, string sku = "SKU1", string sku2 = "SKU3")
+        {
+            Db.Add("LZJ_LM_Order", new { order_key = key, orderSn = sn, orderOriginSn = "P-" + key, DepotID = "S1", WarehouseID = "W1", zhx_user = user, modifyTime = modified, crdate = Day, issell = issell ?? 0 });
+            Db.Add("LZJ_LM_OrderSub", new { order_key = key, sku, qty = 2, saleAmount = 30 }, new { order_key = key, sku = sku2, qty = 1, saleAmount = 30 });
+        }
+
+        /// <summary>A staged return: SKU1 1 piece for 15, SKU3 1 piece for 30.</summary>
+        private static void Return(string key, string sn)
+        {
+            Db.Add("LZJ_LM_Rrefund", new { order_key = key, returnSn = sn, orderOriginSn = "P-" + key, DepotID = "S1", WarehouseID = "W1", zhx_user = "u1", modifyTime = Long, crdate = Day, isout = 0 });
+            Db.Add("LZJ_LM_RrefundSub", new { order_key = key, sku = "SKU1", qty = 1, goodsAmount = 15 }, new { order_key = key, sku = "SKU3", qty = 1, goodsAmount = 30 });
+        }
+
+        /// <summary>Two style lines and three item lines (C1, C2 at 20, C3 at 30) of the document with id code.</summary>
+        private static void Lines(string style, string sub, string code)
+        {
+            Db.Add(style, new { id = code + "-s1", code, boxid = "1", style_id = "ST1", nums = 2, j_cost = 5, j_price = 8, x_price = 20, discount = 1, s_price = 20 },
+                new { id = code + "-s2", code, boxid = "2", style_id = "ST2", nums = 1, j_cost = 6, j_price = 9, x_price = 30, discount = 1, s_price = 30 });
+            Db.Add(sub, new { id = code + "-1", code, clothing_id = "C1", nums = 1, j_cost = 5, j_price = 8, x_price = 20, discount = 1, s_price = 20 },
+                new { id = code + "-2", code, clothing_id = "C2", nums = 1, j_cost = 5, j_price = 8, x_price = 20, discount = 1, s_price = 20 },
+                new { id = code + "-3", code, clothing_id = "C3", nums = 1, j_cost = 6, j_price = 9, x_price = 30, discount = 1, s_price = 30 });
+        }
+
+        [Fact]
+        public void LMSellSource_turns_orders_into_posted_delivery_notes()
+        {
+            Order("O1", "SN1");
+            Order("O2", "");
+            var (res, printed) = Run("BLLmSell_HS.LMSellSource");
+
+            Assert.Equal((true, 1, "处理完成,本次共获取2,成功1,失败1"), (res.Success, res.RecordCount, (string)res.Value));
+            var sell = Db.Row("SELECT * FROM u_sell");
+            string id = sell.GetString("id");
+            Assert.Equal(("SN1", "DW", "DS", "u1", "P-O1"), (sell.GetString("bill"), sell.GetString("setdepot_id"), sell.GetString("depot_id"), sell.GetString("cr_user"), sell.GetString("comment")));
+            Assert.Equal((3m, 60m), (sell.GetDecimal("znums"), sell.GetDecimal("spsums")));
+            Assert.Equal(new DateTime(2026, 12, 31, 10, 0, 0), (DateTime)sell.GetValue("backdate"));
+            Assert.Equal(2, Count("u_sellstyle", "code", id));
+            Assert.Equal(2, Count("u_sellsub", "code", id));
+            var order = Db.Row("SELECT * FROM LZJ_LM_Order WHERE order_key='O1'");
+            Assert.Equal(("1", sell.GetString("code")), (order.GetString("issell"), order.GetString("sellid")));
+            Assert.Equal("0", Db.Row("SELECT * FROM LZJ_LM_Order WHERE order_key='O2'").GetString("issell"));
+            Assert.Equal(("发货单生成成功!", sell.GetString("code")), (Progress("SN1").GetString("WorkInfo"), Progress("SN1").GetString("ZhxOrder")));
+            Assert.Equal("生成出错:能猫单据gy_code不能为空!", Progress("").GetString("WorkInfo"));
+            Assert.Contains("CheckLockzmDate(DW, 2026-12-01)", printed);
+            Assert.Contains("ChkSureSell(登帐, " + id, printed);
+            Assert.Contains("ChkSureSellGet(登帐财务收货, " + id, printed);
+        }
+
+        [Fact]
+        public void LMSellSource_claims_free_orders_and_frees_claims_older_than_three_hours()
+        {
+            Order("O1", "SN1", issell: 10);
+            Order("O2", "SN2", issell: 10, modified: ((DateTime)Db.Row("SELECT GETDATE() AS d").GetValue("d")).ToString("yyyy-MM-dd HH:mm:ss"));
+            Order("O3", "SN3", sku2: "");
+            Db.Add("LZJ_LM_Order", new { order_key = "O4", orderSn = "SN4", DepotID = "S1", WarehouseID = "W9", crdate = Day, issell = 0 });
+            var (res, _) = Run("BLLmSell_HS.LMSellSource");
+
+            Assert.Equal("处理完成,本次共获取1,成功1,失败0", res.Value);
+            Assert.Equal("SN1", Db.Row("SELECT * FROM u_sell").GetString("bill"));
+            var states = Db.Rows("SELECT order_key, issell FROM LZJ_LM_Order ORDER BY order_key");
+            Assert.Equal(new[] { "1", "10", "0", "0" }, states.ConvertAll(r => r.GetString("issell")));
+        }
+
+        [Fact]
+        public void LMSellSource_rolls_back_and_resets_failed_orders()
+        {
+            Order("O1", "SN1", user: "nobody");
+            Order("O2", "SN2", sku: "SKU8", sku2: "SKU9");
+            var (res, _) = Run("BLLmSell_HS.LMSellSource");
+
+            Assert.Equal(2, res.RecordCount);
+            Assert.Empty(Db.Rows("SELECT * FROM u_sell"));
+            Assert.Equal("志华用户编号未设置,请检查配置文件!", Progress("SN1").GetString("WorkInfo"));
+            Assert.Equal("单据款式明细不存在!", Progress("SN2").GetString("WorkInfo"));
+            Assert.Equal(2, Db.Rows("SELECT * FROM LZJ_LM_Order WHERE issell=0 AND sellid=''").Count);
+
+            // without the host settings Post_feeCheck/SellSureDate every order fails the same way
+            var (again, _) = Db.Run("BLLmSell_HS.LMSellSource", "ProgressID=p2");
+            Assert.Equal("处理完成,本次共获取2,成功0,失败2", again.Value);
+            Assert.StartsWith("生成出错:", Db.Rows("SELECT * FROM lzj_GY_WorkProgress WHERE ProgressID='p2' AND NowStatus=-1")[0].GetString("WorkInfo"));
+            Assert.Equal(2, Db.Rows("SELECT * FROM LZJ_LM_Order WHERE issell=0").Count);
+        }
+    }
+}
