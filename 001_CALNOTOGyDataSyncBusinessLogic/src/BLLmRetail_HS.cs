@@ -243,8 +243,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     cr_user = cdobj.GetValue("cr_user"),
                     cr_name = cdobj.GetValue("cr_name")
                 };
-                // The header is inserted before any lines, because the style and sub lines point
-                // to it through pid = IDRetail.
+                // The header is inserted before any lines, because the style lines point to it
+                // through pid and the sub lines through code = IDRetail.
                 dalinfo.AddSellRetail(dbService, addretail);
                 //--添加款式详情
                 //--获取u_sellstyle
@@ -298,7 +298,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var addrsub = new
                     {
                         id = self.NewId,
-                        pid = IDRetail,
+                        code = IDRetail,
                         retailstyle_id = rstyles.GetValue(r.GetString("style_id")),
                         clothing_id = r.GetValue("clothing_id"),
                         nums = r.GetValue("nums"),
@@ -326,7 +326,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 DbObject skfsothersums = dalinfo.GetSkfsOtherSums(dbService, IDRetail, xjskfs.GetString("id"));
                 // The cash line takes whatever the other settlement methods do not cover. For
                 // example, spsums 500 minus other sums 120 gives a cash line of 380.
-                dalinfo.UpdateSkfs(dbService, new { id = self.NewId, retailid = IDRetail, skfs_id = xjskfs.GetString("id"), sums = zzUnit.GetDecimal("spsums") - skfsothersums.GetDecimal("sums"), byfcalc = xjskfs.GetValue("byfcalc"), cr_name, cr_date = self.GetDate, comment = "能猫接口自动默认生成" });
+                dalinfo.UpdateSkfs(dbService, new { id = self.NewId, code = IDRetail, skfs_id = xjskfs.GetString("id"), sums = zzUnit.GetDecimal("spsums") - skfsothersums.GetDecimal("sums"), byfcalc = xjskfs.GetValue("byfcalc"), cr_name, cr_date = self.GetDate, comment = "能猫接口自动默认生成" });
                 //--------------------单据登帐处理---------
 
                 //----------获取锁帐检查

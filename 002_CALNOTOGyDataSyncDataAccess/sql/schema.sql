@@ -516,7 +516,12 @@ CREATE TABLE [dbo].[u_retail] (
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
     [totalsums] decimal(18,4) NULL,
-    [sclass] int NULL
+    [sclass] int NULL,
+    [isdel] int NULL,
+    [retailid] varchar(50) NULL,
+    [up_date] datetime NULL,
+    [issure] int NULL,
+    [skfssums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -532,7 +537,8 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
     [retailid] varchar(50) NULL,
-    [boxbarcode] varchar(50) NULL
+    [boxbarcode] varchar(50) NULL,
+    [pid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -553,7 +559,10 @@ CREATE TABLE [dbo].[u_retailsub] (
     [f_price] decimal(18,4) NULL,
     [f_sums] decimal(18,4) NULL,
     [f_discount] decimal(18,4) NULL,
-    [b_u_retailstyle_id] varchar(50) NULL
+    [b_u_retailstyle_id] varchar(50) NULL,
+    [retailstyle_id] varchar(50) NULL,
+    [b_price] decimal(18,4) NULL,
+    [s_sums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (

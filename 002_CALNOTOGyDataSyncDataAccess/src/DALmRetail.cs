@@ -269,7 +269,7 @@ WHEN NOT MATCHED THEN
                 jpsums = dt.Rows[0]["jpsums"],
                 skfssums = dt.Rows[0]["spsums"]
             };
-            db.Update("u_retail", p, new { code });
+            db.Update("u_retail", p, new { id = code });
         }
         #endregion
 

@@ -122,5 +122,35 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.StartsWith("生成出错:", Db.Rows("SELECT * FROM lzj_GY_WorkProgress WHERE ProgressID='p2' AND NowStatus=-1")[0].GetString("WorkInfo"));
             Assert.Equal(2, Db.Rows("SELECT * FROM LZJ_LM_Order WHERE issell=0").Count);
         }
+
+        [Fact]
+        public void LMRetailSource_turns_delivered_orders_into_posted_sales_with_cash_payment()
+        {
+            void Shipped(string key, string sn, string sellCode, int getSure = 1, int isretail = 0)
+            {
+                Db.Add("LZJ_LM_Order", new { order_key = key, orderSn = sn, DepotID = "S1", WarehouseID = "W1", crdate = Day, issell = 1, sellid = sellCode, isretail });
+                Db.Add("u_sell", new { id = "U-" + key, code = sellCode, selltype = "能猫电商销售", salestype = "能猫销售", depot_id = "DS", set_date = Day, comment = "P1", cr_user = "u1", cr_name = "User", cr_date = Day, get_sure = getSure });
+                Lines("u_sellstyle", "u_sellsub", "U-" + key);
+            }
+            Shipped("O1", "SN1", "S1");
+            Shipped("O2", "", "S2");
+            Shipped("O3", "SN3", "S3", getSure: 0);
+            Shipped("O4", "SN4", "S4", isretail: 10);
+            var (res, printed) = Run("BLLmRetail_HS.LMRetailSource");
+
+            Assert.Equal((2, "处理完成,本次共获取3,成功1,失败2"), (res.RecordCount, (string)res.Value));
+            var retail = Db.Row("SELECT * FROM u_retail");
+            string id = retail.GetString("id");
+            Assert.Equal(("S1", "DS", 3m, 70m, 70m), (retail.GetString("u_sell_code"), retail.GetString("depot_id"), retail.GetDecimal("znums"), retail.GetDecimal("spsums"), retail.GetDecimal("skfssums")));
+            Assert.Equal(2, Count("u_retailstyle", "pid", id));
+            Assert.Equal(3, Count("u_retailsub", "code", id));
+            var cash = Db.Row("SELECT * FROM u_retailskfs");
+            Assert.Equal((id, "K1", 70m), (cash.GetString("code"), cash.GetString("skfs_id"), cash.GetDecimal("sums")));
+            var states = Db.Rows("SELECT isretail, retailid FROM LZJ_LM_Order ORDER BY order_key");
+            Assert.Equal(new[] { "1", "0", "0", "10" }, states.ConvertAll(r => r.GetString("isretail")));
+            Assert.Equal(retail.GetString("retailid"), states[0].GetString("retailid"));
+            Assert.Equal("单据不存在!", Progress("SN3").GetString("WorkInfo"));
+            Assert.Contains("ChkSureRetail(登帐, " + id, printed);
+        }
     }
 }
