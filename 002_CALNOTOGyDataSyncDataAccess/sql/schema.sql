@@ -600,7 +600,11 @@ CREATE TABLE [dbo].[u_outindentset] (
     [cr_name] nvarchar(50) NULL,
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
-    [sure] int NULL
+    [sure] int NULL,
+    [status] int NULL,
+    [sure_date] datetime NULL,
+    [tpnums] int NULL,
+    [qsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_outindentsetstyle] (
@@ -628,7 +632,8 @@ CREATE TABLE [dbo].[u_outindentsetsub] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [stylelist] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindent] (
@@ -658,7 +663,17 @@ CREATE TABLE [dbo].[u_outindent] (
     [spsums] decimal(18,4) NULL,
     [jcsums] decimal(18,4) NULL,
     [xpsums] decimal(18,4) NULL,
-    [jpsums] decimal(18,4) NULL
+    [jpsums] decimal(18,4) NULL,
+    [status] int NULL,
+    [setid] varchar(50) NULL,
+    [setcode] varchar(50) NULL,
+    [sure_date] datetime NULL,
+    [tpnums] int NULL,
+    [tznums] int NULL,
+    [tspsums] decimal(18,4) NULL,
+    [tjcsums] decimal(18,4) NULL,
+    [txpsums] decimal(18,4) NULL,
+    [tjpsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_outindentstyle] (

@@ -152,5 +152,30 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal("单据不存在!", Progress("SN3").GetString("WorkInfo"));
             Assert.Contains("ChkSureRetail(登帐, " + id, printed);
         }
+
+        [Fact]
+        public void LMOutindentSource_turns_returns_into_posted_notices_and_returns()
+        {
+            Return("R1", "RS1");
+            Return("R2", "");
+            var (res, printed) = Run("BLLmOutindent_HS.LMOutindentSource");
+
+            Assert.Equal((1, "处理完成,本次共获取2,成功1,失败1"), (res.RecordCount, (string)res.Value));
+            var set = Db.Row("SELECT * FROM u_outindentset");
+            string setId = set.GetString("id");
+            Assert.Equal(("RS1", "DS", "DW", 2m, 45m), (set.GetString("bill"), set.GetString("setdepot_id"), set.GetString("depot_id"), set.GetDecimal("znums"), set.GetDecimal("spsums")));
+            Assert.Equal(2, Count("u_outindentsetstyle", "code", setId));
+            Assert.Equal(2, Count("u_outindentsetsub", "code", setId));
+            var back = Db.Row("SELECT * FROM u_outindent");
+            string outId = back.GetString("id");
+            Assert.Equal((setId, set.GetString("code"), 2m), (back.GetString("setid"), back.GetString("setcode"), back.GetDecimal("tznums")));
+            Assert.Equal(2, Count("u_outindentstyle", "code", outId));
+            Assert.Equal(2, Db.Rows("SELECT * FROM u_outindentsub s JOIN u_outindentstyle y ON s.style_code=y.id WHERE s.code=@id", new { id = outId }).Count);
+            var ret = Db.Row("SELECT * FROM LZJ_LM_Rrefund WHERE order_key='R1'");
+            Assert.Equal(("1", set.GetString("code"), back.GetString("code")), (ret.GetString("isout"), ret.GetString("outsetid"), ret.GetString("outgetid")));
+            Assert.Equal("0", Db.Row("SELECT * FROM LZJ_LM_Rrefund WHERE order_key='R2'").GetString("isout"));
+            Assert.Equal("退货单生成成功!", Progress("RS1").GetString("WorkInfo"));
+            Assert.Contains("ChkSureOutIndentSet(SURE, " + setId, printed);
+        }
     }
 }
