@@ -356,7 +356,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             //主键
                             id = self.NewId,
                             //od_退货单号
-                            retail_id = report_set_id,
+                            code = report_set_id,
                             //ou_款号
                             retailstyle_id = styleDic.GetValue(p_sku.GetString("style_id")),
                             //os_服饰ID
@@ -412,9 +412,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 da.UpdateSkfs(dbBase, new
                 {
                     id = self.NewId, //主键
-                    fillin_code = report_set_id, //填单号 fillin_code
-                    SFMode = rowxj.GetString("id"), //付款方式ID SFMode
-                    occur_value = row.GetDecimal("spsums") - skfsOtherSum.GetDecimal("sums"), //客供发生额 occur_value
+                    code = report_set_id, //填单号 code
+                    skfs_id = rowxj.GetString("id"), //付款方式ID skfs_id
+                    sums = row.GetDecimal("spsums") - skfsOtherSum.GetDecimal("sums"), //客供发生额 sums
                     byfcalc = rowxj.GetValue("byfcalc"), //拔零方式
                     cr_name = cr_name,
                     cr_date = self.GetDate,

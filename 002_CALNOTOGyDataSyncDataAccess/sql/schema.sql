@@ -521,7 +521,12 @@ CREATE TABLE [dbo].[u_retail] (
     [retailid] varchar(50) NULL,
     [up_date] datetime NULL,
     [issure] int NULL,
-    [skfssums] decimal(18,4) NULL
+    [skfssums] decimal(18,4) NULL,
+    [set_no] int NULL,
+    [fillin_code] varchar(50) NULL,
+    [out_code] varchar(50) NULL,
+    [check_step] int NULL,
+    [ssums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -538,7 +543,8 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [comment] nvarchar(500) NULL,
     [retailid] varchar(50) NULL,
     [boxbarcode] varchar(50) NULL,
-    [pid] varchar(50) NULL
+    [pid] varchar(50) NULL,
+    [retail_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -562,7 +568,12 @@ CREATE TABLE [dbo].[u_retailsub] (
     [b_u_retailstyle_id] varchar(50) NULL,
     [retailstyle_id] varchar(50) NULL,
     [b_price] decimal(18,4) NULL,
-    [s_sums] decimal(18,4) NULL
+    [s_sums] decimal(18,4) NULL,
+    [g_price] decimal(18,4) NULL,
+    [sums] decimal(18,4) NULL,
+    [remark] nvarchar(500) NULL,
+    [g_sums] decimal(18,4) NULL,
+    [discount1] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (

@@ -229,7 +229,7 @@ WHEN NOT MATCHED THEN
                 jpsums = ds.Rows[0]["jpsums"],
                 ssums = ds.Rows[0]["spsums"]
             };
-            db.Update("u_retail", sum, new { code = code });
+            db.Update("u_retail", sum, new { id = code });
 
         }
 

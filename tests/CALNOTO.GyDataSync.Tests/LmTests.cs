@@ -177,5 +177,33 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal("退货单生成成功!", Progress("RS1").GetString("WorkInfo"));
             Assert.Contains("ChkSureOutIndentSet(SURE, " + setId, printed);
         }
+
+        [Fact]
+        public void LMOutRetailSource_turns_posted_returns_into_negative_sales()
+        {
+            void Returned(string key, string sn, string setCode, int sure = 1)
+            {
+                Db.Add("LZJ_LM_Rrefund", new { order_key = key, returnSn = sn, DepotID = "S1", WarehouseID = "W1", crdate = Day, isout = 1, outsetid = setCode, isretail = 0 });
+                Db.Add("u_outindentset", new { id = "R-" + key, code = setCode, selltype = "能猫电商退货", salestype = "能猫销售", setdepot_id = "DS", depot_id = "DW", set_date = Day, comment = "P1", cr_user = "u1", cr_name = "User", cr_date = Day, sure });
+                Lines("u_outindentsetstyle", "u_outindentsetsub", "R-" + key);
+            }
+            Returned("R1", "RS1", "T1");
+            Returned("R2", "", "T2");
+            Returned("R3", "RS3", "T3", sure: 0);
+            var (res, printed) = Run("BLLmOutRetail_HS.LMOutRetailSource");
+
+            Assert.Equal((2, "处理完成,本次共获取3,成功1,失败2"), (res.RecordCount, (string)res.Value));
+            var retail = Db.Row("SELECT * FROM u_retail");
+            string id = retail.GetString("id");
+            Assert.Equal(("T1", "DS", -3m, -70m, -70m), (retail.GetString("out_code"), retail.GetString("depot_id"), retail.GetDecimal("znums"), retail.GetDecimal("spsums"), retail.GetDecimal("ssums")));
+            Assert.Equal(2, Db.Rows("SELECT * FROM u_retailstyle WHERE retail_id=@id AND nums<0", new { id }).Count);
+            Assert.Equal(3, Count("u_retailsub", "code", id));
+            Assert.Equal(-70m, Db.Row("SELECT * FROM u_retailskfs WHERE code=@id AND skfs_id='K1'", new { id }).GetDecimal("sums"));
+            var states = Db.Rows("SELECT isretail, retailid FROM LZJ_LM_Rrefund ORDER BY order_key");
+            Assert.Equal(new[] { "1", "0", "0" }, states.ConvertAll(r => r.GetString("isretail")));
+            Assert.Equal(retail.GetString("fillin_code"), states[0].GetString("retailid"));
+            Assert.Equal("单据不存在!", Progress("RS3").GetString("WorkInfo"));
+            Assert.Contains("ChkSureRetail(帐户, " + id, printed);
+        }
     }
 }
