@@ -198,7 +198,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     var objs = new {
                         id = self.NewId,//id,	
-                        masterid = id,//masterid,	
+                        code = id,//code,	
                         boxid = StyleIDs.GetValue(item.GetString("style_id")),//boxid,	
                         clothing_id = item.GetString("clothing_id"),//clothing_id,	
                         nums = item.GetInt32("dbnum"),//nums,	

@@ -456,7 +456,10 @@ CREATE TABLE [dbo].[u_move] (
     [get_sure] int NULL,
     [getchk_sure] int NULL,
     [get_xpsums] decimal(18,4) NULL,
-    [get_spsums] decimal(18,4) NULL
+    [get_spsums] decimal(18,4) NULL,
+    [isacc] int NULL,
+    [yymfd] int NULL,
+    [in_date] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -473,7 +476,8 @@ CREATE TABLE [dbo].[u_movestyle] (
     [comment] nvarchar(500) NULL,
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
-    [get_s_price] decimal(18,4) NULL
+    [get_s_price] decimal(18,4) NULL,
+    [masterid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -490,7 +494,8 @@ CREATE TABLE [dbo].[u_movesub] (
     [comment] nvarchar(500) NULL,
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
-    [get_s_price] decimal(18,4) NULL
+    [get_s_price] decimal(18,4) NULL,
+    [boxid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (

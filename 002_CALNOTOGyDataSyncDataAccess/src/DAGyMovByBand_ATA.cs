@@ -143,12 +143,12 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         }
 
         /// <summary>
-        /// Writes the totals back to the u_move row matching the code. The column names in data
+        /// Writes the totals back to the u_move row matching the id. The column names in data
         /// must exist in u_move.
         /// </summary>
         public void UpdateMoveSummany(DbBase db, object data, string code)
         {
-            (db as DbFactory).Update("u_move", data, new { code = code });
+            (db as DbFactory).Update("u_move", data, new { id = code });
         }
     }
 }

@@ -205,5 +205,47 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal("单据不存在!", Progress("RS3").GetString("WorkInfo"));
             Assert.Contains("ChkSureRetail(帐户, " + id, printed);
         }
+
+        [Fact]
+        public void GyMovByBand_moves_the_brand_stock_of_99010001_to_the_brand_depot()
+        {
+            Db.Add("b_looksub", new { id = "BR1", code = "1000", value_str = "99010010" });
+            Db.Add("view_b_stock", new { depot_id = "DA", clothing_id = "C1", k_num = 2 }, new { depot_id = "DA", clothing_id = "C2", k_num = 1 },
+                new { depot_id = "DA", clothing_id = "C3", k_num = 4 }, new { depot_id = "DA", clothing_id = "C4", k_num = 5 },
+                new { depot_id = "DA", clothing_id = "C2", k_num = 0 }, new { depot_id = "DW", clothing_id = "C1", k_num = 5 });
+            var (res, printed) = Run("BLGyMovByBand_ATA.GyMovByBand");
+
+            var move = Db.Row("SELECT * FROM u_move");
+            string id = move.GetString("id"), code = move.GetString("code");
+            Assert.Equal((true, "调拨单" + code + "按品牌自动调拨处理完成，共处理调拨数量7", code), (res.Success, res.MessageInfo, res.Data));
+            Assert.Equal(("DA", "DB", "MB", 7m, 180m), (move.GetString("setdepot_id"), move.GetString("depot_id"), move.GetString("merchant_id"), move.GetDecimal("znums"), move.GetDecimal("spsums")));
+            var styles = Db.Rows("SELECT * FROM u_movestyle WHERE masterid=@id ORDER BY boxid", new { id });
+            Assert.Equal(new[] { "L00001:3", "L00002:4" }, styles.ConvertAll(r => r.GetString("boxid") + ":" + r.GetString("nums")));
+            Assert.Equal(3, Db.Rows("SELECT * FROM u_movesub s JOIN u_movestyle y ON s.boxid=y.id WHERE s.code=@id", new { id }).Count);
+            Assert.Equal(1, Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE ZhxOrder=@code", new { code }).GetInt32("NowStatus"));
+            Assert.Contains("RefreshPricePublic(" + id + ", 1022003)", printed);
+            Assert.Contains("ChkSureMove(enum_form_sure_get, " + id, printed);
+        }
+
+        [Fact]
+        public void GyMovByBand_with_nothing_in_stock_reports_it_and_succeeds()
+        {
+            Db.Add("view_b_stock", new { depot_id = "DA", clothing_id = "C1", k_num = 0 });
+            var (res, printed) = Run("BLGyMovByBand_ATA.GyMovByBand");
+
+            Assert.Equal((true, "暂无可调拨数据，无需处理!"), (res.Success, res.MessageInfo));
+            Assert.Empty(Db.Rows("SELECT * FROM u_move"));
+            Assert.Single(Db.Rows("SELECT * FROM lzj_GY_WorkProgress WHERE NowStatus=1 AND WorkInfo=@w", new { w = res.MessageInfo }));
+            Assert.DoesNotContain("ChkSureMove", printed);
+        }
+
+        [Fact]
+        public void Class1_add_posts_the_sales_document_named_by_id()
+        {
+            var (res, printed) = Db.Run("Class1.add", "id=S9");
+
+            Assert.Null(res);
+            Assert.StartsWith("BLFormSureDomain.ChkSureSell(SURE, S9, ", printed);
+        }
     }
 }
