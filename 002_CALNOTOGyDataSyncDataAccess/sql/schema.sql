@@ -148,7 +148,7 @@ CREATE TABLE [dbo].[LZJ_LM_Order] (
     [depotid] varchar(50) NULL,
     [warehouseid] varchar(50) NULL,
     [zhx_user] varchar(50) NULL,
-    [modifytime] datetime NULL,
+    [modifytime] varchar(50) NULL,
     [crdate] datetime NULL,
     [issell] int NULL,
     [selldate] datetime NULL,
@@ -182,7 +182,7 @@ CREATE TABLE [dbo].[LZJ_LM_Rrefund] (
     [depotid] varchar(50) NULL,
     [warehouseid] varchar(50) NULL,
     [zhx_user] varchar(50) NULL,
-    [modifytime] datetime NULL,
+    [modifytime] varchar(50) NULL,
     [crdate] datetime NULL,
     [isout] int NULL,
     [outdate] datetime NULL,
@@ -318,7 +318,13 @@ CREATE TABLE [dbo].[u_sell] (
     [cr_user] varchar(50) NULL,
     [cr_name] nvarchar(50) NULL,
     [cz_id] varchar(50) NULL,
-    [cz_code] varchar(50) NULL
+    [cz_code] varchar(50) NULL,
+    [isdel] int NULL,
+    [up_date] datetime NULL,
+    [ischeck] int NULL,
+    [issure] int NULL,
+    [issend] int NULL,
+    [isget] int NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -346,7 +352,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [sellstyle_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -449,7 +456,10 @@ CREATE TABLE [dbo].[u_move] (
     [get_sure] int NULL,
     [getchk_sure] int NULL,
     [get_xpsums] decimal(18,4) NULL,
-    [get_spsums] decimal(18,4) NULL
+    [get_spsums] decimal(18,4) NULL,
+    [isacc] int NULL,
+    [yymfd] int NULL,
+    [in_date] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -466,7 +476,8 @@ CREATE TABLE [dbo].[u_movestyle] (
     [comment] nvarchar(500) NULL,
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
-    [get_s_price] decimal(18,4) NULL
+    [get_s_price] decimal(18,4) NULL,
+    [masterid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -483,7 +494,8 @@ CREATE TABLE [dbo].[u_movesub] (
     [comment] nvarchar(500) NULL,
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
-    [get_s_price] decimal(18,4) NULL
+    [get_s_price] decimal(18,4) NULL,
+    [boxid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
@@ -562,7 +574,14 @@ CREATE TABLE [dbo].[u_retail] (
     [u_sales_type_id] nvarchar(100) NULL,
     [zm_date] datetime NULL,
     [is_virtual_retail] int NULL,
-    [integral] int NULL
+    [integral] int NULL,
+    [isdel] int NULL,
+    [skfssums] decimal(18,4) NULL,
+    [set_no] int NULL,
+    [fillin_code] varchar(50) NULL,
+    [out_code] varchar(50) NULL,
+    [check_step] int NULL,
+    [ssums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -589,7 +608,8 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [fid] varchar(50) NULL,
     [styleid] varchar(50) NULL,
     [box_id] varchar(50) NULL,
-    [clothing_style_id] varchar(50) NULL
+    [clothing_style_id] varchar(50) NULL,
+    [pid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -638,7 +658,14 @@ CREATE TABLE [dbo].[u_retailsub] (
     [u_retailstyle_id] varchar(50) NULL,
     [r_s_price] decimal(18,4) NULL,
     [total_money] decimal(18,4) NULL,
-    [is_virtual_retail] int NULL
+    [is_virtual_retail] int NULL,
+    [b_price] decimal(18,4) NULL,
+    [s_sums] decimal(18,4) NULL,
+    [g_price] decimal(18,4) NULL,
+    [sums] decimal(18,4) NULL,
+    [remark] nvarchar(500) NULL,
+    [g_sums] decimal(18,4) NULL,
+    [discount1] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (
@@ -676,7 +703,11 @@ CREATE TABLE [dbo].[u_outindentset] (
     [cr_name] nvarchar(50) NULL,
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
-    [sure] int NULL
+    [sure] int NULL,
+    [status] int NULL,
+    [sure_date] datetime NULL,
+    [tpnums] int NULL,
+    [qsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_outindentsetstyle] (
@@ -704,7 +735,8 @@ CREATE TABLE [dbo].[u_outindentsetsub] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [stylelist] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindent] (
@@ -734,7 +766,17 @@ CREATE TABLE [dbo].[u_outindent] (
     [spsums] decimal(18,4) NULL,
     [jcsums] decimal(18,4) NULL,
     [xpsums] decimal(18,4) NULL,
-    [jpsums] decimal(18,4) NULL
+    [jpsums] decimal(18,4) NULL,
+    [status] int NULL,
+    [setid] varchar(50) NULL,
+    [setcode] varchar(50) NULL,
+    [sure_date] datetime NULL,
+    [tpnums] int NULL,
+    [tznums] int NULL,
+    [tspsums] decimal(18,4) NULL,
+    [tjcsums] decimal(18,4) NULL,
+    [txpsums] decimal(18,4) NULL,
+    [tjpsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_outindentstyle] (
