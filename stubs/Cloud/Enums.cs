@@ -23,9 +23,9 @@ namespace Cloud.Public.Entity
         u_move = 1016, u_move_d = u_move, GyMove = u_move, MOVE_D101 = u_move, MOVE_D102 = u_move, MoveForm = u_move,
         仓间调拨单 = u_move, 成品仓间调拨单 = u_move, 调拨 = u_move, enum_form1016 = u_move, ft1016 = u_move, ebm_auto = u_move,
         GyMSell = 1017, 调拨发货单 = GyMSell, MoveFormCompleteShip = GyMSell, u_sell_move = GyMSell, ft1017 = GyMSell,
-        u_outindentset = 1020, u_outindent_set = u_outindentset, u_ousetindent = u_outindentset, u_ousetMerch = u_outindentset,
-        u_outindentset_d_type_16 = u_outindentset, 退货收货单_志华 = u_outindentset, 钢易直发退货单 = u_outindentset, enum_form1020 = u_outindentset,
-        u_outindent = 1021, u_outindent_d_type_14 = u_outindent, 退货发货单_志华 = u_outindent, 钢易退货发货单 = u_outindent, enum_form1021 = u_outindent,
+        u_outindentset = 1020, u_outindent_set = u_outindentset, u_ousetindent = u_outindentset,
+        u_outindentset_d_type_16 = u_outindentset, 退货发货单_志华 = u_outindentset, 钢易退货发货单 = u_outindentset, enum_form1020 = u_outindentset,
+        u_outindent = 1021, u_outindent_d_type_14 = u_outindent, 退货收货单_志华 = u_outindent, 钢易直发退货单 = u_outindent, u_ousetMerch = u_outindent, enum_form1021 = u_outindent,
         零售单 = 1036, 销售单 = 零售单, 正常销售单 = 零售单, Retail_正常销售单 = 零售单, BillType_u_retail = 零售单, EnuSellRetail = 零售单,
         retail_z = 零售单, form_sale = 零售单, 销售 = 零售单, 门店生成负销售单 = 零售单, 门店退货 = 零售单, Style销售退货单 = 零售单, BILL_qzxsd = 零售单
     }
