@@ -275,14 +275,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     StyleIDs.Set(item.GetString("style_id"), u_outindentstyleid);
                     var objs = new {
                         id = u_outindentstyleid,//id,
-                        MasterID = set_id,//MasterID,
+                        code = set_id,//code,
                         boxid = "L"+item.GetString("boxid").PadLeft(5,'0'),//boxid,
                         style_id = item.GetValue("style_id"),//style_id,
                         nums = item.GetValue("nums"),//nums,
                         j_cost = item.GetValue("j_cost"),//j_cost,
                         j_price = item.GetValue("j_price"),//j_price,
                         x_price = item.GetValue("x_price"),//x_price,
-                        x_discount = item.GetValue("discount"),//x_discount,
+                        discount = item.GetValue("discount"),//discount,
                         s_price = item.GetValue("s_price"),//s_price,
                         Comment = item.GetValue("comment"),//Comment
                         };
@@ -305,14 +305,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     var objs = new {
                         id = self.NewId,//id,	
-                        masterid = set_id,//masterid,	
+                        code = set_id,//code,	
                         boxid = StyleIDs.GetValue(item.GetString("style_id")),//boxid,	
                         clothing_id = item.GetValue("clothing_id"),//clothing_id,	
                         nums = item.GetValue("nums"),//nums,	
                         j_cost = item.GetValue("j_cost"),//j_cost,	
                         j_price = item.GetValue("j_price"),//j_price,	
                         x_price = item.GetValue("x_price"),//x_price,	
-                        x_discount = item.GetValue("discount"),//x_discount,	
+                        discount = item.GetValue("discount"),//discount,	
                         s_price = item.GetValue("s_price"),//s_price,	
                              comment = item.GetValue("comment"),//comment
                        };

@@ -584,7 +584,8 @@ CREATE TABLE [dbo].[u_outindentset] (
     [cr_name] nvarchar(50) NULL,
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
-    [sure] int NULL
+    [sure] int NULL,
+    [yymfd] int NULL
 );
 
 CREATE TABLE [dbo].[u_outindentsetstyle] (
@@ -612,7 +613,8 @@ CREATE TABLE [dbo].[u_outindentsetsub] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [boxid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindent] (
@@ -642,7 +644,11 @@ CREATE TABLE [dbo].[u_outindent] (
     [spsums] decimal(18,4) NULL,
     [jcsums] decimal(18,4) NULL,
     [xpsums] decimal(18,4) NULL,
-    [jpsums] decimal(18,4) NULL
+    [jpsums] decimal(18,4) NULL,
+    [yymfd] int NULL,
+    [out_date] datetime NULL,
+    [out_user] varchar(50) NULL,
+    [out_name] nvarchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindentstyle] (
@@ -697,7 +703,12 @@ CREATE TABLE [dbo].[tm_formlist] (
     [nums] int NULL,
     [operator] nvarchar(50) NULL,
     [cr_date] datetime NULL,
-    [chk] int NULL
+    [chk] int NULL,
+    [menuid] varchar(50) NULL,
+    [code] varchar(50) NULL,
+    [tmcode] varchar(50) NULL,
+    [userid] nvarchar(50) NULL,
+    [status] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
