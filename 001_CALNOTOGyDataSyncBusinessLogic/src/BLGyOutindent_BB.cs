@@ -232,8 +232,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     id = fbid120,
                     state = 0,
-                    bill = bill120,
-                    gy_bill = gyout.GetValue("bill"),
+                    code = bill120,
+                    bill = gyout.GetValue("bill"),
                     selltype = gyout.GetValue("selltype"),
                     salestype = gyout.GetValue("salestype"),
                     d_type = enum_u_outindentset_d_type.g_return_outdepot,
@@ -244,7 +244,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     set_date = gyout.GetValue("set_date"),
                     get_date = gyout.GetValue("get_date"),
                     bill_date = self.GetDate,
-                    bill_comment = gyout.GetValue("comment"),
+                    comment = gyout.GetValue("comment"),
                     znums = 0,
                     spsums = 0,
                     isvat = 0,
@@ -271,15 +271,15 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 foreach (DbObject stylerow in stylearr)
                 {
                     string styleid = self.NewId;
-                    // Example of the bill_code built below: boxid "12" becomes "L00012". A boxid
+                    // Example of the boxid built below: boxid "12" becomes "L00012". A boxid
                     // longer than five characters is not cut.
                     styleids.Set(stylerow.GetString(EnumField.style_id.ToString()), styleid);
 
                     var drowconnect120 = new
                     {
                         id = styleid,
-                        bill_id = fbid120,
-                        bill_code = "L" + stylerow.GetString("boxid").PadLeft(5, '0'),
+                        code = fbid120,
+                        boxid = "L" + stylerow.GetString("boxid").PadLeft(5, '0'),
                         style_id = stylerow.GetValue(EnumField.style_id.ToString()),
                         nums = stylerow.GetValue(EnumField.nums.ToString()),
                         j_cost = stylerow.GetValue(EnumField.j_cost.ToString()),
@@ -308,7 +308,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var drowconnect120 = new
                     {
                         id = self.NewId,
-                        bill_id = fbid120,
+                        code = fbid120,
                         style_id = styleids.GetValue(skurow.GetString(EnumField.style_id.ToString())),
                         clothing_id = skurow.GetValue(EnumField.clothing_id.ToString()),
                         nums = skurow.GetValue(EnumField.nums.ToString()),
@@ -329,9 +329,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     znums = gysummany.GetValue(EnumField.znums.ToString()),
                     spsums = gysummany.GetValue(EnumField.spsums.ToString()),
-                    j_cost = gysummany.GetValue(EnumField.jcsums.ToString()),
-                    x_price = gysummany.GetValue(EnumField.xpsums.ToString()),
-                    j_price = gysummany.GetValue(EnumField.jpsums.ToString())
+                    jcsums = gysummany.GetValue(EnumField.jcsums.ToString()),
+                    xpsums = gysummany.GetValue(EnumField.xpsums.ToString()),
+                    jpsums = gysummany.GetValue(EnumField.jpsums.ToString())
                 };
 
                 dagyout.UpdateGySummany(dbase, filter_summany, fbid120);

@@ -585,7 +585,10 @@ CREATE TABLE [dbo].[u_outindentset] (
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
     [sure] int NULL,
-    [yymfd] int NULL
+    [yymfd] int NULL,
+    [state] int NULL,
+    [bill_date] datetime NULL,
+    [isvat] int NULL
 );
 
 CREATE TABLE [dbo].[u_outindentsetstyle] (
@@ -614,7 +617,8 @@ CREATE TABLE [dbo].[u_outindentsetsub] (
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
-    [boxid] varchar(50) NULL
+    [boxid] varchar(50) NULL,
+    [style_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindent] (
@@ -648,7 +652,18 @@ CREATE TABLE [dbo].[u_outindent] (
     [yymfd] int NULL,
     [out_date] datetime NULL,
     [out_user] varchar(50) NULL,
-    [out_name] nvarchar(50) NULL
+    [out_name] nvarchar(50) NULL,
+    [state] int NULL,
+    [ousetperson_bill] varchar(50) NULL,
+    [ousetperson_id] varchar(50) NULL,
+    [ousetperson_code] varchar(50) NULL,
+    [bill_date] datetime NULL,
+    [bill_comment] nvarchar(500) NULL,
+    [isvat] int NULL,
+    [isfactory] int NULL,
+    [j_cost] decimal(18,4) NULL,
+    [x_price] decimal(18,4) NULL,
+    [j_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_outindentstyle] (
@@ -708,7 +723,9 @@ CREATE TABLE [dbo].[tm_formlist] (
     [code] varchar(50) NULL,
     [tmcode] varchar(50) NULL,
     [userid] nvarchar(50) NULL,
-    [status] int NULL
+    [status] int NULL,
+    [cr_name] nvarchar(50) NULL,
+    [istmexchange] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
