@@ -204,7 +204,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     string style_Gut = self.NewId;
                     Style_Gut.Set(_style.GetString("style_id"), style_Gut);
-                    var dusb = new { id = style_Gut, pid = inID, boxid = "L" + _style.GetString("boxid").PadLeft(5, '0'), style_id = _style.GetValue("style_id"), nums = _style.GetValue("nums"), j_cost = _style.GetValue("j_cost"), j_price = _style.GetValue("j_price"), x_price = _style.GetValue("x_price"), discount = _style.GetValue("discount"), s_price = _style.GetValue("s_price"), comment = _style.GetValue("comment") };
+                    var dusb = new { id = style_Gut, code = inID, boxid = "L" + _style.GetString("boxid").PadLeft(5, '0'), style_id = _style.GetValue("style_id"), nums = _style.GetValue("nums"), j_cost = _style.GetValue("j_cost"), j_price = _style.GetValue("j_price"), x_price = _style.GetValue("x_price"), discount = _style.GetValue("discount"), s_price = _style.GetValue("s_price"), comment = _style.GetValue("comment") };
                     da.AddGYOutindentStyle(db, dusb);
                 }
 
@@ -219,7 +219,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 foreach (DbObject _sku in _ListSku)
                 {
-                    var dsdus = new { id = self.NewId, pid = inID, spid = Style_Gut.GetValue(_sku.GetString("style_id")), clothing_id = _sku.GetValue("clothing_id"), nums = _sku.GetValue("nums"), j_cost = _sku.GetValue("j_cost"), j_price = _sku.GetValue("j_price"), x_price = _sku.GetValue("x_price"), discount = _sku.GetValue("discount"), s_price = _sku.GetValue("s_price"), comment = _sku.GetValue("comment") };
+                    var dsdus = new { id = self.NewId, code = inID, spid = Style_Gut.GetValue(_sku.GetString("style_id")), clothing_id = _sku.GetValue("clothing_id"), nums = _sku.GetValue("nums"), j_cost = _sku.GetValue("j_cost"), j_price = _sku.GetValue("j_price"), x_price = _sku.GetValue("x_price"), discount = _sku.GetValue("discount"), s_price = _sku.GetValue("s_price"), comment = _sku.GetValue("comment") };
                     da.AddGYOutindentSub(db, dsdus);
                 }
                 #endregion

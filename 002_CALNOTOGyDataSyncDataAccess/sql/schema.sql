@@ -588,7 +588,8 @@ CREATE TABLE [dbo].[u_outindentset] (
     [yymfd] int NULL,
     [state] int NULL,
     [bill_date] datetime NULL,
-    [isvat] int NULL
+    [isvat] int NULL,
+    [real_date] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_outindentsetstyle] (
@@ -618,7 +619,8 @@ CREATE TABLE [dbo].[u_outindentsetsub] (
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
     [boxid] varchar(50) NULL,
-    [style_id] varchar(50) NULL
+    [style_id] varchar(50) NULL,
+    [spid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindent] (
@@ -663,7 +665,12 @@ CREATE TABLE [dbo].[u_outindent] (
     [isfactory] int NULL,
     [j_cost] decimal(18,4) NULL,
     [x_price] decimal(18,4) NULL,
-    [j_price] decimal(18,4) NULL
+    [j_price] decimal(18,4) NULL,
+    [outindentset_id] varchar(50) NULL,
+    [outindentset_code] varchar(50) NULL,
+    [real_date] datetime NULL,
+    [scnums] int NULL,
+    [splsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_outindentstyle] (
@@ -725,7 +732,8 @@ CREATE TABLE [dbo].[tm_formlist] (
     [userid] nvarchar(50) NULL,
     [status] int NULL,
     [cr_name] nvarchar(50) NULL,
-    [istmexchange] int NULL
+    [istmexchange] int NULL,
+    [state] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
