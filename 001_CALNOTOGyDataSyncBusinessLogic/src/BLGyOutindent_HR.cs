@@ -212,7 +212,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             // The box number is left-padded with zeros to five characters and
                             // prefixed with "L". For example, boxid "37" gives "L00037", and a
                             // boxid already five or more characters long is left unpadded.
-                            var regu = new { id = reguid, code = gysellid_hr, gy_code = "L" + dr.GetString("boxid").PadLeft(5, '0'), style_id = dr.GetValue("style_id"), nums = dr.GetValue("nums"), j_cost = dr.GetValue("j_cost"), j_price = dr.GetValue("j_price"), x_price = dr.GetValue("x_price"), discount = dr.GetValue("discount"), s_price = dr.GetValue("s_price"), comment = dr.GetValue("comment") };
+                            var regu = new { id = reguid, code = gysellid_hr, boxid = "L" + dr.GetString("boxid").PadLeft(5, '0'), style_id = dr.GetValue("style_id"), nums = dr.GetValue("nums"), j_cost = dr.GetValue("j_cost"), j_price = dr.GetValue("j_price"), x_price = dr.GetValue("x_price"), discount = dr.GetValue("discount"), s_price = dr.GetValue("s_price"), comment = dr.GetValue("comment") };
                             dAGyOutindent.AddGYOutindentStyle(dba, regu);
                         }
 
@@ -226,7 +226,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                         foreach (DbObject dr in dar_sku)
                         {
-                            var reSubsell = new { id = base.self.NewId, code = gysellid_hr, pid = stylelist.GetValue(dr.GetString("style_id")), clothingid = dr.GetValue("clothing_id"), nums = dr.GetValue("nums"), j_cost = dr.GetValue("j_cost"), j_price = dr.GetValue("j_price"), x_price = dr.GetValue("x_price"), discount = dr.GetValue("discount"), s_price = dr.GetValue("s_price"), comment = dr.GetValue("comment") };
+                            var reSubsell = new { id = base.self.NewId, code = gysellid_hr, pid = stylelist.GetValue(dr.GetString("style_id")), clothing_id = dr.GetValue("clothing_id"), nums = dr.GetValue("nums"), j_cost = dr.GetValue("j_cost"), j_price = dr.GetValue("j_price"), x_price = dr.GetValue("x_price"), discount = dr.GetValue("discount"), s_price = dr.GetValue("s_price"), comment = dr.GetValue("comment") };
                             dAGyOutindent.AddGYOutindentSub(dba, reSubsell);
                         }
 

@@ -589,7 +589,12 @@ CREATE TABLE [dbo].[u_outindentset] (
     [state] int NULL,
     [bill_date] datetime NULL,
     [isvat] int NULL,
-    [real_date] datetime NULL
+    [real_date] datetime NULL,
+    [isbj] int NULL,
+    [order_date] datetime NULL,
+    [isout] int NULL,
+    [sendagent] int NULL,
+    [issure] int NULL
 );
 
 CREATE TABLE [dbo].[u_outindentsetstyle] (
@@ -620,7 +625,8 @@ CREATE TABLE [dbo].[u_outindentsetsub] (
     [comment] nvarchar(500) NULL,
     [boxid] varchar(50) NULL,
     [style_id] varchar(50) NULL,
-    [spid] varchar(50) NULL
+    [spid] varchar(50) NULL,
+    [pid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindent] (
@@ -670,7 +676,18 @@ CREATE TABLE [dbo].[u_outindent] (
     [outindentset_code] varchar(50) NULL,
     [real_date] datetime NULL,
     [scnums] int NULL,
-    [splsums] decimal(18,4) NULL
+    [splsums] decimal(18,4) NULL,
+    [isbj] int NULL,
+    [setid] varchar(50) NULL,
+    [setcode] varchar(50) NULL,
+    [order_date] datetime NULL,
+    [sendagent] int NULL,
+    [issure] int NULL,
+    [u_summany_znums] int NULL,
+    [u_summany_spsums] decimal(18,4) NULL,
+    [u_summany_jcsums] decimal(18,4) NULL,
+    [u_summany_xpsums] decimal(18,4) NULL,
+    [u_summany_jpsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_outindentstyle] (
@@ -733,7 +750,10 @@ CREATE TABLE [dbo].[tm_formlist] (
     [status] int NULL,
     [cr_name] nvarchar(50) NULL,
     [istmexchange] int NULL,
-    [state] int NULL
+    [state] int NULL,
+    [clothingcode] varchar(50) NULL,
+    [cr_user] nvarchar(50) NULL,
+    [isbj] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
