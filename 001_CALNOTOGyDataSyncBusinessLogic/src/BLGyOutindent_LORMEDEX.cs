@@ -232,21 +232,19 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     string setdepot = dbgyobj.GetString("setdepot_id").ToString();
                     string depot = dbgyobj.GetString("depot_id").ToString();
 
-                    // In this header, setdepot and shop hold the merchant columns and setshop and
-                    // depot hold the depot columns. The transfer-out below swaps sides again.
                     var outset = new
                     {
                         id = outsetid,
                         state = 0,
                         code = outsetcode,
                         bill = dbgyobj.GetValue("bill"),//订单日期
-                        termno = dbgyobj.GetValue("selltype"),
-                        salerid = dbgyobj.GetValue("salestype"),
+                        selltype = dbgyobj.GetValue("selltype"),
+                        salestype = dbgyobj.GetValue("salestype"),
                         outtype = enum_u_outindentset_d_type.NA,
-                        setdepot = dbgyobj.GetString("setmerchant_id"),
-                        setshop = dbgyobj.GetString("setdepot_id"),
-                        depot = dbgyobj.GetString("depot_id"),
-                        shop = dbgyobj.GetString("merchant_id"),
+                        setmerchant_id = dbgyobj.GetString("setmerchant_id"),
+                        setdepot_id = dbgyobj.GetString("setdepot_id"),
+                        depot_id = dbgyobj.GetString("depot_id"),
+                        merchant_id = dbgyobj.GetString("merchant_id"),
                         set_date = dbgyobj.GetValue("set_date"),//订单日期
                         get_date = dbgyobj.GetValue("get_date"),//订单日期
                         handtime = self.GetDate,
@@ -274,9 +272,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             var outstyle = new
                             {
                                 id = styleid,
-                                fid = outsetid,
+                                code = outsetid,
                                 boxid = "L" + dobjone.GetString("boxid").PadLeft(5, '0'),
-                                styleid = dobjone.GetValue("style_id"),
+                                style_id = dobjone.GetValue("style_id"),
                                 nums = dobjone.GetValue("nums"),
                                 j_cost = dobjone.GetValue("j_cost"),
                                 j_price = dobjone.GetValue("j_price"),
@@ -297,9 +295,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 var outsub = new
                                 {
                                     id = self.NewId,
-                                    fid = outsetid,
+                                    code = outsetid,
                                     fsid = dbstyleary.GetValue(dobjone.GetString("style_id")),
-                                    clothingid = dobjone.GetValue("clothing_id"),
+                                    clothing_id = dobjone.GetValue("clothing_id"),
                                     nums = dobjone.GetValue("nums"),
                                     j_cost = dobjone.GetValue("j_cost"),
                                     j_price = dobjone.GetValue("j_price"),

@@ -594,7 +594,12 @@ CREATE TABLE [dbo].[u_outindentset] (
     [order_date] datetime NULL,
     [isout] int NULL,
     [sendagent] int NULL,
-    [issure] int NULL
+    [issure] int NULL,
+    [outtype] int NULL,
+    [handtime] datetime NULL,
+    [sendcode] int NULL,
+    [local] int NULL,
+    [zqsfh] int NULL
 );
 
 CREATE TABLE [dbo].[u_outindentsetstyle] (
@@ -626,7 +631,8 @@ CREATE TABLE [dbo].[u_outindentsetsub] (
     [boxid] varchar(50) NULL,
     [style_id] varchar(50) NULL,
     [spid] varchar(50) NULL,
-    [pid] varchar(50) NULL
+    [pid] varchar(50) NULL,
+    [fsid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindent] (
@@ -687,7 +693,18 @@ CREATE TABLE [dbo].[u_outindent] (
     [u_summany_spsums] decimal(18,4) NULL,
     [u_summany_jcsums] decimal(18,4) NULL,
     [u_summany_xpsums] decimal(18,4) NULL,
-    [u_summany_jpsums] decimal(18,4) NULL
+    [u_summany_jpsums] decimal(18,4) NULL,
+    [foldid] varchar(50) NULL,
+    [termno] varchar(50) NULL,
+    [outtype] int NULL,
+    [setdepot] varchar(50) NULL,
+    [setshop] varchar(50) NULL,
+    [depot] varchar(50) NULL,
+    [shop] varchar(50) NULL,
+    [handtime] datetime NULL,
+    [salerid] nvarchar(100) NULL,
+    [sendcode] int NULL,
+    [local] int NULL
 );
 
 CREATE TABLE [dbo].[u_outindentstyle] (
@@ -753,7 +770,9 @@ CREATE TABLE [dbo].[tm_formlist] (
     [state] int NULL,
     [clothingcode] varchar(50) NULL,
     [cr_user] nvarchar(50) NULL,
-    [isbj] int NULL
+    [isbj] int NULL,
+    [termno] varchar(50) NULL,
+    [sendcode] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
