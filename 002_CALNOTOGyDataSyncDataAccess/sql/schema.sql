@@ -707,7 +707,22 @@ CREATE TABLE [dbo].[u_outindentset] (
     [status] int NULL,
     [sure_date] datetime NULL,
     [tpnums] int NULL,
-    [qsums] decimal(18,4) NULL
+    [qsums] decimal(18,4) NULL,
+    [yymfd] int NULL,
+    [state] int NULL,
+    [bill_date] datetime NULL,
+    [isvat] int NULL,
+    [real_date] datetime NULL,
+    [isbj] int NULL,
+    [order_date] datetime NULL,
+    [isout] int NULL,
+    [sendagent] int NULL,
+    [issure] int NULL,
+    [outtype] int NULL,
+    [handtime] datetime NULL,
+    [sendcode] int NULL,
+    [local] int NULL,
+    [zqsfh] int NULL
 );
 
 CREATE TABLE [dbo].[u_outindentsetstyle] (
@@ -736,7 +751,12 @@ CREATE TABLE [dbo].[u_outindentsetsub] (
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
-    [stylelist] varchar(50) NULL
+    [stylelist] varchar(50) NULL,
+    [boxid] varchar(50) NULL,
+    [style_id] varchar(50) NULL,
+    [spid] varchar(50) NULL,
+    [pid] varchar(50) NULL,
+    [fsid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_outindent] (
@@ -776,7 +796,47 @@ CREATE TABLE [dbo].[u_outindent] (
     [tspsums] decimal(18,4) NULL,
     [tjcsums] decimal(18,4) NULL,
     [txpsums] decimal(18,4) NULL,
-    [tjpsums] decimal(18,4) NULL
+    [tjpsums] decimal(18,4) NULL,
+    [yymfd] int NULL,
+    [out_date] datetime NULL,
+    [out_user] varchar(50) NULL,
+    [out_name] nvarchar(50) NULL,
+    [state] int NULL,
+    [ousetperson_bill] varchar(50) NULL,
+    [ousetperson_id] varchar(50) NULL,
+    [ousetperson_code] varchar(50) NULL,
+    [bill_date] datetime NULL,
+    [bill_comment] nvarchar(500) NULL,
+    [isvat] int NULL,
+    [isfactory] int NULL,
+    [j_cost] decimal(18,4) NULL,
+    [x_price] decimal(18,4) NULL,
+    [j_price] decimal(18,4) NULL,
+    [outindentset_id] varchar(50) NULL,
+    [outindentset_code] varchar(50) NULL,
+    [real_date] datetime NULL,
+    [scnums] int NULL,
+    [splsums] decimal(18,4) NULL,
+    [isbj] int NULL,
+    [order_date] datetime NULL,
+    [sendagent] int NULL,
+    [issure] int NULL,
+    [u_summany_znums] int NULL,
+    [u_summany_spsums] decimal(18,4) NULL,
+    [u_summany_jcsums] decimal(18,4) NULL,
+    [u_summany_xpsums] decimal(18,4) NULL,
+    [u_summany_jpsums] decimal(18,4) NULL,
+    [foldid] varchar(50) NULL,
+    [termno] varchar(50) NULL,
+    [outtype] int NULL,
+    [setdepot] varchar(50) NULL,
+    [setshop] varchar(50) NULL,
+    [depot] varchar(50) NULL,
+    [shop] varchar(50) NULL,
+    [handtime] datetime NULL,
+    [salerid] nvarchar(100) NULL,
+    [sendcode] int NULL,
+    [local] int NULL
 );
 
 CREATE TABLE [dbo].[u_outindentstyle] (
@@ -849,7 +909,15 @@ CREATE TABLE [dbo].[tm_formlist] (
     [cr_user] nvarchar(50) NULL,
     [sendcode] int NULL,
     [scode] varchar(50) NULL,
-    [isdelete] int NULL
+    [isdelete] int NULL,
+    [menuid] varchar(50) NULL,
+    [tmcode] varchar(50) NULL,
+    [userid] nvarchar(50) NULL,
+    [status] int NULL,
+    [cr_name] nvarchar(50) NULL,
+    [istmexchange] int NULL,
+    [state] int NULL,
+    [isbj] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
