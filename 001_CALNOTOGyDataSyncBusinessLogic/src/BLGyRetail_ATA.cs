@@ -274,7 +274,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var Y_u_retailsub = new
                     {
                         id = self.NewId,
-                        parent_id = ownid,
+                        code = ownid,
                         u_retailstyle_id = u_sellsub_idRetailstyle.GetValue(dobj_u_sellsubOne.GetString("style_id")),
                         clothing_id = dobj_u_sellsubOne.GetValue("clothing_id"),
                         nums = dobj_u_sellsubOne.GetValue("nums"),
@@ -341,7 +341,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             {
                                 //获取一口价
                                 decimal retailprice = retailobj.GetDecimal("s_price");
-                                da_GyRetail.EditRetailSub(db, new { costprice, retailprice }, new { info.id, aid = sub.GetString("clothing_id") });
+                                da_GyRetail.EditRetailSub(db, new { costprice, retailprice }, new { code = info.id, clothing_id = sub.GetString("clothing_id") });
                             }
                         }
 
@@ -491,7 +491,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var Y_u_retailsub = new
                     {
                         id = self.NewId,
-                        parent_id = ownid,
+                        code = ownid,
                         u_retailstyle_id = u_sellsub_idRetailstyle.GetValue(dobj_u_sellsubOne.GetString("style_id")),
                         clothing_id = dobj_u_sellsubOne.GetValue("clothing_id"),
                         nums = dobj_u_sellsubOne.GetValue("nums"),
@@ -548,7 +548,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             {
                                 //获取一口价
                                 decimal retailprice = retailobj.GetDecimal("s_price");
-                                da_GyRetail.EditRetailSub(db, new { costprice, retailprice }, new { info.id, aid = sub.GetString("clothing_id") });
+                                da_GyRetail.EditRetailSub(db, new { costprice, retailprice }, new { code = info.id, clothing_id = sub.GetString("clothing_id") });
                             }
                         }
 

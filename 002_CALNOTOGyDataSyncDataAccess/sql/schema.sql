@@ -509,7 +509,14 @@ CREATE TABLE [dbo].[u_retail] (
     [xpsums] decimal(18,4) NULL,
     [jpsums] decimal(18,4) NULL,
     [totalsums] decimal(18,4) NULL,
-    [sclass] int NULL
+    [sclass] int NULL,
+    [fx_state] int NULL,
+    [form_no] varchar(50) NULL,
+    [salesorder] varchar(50) NULL,
+    [print_date] datetime NULL,
+    [use_manual] int NULL,
+    [retailtype] int NULL,
+    [rpsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -525,7 +532,9 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
     [retailid] varchar(50) NULL,
-    [boxbarcode] varchar(50) NULL
+    [boxbarcode] varchar(50) NULL,
+    [parent_id] varchar(50) NULL,
+    [discount_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -546,7 +555,13 @@ CREATE TABLE [dbo].[u_retailsub] (
     [f_price] decimal(18,4) NULL,
     [f_sums] decimal(18,4) NULL,
     [f_discount] decimal(18,4) NULL,
-    [b_u_retailstyle_id] varchar(50) NULL
+    [b_u_retailstyle_id] varchar(50) NULL,
+    [u_retailstyle_id] varchar(50) NULL,
+    [priordiscount_s_price] decimal(18,4) NULL,
+    [sum_money] decimal(18,4) NULL,
+    [isretail] int NULL,
+    [costprice] decimal(18,4) NULL,
+    [retailprice] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (

@@ -116,7 +116,8 @@ namespace Cloud.Public
         {
             var sets = Values(set);
             var keys = Values(where);
-            string sql = $"UPDATE {Quote(table)} SET {string.Join(",", sets.Select((v, i) => $"{Quote(v.Key)}=@s{i}"))} " +
+            // a "dbo." prefix goes the way the translation takes it off a statement's names
+            string sql = $"UPDATE {Quote(SqlDialect.Translate(table))} SET {string.Join(",", sets.Select((v, i) => $"{Quote(v.Key)}=@s{i}"))} " +
                          $"WHERE {string.Join(" AND ", keys.Select((v, i) => $"{Quote(v.Key)}=@w{i}"))}";
             using var cmd = Raw(sql);
             for (int i = 0; i < sets.Count; i++) cmd.Parameters.Add(Parameter("s" + i, sets[i].Value));
