@@ -135,6 +135,34 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
+        public void Bb_every_order_but_vip_becomes_a_sale_written_positionally_with_labels()
+        {
+            Order("BRILARO_GY_Sell", "O1", "W1", sellid: "S1");
+            Order("BRILARO_GY_Sell", "O2", "W2", sellid: "S2", moveid: "M2");
+            Order("BRILARO_GY_Sell", "O3", "W3", sellid: "S3");
+            Order("BRILARO_GY_Sell", "O4", "W1", sellid: "S4", code: "");
+            Doc("u_sell", "S1");
+            Doc("u_sell", "S2");
+            Db.Add("LZJ_GY_SellSubUnique", new { order_key = "O1", sku_code = "SKU1", unique_code = "TM1", qty = 1 });
+            var (res, printed) = Db.Run("BLGyRetail_BB.GYRetailSource", "ProgressID=p1");
+
+            AssertRun(res, 4, 1);
+            var sale = AssertDoc("u_sell_code", "S1", "code");
+            Assert.Equal((4, 0, 70m), (sale.GetInt32("d_type"), sale.GetInt32("state"), sale.GetDecimal("rpsums")));
+            Assert.Equal("1/" + sale.GetString("code"), State("BRILARO_GY_Sell", "O1"));
+            var styleId = Db.Row("SELECT * FROM u_retailstyle WHERE code=@id AND style_id='ST1'", new { id = sale.GetString("id") }).GetString("id");
+            Assert.Equal(2, Count("u_retailsub", "style_code", styleId));
+            Assert.StartsWith("1/", State("BRILARO_GY_Sell", "O2"));
+            AssertDoc("u_sell_code", "S2", "code");
+            Assert.Equal("-2/", State("BRILARO_GY_Sell", "O3"));
+            AssertEmptyCodeFailed("BRILARO_GY_Sell", "O4");
+            var label = Db.Row("SELECT * FROM tm_formlist");
+            Assert.Equal(("2001001", sale.GetString("id"), "TM1", "C1", "User"),
+                (label.GetString("labelsourcestyle"), label.GetString("sourceid"), label.GetString("tmid"), label.GetString("clothing_id"), label.GetString("operator")));
+            Assert.Contains("ChkSureRetail(登帐, " + sale.GetString("id"), printed);
+        }
+
+        [Fact]
         public void Unconfirmed_note_and_note_without_lines_fail_roll_the_sale_back_and_reset_the_order()
         {
             Order("BRILARO_GY_Sell", "O1", "W1", sellid: "S1");
