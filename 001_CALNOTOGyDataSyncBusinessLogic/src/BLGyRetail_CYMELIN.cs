@@ -331,7 +331,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     DbObject rowobj = new DbObject();
                     rowobj.Set("id", self.NewId);                                               //新增列表Id
-                    rowobj.Set("main_id", newId);                                              //新增主Id
+                    rowobj.Set("code", newId);                                                 //新增主Id
                     // The lookup uses the map filled above. A SKU whose style_id has no style line
                     // gets no mapped value.
                     rowobj.Set("art_id", drstyle.GetValue(row.GetString("style_id")));            //型体款式代码
@@ -562,7 +562,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     DbObject rowobj = new DbObject();
                     rowobj.Set("id", self.NewId);                                               //新增列表Id
-                    rowobj.Set("main_id", newId);                                              //新增主Id
+                    rowobj.Set("code", newId);                                                 //新增主Id
                     // The parent style line comes from the style_id map built above. A duplicate
                     // style_id resolves to the last style row inserted.
                     rowobj.Set("art_id", drstyle.GetValue(row.GetString("style_id")));            //型体款式代码

@@ -516,7 +516,14 @@ CREATE TABLE [dbo].[u_retail] (
     [print_date] datetime NULL,
     [use_manual] int NULL,
     [retailtype] int NULL,
-    [rpsums] decimal(18,4) NULL
+    [rpsums] decimal(18,4) NULL,
+    [orderid] varchar(50) NULL,
+    [u_sell_id] varchar(50) NULL,
+    [check_date] datetime NULL,
+    [ismsg] int NULL,
+    [msg_cuscode] int NULL,
+    [pfsums] decimal(18,4) NULL,
+    [sjsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -534,7 +541,9 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [retailid] varchar(50) NULL,
     [boxbarcode] varchar(50) NULL,
     [parent_id] varchar(50) NULL,
-    [discount_id] varchar(50) NULL
+    [discount_id] varchar(50) NULL,
+    [main_id] varchar(50) NULL,
+    [art_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -561,7 +570,11 @@ CREATE TABLE [dbo].[u_retailsub] (
     [sum_money] decimal(18,4) NULL,
     [isretail] int NULL,
     [costprice] decimal(18,4) NULL,
-    [retailprice] decimal(18,4) NULL
+    [retailprice] decimal(18,4) NULL,
+    [art_id] varchar(50) NULL,
+    [old_price] decimal(18,4) NULL,
+    [fee] decimal(18,4) NULL,
+    [issync] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (
@@ -712,7 +725,14 @@ CREATE TABLE [dbo].[tm_formlist] (
     [nums] int NULL,
     [operator] nvarchar(50) NULL,
     [cr_date] datetime NULL,
-    [chk] int NULL
+    [chk] int NULL,
+    [firid] int NULL,
+    [f_id] varchar(50) NULL,
+    [tm_id] varchar(50) NULL,
+    [sqlnums] int NULL,
+    [sqlname] nvarchar(50) NULL,
+    [sqldate] datetime NULL,
+    [sqlstate] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

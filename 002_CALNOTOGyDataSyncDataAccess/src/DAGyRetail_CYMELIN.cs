@@ -210,8 +210,8 @@ namespace CALNOTO.GyDataSync.DataAccess
 		/// <param name="db"></param>
 		public void Update_u_retail_Summany(DbBase db, string u_retail_id)
         {
-            // Passes u_retail_id on as the code that updatesummany matches on in both u_retailsub
-            // and u_retail.
+            // Passes u_retail_id on as the code that updatesummany matches on in u_retailsub and
+            // as the id of the u_retail header.
             updatesummany(db, u_retail_id);
         }
         /// <summary>
@@ -251,7 +251,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
                 sjsums = dt.Rows[0]["spsums"]
             }, new
             {
-                code = code
+                id = code
             });
         }
 

@@ -163,6 +163,30 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
+        public void Cymelin_central_warehouse_orders_become_sales_store_shipped_ones_are_not_picked()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1", sellid: "S1");
+            Order("LZJ_GY_Sell", "O2", "W2", moveid: "M2");
+            Order("LZJ_GY_Sell", "O3", "W3", sellid: "S3");
+            Order("LZJ_GY_Sell", "O4", "W1", sellid: "S4", code: "");
+            Doc("u_sell", "S1");
+            Db.Add("LZJ_GY_SellSubUnique", new { order_key = "O1", sku_code = "SKU1", unique_code = "TM1", qty = 1 });
+            var (res, printed) = Db.Run("BLGyRetail_CYMELIN.GYRetailSource", "ProgressID=p1");
+
+            AssertRun(res, 3, 1);
+            var sale = AssertDoc("u_sell_id", "S1", "main_id", sumCol: "pfsums");
+            Assert.Equal(70m, sale.GetDecimal("sjsums"));
+            Assert.Equal("1/" + sale.GetString("orderid"), State("LZJ_GY_Sell", "O1"));
+            Assert.Equal("0/", State("LZJ_GY_Sell", "O2"));
+            Assert.Equal("-2/", State("LZJ_GY_Sell", "O3"));
+            AssertEmptyCodeFailed("LZJ_GY_Sell", "O4");
+            var label = Db.Row("SELECT * FROM tm_formlist");
+            Assert.Equal(("2001001", sale.GetString("id"), "TM1", "C1", "User"),
+                (label.GetString("firid"), label.GetString("f_id"), label.GetString("tm_id"), label.GetString("clothing_id"), label.GetString("sqlname")));
+            Assert.Contains("ChkSureRetail(登帐, " + sale.GetString("id"), printed);
+        }
+
+        [Fact]
         public void Unconfirmed_note_and_note_without_lines_fail_roll_the_sale_back_and_reset_the_order()
         {
             Order("BRILARO_GY_Sell", "O1", "W1", sellid: "S1");
