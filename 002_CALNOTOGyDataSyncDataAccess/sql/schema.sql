@@ -523,7 +523,13 @@ CREATE TABLE [dbo].[u_retail] (
     [ismsg] int NULL,
     [msg_cuscode] int NULL,
     [pfsums] decimal(18,4) NULL,
-    [sjsums] decimal(18,4) NULL
+    [sjsums] decimal(18,4) NULL,
+    [qtysum] int NULL,
+    [amtsum] decimal(18,4) NULL,
+    [t_amtsum] decimal(18,4) NULL,
+    [skuordamt] decimal(18,4) NULL,
+    [costsum] decimal(18,4) NULL,
+    [skuamt] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (

@@ -187,6 +187,49 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
+        public void Hr_sales_take_the_online_shops_lines_under_the_sale_or_transfer_note()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1", sellid: "S1");
+            Order("LZJ_GY_Sell", "O2", "W2", moveid: "M2");
+            Order("LZJ_GY_Sell", "O3", "W3", sellid: "S3");
+            Order("LZJ_GY_Sell", "O4", "W1", sellid: "S4", code: "");
+            Doc("u_sell", "S1", lines: false);
+            Doc("u_msell", "M2", lines: false);
+            ShopLines("O1");
+            ShopLines("O2");
+            Db.Add("BRILARO_GY_SellSubUnique", new { order_key = "O1", sku_code = "SKU1", unique_code = "TM1", qty = 1 });
+            var (res, printed) = Db.Run("BLGyRetail_HR.GYRetailSource", "ProgressID=p1", "Post_feeCheck=1");
+
+            AssertRun(res, 4, 1);
+            var sale = AssertDoc("u_sell_code", "S1", "code", "qtysum", "amtsum");
+            Assert.Equal((15, 16m, 70m), (sale.GetInt32("d_type"), sale.GetDecimal("t_amtsum"), sale.GetDecimal("skuamt")));
+            Assert.Equal("1/" + sale.GetString("code"), State("LZJ_GY_Sell", "O1"));
+            var move = AssertDoc("u_sell_code", "M2", "code", "qtysum", "amtsum");
+            Assert.Equal("1/" + move.GetString("code"), State("LZJ_GY_Sell", "O2"));
+            Assert.Equal("-2/", State("LZJ_GY_Sell", "O3"));
+            AssertEmptyCodeFailed("LZJ_GY_Sell", "O4");
+            var label = Db.Row("SELECT * FROM tm_formlist");
+            Assert.Equal((sale.GetString("id"), "TM1", "C1"), (label.GetString("sourceid"), label.GetString("tmid"), label.GetString("clothing_id")));
+            Assert.Contains("ChkSureRetail(book, " + sale.GetString("id") + ", 2026-12-01, 管易正常销售单自动登帐)", printed);
+            Assert.Contains("ChkSureRetail(book, " + move.GetString("id") + ", 2026-12-01, 管易调拨销售单自动登帐)", printed);
+        }
+
+        [Theory]
+        [InlineData("0", 18, 0.9)]
+        [InlineData("1", 20, 1)]
+        public void Hr_Post_feeCheck_adds_the_post_fee_to_the_price(string check, decimal price, decimal discount)
+        {
+            Order("LZJ_GY_Sell", "O1", "W1", sellid: "S1");
+            Doc("u_sell", "S1", lines: false);
+            ShopLines("O1");
+            Db.Run("BLGyRetail_HR.GYRetailSource", "ProgressID=p1", "Post_feeCheck=" + check);
+
+            var sub = Db.Row("SELECT * FROM u_retailsub WHERE clothing_id='C1'");
+            Assert.Equal((price, discount, price), (sub.GetDecimal("s_price"), sub.GetDecimal("discount"), sub.GetDecimal("all_price")));
+            Assert.Equal(price, Db.Row("SELECT * FROM u_retailstyle WHERE style_id='ST1'").GetDecimal("s_price"));
+        }
+
+        [Fact]
         public void Unconfirmed_note_and_note_without_lines_fail_roll_the_sale_back_and_reset_the_order()
         {
             Order("BRILARO_GY_Sell", "O1", "W1", sellid: "S1");
@@ -200,6 +243,19 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal(("0/", "0/"), (State("BRILARO_GY_Sell", "O1"), State("BRILARO_GY_Sell", "O2")));
             Assert.Equal("单据不存在!", Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE GYOrder='G-O1'").GetString("WorkInfo"));
             Assert.Equal("单据款式明细不存在!", Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE GYOrder='G-O2'").GetString("WorkInfo"));
+        }
+
+        [Fact]
+        public void Locked_orders_and_orders_without_note_are_not_picked()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1", sellid: "S1", isretail: 10);
+            Order("LZJ_GY_Sell", "O2", "W1");
+            Doc("u_sell", "S1");
+            var (res, _) = Db.Run("BLGyRetail_HR.GYRetailSource", "ProgressID=p1", "Post_feeCheck=0");
+
+            Assert.Equal("处理结束：未检测到任何有效数据", res.Value);
+            Assert.Empty(Db.Rows("SELECT * FROM u_retail"));
+            Assert.Equal(("10/", "0/"), (State("LZJ_GY_Sell", "O1"), State("LZJ_GY_Sell", "O2")));
         }
     }
 }
