@@ -323,7 +323,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     DA_GYRetail.Add_u_retailsub(dbb, new
                     {
                         id = retailsub_id,
-                        retail_id = ID,
+                        code = ID,
                         retailstyle_id = stylenew.GetValue(di.GetString("style_id")),
                         clothing_id = di.GetValue("clothing_id"),
                         nums = di.GetValue("nums"),
@@ -533,7 +533,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     DA_GYRetail.Add_u_retailsub(dbb, new
                     {
                         id = retailsub_id,
-                        retail_id = ID,
+                        code = ID,
                         retailstyle_id = stylenew.GetValue(di.GetString("style_id")),
                         clothing_id = di.GetValue("clothing_id"),
                         nums = di.GetValue("nums"),

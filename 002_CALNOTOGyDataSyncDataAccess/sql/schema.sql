@@ -529,7 +529,13 @@ CREATE TABLE [dbo].[u_retail] (
     [t_amtsum] decimal(18,4) NULL,
     [skuordamt] decimal(18,4) NULL,
     [costsum] decimal(18,4) NULL,
-    [skuamt] decimal(18,4) NULL
+    [skuamt] decimal(18,4) NULL,
+    [formid] varchar(50) NULL,
+    [source_code] varchar(50) NULL,
+    [chk_date] datetime NULL,
+    [is_sure] int NULL,
+    [is_close] int NULL,
+    [s_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -549,7 +555,8 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [parent_id] varchar(50) NULL,
     [discount_id] varchar(50) NULL,
     [main_id] varchar(50) NULL,
-    [art_id] varchar(50) NULL
+    [art_id] varchar(50) NULL,
+    [retail_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -580,7 +587,11 @@ CREATE TABLE [dbo].[u_retailsub] (
     [art_id] varchar(50) NULL,
     [old_price] decimal(18,4) NULL,
     [fee] decimal(18,4) NULL,
-    [issync] int NULL
+    [issync] int NULL,
+    [retailstyle_id] varchar(50) NULL,
+    [sj_price] decimal(18,4) NULL,
+    [s_money] decimal(18,4) NULL,
+    [is_gift] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (

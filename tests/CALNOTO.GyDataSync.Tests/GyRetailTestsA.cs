@@ -230,6 +230,47 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
+        public void Ld_store_shipments_take_the_transfer_of_the_same_area_or_the_note_of_another()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1", sellid: "S1");
+            Order("LZJ_GY_Sell", "O2", "W2", moveid: "M2");
+            Order("LZJ_GY_Sell", "O5", "W4", moveid: "M5");
+            Order("LZJ_GY_Sell", "O3", "W3", sellid: "S3");
+            Order("LZJ_GY_Sell", "O4", "W1", sellid: "S4", code: "");
+            Doc("u_sell", "S1");
+            Doc("u_move", "M2");
+            Doc("u_msell", "M5");
+            var (res, printed) = Db.Run("BLGyRetail_LD.GYRetailSource", "ProgressID=p1", "Post_feeCheck=0");
+
+            AssertRun(res, 5, 1);
+            var sale = AssertDoc("source_code", "S1", "retail_id");
+            Assert.Equal((9, 70m), (sale.GetInt32("d_type"), sale.GetDecimal("s_price")));
+            Assert.Equal("1/" + sale.GetString("formid"), State("LZJ_GY_Sell", "O1"));
+            var move = AssertDoc("source_code", "M2", "retail_id");
+            Assert.Equal("1/" + move.GetString("formid"), State("LZJ_GY_Sell", "O2"));
+            var msell = AssertDoc("source_code", "M5", "retail_id");
+            Assert.Equal("1/" + msell.GetString("formid"), State("LZJ_GY_Sell", "O5"));
+            Assert.Equal("-2/", State("LZJ_GY_Sell", "O3"));
+            AssertEmptyCodeFailed("LZJ_GY_Sell", "O4");
+            Assert.Contains("ChkSureRetail(登帐, " + sale.GetString("id") + ", 2026-12-01, 管易正常销售单自动登帐)", printed);
+            Assert.Contains("ChkSureRetail(登帐, " + move.GetString("id") + ", 2026-12-01, 管易同区调拨销售单自动登帐)", printed);
+            Assert.Contains("ChkSureRetail(登帐, " + msell.GetString("id") + ", 2026-12-01, 管易跨区调拨销售单自动登帐)", printed);
+        }
+
+        [Fact]
+        public void Ld_without_Post_feeCheck_every_order_fails_and_is_reset()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1", sellid: "S1");
+            Order("LZJ_GY_Sell", "O3", "W3", sellid: "S3");
+            Doc("u_sell", "S1");
+            var (res, _) = Db.Run("BLGyRetail_LD.GYRetailSource", "ProgressID=p1");
+
+            AssertRun(res, 2, 2);
+            Assert.Empty(Db.Rows("SELECT * FROM u_retail"));
+            Assert.Equal(("0/", "0/"), (State("LZJ_GY_Sell", "O1"), State("LZJ_GY_Sell", "O3")));
+        }
+
+        [Fact]
         public void Unconfirmed_note_and_note_without_lines_fail_roll_the_sale_back_and_reset_the_order()
         {
             Order("BRILARO_GY_Sell", "O1", "W1", sellid: "S1");
