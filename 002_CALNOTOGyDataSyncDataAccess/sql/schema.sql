@@ -581,7 +581,31 @@ CREATE TABLE [dbo].[u_retail] (
     [fillin_code] varchar(50) NULL,
     [out_code] varchar(50) NULL,
     [check_step] int NULL,
-    [ssums] decimal(18,4) NULL
+    [ssums] decimal(18,4) NULL,
+    [fx_state] int NULL,
+    [form_no] varchar(50) NULL,
+    [salesorder] varchar(50) NULL,
+    [print_date] datetime NULL,
+    [use_manual] int NULL,
+    [retailtype] int NULL,
+    [rpsums] decimal(18,4) NULL,
+    [orderid] varchar(50) NULL,
+    [u_sell_id] varchar(50) NULL,
+    [check_date] datetime NULL,
+    [ismsg] int NULL,
+    [msg_cuscode] int NULL,
+    [qtysum] int NULL,
+    [amtsum] decimal(18,4) NULL,
+    [t_amtsum] decimal(18,4) NULL,
+    [skuordamt] decimal(18,4) NULL,
+    [costsum] decimal(18,4) NULL,
+    [skuamt] decimal(18,4) NULL,
+    [formid] varchar(50) NULL,
+    [source_code] varchar(50) NULL,
+    [chk_date] datetime NULL,
+    [is_sure] int NULL,
+    [is_close] int NULL,
+    [s_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retailstyle] (
@@ -609,7 +633,11 @@ CREATE TABLE [dbo].[u_retailstyle] (
     [styleid] varchar(50) NULL,
     [box_id] varchar(50) NULL,
     [clothing_style_id] varchar(50) NULL,
-    [pid] varchar(50) NULL
+    [pid] varchar(50) NULL,
+    [parent_id] varchar(50) NULL,
+    [discount_id] varchar(50) NULL,
+    [main_id] varchar(50) NULL,
+    [art_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retailsub] (
@@ -665,7 +693,18 @@ CREATE TABLE [dbo].[u_retailsub] (
     [sums] decimal(18,4) NULL,
     [remark] nvarchar(500) NULL,
     [g_sums] decimal(18,4) NULL,
-    [discount1] decimal(18,4) NULL
+    [discount1] decimal(18,4) NULL,
+    [priordiscount_s_price] decimal(18,4) NULL,
+    [isretail] int NULL,
+    [costprice] decimal(18,4) NULL,
+    [retailprice] decimal(18,4) NULL,
+    [art_id] varchar(50) NULL,
+    [old_price] decimal(18,4) NULL,
+    [fee] decimal(18,4) NULL,
+    [issync] int NULL,
+    [sj_price] decimal(18,4) NULL,
+    [s_money] decimal(18,4) NULL,
+    [is_gift] int NULL
 );
 
 CREATE TABLE [dbo].[u_retailskfs] (
@@ -917,7 +956,14 @@ CREATE TABLE [dbo].[tm_formlist] (
     [cr_name] nvarchar(50) NULL,
     [istmexchange] int NULL,
     [state] int NULL,
-    [isbj] int NULL
+    [isbj] int NULL,
+    [firid] int NULL,
+    [f_id] varchar(50) NULL,
+    [tm_id] varchar(50) NULL,
+    [sqlnums] int NULL,
+    [sqlname] nvarchar(50) NULL,
+    [sqldate] datetime NULL,
+    [sqlstate] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
