@@ -270,8 +270,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var tempsellsub = new
                         {
                             id = sellstyleid,
-                            bill = sellid,
-                            boxcode = "L" + row.GetString("boxid").PadLeft(5, '0'),
+                            code = sellid,
+                            boxid = "L" + row.GetString("boxid").PadLeft(5, '0'),
                             style_id = row.GetValue("style_id"),
                             nums = row.GetValue("nums"),
                             j_cost = row.GetValue("j_cost"),
@@ -301,7 +301,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var tempsellsub = new
                     {
                         id = this.self.NewId,
-                        bill = sellid,
+                        code = sellid,
                         stylelist = stydic.GetValue(row.GetString("style_id")),
                         clothing_id = row.GetValue("clothing_id"),
                         nums = row.GetValue("nums"),

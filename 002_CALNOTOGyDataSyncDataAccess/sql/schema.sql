@@ -318,7 +318,11 @@ CREATE TABLE [dbo].[u_sell] (
     [cr_user] varchar(50) NULL,
     [cr_name] nvarchar(50) NULL,
     [cz_id] varchar(50) NULL,
-    [cz_code] varchar(50) NULL
+    [cz_code] varchar(50) NULL,
+    [tpnums] int NULL,
+    [jsums] int NULL,
+    [tnums] int NULL,
+    [qsums] int NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -346,7 +350,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [stylelist] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -697,7 +702,11 @@ CREATE TABLE [dbo].[tm_formlist] (
     [nums] int NULL,
     [operator] nvarchar(50) NULL,
     [cr_date] datetime NULL,
-    [chk] int NULL
+    [chk] int NULL,
+    [menuid] varchar(50) NULL,
+    [code] varchar(50) NULL,
+    [cr_name] nvarchar(50) NULL,
+    [tom] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

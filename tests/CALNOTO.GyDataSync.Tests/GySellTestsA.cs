@@ -1,0 +1,91 @@
+using System;
+using System.Linq;
+using Cloud.Public;
+using Xunit;
+
+namespace CALNOTO.GyDataSync.Tests
+{
+    /// <summary>GYSellSource of BLGySell, BLGySellAndMove, BLGySell_ATA, _BB, _CYMELIN, _HR: staged shipped orders
+    /// become delivery documents (and, by the shipping depot, transfers or store deliveries).</summary>
+    public class GySellTestsA
+    {
+        private static readonly DateTime Day = DateTime.Today;
+        private static readonly string[] Settings = { "ProgressID=p1", "Post_feeCheck=1", "SellSureDate=0" };
+
+        public GySellTestsA()
+        {
+            Db.Clear("LZJ_GY_Sell", "LZJ_GY_SellSub", "LZJ_GY_SellSubUnique", "BRILARO_GY_Sell", "BRILARO_GY_SellSub",
+                "BRILARO_GY_SellSubUnique", "b_depot", "b_style", "b_clothing", "plat_user", "view_b_stock", "u_sell", "u_sellstyle",
+                "u_sellsub", "u_msell", "u_msellstyle", "u_msellsub", "u_move", "u_movestyle", "u_movesub", "u_logistics");
+            // warehouses: W1 has stock, W2 is short and refills from W0, W3 is short with no refill depot, WV ships for VIP;
+            // stores S1 (same region as the shop SH) and S2 (another region)
+            Db.Add("b_depot",
+                Depot("W1", 1), Depot("W2", 1, bank: "W0"), Depot("W0", 0), Depot("W3", 1), Depot("WV", 1, account: "ACC"),
+                Depot("S1", 3, "R1"), Depot("S2", 3, "R2"), Depot("SH", 5, "R1"));
+            Db.Add("b_style", new { id = "ST1", j_cost = 40, j_price = 60, x_price = 100 }, new { id = "ST2", j_cost = 20, j_price = 30, x_price = 50 });
+            Db.Add("b_clothing", new { id = "C1", clothingid = "SKU1", oldclothing = "OLD1", style_id = "ST1", x_price = 100 },
+                new { id = "C2", clothingid = "SKU2", oldclothing = "OLD2", style_id = "ST2", x_price = 50 });
+            Db.Add("plat_user", new { userid = "u1", username = "User" });
+            Db.Add("view_b_stock", new { depot_id = "D-W1", clothing_id = "C1", k_num = 10 }, new { depot_id = "D-W1", clothing_id = "C2", k_num = 10 },
+                new { depot_id = "D-W2", clothing_id = "C1", k_num = 1 });
+        }
+
+        private static object Depot(string code, int type, string region = null, string bank = null, string account = null) =>
+            new { id = "D-" + code, depotid = code, ec_depotid = code, d_type = type, s_name = code, merchant_id = "M-" + code, parentid = region, st_bank_name = bank, st_bank_account = account };
+
+        /// <summary>An order of 2 x OLD1 (180 + post fee 10) and 1 x OLD2 (40), with one unique barcode.</summary>
+        private static void Order(string source, string key, string warehouse, string code = null, int issell = 0, DateTime? delivered = null)
+        {
+            Db.Add(source, new { order_key = key, code = code ?? "G-" + key, platform_code = "P-" + key, warehouse_code = warehouse, shop_code = "SH", zhx_user = "u1", delivery_date = delivered ?? Day, crdate = Day, issell });
+            Db.Add(source + "Sub", new { order_key = key, item_code = "I1", sku_code = "OLD1", qty = 2, amount_after = 180, post_fee = 10, memo = "m" },
+                new { order_key = key, item_code = "I2", sku_code = "OLD2", qty = 1, amount_after = 40, post_fee = 0, memo = "m" });
+            Db.Add(source + "SubUnique", new { order_key = key, sku_code = "OLD1", unique_code = "TM-" + key, qty = 1 });
+        }
+
+        private static DbObject Progress(string gyCode) => Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE GYOrder=@g", new { g = gyCode });
+
+        private static DbObject Staged(string source, string key) => Db.Row("SELECT * FROM " + source + " WHERE order_key=@k", new { k = key });
+
+        private static int Count(string sql, object args = null) => Db.Rows(sql, args).Count;
+
+        /// <summary>The document with code 'code' in 'table' has the order's totals and 2 style and 2 item lines under its id.</summary>
+        private static DbObject AssertDocument(string table, string code)
+        {
+            var doc = Db.Row("SELECT * FROM " + table + " WHERE code=@c", new { c = code });
+            Assert.Equal((3m, 230m, 100m, 250m, 150m), (doc.GetDecimal("znums"), doc.GetDecimal("spsums"), doc.GetDecimal("jcsums"), doc.GetDecimal("xpsums"), doc.GetDecimal("jpsums")));
+            Assert.Equal(2, Count("SELECT * FROM " + table + "style WHERE code=@id", new { id = doc.GetString("id") }));
+            Assert.Equal(2, Count("SELECT * FROM " + table + "sub WHERE code=@id", new { id = doc.GetString("id") }));
+            return doc;
+        }
+
+        /// <summary>The failed record: counted, its progress row names the missing value, its order is back at 0.</summary>
+        private static void AssertEmptyCodeFailed(string source, string key)
+        {
+            Assert.StartsWith("生成出错:管易单据gy_code", Progress("").GetString("WorkInfo"));
+            Assert.Equal(("0", ""), (Staged(source, key).GetString("issell"), Staged(source, key).GetString("sellid")));
+        }
+
+        [Fact]
+        public void GySell_makes_posted_delivery_note_from_warehouse_order()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1");
+            Order("LZJ_GY_Sell", "O2", "W1", code: "");
+            var (res, printed) = Db.Run("BLGySell.GYSellSource", Settings);
+
+            Assert.True(res.Success);
+            Assert.Equal(1, res.RecordCount);
+            Assert.Equal("处理完成,本次共获取2,成功1,失败1", res.Value);
+            var order = Staged("LZJ_GY_Sell", "O1");
+            Assert.Equal("1", order.GetString("issell"));
+            var sell = AssertDocument("u_sell", order.GetString("sellid"));
+            Assert.Equal(("G-O1", "D-W1", "D-SH", "u1"), (sell.GetString("bill"), sell.GetString("setdepot_id"), sell.GetString("depot_id"), sell.GetString("cr_user")));
+            Assert.Equal("L00001", Db.Row("SELECT boxid FROM u_sellstyle").GetString("boxid"));
+            Assert.Equal(2, Count("SELECT * FROM tm_formlist WHERE code=@id AND tmid='TM-O1'", new { id = sell.GetString("id") }));
+            Assert.Contains("ChkSureSellGet(GETSURE, " + sell.GetString("id"), printed);
+            Assert.Contains("CheckLockzmDate(D-W1", printed);
+            Assert.Equal(sell.GetString("code"), Progress("G-O1").GetString("ZhxOrder"));
+            AssertEmptyCodeFailed("LZJ_GY_Sell", "O2");
+            Assert.Single(Db.Rows("SELECT * FROM u_sell"));
+        }
+    }
+}
