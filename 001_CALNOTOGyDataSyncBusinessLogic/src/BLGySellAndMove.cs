@@ -298,8 +298,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var doAdd = new
                     {
                         id = zhxStyleId,
-                        orderId = zhxFormId,
-                        code = "L" + dostl.GetString("boxid").PadLeft(5, '0'),
+                        code = zhxFormId,
+                        boxid = "L" + dostl.GetString("boxid").PadLeft(5, '0'),
                         style_id = dostl.GetValue("style_id"),
                         nums = dostl.GetValue("nums"),
                         j_cost = dostl.GetValue("j_cost"),
@@ -330,7 +330,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var doAdd = new
                     {
                         id = self.NewId,
-                        orderId = zhxFormId,
+                        code = zhxFormId,
                         orderStyleId = dostlKey.GetValue(dosubl.GetString("style_id")),
                         clothing_id = dosubl.GetValue("clothing_id"),
                         nums = dosubl.GetValue("nums"),
@@ -485,14 +485,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         self.TableInsert(dbBase, "u_movesub", new
                         {
                             id = self.NewId,
-                            depotmoveId = moveId,
+                            code = moveId,
                             movestyle_id = dostlKeyS.GetValue(dosubl.GetString("style_id")),
                             clothing_id = dosubl.GetString("clothing_id"),
                             nums = dosubl.GetInt32("dbnum"),
                             j_cost = dosubl.GetValue("j_cost"),
                             j_price = dosubl.GetValue("j_price"),
                             x_price = dosubl.GetValue("x_price"),
-                            d_price = dosubl.GetValue("s_price"),
+                            s_price = dosubl.GetValue("s_price"),
                             amount = dosubl.GetValue("discount"),
                             comment = "需要发货数量:" + dosubl.GetString("sell_nums") + ",当前库存数量:" + dosubl.GetString("stock_nums") + ",需要调拨数量:" + dosubl.GetString("dbnum")
                         });

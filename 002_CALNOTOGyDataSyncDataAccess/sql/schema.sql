@@ -322,7 +322,14 @@ CREATE TABLE [dbo].[u_sell] (
     [tpnums] int NULL,
     [jsums] int NULL,
     [tnums] int NULL,
-    [qsums] int NULL
+    [qsums] int NULL,
+    [system_id] int NULL,
+    [type] int NULL,
+    [reg_date] datetime NULL,
+    [xrate] decimal(18,4) NULL,
+    [zrate] decimal(18,4) NULL,
+    [jzsums] decimal(18,4) NULL,
+    [xzsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -351,7 +358,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
-    [stylelist] varchar(50) NULL
+    [stylelist] varchar(50) NULL,
+    [orderStyleId] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -454,7 +462,10 @@ CREATE TABLE [dbo].[u_move] (
     [get_sure] int NULL,
     [getchk_sure] int NULL,
     [get_xpsums] decimal(18,4) NULL,
-    [get_spsums] decimal(18,4) NULL
+    [get_spsums] decimal(18,4) NULL,
+    [system_id] int NULL,
+    [type] int NULL,
+    [reg_date] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -471,7 +482,10 @@ CREATE TABLE [dbo].[u_movestyle] (
     [comment] nvarchar(500) NULL,
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
-    [get_s_price] decimal(18,4) NULL
+    [get_s_price] decimal(18,4) NULL,
+    [depotmoveId] varchar(50) NULL,
+    [d_price] decimal(18,4) NULL,
+    [amount] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -488,7 +502,9 @@ CREATE TABLE [dbo].[u_movesub] (
     [comment] nvarchar(500) NULL,
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
-    [get_s_price] decimal(18,4) NULL
+    [get_s_price] decimal(18,4) NULL,
+    [movestyle_id] varchar(50) NULL,
+    [amount] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
@@ -706,7 +722,11 @@ CREATE TABLE [dbo].[tm_formlist] (
     [menuid] varchar(50) NULL,
     [code] varchar(50) NULL,
     [cr_name] nvarchar(50) NULL,
-    [tom] int NULL
+    [tom] int NULL,
+    [idc] varchar(50) NULL,
+    [busy] nvarchar(50) NULL,
+    [regDate] datetime NULL,
+    [orderType] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

@@ -87,5 +87,42 @@ namespace CALNOTO.GyDataSync.Tests
             AssertEmptyCodeFailed("LZJ_GY_Sell", "O2");
             Assert.Single(Db.Rows("SELECT * FROM u_sell"));
         }
+
+        /// <summary>The shortfall transfer of an order shipped from W2: from W0 into W2, 1 x C1 and 1 x C2.</summary>
+        private static DbObject AssertTransfer(string sellCode, string printed)
+        {
+            var move = Db.Row("SELECT * FROM u_move WHERE cz_code=@c", new { c = sellCode });
+            Assert.Equal(("D-W0", "D-W2", 2m, 135m), (move.GetString("setdepot_id"), move.GetString("depot_id"), move.GetDecimal("znums"), move.GetDecimal("spsums")));
+            Assert.Equal(2, Count("SELECT * FROM u_movesub WHERE code=@id AND nums=1", new { id = move.GetString("id") }));
+            Assert.Contains("RefreshPricePublic(" + move.GetString("id") + ", 1022003)", printed);
+            Assert.Contains("ChkSureMove(", printed);
+            var sell = Db.Row("SELECT * FROM u_sell WHERE code=@c", new { c = sellCode });
+            Assert.Equal(move.GetString("code"), sell.GetString("cz_code"));
+            Assert.EndsWith("库存不足,自动产生调拨单[" + move.GetString("code") + "]至此仓", sell.GetString("comment"));
+            return move;
+        }
+
+        [Fact]
+        public void GySellAndMove_adds_a_transfer_where_the_warehouse_is_short()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1");
+            Order("LZJ_GY_Sell", "O2", "W2");
+            Order("LZJ_GY_Sell", "O3", "W1", code: "");
+            var (res, printed) = Db.Run("BLGySellAndMove.GYSellSource", Settings);
+
+            Assert.Equal((1, "处理完成,本次共获取3,成功2,失败1"), (res.RecordCount, res.Value));
+            var o1 = Staged("LZJ_GY_Sell", "O1");
+            Assert.Equal(("1", "-2", ""), (o1.GetString("issell"), o1.GetString("ismove"), o1.GetString("moveid")));
+            var sell1 = AssertDocument("u_sell", o1.GetString("sellid"));
+            Assert.Equal("", sell1.GetString("cz_code"));
+            Assert.Equal(2, Count("SELECT * FROM tm_formlist WHERE code=@id", new { id = sell1.GetString("id") }));
+            var o2 = Staged("LZJ_GY_Sell", "O2");
+            var sell2 = AssertDocument("u_sell", o2.GetString("sellid"));
+            var move = AssertTransfer(o2.GetString("sellid"), printed);
+            Assert.Equal(("1", move.GetString("code")), (o2.GetString("ismove"), o2.GetString("moveid")));
+            Assert.Equal(2, Count("SELECT * FROM tm_formlist WHERE code=@id", new { id = move.GetString("id") }));
+            Assert.Contains("ChkSureSellGet(Get_Sure, " + sell2.GetString("id"), printed);
+            AssertEmptyCodeFailed("LZJ_GY_Sell", "O3");
+        }
     }
 }
