@@ -202,7 +202,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     id = AId,
                     row_id = 0,
-                    bill_id = SellId,
+                    code = SellId,
                     bill = obj.GetValue("bill"),
                     selltype = obj.GetValue("selltype"),
                     salestype = obj.GetValue("salestype"),
@@ -213,7 +213,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     merchant_id = obj.GetString("merchant_id"),
                     set_date = obj.GetValue("set_date"),
                     get_date = obj.GetValue("get_date"),
-                    cr_date = self.GetDate,
+                    sure_date = self.GetDate,
                     comment = obj.GetValue("comment"),
                     backdate = obj.GetValue("backdate"),
                     cs_sl = 0,
@@ -225,9 +225,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     FZReturn_F = 0,
                     gh_state = 0,
                     gh_num = 0,
-                    gh_user = obj.GetValue("cr_date"),
-                    lk_user = userId,
-                    lk_name = userName,
+                    cr_date = obj.GetValue("cr_date"),
+                    cr_user = userId,
+                    cr_name = userName,
                 };
                 dal.AddGySell(dbase, SellData_F201);
                
@@ -250,8 +250,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var objStyle_i = new
                     {
                         id = ID,
-                        bill_id = AId,
-                        sc_code = "L"+ k.GetString("boxid").PadLeft(5,'0'),
+                        code = AId,
+                        boxid = "L"+ k.GetString("boxid").PadLeft(5,'0'),
                         style_id = k.GetValue("style_id"),
                         nums = k.GetValue("nums"),
                         j_cost = k.GetValue("j_cost"),
@@ -278,7 +278,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var objSku_i = new
                     {
                         id = self.NewId,
-                        bill_id = AId,
+                        code = AId,
                         style_id = objStyle.GetValue(k.GetString("style_id")),
                         clothing_id = k.GetValue("clothing_id"),
                         nums = k.GetValue("nums"),
@@ -409,10 +409,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 var movesub_i = new
                                 {
                                     id = self.NewId,
-                                    bill_id = MoveId,
+                                    code = MoveId,
                                     style_id = objMoveStyle.GetValue(k.GetString("style_id")),
                                     clothing_id = k.GetString("clothing_id"),
-                                    dbnum = k.GetInt32("dbnum"),
+                                    nums = k.GetInt32("dbnum"),
                                     j_cost = k.GetValue("j_cost"),
                                     j_price = k.GetValue("j_price"),
                                     x_price = k.GetValue("x_price"),
@@ -573,7 +573,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     id = MoveId,
                     row_id = 0,
-                    bill_id = MoveBillId,
+                    code = MoveBillId,
                     bill = obj.GetValue("bill"),
                     selltype = obj.GetValue("selltype"),
                     salestype = obj.GetValue("salestype"),
@@ -584,7 +584,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     merchant_id = obj.GetString("merchant_id"),
                     set_date = obj.GetValue("set_date"),
                     get_date = obj.GetValue("get_date"),
-                    cr_date = self.GetDate,
+                    sure_date = self.GetDate,
                     comment = obj.GetValue("comment"),
                     backdate = obj.GetValue("backdate"),
                     cs_sl = 0,
@@ -596,9 +596,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     FZReturn_F = 0,
                     gh_state = 0,
                     gh_num = 0,
-                    gh_user = obj.GetValue("cr_date"),
-                    lk_user = userId,
-                    lk_name = userName
+                    cr_date = obj.GetValue("cr_date"),
+                    cr_user = userId,
+                    cr_name = userName
                 };
                 dal.AddGyMSell(dbase, MoveData_D102);
 
@@ -618,15 +618,15 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var objStyle_i = new
                     {
                         id = ID,
-                        bill_id = MoveId,
-                        sc_code = "L" + k.GetString("boxid").PadLeft(5,'0'),
+                        code = MoveId,
+                        boxid = "L" + k.GetString("boxid").PadLeft(5,'0'),
                         style_id = k.GetValue("style_id"),
                         nums = k.GetValue("nums"),
                         j_cost = k.GetValue("j_cost"),
                         j_price = k.GetValue("j_price"),
-                        fx_price = k.GetValue("x_price"),
-                        fx_discount = k.GetValue("discount"),
-                        fx_s_price = k.GetValue("s_price"),
+                        x_price = k.GetValue("x_price"),
+                        discount = k.GetValue("discount"),
+                        s_price = k.GetValue("s_price"),
                         dfx_price = k.GetValue("x_price"),
                         dfx_discount = k.GetValue("discount"),
                         dfx_s_price = k.GetValue("s_price"),
@@ -649,15 +649,15 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var objSku_i = new
                     {
                         id = self.NewId,
-                        bill_id = MoveId,
+                        code = MoveId,
                         style_id = objStyle.GetValue(k.GetString("style_id")),
                         clothing_id = k.GetValue("clothing_id"),
                         nums = k.GetValue("nums"),
                         j_cost = k.GetValue("j_cost"),
                         j_price = k.GetValue("j_price"),
-                        fx_price = k.GetValue("x_price"),
-                        fx_discount = k.GetValue("discount"),
-                        fx_s_price = k.GetValue("s_price"),
+                        x_price = k.GetValue("x_price"),
+                        discount = k.GetValue("discount"),
+                        s_price = k.GetValue("s_price"),
                         dfx_price = k.GetValue("x_price"),
                         dfx_discount = k.GetValue("discount"),
                         dfx_s_price = k.GetValue("s_price"),
@@ -672,10 +672,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     znums = dbSummany.GetValue("znums"),
                     spsums = dbSummany.GetValue("spsums"),
                     jcsums = dbSummany.GetValue("jcsums"),
-                    fxpsums = dbSummany.GetValue("xpsums"),
-                    fxjpsums = dbSummany.GetValue("jpsums"),
-                    dfxpsums = dbSummany.GetValue("xpsums"),
-                    dfxjpsums = dbSummany.GetValue("spsums")
+                    xpsums = dbSummany.GetValue("xpsums"),
+                    jpsums = dbSummany.GetValue("jpsums"),
+                    get_xpsums = dbSummany.GetValue("xpsums"),
+                    get_spsums = dbSummany.GetValue("spsums")
                 };
                 dal.UpdateGyMSellSummany(dbase,objSummany, MoveId);
                 CloudParamEntity cloudParamEntity = new CloudParamEntity();

@@ -329,7 +329,17 @@ CREATE TABLE [dbo].[u_sell] (
     [xrate] decimal(18,4) NULL,
     [zrate] decimal(18,4) NULL,
     [jzsums] decimal(18,4) NULL,
-    [xzsums] decimal(18,4) NULL
+    [xzsums] decimal(18,4) NULL,
+    [row_id] int NULL,
+    [cs_sl] int NULL,
+    [cs_num] int NULL,
+    [SZReturn_P] int NULL,
+    [SZReturn] int NULL,
+    [FZReturn] int NULL,
+    [SZReturn_F] int NULL,
+    [FZReturn_F] int NULL,
+    [gh_state] int NULL,
+    [gh_num] int NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -359,7 +369,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
     [stylelist] varchar(50) NULL,
-    [orderStyleId] varchar(50) NULL
+    [orderStyleId] varchar(50) NULL,
+    [style_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -393,7 +404,17 @@ CREATE TABLE [dbo].[u_msell] (
     [cr_name] nvarchar(50) NULL,
     [get_xpsums] decimal(18,4) NULL,
     [get_spsums] decimal(18,4) NULL,
-    [sale_type] nvarchar(100) NULL
+    [sale_type] nvarchar(100) NULL,
+    [row_id] int NULL,
+    [cs_sl] int NULL,
+    [cs_num] int NULL,
+    [SZReturn_P] int NULL,
+    [SZReturn] int NULL,
+    [FZReturn] int NULL,
+    [SZReturn_F] int NULL,
+    [FZReturn_F] int NULL,
+    [gh_state] int NULL,
+    [gh_num] int NULL
 );
 
 CREATE TABLE [dbo].[u_msellstyle] (
@@ -410,7 +431,10 @@ CREATE TABLE [dbo].[u_msellstyle] (
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [dfx_price] decimal(18,4) NULL,
+    [dfx_discount] decimal(18,4) NULL,
+    [dfx_s_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellsub] (
@@ -427,7 +451,11 @@ CREATE TABLE [dbo].[u_msellsub] (
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [style_id] varchar(50) NULL,
+    [dfx_price] decimal(18,4) NULL,
+    [dfx_discount] decimal(18,4) NULL,
+    [dfx_s_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_move] (
@@ -465,7 +493,18 @@ CREATE TABLE [dbo].[u_move] (
     [get_spsums] decimal(18,4) NULL,
     [system_id] int NULL,
     [type] int NULL,
-    [reg_date] datetime NULL
+    [reg_date] datetime NULL,
+    [row_id] int NULL,
+    [bill_id] varchar(50) NULL,
+    [sell_id] varchar(50) NULL,
+    [movetype] nvarchar(100) NULL,
+    [gh_state] int NULL,
+    [gh_num] int NULL,
+    [cs_sl] int NULL,
+    [cs_num] int NULL,
+    [zh_date] datetime NULL,
+    [lk_user] varchar(50) NULL,
+    [lk_name] nvarchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -485,7 +524,10 @@ CREATE TABLE [dbo].[u_movestyle] (
     [get_s_price] decimal(18,4) NULL,
     [depotmoveId] varchar(50) NULL,
     [d_price] decimal(18,4) NULL,
-    [amount] decimal(18,4) NULL
+    [amount] decimal(18,4) NULL,
+    [bill_id] varchar(50) NULL,
+    [sc_code] varchar(50) NULL,
+    [dbnum] int NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -504,7 +546,8 @@ CREATE TABLE [dbo].[u_movesub] (
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
     [movestyle_id] varchar(50) NULL,
-    [amount] decimal(18,4) NULL
+    [amount] decimal(18,4) NULL,
+    [style_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (

@@ -101,16 +101,22 @@ namespace Cloud.Public
         public int Insert(string table, object data)
         {
             var list = data is ITuple tuple ? Enumerable.Range(0, tuple.Length).Select(i => tuple[i]).ToArray() : data as object[];
+            var columns = Columns(table);
             var values = list != null
-                ? Columns(table).Zip(list, (c, v) => new KeyValuePair<string, object>(c, v)).ToList()
+                ? columns.Zip(list, (c, v) => new KeyValuePair<string, object>(c.Name, v)).ToList()
                 : Values(data);
             string sql = $"INSERT INTO {Quote(table)} ({string.Join(",", values.Select(v => Quote(v.Key)))}) " +
                          $"VALUES ({string.Join(",", values.Select((v, i) => "@p" + i))})";
             using var cmd = Raw(sql);
             using var release = new Releaser(this);
-            for (int i = 0; i < values.Count; i++) cmd.Parameters.Add(Parameter("p" + i, values[i].Value));
+            for (int i = 0; i < values.Count; i++) cmd.Parameters.Add(Parameter("p" + i, AsColumn(columns, values[i])));
             return cmd.ExecuteNonQuery();
         }
+
+        /// <summary>A number stored into a date column is that many days after 1900-01-01, as SQL Server converts it.</summary>
+        private static object AsColumn(List<(string Name, string Type)> columns, KeyValuePair<string, object> v) =>
+            v.Value is int or long or decimal or double && columns.Any(c => c.Name == v.Key.ToLowerInvariant() && c.Type.StartsWith("timestamp"))
+                ? new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(v.Value)) : v.Value;
 
         public int Update(string table, object set, object where)
         {
@@ -167,13 +173,13 @@ namespace Cloud.Public
                 if (!cmd.Parameters.Contains(v.Key)) cmd.Parameters.Add(Parameter(v.Key, v.Value));
         }
 
-        private List<string> Columns(string table)
+        private List<(string Name, string Type)> Columns(string table)
         {
-            using var cmd = Raw("SELECT column_name FROM information_schema.columns WHERE table_name=@t ORDER BY ordinal_position");
+            using var cmd = Raw("SELECT column_name, data_type FROM information_schema.columns WHERE table_name=@t ORDER BY ordinal_position");
             cmd.Parameters.AddWithValue("t", table.ToLowerInvariant());
-            var names = new List<string>();
+            var names = new List<(string Name, string Type)>();
             using var reader = cmd.ExecuteReader();
-            while (reader.Read()) names.Add(reader.GetString(0));
+            while (reader.Read()) names.Add((reader.GetString(0), reader.GetString(1)));
             return names;
         }
 

@@ -88,17 +88,18 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Single(Db.Rows("SELECT * FROM u_sell"));
         }
 
-        /// <summary>The shortfall transfer of an order shipped from W2: from W0 into W2, 1 x C1 and 1 x C2.</summary>
-        private static DbObject AssertTransfer(string sellCode, string printed)
+        /// <summary>The shortfall transfer of note 'sellCode' shipped from W2 (the u_move row 'where' finds): from W0 into
+        /// W2, 1 x C1 and 1 x C2; the note carries its code 'moveCode'.</summary>
+        private static DbObject AssertTransfer(string where, string sellCode, string moveCode, string printed)
         {
-            var move = Db.Row("SELECT * FROM u_move WHERE cz_code=@c", new { c = sellCode });
+            var move = Db.Row("SELECT * FROM u_move WHERE " + where, new { c = sellCode });
             Assert.Equal(("D-W0", "D-W2", 2m, 135m), (move.GetString("setdepot_id"), move.GetString("depot_id"), move.GetDecimal("znums"), move.GetDecimal("spsums")));
             Assert.Equal(2, Count("SELECT * FROM u_movesub WHERE code=@id AND nums=1", new { id = move.GetString("id") }));
             Assert.Contains("RefreshPricePublic(" + move.GetString("id") + ", 1022003)", printed);
             Assert.Contains("ChkSureMove(", printed);
             var sell = Db.Row("SELECT * FROM u_sell WHERE code=@c", new { c = sellCode });
-            Assert.Equal(move.GetString("code"), sell.GetString("cz_code"));
-            Assert.EndsWith("库存不足,自动产生调拨单[" + move.GetString("code") + "]至此仓", sell.GetString("comment"));
+            Assert.Equal(moveCode, sell.GetString("cz_code"));
+            Assert.EndsWith("库存不足,自动产生调拨单[" + moveCode + "]至此仓", sell.GetString("comment"));
             return move;
         }
 
@@ -118,11 +119,52 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal(2, Count("SELECT * FROM tm_formlist WHERE code=@id", new { id = sell1.GetString("id") }));
             var o2 = Staged("LZJ_GY_Sell", "O2");
             var sell2 = AssertDocument("u_sell", o2.GetString("sellid"));
-            var move = AssertTransfer(o2.GetString("sellid"), printed);
+            var move = AssertTransfer("cz_code=@c", o2.GetString("sellid"), o2.GetString("moveid"), printed);
             Assert.Equal(("1", move.GetString("code")), (o2.GetString("ismove"), o2.GetString("moveid")));
             Assert.Equal(2, Count("SELECT * FROM tm_formlist WHERE code=@id", new { id = move.GetString("id") }));
             Assert.Contains("ChkSureSellGet(Get_Sure, " + sell2.GetString("id"), printed);
             AssertEmptyCodeFailed("LZJ_GY_Sell", "O3");
+        }
+    
+        /// <summary>A store-shipped order becomes a store delivery (u_msell) written back as moveid with issell -2;
+        /// the progress row names the store's region against the shop's.</summary>
+        private static DbObject AssertStoreDelivery(string source, string key, string store, string region, string printed)
+        {
+            var order = Staged(source, key);
+            Assert.Equal(("-2", "", "1"), (order.GetString("issell"), order.GetString("sellid"), order.GetString("ismove")));
+            var msell = AssertDocument("u_msell", order.GetString("moveid"));
+            Assert.Equal(("D-" + store, 250m, 230m), (msell.GetString("setdepot_id"), msell.GetDecimal("get_xpsums"), msell.GetDecimal("get_spsums")));
+            Assert.Equal("发货机构：店铺发货，生成：" + region, Progress("G-" + key).GetString("OpJson"));
+            Assert.Contains("ChkSureMoveSellGet(", printed);
+            Assert.Contains(msell.GetString("id"), printed);
+            return msell;
+        }
+
+        [Fact]
+        public void GySell_ATA_takes_each_branch_of_the_shipping_depot()
+        {
+            Order("BRILARO_GY_Sell", "O1", "W2");
+            Order("BRILARO_GY_Sell", "O2", "W3");
+            Order("BRILARO_GY_Sell", "O3", "WV");
+            Order("BRILARO_GY_Sell", "O4", "S1");
+            Order("BRILARO_GY_Sell", "O5", "S2");
+            Order("BRILARO_GY_Sell", "O6", "W1", code: "");
+            var (res, printed) = Db.Run("BLGySell_ATA.GYSellSource", Settings);
+
+            Assert.Equal((1, "处理完成,本次共获取6,成功5,失败1"), (res.RecordCount, res.Value));
+            var o1 = Staged("BRILARO_GY_Sell", "O1");
+            AssertDocument("u_sell", o1.GetString("sellid"));
+            AssertTransfer("sell_id=@c", o1.GetString("sellid"), o1.GetString("moveid"), printed);
+            var o2 = Staged("BRILARO_GY_Sell", "O2");
+            Assert.EndsWith("调拨仓未设置,不生成成品仓库至此仓的自动调拨单!", AssertDocument("u_sell", o2.GetString("sellid")).GetString("comment"));
+            Assert.Equal(("1", "-2", ""), (o2.GetString("issell"), o2.GetString("ismove"), o2.GetString("moveid")));
+            var o3 = Staged("BRILARO_GY_Sell", "O3");
+            Assert.Equal("P-O3", AssertDocument("u_sell", o3.GetString("sellid")).GetString("comment"));
+            Assert.Equal("发货机构：唯品发货", Progress("G-O3").GetString("OpJson"));
+            Assert.Single(Db.Rows("SELECT * FROM u_move"));
+            AssertStoreDelivery("BRILARO_GY_Sell", "O4", "S1", "同区调拨", printed);
+            AssertStoreDelivery("BRILARO_GY_Sell", "O5", "S2", "跨区调拨", printed);
+            AssertEmptyCodeFailed("BRILARO_GY_Sell", "O6");
         }
     }
 }
