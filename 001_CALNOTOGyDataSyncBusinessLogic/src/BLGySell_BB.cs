@@ -379,14 +379,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //更新发货单-汇总
                 DbObject GySellSummany = da.GetGySellSummany(dbase, ZypInfo_sellid1);
                 //重新计算汇总
-                Tuple<object, object, object, object, object> csAmount = new Tuple<object, object, object, object, object>
-                        (
-                            GySellSummany.GetValue("znums"),
-                            GySellSummany.GetValue("spsums"),
-                            GySellSummany.GetValue("jcsums"),
-                            GySellSummany.GetValue("xpsums"),
-                            GySellSummany.GetValue("jpsums")
-                        );
+                var csAmount = new
+                        {
+                            znums = GySellSummany.GetValue("znums"),
+                            spsums = GySellSummany.GetValue("spsums"),
+                            jcsums = GySellSummany.GetValue("jcsums"),
+                            xpsums = GySellSummany.GetValue("xpsums"),
+                            jpsums = GySellSummany.GetValue("jpsums")
+                        };
                 // The header totals are overwritten with the recomputed quantity and amount sums.
                 da.UpdateGySummany(dbase, csAmount, ZypInfo_sellid1);
                 #region//如果包含未进厂的,要生成发货单+调拨单
@@ -673,18 +673,16 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //更新发货单-汇总
                 DbObject GySellSummany = da.GetGyMSellSummany(dbase, ZypInfo_sellid1);
                 //重新计算汇总
-                Tuple<object,  object,  object,  object,  object, object,  object
-                > csAmount = new Tuple<object,  object,  object,  object,  object, object,  object
-                                        >
-                        (
-                            GySellSummany.GetValue("znums"),
-                            GySellSummany.GetValue("spsums"),
-                            GySellSummany.GetValue("jcsums"),
-                            GySellSummany.GetValue("xpsums"),
-                            GySellSummany.GetValue("jpsums"),
-                            GySellSummany.GetValue("xpsums"),
-                            GySellSummany.GetValue("spsums")
-                        );
+                var csAmount = new
+                        {
+                            znums = GySellSummany.GetValue("znums"),
+                            spsums = GySellSummany.GetValue("spsums"),
+                            jcsums = GySellSummany.GetValue("jcsums"),
+                            xpsums = GySellSummany.GetValue("xpsums"),
+                            jpsums = GySellSummany.GetValue("jpsums"),
+                            get_xpsums = GySellSummany.GetValue("xpsums"),
+                            get_spsums = GySellSummany.GetValue("spsums")
+                        };
                 da.UpdateGyMSellSummany(dbase, csAmount, ZypInfo_sellid1);
                 #region //审核登帐：发货-收货
                 CloudParamEntity Param = new CloudParamEntity();

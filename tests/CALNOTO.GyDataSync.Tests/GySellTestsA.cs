@@ -166,5 +166,29 @@ namespace CALNOTO.GyDataSync.Tests
             AssertStoreDelivery("BRILARO_GY_Sell", "O5", "S2", "跨区调拨", printed);
             AssertEmptyCodeFailed("BRILARO_GY_Sell", "O6");
         }
+    
+        [Fact]
+        public void GySell_BB_makes_delivery_notes_for_warehouse_and_store_orders_alike()
+        {
+            Order("BRILARO_GY_Sell", "O1", "W1");
+            Order("BRILARO_GY_Sell", "O2", "S1");
+            Order("BRILARO_GY_Sell", "O3", "W1", code: "");
+            var (res, printed) = Db.Run("BLGySell_BB.GYSellSource", Settings);
+
+            Assert.Equal((1, "处理完成,本次共获取3,成功2,失败1"), (res.RecordCount, res.Value));
+            foreach (var (key, depot) in new[] { ("O1", "总仓发货"), ("O2", "店铺发货") })
+            {
+                var order = Staged("BRILARO_GY_Sell", key);
+                Assert.Equal(("1", "-2"), (order.GetString("issell"), order.GetString("ismove")));
+                var sell = AssertDocument("u_sell", order.GetString("sellid"));
+                Assert.Equal(("G-" + key, "u1", "User"), (sell.GetString("bill"), sell.GetString("cr_user"), sell.GetString("cr_name")));
+                var labels = Db.Rows("SELECT * FROM tm_formlist WHERE sourceid=@id ORDER BY labelsourcestyle", new { id = sell.GetString("id") });
+                Assert.Equal(("1021002", "1021010", "TM-" + key, "User"), (labels[0].GetString("labelsourcestyle"), labels[1].GetString("labelsourcestyle"), labels[0].GetString("tmid"), labels[0].GetString("operator")));
+                Assert.Equal("发货机构：" + depot, Progress("G-" + key).GetString("OpJson"));
+                Assert.Contains("ChkSureSellGet(u_sell_getqr_dz, " + sell.GetString("id"), printed);
+            }
+            Assert.Empty(Db.Rows("SELECT * FROM u_msell"));
+            AssertEmptyCodeFailed("BRILARO_GY_Sell", "O3");
+        }
     }
 }
