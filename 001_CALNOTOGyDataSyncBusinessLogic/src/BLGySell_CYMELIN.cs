@@ -207,7 +207,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 gs_dobj.Set("set_date", mobj.GetValue("set_date"));
                 gs_dobj.Set("get_date", mobj.GetValue("get_date"));
                 gs_dobj.Set("crtime", self.GetDate);
-                gs_dobj.Set("addmemo", mobj.GetValue("comment"));
+                gs_dobj.Set("comment", mobj.GetValue("comment"));
                 gs_dobj.Set("backdate", mobj.GetValue("backdate"));
                 // The totals start at zero and are filled from the inserted detail rows by the
                 // summary update further down.
@@ -220,7 +220,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 gs_dobj.Set("stax_sum", 0);
                 gs_dobj.Set("stock_num", 0);
                 gs_dobj.Set("stock_costsum", 0);
-                gs_dobj.Set("time_stamp", mobj.GetValue("cr_date"));
+                gs_dobj.Set("cr_date", mobj.GetValue("cr_date"));
                 gs_dobj.Set("cr_user", userid);
                 gs_dobj.Set("cr_name", username);
                 da.AddGySell(db, gs_dobj);
@@ -244,18 +244,18 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     _dict.Set(_obj.GetString("style_id"), gsellsku_id);
                     DbObject sku_dobj = new DbObject();
                     sku_dobj.Set("id", gsellsku_id);
-                    sku_dobj.Set("sell_id", gsell_id);
+                    sku_dobj.Set("code", gsell_id);
                     // ph_id is "L" followed by boxid left-padded to five digits. For example,
                     // boxid "7" gives "L00007". A longer boxid is not truncated.
-                    sku_dobj.Set("ph_id", "L" + _obj.GetString("boxid").PadLeft(5, '0'));
+                    sku_dobj.Set("boxid", "L" + _obj.GetString("boxid").PadLeft(5, '0'));
                     sku_dobj.Set("style_id", _obj.GetValue("style_id"));
-                    sku_dobj.Set("bqty_1", _obj.GetValue("nums"));
-                    sku_dobj.Set("cost", _obj.GetValue("j_cost"));
-                    sku_dobj.Set("price", _obj.GetValue("j_price"));
-                    sku_dobj.Set("xprice", _obj.GetValue("x_price"));
+                    sku_dobj.Set("nums", _obj.GetValue("nums"));
+                    sku_dobj.Set("j_cost", _obj.GetValue("j_cost"));
+                    sku_dobj.Set("j_price", _obj.GetValue("j_price"));
+                    sku_dobj.Set("x_price", _obj.GetValue("x_price"));
                     sku_dobj.Set("discount", _obj.GetValue("discount"));
-                    sku_dobj.Set("pfprice", _obj.GetValue("s_price"));
-                    sku_dobj.Set("addmemo", _obj.GetValue("comment"));
+                    sku_dobj.Set("s_price", _obj.GetValue("s_price"));
+                    sku_dobj.Set("comment", _obj.GetValue("comment"));
                     da.AddGySellStyle(db, sku_dobj);
                 }
                 //sku明细
@@ -272,18 +272,18 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     //明细表
                     DbObject sku_dobj = new DbObject();
                     sku_dobj.Set("id", self.NewId);
-                    sku_dobj.Set("sell_id", gsell_id);
+                    sku_dobj.Set("code", gsell_id);
                     // A SKU whose style_id had no style row gets a null sellsku_id from the
                     // lookup.
                     sku_dobj.Set("sellsku_id", _dict.GetValue(_obj.GetString("style_id")));
                     sku_dobj.Set("clothing_id", _obj.GetValue("clothing_id"));
                     sku_dobj.Set("nums", _obj.GetValue("nums"));
-                    sku_dobj.Set("cost", _obj.GetValue("j_cost"));
-                    sku_dobj.Set("price", _obj.GetValue("j_price"));
-                    sku_dobj.Set("xprice", _obj.GetValue("x_price"));
+                    sku_dobj.Set("j_cost", _obj.GetValue("j_cost"));
+                    sku_dobj.Set("j_price", _obj.GetValue("j_price"));
+                    sku_dobj.Set("x_price", _obj.GetValue("x_price"));
                     sku_dobj.Set("discount", _obj.GetValue("discount"));
-                    sku_dobj.Set("pfprice", _obj.GetValue("s_price"));
-                    sku_dobj.Set("addmemo", _obj.GetValue("comment"));
+                    sku_dobj.Set("s_price", _obj.GetValue("s_price"));
+                    sku_dobj.Set("comment", _obj.GetValue("comment"));
                     da.AddGySellSub(db, sku_dobj);
                 }
                 //更新主表合计
@@ -418,15 +418,15 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             {
                                 DbObject sku_dobj = new DbObject();
                                 sku_dobj.Set("id", self.NewId);
-                                sku_dobj.Set("move_id", cz_id);
+                                sku_dobj.Set("code", cz_id);
                                 sku_dobj.Set("movestyle_id", _objStyle.GetValue(_obj.GetString("style_id")));
                                 sku_dobj.Set("clothing_id", _obj.GetString("clothing_id"));
                                 sku_dobj.Set("nums", _obj.GetInt32("dbnum"));
-                                sku_dobj.Set("cost", _obj.GetValue("j_cost"));
-                                sku_dobj.Set("price", _obj.GetValue("j_price"));
-                                sku_dobj.Set("xprice", _obj.GetValue("x_price"));
+                                sku_dobj.Set("j_cost", _obj.GetValue("j_cost"));
+                                sku_dobj.Set("j_price", _obj.GetValue("j_price"));
+                                sku_dobj.Set("x_price", _obj.GetValue("x_price"));
                                 sku_dobj.Set("discount", _obj.GetValue("discount"));
-                                sku_dobj.Set("stax", _obj.GetValue("s_price"));
+                                sku_dobj.Set("s_price", _obj.GetValue("s_price"));
                                 sku_dobj.Set("addmemo", "需要发货数量:" + _obj.GetString("sell_nums")
                                                + ",当前库存数量:" + _obj.GetString("stock_nums")
                                                + ",需要调拨数量:" + _obj.GetString("dbnum")

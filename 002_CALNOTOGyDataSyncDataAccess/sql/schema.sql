@@ -339,7 +339,14 @@ CREATE TABLE [dbo].[u_sell] (
     [SZReturn_F] int NULL,
     [FZReturn_F] int NULL,
     [gh_state] int NULL,
-    [gh_num] int NULL
+    [gh_num] int NULL,
+    [stype] int NULL,
+    [ptype] int NULL,
+    [crtime] datetime NULL,
+    [cost_sum] decimal(18,4) NULL,
+    [stax_sum] decimal(18,4) NULL,
+    [stock_num] int NULL,
+    [stock_costsum] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -370,7 +377,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [comment] nvarchar(500) NULL,
     [stylelist] varchar(50) NULL,
     [orderStyleId] varchar(50) NULL,
-    [style_id] varchar(50) NULL
+    [style_id] varchar(50) NULL,
+    [sellsku_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -504,7 +512,13 @@ CREATE TABLE [dbo].[u_move] (
     [cs_num] int NULL,
     [zh_date] datetime NULL,
     [lk_user] varchar(50) NULL,
-    [lk_name] nvarchar(50) NULL
+    [lk_name] nvarchar(50) NULL,
+    [stype] int NULL,
+    [src_code] varchar(50) NULL,
+    [bstype] int NULL,
+    [crtime] datetime NULL,
+    [addmemo] nvarchar(500) NULL,
+    [stock_datetime] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -527,7 +541,14 @@ CREATE TABLE [dbo].[u_movestyle] (
     [amount] decimal(18,4) NULL,
     [bill_id] varchar(50) NULL,
     [sc_code] varchar(50) NULL,
-    [dbnum] int NULL
+    [dbnum] int NULL,
+    [move_id] varchar(50) NULL,
+    [ph_id] varchar(50) NULL,
+    [cost] decimal(18,4) NULL,
+    [price] decimal(18,4) NULL,
+    [xprice] decimal(18,4) NULL,
+    [stax] decimal(18,4) NULL,
+    [addmemo] nvarchar(500) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -547,7 +568,8 @@ CREATE TABLE [dbo].[u_movesub] (
     [get_s_price] decimal(18,4) NULL,
     [movestyle_id] varchar(50) NULL,
     [amount] decimal(18,4) NULL,
-    [style_id] varchar(50) NULL
+    [style_id] varchar(50) NULL,
+    [addmemo] nvarchar(500) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
@@ -769,7 +791,14 @@ CREATE TABLE [dbo].[tm_formlist] (
     [idc] varchar(50) NULL,
     [busy] nvarchar(50) NULL,
     [regDate] datetime NULL,
-    [orderType] int NULL
+    [orderType] int NULL,
+    [BillID] varchar(50) NULL,
+    [BillCode] varchar(50) NULL,
+    [UniqueCode] varchar(50) NULL,
+    [ClothingCode] varchar(50) NULL,
+    [CrUser] nvarchar(50) NULL,
+    [CrTime] datetime NULL,
+    [StockState] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

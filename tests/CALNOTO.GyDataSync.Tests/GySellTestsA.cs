@@ -33,13 +33,14 @@ namespace CALNOTO.GyDataSync.Tests
         private static object Depot(string code, int type, string region = null, string bank = null, string account = null) =>
             new { id = "D-" + code, depotid = code, ec_depotid = code, d_type = type, s_name = code, merchant_id = "M-" + code, parentid = region, st_bank_name = bank, st_bank_account = account };
 
-        /// <summary>An order of 2 x OLD1 (180 + post fee 10) and 1 x OLD2 (40), with one unique barcode.</summary>
-        private static void Order(string source, string key, string warehouse, string code = null, int issell = 0, DateTime? delivered = null)
+        /// <summary>An order of 2 x C1 (180 + post fee 10) and 1 x C2 (40), with one unique barcode; its sku codes are the
+        /// items' old codes (OLD1, OLD2) or, with sku "SKU", their codes.</summary>
+        private static void Order(string source, string key, string warehouse, string code = null, int issell = 0, DateTime? delivered = null, string sku = "OLD")
         {
             Db.Add(source, new { order_key = key, code = code ?? "G-" + key, platform_code = "P-" + key, warehouse_code = warehouse, shop_code = "SH", zhx_user = "u1", delivery_date = delivered ?? Day, crdate = Day, issell });
-            Db.Add(source + "Sub", new { order_key = key, item_code = "I1", sku_code = "OLD1", qty = 2, amount_after = 180, post_fee = 10, memo = "m" },
-                new { order_key = key, item_code = "I2", sku_code = "OLD2", qty = 1, amount_after = 40, post_fee = 0, memo = "m" });
-            Db.Add(source + "SubUnique", new { order_key = key, sku_code = "OLD1", unique_code = "TM-" + key, qty = 1 });
+            Db.Add(source + "Sub", new { order_key = key, item_code = "I1", sku_code = sku + "1", qty = 2, amount_after = 180, post_fee = 10, memo = "m" },
+                new { order_key = key, item_code = "I2", sku_code = sku + "2", qty = 1, amount_after = 40, post_fee = 0, memo = "m" });
+            Db.Add(source + "SubUnique", new { order_key = key, sku_code = sku + "1", unique_code = "TM-" + key, qty = 1 });
         }
 
         private static DbObject Progress(string gyCode) => Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE GYOrder=@g", new { g = gyCode });
@@ -189,6 +190,31 @@ namespace CALNOTO.GyDataSync.Tests
             }
             Assert.Empty(Db.Rows("SELECT * FROM u_msell"));
             AssertEmptyCodeFailed("BRILARO_GY_Sell", "O3");
+        }
+    
+        [Fact]
+        public void GySell_CYMELIN_ships_from_warehouses_only_with_transfer_where_short()
+        {
+            Order("LZJ_GY_Sell", "O1", "W2", sku: "SKU");
+            Order("LZJ_GY_Sell", "O2", "WV", sku: "SKU");
+            Order("LZJ_GY_Sell", "O3", "S1", sku: "SKU");
+            Order("LZJ_GY_Sell", "O4", "W1", code: "", sku: "SKU");
+            var (res, printed) = Db.Run("BLGySell_CYMELIN.GYSellSource", Settings);
+
+            Assert.Equal((1, "处理完成,本次共获取3,成功2,失败1"), (res.RecordCount, res.Value));
+            var o1 = Staged("LZJ_GY_Sell", "O1");
+            var sell = AssertDocument("u_sell", o1.GetString("sellid"));
+            var move = AssertTransfer("src_code=@c", o1.GetString("sellid"), o1.GetString("moveid"), printed);
+            Assert.Equal(("1", "1"), (o1.GetString("issell"), o1.GetString("ismove")));
+            Assert.Equal(2, Count("SELECT * FROM tm_formlist WHERE BillCode=@s AND UniqueCode='TM-O1'", new { s = sell.GetString("id") }));
+            Assert.Equal(2, Count("SELECT * FROM tm_formlist WHERE BillCode=@m", new { m = move.GetString("id") }));
+            Assert.Contains("ChkSureSellGet(生成待入库收货单, " + sell.GetString("id"), printed);
+            var o2 = Staged("LZJ_GY_Sell", "O2");
+            Assert.Equal("P-O2", AssertDocument("u_sell", o2.GetString("sellid")).GetString("comment"));
+            Assert.Equal("发货机构：唯品发货", Progress("G-O2").GetString("OpJson"));
+            Assert.Equal("0", Staged("LZJ_GY_Sell", "O3").GetString("issell"));
+            Assert.Equal(2, Count("SELECT * FROM u_sell"));
+            AssertEmptyCodeFailed("LZJ_GY_Sell", "O4");
         }
     }
 }
