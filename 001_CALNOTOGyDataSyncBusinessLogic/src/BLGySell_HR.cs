@@ -286,7 +286,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var stylesData = new
                     {
                         id = rowidMain,
-                        mainid = Sellid,
+                        code = Sellid,
                         boxid = "L" + item.GetString("boxid").PadLeft(5, '0'),
                         style_id = item.GetValue("style_id"),
                         nums = item.GetValue("nums"),
@@ -315,7 +315,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var skusData = new
                     {
                         id = self.NewId,
-                        mainid = Sellid,
+                        code = Sellid,
                         styleid = styleids.GetValue(item.GetString("style_id")),
                         clothing_id = item.GetValue("clothing_id"),
                         nums = item.GetValue("nums"),
@@ -462,7 +462,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 self.TableInsert(db, "u_movesub", new
                                 {
                                     id = self.NewId,
-                                    mainid = SellCzid,
+                                    code = SellCzid,
                                     styleid = MoveSellMainMainStyleids.GetValue(item.GetString("style_id")),
                                     clothing_id = item.GetString("clothing_id"),
                                     nums = item.GetInt32("dbnum"),
@@ -782,7 +782,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var MoveSellMain = new
                     {
                         id = rowidMain,
-                        mainid = coodox,
+                        code = coodox,
                         boxid = "L" + item.GetString("boxid").PadLeft(5, '0'),
                         style_id = item.GetValue("style_id"),
                         nums = item.GetValue("nums"),
@@ -813,7 +813,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var MoveSellsub = new
                     {
                         id = self.NewId,
-                        mainid = coodox,
+                        code = coodox,
                         styleid = styleids.GetValue(item.GetString("style_id")),
                         clothing_id = item.GetValue("clothing_id"),
                         nums = item.GetValue("nums"),

@@ -346,7 +346,13 @@ CREATE TABLE [dbo].[u_sell] (
     [cost_sum] decimal(18,4) NULL,
     [stax_sum] decimal(18,4) NULL,
     [stock_num] int NULL,
-    [stock_costsum] decimal(18,4) NULL
+    [stock_costsum] decimal(18,4) NULL,
+    [lastchanged] datetime NULL,
+    [nums] int NULL,
+    [s_sums] decimal(18,4) NULL,
+    [j_sums] decimal(18,4) NULL,
+    [x_sums] decimal(18,4) NULL,
+    [p_sums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -378,7 +384,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [stylelist] varchar(50) NULL,
     [orderStyleId] varchar(50) NULL,
     [style_id] varchar(50) NULL,
-    [sellsku_id] varchar(50) NULL
+    [sellsku_id] varchar(50) NULL,
+    [styleid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -422,7 +429,13 @@ CREATE TABLE [dbo].[u_msell] (
     [SZReturn_F] int NULL,
     [FZReturn_F] int NULL,
     [gh_state] int NULL,
-    [gh_num] int NULL
+    [gh_num] int NULL,
+    [lastchanged] datetime NULL,
+    [nums] int NULL,
+    [s_sums] decimal(18,4) NULL,
+    [j_sums] decimal(18,4) NULL,
+    [x_sums] decimal(18,4) NULL,
+    [p_sums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellstyle] (
@@ -463,7 +476,8 @@ CREATE TABLE [dbo].[u_msellsub] (
     [style_id] varchar(50) NULL,
     [dfx_price] decimal(18,4) NULL,
     [dfx_discount] decimal(18,4) NULL,
-    [dfx_s_price] decimal(18,4) NULL
+    [dfx_s_price] decimal(18,4) NULL,
+    [styleid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_move] (
@@ -518,7 +532,14 @@ CREATE TABLE [dbo].[u_move] (
     [bstype] int NULL,
     [crtime] datetime NULL,
     [addmemo] nvarchar(500) NULL,
-    [stock_datetime] datetime NULL
+    [stock_datetime] datetime NULL,
+    [sellcode] varchar(50) NULL,
+    [lastchanged] datetime NULL,
+    [nums] int NULL,
+    [s_sums] decimal(18,4) NULL,
+    [j_sums] decimal(18,4) NULL,
+    [x_sums] decimal(18,4) NULL,
+    [p_sums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -548,7 +569,8 @@ CREATE TABLE [dbo].[u_movestyle] (
     [price] decimal(18,4) NULL,
     [xprice] decimal(18,4) NULL,
     [stax] decimal(18,4) NULL,
-    [addmemo] nvarchar(500) NULL
+    [addmemo] nvarchar(500) NULL,
+    [mainid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -569,7 +591,8 @@ CREATE TABLE [dbo].[u_movesub] (
     [movestyle_id] varchar(50) NULL,
     [amount] decimal(18,4) NULL,
     [style_id] varchar(50) NULL,
-    [addmemo] nvarchar(500) NULL
+    [addmemo] nvarchar(500) NULL,
+    [styleid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
@@ -798,7 +821,8 @@ CREATE TABLE [dbo].[tm_formlist] (
     [ClothingCode] varchar(50) NULL,
     [CrUser] nvarchar(50) NULL,
     [CrTime] datetime NULL,
-    [StockState] int NULL
+    [StockState] int NULL,
+    [status] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

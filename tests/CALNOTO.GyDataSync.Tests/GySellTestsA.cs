@@ -18,10 +18,10 @@ namespace CALNOTO.GyDataSync.Tests
                 "BRILARO_GY_SellSubUnique", "b_depot", "b_style", "b_clothing", "plat_user", "view_b_stock", "u_sell", "u_sellstyle",
                 "u_sellsub", "u_msell", "u_msellstyle", "u_msellsub", "u_move", "u_movestyle", "u_movesub", "u_logistics");
             // warehouses: W1 has stock, W2 is short and refills from W0, W3 is short with no refill depot, WV ships for VIP;
-            // stores S1 (same region as the shop SH) and S2 (another region)
+            // stores S1 (same region as the shops SH and SP) and S2 (another region); SP is a shop of type 80
             Db.Add("b_depot",
                 Depot("W1", 1), Depot("W2", 1, bank: "W0"), Depot("W0", 0), Depot("W3", 1), Depot("WV", 1, account: "ACC"),
-                Depot("S1", 3, "R1"), Depot("S2", 3, "R2"), Depot("SH", 5, "R1"));
+                Depot("S1", 3, "R1"), Depot("S2", 3, "R2"), Depot("SH", 5, "R1"), Depot("SP", 80, "R1"));
             Db.Add("b_style", new { id = "ST1", j_cost = 40, j_price = 60, x_price = 100 }, new { id = "ST2", j_cost = 20, j_price = 30, x_price = 50 });
             Db.Add("b_clothing", new { id = "C1", clothingid = "SKU1", oldclothing = "OLD1", style_id = "ST1", x_price = 100 },
                 new { id = "C2", clothingid = "SKU2", oldclothing = "OLD2", style_id = "ST2", x_price = 50 });
@@ -35,9 +35,9 @@ namespace CALNOTO.GyDataSync.Tests
 
         /// <summary>An order of 2 x C1 (180 + post fee 10) and 1 x C2 (40), with one unique barcode; its sku codes are the
         /// items' old codes (OLD1, OLD2) or, with sku "SKU", their codes.</summary>
-        private static void Order(string source, string key, string warehouse, string code = null, int issell = 0, DateTime? delivered = null, string sku = "OLD")
+        private static void Order(string source, string key, string warehouse, string code = null, int issell = 0, DateTime? delivered = null, string sku = "OLD", string shop = "SH")
         {
-            Db.Add(source, new { order_key = key, code = code ?? "G-" + key, platform_code = "P-" + key, warehouse_code = warehouse, shop_code = "SH", zhx_user = "u1", delivery_date = delivered ?? Day, crdate = Day, issell });
+            Db.Add(source, new { order_key = key, code = code ?? "G-" + key, platform_code = "P-" + key, warehouse_code = warehouse, shop_code = shop, zhx_user = "u1", delivery_date = delivered ?? Day, crdate = Day, issell });
             Db.Add(source + "Sub", new { order_key = key, item_code = "I1", sku_code = sku + "1", qty = 2, amount_after = 180, post_fee = 10, memo = "m" },
                 new { order_key = key, item_code = "I2", sku_code = sku + "2", qty = 1, amount_after = 40, post_fee = 0, memo = "m" });
             Db.Add(source + "SubUnique", new { order_key = key, sku_code = sku + "1", unique_code = "TM-" + key, qty = 1 });
@@ -215,6 +215,32 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal("0", Staged("LZJ_GY_Sell", "O3").GetString("issell"));
             Assert.Equal(2, Count("SELECT * FROM u_sell"));
             AssertEmptyCodeFailed("LZJ_GY_Sell", "O4");
+        }
+    
+        [Fact]
+        public void GySell_HR_takes_each_branch_of_the_shipping_depot()
+        {
+            Order("BRILARO_GY_Sell", "O1", "W2", sku: "SKU");
+            Order("BRILARO_GY_Sell", "O2", "S1", sku: "SKU");
+            Order("BRILARO_GY_Sell", "O3", "S2", sku: "SKU");
+            Order("BRILARO_GY_Sell", "O4", "W1", sku: "SKU", shop: "SP");
+            Order("BRILARO_GY_Sell", "O5", "W1", code: "", sku: "SKU");
+            var (res, printed) = Db.Run("BLGySell_HR.GYSellSource", Settings);
+
+            Assert.Equal((1, "处理完成,本次共获取5,成功4,失败1"), (res.RecordCount, res.Value));
+            var o1 = Staged("BRILARO_GY_Sell", "O1");
+            var sell = AssertDocument("u_sell", o1.GetString("sellid"));
+            var move = AssertTransfer("sellcode=@c", o1.GetString("sellid"), o1.GetString("moveid"), printed);
+            Assert.Equal(move.GetString("code"), o1.GetString("moveid"));
+            Assert.Equal(4, Count("SELECT * FROM tm_formlist WHERE code IN (@s, @m)", new { s = sell.GetString("id"), m = move.GetString("id") }));
+            Assert.DoesNotContain("RefreshPricePublic(" + sell.GetString("id"), printed);
+            var msell = AssertStoreDelivery("BRILARO_GY_Sell", "O2", "S1", "同区调拨", printed);
+            Assert.Equal(2, Count("SELECT * FROM tm_formlist WHERE code=@m AND menuid IN ('1022005', '1022006')", new { m = msell.GetString("id") }));
+            AssertStoreDelivery("BRILARO_GY_Sell", "O3", "S2", "跨区调拨", printed);
+            // a shop of type 80 or more has the note's prices refreshed
+            var o4 = AssertDocument("u_sell", Staged("BRILARO_GY_Sell", "O4").GetString("sellid"));
+            Assert.Contains("RefreshPricePublic(" + o4.GetString("id") + ", 1021002)", printed);
+            AssertEmptyCodeFailed("BRILARO_GY_Sell", "O5");
         }
     }
 }
