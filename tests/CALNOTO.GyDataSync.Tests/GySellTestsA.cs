@@ -35,9 +35,9 @@ namespace CALNOTO.GyDataSync.Tests
 
         /// <summary>An order of 2 x C1 (180 + post fee 10) and 1 x C2 (40), with one unique barcode; its sku codes are the
         /// items' old codes (OLD1, OLD2) or, with sku "SKU", their codes.</summary>
-        private static void Order(string source, string key, string warehouse, string code = null, int issell = 0, DateTime? delivered = null, string sku = "OLD", string shop = "SH")
+        private static void Order(string source, string key, string warehouse, string code = null, int issell = 0, DateTime? delivered = null, string sku = "OLD", string shop = "SH", string user = "u1")
         {
-            Db.Add(source, new { order_key = key, code = code ?? "G-" + key, platform_code = "P-" + key, warehouse_code = warehouse, shop_code = shop, zhx_user = "u1", delivery_date = delivered ?? Day, crdate = Day, issell });
+            Db.Add(source, new { order_key = key, code = code ?? "G-" + key, platform_code = "P-" + key, warehouse_code = warehouse, shop_code = shop, zhx_user = user, delivery_date = delivered ?? Day, crdate = Day, issell });
             Db.Add(source + "Sub", new { order_key = key, item_code = "I1", sku_code = sku + "1", qty = 2, amount_after = 180, post_fee = 10, memo = "m" },
                 new { order_key = key, item_code = "I2", sku_code = sku + "2", qty = 1, amount_after = 40, post_fee = 0, memo = "m" });
             Db.Add(source + "SubUnique", new { order_key = key, sku_code = sku + "1", unique_code = "TM-" + key, qty = 1 });
@@ -241,6 +241,53 @@ namespace CALNOTO.GyDataSync.Tests
             var o4 = AssertDocument("u_sell", Staged("BRILARO_GY_Sell", "O4").GetString("sellid"));
             Assert.Contains("RefreshPricePublic(" + o4.GetString("id") + ", 1021002)", printed);
             AssertEmptyCodeFailed("BRILARO_GY_Sell", "O5");
+        }
+    
+        [Fact]
+        public void Orders_locked_within_three_hours_or_not_ready_are_not_picked()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1", issell: 10, delivered: DateTime.Now);
+            Order("LZJ_GY_Sell", "O2", "W1", issell: 10, delivered: DateTime.Now.AddHours(-5));
+            Order("LZJ_GY_Sell", "O3", "W1");
+            Db.Add("LZJ_GY_SellSub", new { order_key = "O3", item_code = "I3", sku_code = "", qty = 1 });
+            Order("LZJ_GY_Sell", "O4", "S1");
+            var (res, _) = Db.Run("BLGySell.GYSellSource", Settings);
+
+            Assert.Equal((0, "处理完成,本次共获取1,成功1,失败0"), (res.RecordCount, res.Value));
+            Assert.Equal("1", Staged("LZJ_GY_Sell", "O2").GetString("issell"));
+            Assert.Equal(("10", "0", "0"), (Staged("LZJ_GY_Sell", "O1").GetString("issell"), Staged("LZJ_GY_Sell", "O3").GetString("issell"), Staged("LZJ_GY_Sell", "O4").GetString("issell")));
+        }
+
+        [Fact]
+        public void A_failed_order_is_rolled_back_and_reset_while_the_others_succeed()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1");
+            Order("LZJ_GY_Sell", "O2", "W1", sku: "NONE");
+            Order("LZJ_GY_Sell", "O3", "W1", user: "nobody");
+            var (res, _) = Db.Run("BLGySell.GYSellSource", Settings);
+
+            Assert.Equal((2, "处理完成,本次共获取3,成功1,失败2"), (res.RecordCount, res.Value));
+            Assert.Equal("单据款式明细不存在!", Progress("G-O2").GetString("WorkInfo"));
+            Assert.Equal("恒远用户编号未设置,请检查配置文件!", Progress("G-O3").GetString("WorkInfo"));
+            var sell = Assert.Single(Db.Rows("SELECT * FROM u_sell"));
+            Assert.Equal(Staged("LZJ_GY_Sell", "O1").GetString("sellid"), sell.GetString("code"));
+            Assert.Empty(Db.Rows("SELECT * FROM u_sellstyle WHERE code<>@id", new { id = sell.GetString("id") }));
+            Assert.Equal(("0", "0"), (Staged("LZJ_GY_Sell", "O2").GetString("issell"), Staged("LZJ_GY_Sell", "O3").GetString("issell")));
+        }
+
+        [Fact]
+        public void Post_fee_counts_only_when_Post_feeCheck_is_set_and_a_missing_setting_fails_the_order()
+        {
+            Order("LZJ_GY_Sell", "O1", "W1");
+            Db.Run("BLGySell.GYSellSource", "ProgressID=p1", "Post_feeCheck=0", "SellSureDate=0");
+            Assert.Equal(220m, Db.Row("SELECT spsums FROM u_sell").GetDecimal("spsums"));
+            Assert.Equal(90m, Db.Row("SELECT s_price FROM u_sellsub WHERE clothing_id='C1'").GetDecimal("s_price"));
+
+            Order("LZJ_GY_Sell", "O2", "W1");
+            var (res, _) = Db.Run("BLGySell.GYSellSource", "ProgressID=p2", "SellSureDate=0");
+            Assert.Equal(1, res.RecordCount);
+            Assert.StartsWith("生成出错:", Progress("G-O2").GetString("WorkInfo"));
+            Assert.Equal("0", Staged("LZJ_GY_Sell", "O2").GetString("issell"));
         }
     }
 }
