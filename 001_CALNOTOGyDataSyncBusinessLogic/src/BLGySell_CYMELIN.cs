@@ -245,7 +245,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     DbObject sku_dobj = new DbObject();
                     sku_dobj.Set("id", gsellsku_id);
                     sku_dobj.Set("code", gsell_id);
-                    // ph_id is "L" followed by boxid left-padded to five digits. For example,
+                    // boxid is "L" followed by the source boxid left-padded to five digits. For example,
                     // boxid "7" gives "L00007". A longer boxid is not truncated.
                     sku_dobj.Set("boxid", "L" + _obj.GetString("boxid").PadLeft(5, '0'));
                     sku_dobj.Set("style_id", _obj.GetValue("style_id"));

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Cloud.Public;
 using Xunit;
 
@@ -73,9 +72,7 @@ namespace CALNOTO.GyDataSync.Tests
             Order("LZJ_GY_Sell", "O2", "W1", code: "");
             var (res, printed) = Db.Run("BLGySell.GYSellSource", Settings);
 
-            Assert.True(res.Success);
-            Assert.Equal(1, res.RecordCount);
-            Assert.Equal("处理完成,本次共获取2,成功1,失败1", res.Value);
+            Assert.Equal((true, 1, "处理完成,本次共获取2,成功1,失败1"), (res.Success, res.RecordCount, res.Value));
             var order = Staged("LZJ_GY_Sell", "O1");
             Assert.Equal("1", order.GetString("issell"));
             var sell = AssertDocument("u_sell", order.GetString("sellid"));
@@ -126,7 +123,7 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Contains("ChkSureSellGet(Get_Sure, " + sell2.GetString("id"), printed);
             AssertEmptyCodeFailed("LZJ_GY_Sell", "O3");
         }
-    
+
         /// <summary>A store-shipped order becomes a store delivery (u_msell) written back as moveid with issell -2;
         /// the progress row names the store's region against the shop's.</summary>
         private static DbObject AssertStoreDelivery(string source, string key, string store, string region, string printed)
@@ -167,7 +164,7 @@ namespace CALNOTO.GyDataSync.Tests
             AssertStoreDelivery("BRILARO_GY_Sell", "O5", "S2", "跨区调拨", printed);
             AssertEmptyCodeFailed("BRILARO_GY_Sell", "O6");
         }
-    
+
         [Fact]
         public void GySell_BB_makes_delivery_notes_for_warehouse_and_store_orders_alike()
         {
@@ -191,7 +188,7 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Empty(Db.Rows("SELECT * FROM u_msell"));
             AssertEmptyCodeFailed("BRILARO_GY_Sell", "O3");
         }
-    
+
         [Fact]
         public void GySell_CYMELIN_ships_from_warehouses_only_with_transfer_where_short()
         {
@@ -216,7 +213,7 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal(2, Count("SELECT * FROM u_sell"));
             AssertEmptyCodeFailed("LZJ_GY_Sell", "O4");
         }
-    
+
         [Fact]
         public void GySell_HR_takes_each_branch_of_the_shipping_depot()
         {
@@ -242,7 +239,7 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Contains("RefreshPricePublic(" + o4.GetString("id") + ", 1021002)", printed);
             AssertEmptyCodeFailed("BRILARO_GY_Sell", "O5");
         }
-    
+
         [Fact]
         public void Orders_locked_within_three_hours_or_not_ready_are_not_picked()
         {
