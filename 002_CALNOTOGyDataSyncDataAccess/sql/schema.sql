@@ -324,7 +324,41 @@ CREATE TABLE [dbo].[u_sell] (
     [ischeck] int NULL,
     [issure] int NULL,
     [issend] int NULL,
-    [isget] int NULL
+    [isget] int NULL,
+    [tpnums] int NULL,
+    [jsums] int NULL,
+    [tnums] int NULL,
+    [qsums] int NULL,
+    [system_id] int NULL,
+    [type] int NULL,
+    [reg_date] datetime NULL,
+    [xrate] decimal(18,4) NULL,
+    [zrate] decimal(18,4) NULL,
+    [jzsums] decimal(18,4) NULL,
+    [xzsums] decimal(18,4) NULL,
+    [row_id] int NULL,
+    [cs_sl] int NULL,
+    [cs_num] int NULL,
+    [SZReturn_P] int NULL,
+    [SZReturn] int NULL,
+    [FZReturn] int NULL,
+    [SZReturn_F] int NULL,
+    [FZReturn_F] int NULL,
+    [gh_state] int NULL,
+    [gh_num] int NULL,
+    [stype] int NULL,
+    [ptype] int NULL,
+    [crtime] datetime NULL,
+    [cost_sum] decimal(18,4) NULL,
+    [stax_sum] decimal(18,4) NULL,
+    [stock_num] int NULL,
+    [stock_costsum] decimal(18,4) NULL,
+    [lastchanged] datetime NULL,
+    [nums] int NULL,
+    [s_sums] decimal(18,4) NULL,
+    [j_sums] decimal(18,4) NULL,
+    [x_sums] decimal(18,4) NULL,
+    [p_sums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -353,7 +387,12 @@ CREATE TABLE [dbo].[u_sellsub] (
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
-    [sellstyle_id] varchar(50) NULL
+    [sellstyle_id] varchar(50) NULL,
+    [stylelist] varchar(50) NULL,
+    [orderStyleId] varchar(50) NULL,
+    [style_id] varchar(50) NULL,
+    [sellsku_id] varchar(50) NULL,
+    [styleid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -387,7 +426,23 @@ CREATE TABLE [dbo].[u_msell] (
     [cr_name] nvarchar(50) NULL,
     [get_xpsums] decimal(18,4) NULL,
     [get_spsums] decimal(18,4) NULL,
-    [sale_type] nvarchar(100) NULL
+    [sale_type] nvarchar(100) NULL,
+    [row_id] int NULL,
+    [cs_sl] int NULL,
+    [cs_num] int NULL,
+    [SZReturn_P] int NULL,
+    [SZReturn] int NULL,
+    [FZReturn] int NULL,
+    [SZReturn_F] int NULL,
+    [FZReturn_F] int NULL,
+    [gh_state] int NULL,
+    [gh_num] int NULL,
+    [lastchanged] datetime NULL,
+    [nums] int NULL,
+    [s_sums] decimal(18,4) NULL,
+    [j_sums] decimal(18,4) NULL,
+    [x_sums] decimal(18,4) NULL,
+    [p_sums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellstyle] (
@@ -404,7 +459,10 @@ CREATE TABLE [dbo].[u_msellstyle] (
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [dfx_price] decimal(18,4) NULL,
+    [dfx_discount] decimal(18,4) NULL,
+    [dfx_s_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellsub] (
@@ -421,7 +479,12 @@ CREATE TABLE [dbo].[u_msellsub] (
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [style_id] varchar(50) NULL,
+    [dfx_price] decimal(18,4) NULL,
+    [dfx_discount] decimal(18,4) NULL,
+    [dfx_s_price] decimal(18,4) NULL,
+    [styleid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_move] (
@@ -459,7 +522,34 @@ CREATE TABLE [dbo].[u_move] (
     [get_spsums] decimal(18,4) NULL,
     [isacc] int NULL,
     [yymfd] int NULL,
-    [in_date] datetime NULL
+    [in_date] datetime NULL,
+    [system_id] int NULL,
+    [type] int NULL,
+    [reg_date] datetime NULL,
+    [row_id] int NULL,
+    [bill_id] varchar(50) NULL,
+    [sell_id] varchar(50) NULL,
+    [movetype] nvarchar(100) NULL,
+    [gh_state] int NULL,
+    [gh_num] int NULL,
+    [cs_sl] int NULL,
+    [cs_num] int NULL,
+    [zh_date] datetime NULL,
+    [lk_user] varchar(50) NULL,
+    [lk_name] nvarchar(50) NULL,
+    [stype] int NULL,
+    [src_code] varchar(50) NULL,
+    [bstype] int NULL,
+    [crtime] datetime NULL,
+    [addmemo] nvarchar(500) NULL,
+    [stock_datetime] datetime NULL,
+    [sellcode] varchar(50) NULL,
+    [lastchanged] datetime NULL,
+    [nums] int NULL,
+    [s_sums] decimal(18,4) NULL,
+    [j_sums] decimal(18,4) NULL,
+    [x_sums] decimal(18,4) NULL,
+    [p_sums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -477,7 +567,21 @@ CREATE TABLE [dbo].[u_movestyle] (
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
-    [masterid] varchar(50) NULL
+    [masterid] varchar(50) NULL,
+    [depotmoveId] varchar(50) NULL,
+    [d_price] decimal(18,4) NULL,
+    [amount] decimal(18,4) NULL,
+    [bill_id] varchar(50) NULL,
+    [sc_code] varchar(50) NULL,
+    [dbnum] int NULL,
+    [move_id] varchar(50) NULL,
+    [ph_id] varchar(50) NULL,
+    [cost] decimal(18,4) NULL,
+    [price] decimal(18,4) NULL,
+    [xprice] decimal(18,4) NULL,
+    [stax] decimal(18,4) NULL,
+    [addmemo] nvarchar(500) NULL,
+    [mainid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -495,7 +599,12 @@ CREATE TABLE [dbo].[u_movesub] (
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
-    [boxid] varchar(50) NULL
+    [boxid] varchar(50) NULL,
+    [movestyle_id] varchar(50) NULL,
+    [amount] decimal(18,4) NULL,
+    [style_id] varchar(50) NULL,
+    [addmemo] nvarchar(500) NULL,
+    [styleid] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
@@ -963,7 +1072,18 @@ CREATE TABLE [dbo].[tm_formlist] (
     [sqlnums] int NULL,
     [sqlname] nvarchar(50) NULL,
     [sqldate] datetime NULL,
-    [sqlstate] int NULL
+    [sqlstate] int NULL,
+    [tom] int NULL,
+    [idc] varchar(50) NULL,
+    [busy] nvarchar(50) NULL,
+    [regDate] datetime NULL,
+    [orderType] int NULL,
+    [BillID] varchar(50) NULL,
+    [BillCode] varchar(50) NULL,
+    [UniqueCode] varchar(50) NULL,
+    [CrUser] nvarchar(50) NULL,
+    [CrTime] datetime NULL,
+    [StockState] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.
