@@ -289,7 +289,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     cr_name = cr_name
                 };
                 // The header is inserted first, so the style and SKU rows can reference sellid
-                // through mid.
+                // through code.
                 DAGySellData.AddGySell(db, GmmasSellMain);
                 #endregion
                 #region 获取单据款式明细
@@ -312,7 +312,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var sstyle = new
                     {
                         id = sstyle_id,//款式ID
-                        mid = sellid,//单据行ID
+                        code = sellid,//单据行ID
                         boxid = "L"+ dobj_gysell.GetString("boxid").PadLeft(5, '0'),
                         style_id = dobj_gysell.GetValue("style_id"),
                         nums = dobj_gysell.GetValue("nums"),
@@ -340,7 +340,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var ssub = new
                     {
                         id = self.NewId,
-                        mid = sellid,
+                        code = sellid,
                         mstyle_id = sellstyle_newids.GetValue(dobj_gysell.GetString("style_id")),
                         clothing_id = dobj_gysell.GetValue("clothing_id"),
                         nums = dobj_gysell.GetValue("nums"),
@@ -443,7 +443,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 var mStyle = new
                                 {
                                     id = mstyle_id,
-                                    mid = moveid,
+                                    code = moveid,
                                     boxid = "L" + iStyleCount.ToString().PadLeft(5, '0'), //每个款式的箱号都为:"1"，不满足存储规则，故用【款式行号】代替箱号
                                     style_id = dobj_move.GetString("style_id"),
                                     nums = dobj_move.GetInt32("dbnum"),
@@ -472,7 +472,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 var mSku = new
                                 {
                                     id = self.NewId,
-                                    mid = moveid,
+                                    code = moveid,
                                     mstyle_id = movestyle_newids.GetValue(dobj_movesku.GetString("style_id")),
                                     clothing_id = dobj_movesku.GetString("clothing_id"),
                                     nums = dobj_movesku.GetInt32("dbnum"),
@@ -736,7 +736,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var sstyle = new
                     {
                         id = sstyle_id,//款式ID
-                        mid = sellid,//单据行ID
+                        code = sellid,//单据行ID
                         boxid = "L" + dobj_gysell.GetString("boxid").PadLeft(5, '0'),
                         style_id = dobj_gysell.GetValue("style_id"),
                         nums = dobj_gysell.GetValue("nums"),
@@ -767,7 +767,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var ssub = new
                     {
                         id = self.NewId,
-                        mid = sellid,
+                        code = sellid,
                         mstyle_id = sellstyle_newids.GetValue(dobj_gysell.GetString("style_id")),
                         clothing_id = dobj_gysell.GetValue("clothing_id"),
                         nums = dobj_gysell.GetValue("nums"),

@@ -318,7 +318,18 @@ CREATE TABLE [dbo].[u_sell] (
     [cr_user] varchar(50) NULL,
     [cr_name] nvarchar(50) NULL,
     [cz_id] varchar(50) NULL,
-    [cz_code] varchar(50) NULL
+    [cz_code] varchar(50) NULL,
+    [deleted] int NULL,
+    [state_date] datetime NULL,
+    [state_sure1] int NULL,
+    [state_sure2] int NULL,
+    [isfeng] int NULL,
+    [istreasury] int NULL,
+    [state_zf] int NULL,
+    [state_move] int NULL,
+    [isgetsure1] int NULL,
+    [isgetsure2] int NULL,
+    [isprint] int NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -346,7 +357,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [mstyle_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -380,7 +392,20 @@ CREATE TABLE [dbo].[u_msell] (
     [cr_name] nvarchar(50) NULL,
     [get_xpsums] decimal(18,4) NULL,
     [get_spsums] decimal(18,4) NULL,
-    [sale_type] nvarchar(100) NULL
+    [sale_type] nvarchar(100) NULL,
+    [deleted] int NULL,
+    [state_date] datetime NULL,
+    [state_sure1] int NULL,
+    [state_sure2] int NULL,
+    [isfeng] int NULL,
+    [istreasury] int NULL,
+    [state_zf] int NULL,
+    [state_move] int NULL,
+    [isgetsure1] int NULL,
+    [isgetsure2] int NULL,
+    [isprint] int NULL,
+    [p3sums] decimal(18,4) NULL,
+    [ysums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellstyle] (
@@ -397,7 +422,10 @@ CREATE TABLE [dbo].[u_msellstyle] (
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [p3_price] decimal(18,4) NULL,
+    [p3_rate] decimal(18,4) NULL,
+    [p3_zhe] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellsub] (
@@ -414,7 +442,11 @@ CREATE TABLE [dbo].[u_msellsub] (
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
     [get_s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [mstyle_id] varchar(50) NULL,
+    [p3_price] decimal(18,4) NULL,
+    [p3_rate] decimal(18,4) NULL,
+    [p3_zhe] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_move] (
@@ -449,7 +481,23 @@ CREATE TABLE [dbo].[u_move] (
     [get_sure] int NULL,
     [getchk_sure] int NULL,
     [get_xpsums] decimal(18,4) NULL,
-    [get_spsums] decimal(18,4) NULL
+    [get_spsums] decimal(18,4) NULL,
+    [deleted] int NULL,
+    [sellcode] varchar(50) NULL,
+    [tagtype] nvarchar(100) NULL,
+    [state_date] datetime NULL,
+    [state_sure1] int NULL,
+    [state_sure2] int NULL,
+    [isgetsure1] int NULL,
+    [isgetsure2] int NULL,
+    [state_move] int NULL,
+    [objsgetfirst_date] datetime NULL,
+    [isfeng] int NULL,
+    [istreasury] int NULL,
+    [state_zf] int NULL,
+    [isprint] int NULL,
+    [p3sums] decimal(18,4) NULL,
+    [ysums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -466,7 +514,10 @@ CREATE TABLE [dbo].[u_movestyle] (
     [comment] nvarchar(500) NULL,
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
-    [get_s_price] decimal(18,4) NULL
+    [get_s_price] decimal(18,4) NULL,
+    [p3_price] decimal(18,4) NULL,
+    [p3_rate] decimal(18,4) NULL,
+    [p3_zhe] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -483,7 +534,11 @@ CREATE TABLE [dbo].[u_movesub] (
     [comment] nvarchar(500) NULL,
     [get_x_price] decimal(18,4) NULL,
     [get_discount] decimal(18,4) NULL,
-    [get_s_price] decimal(18,4) NULL
+    [get_s_price] decimal(18,4) NULL,
+    [mstyle_id] varchar(50) NULL,
+    [p3_price] decimal(18,4) NULL,
+    [p3_rate] decimal(18,4) NULL,
+    [p3_zhe] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
