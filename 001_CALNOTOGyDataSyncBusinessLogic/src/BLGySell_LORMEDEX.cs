@@ -226,8 +226,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     id = id,
                     check_state = 0,
-                    bill = bill,
-                    gy_bill = dsell.GetValue("bill"),
+                    code = bill,
+                    bill = dsell.GetValue("bill"),
                     selltype = dsell.GetValue("selltype"),
                     salestype = dsell.GetValue("salestype"),
                     d_type = enum_u_sell_d_type.GySell,
@@ -287,8 +287,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     dal.AddGySellStyle(db, new
                     {
                         id = SubID,
-                        pid = id,
-                        sortid = "L" + item.GetString("boxid").PadLeft(5, '0'),
+                        code = id,
+                        boxid = "L" + item.GetString("boxid").PadLeft(5, '0'),
                         style_id = item.GetValue("style_id"),
                         nums = item.GetValue("nums"),
                         j_cost = item.GetValue("j_cost"),
@@ -316,7 +316,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     dal.AddGySellSub(db, new
                     {
                         id = self.NewId,
-                        pid = id,
+                        code = id,
                         base_style_id = dbStyleCode.GetValue(item.GetString("style_id")),
                         clothing_id = item.GetValue("clothing_id"),
 
@@ -466,10 +466,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 self.TableInsert(db, "u_movesub", new
                                 {
                                     id = self.NewId,
-                                    pid = move_id,
+                                    code = move_id,
                                     base_style_id = StyleID.GetValue(item.GetString("style_id")),
                                     clothing_id = item.GetString("clothing_id"),
-                                    dbnum = item.GetInt32("dbnum"),
+                                    nums = item.GetInt32("dbnum"),
                                     j_cost = item.GetValue("j_cost"),
                                     j_price = item.GetValue("j_price"),
                                     x_price = item.GetValue("x_price"),
@@ -660,7 +660,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     id = id,
                     check_state = 0,
-                    bill = bill,
+                    code = bill,
                     gy_bill = dsell.GetValue("bill"),
                     selltype = dsell.GetValue("selltype"),
                     salestype = dsell.GetValue("salestype"),
@@ -716,8 +716,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     dal.AddGyMSellStyle(db, new
                     {
                         id = SubID,
-                        pid = id,
-                        sortid = "L" + item.GetString("boxid").PadLeft(5, '0'),
+                        code = id,
+                        boxid = "L" + item.GetString("boxid").PadLeft(5, '0'),
                         style_id = item.GetValue("style_id"),
                         nums = item.GetValue("nums"),
                         j_cost = item.GetValue("j_cost"),
@@ -746,7 +746,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     dal.AddGyMSellSub(db, new
                     {
                         id = self.NewId,
-                        pid = id,
+                        code = id,
                         base_style_id = dbStyleCode.GetValue(item.GetString("style_id")),
                         clothing_id = item.GetValue("clothing_id"),
 

@@ -329,7 +329,13 @@ CREATE TABLE [dbo].[u_sell] (
     [state_move] int NULL,
     [isgetsure1] int NULL,
     [isgetsure2] int NULL,
-    [isprint] int NULL
+    [isprint] int NULL,
+    [check_state] int NULL,
+    [ar_date] datetime NULL,
+    [sums] decimal(18,4) NULL,
+    [rebate] decimal(18,4) NULL,
+    [tag] int NULL,
+    [sure_state] int NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -358,7 +364,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
-    [mstyle_id] varchar(50) NULL
+    [mstyle_id] varchar(50) NULL,
+    [base_style_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -405,7 +412,16 @@ CREATE TABLE [dbo].[u_msell] (
     [isgetsure2] int NULL,
     [isprint] int NULL,
     [p3sums] decimal(18,4) NULL,
-    [ysums] decimal(18,4) NULL
+    [ysums] decimal(18,4) NULL,
+    [check_state] int NULL,
+    [gy_bill] varchar(50) NULL,
+    [ar_date] datetime NULL,
+    [sums] decimal(18,4) NULL,
+    [rebate] decimal(18,4) NULL,
+    [tag] int NULL,
+    [sure_state] int NULL,
+    [asums] decimal(18,4) NULL,
+    [arebate] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellstyle] (
@@ -425,7 +441,10 @@ CREATE TABLE [dbo].[u_msellstyle] (
     [comment] nvarchar(500) NULL,
     [p3_price] decimal(18,4) NULL,
     [p3_rate] decimal(18,4) NULL,
-    [p3_zhe] decimal(18,4) NULL
+    [p3_zhe] decimal(18,4) NULL,
+    [ax_price] decimal(18,4) NULL,
+    [adiscount] decimal(18,4) NULL,
+    [as_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellsub] (
@@ -446,7 +465,11 @@ CREATE TABLE [dbo].[u_msellsub] (
     [mstyle_id] varchar(50) NULL,
     [p3_price] decimal(18,4) NULL,
     [p3_rate] decimal(18,4) NULL,
-    [p3_zhe] decimal(18,4) NULL
+    [p3_zhe] decimal(18,4) NULL,
+    [base_style_id] varchar(50) NULL,
+    [ax_price] decimal(18,4) NULL,
+    [adiscount] decimal(18,4) NULL,
+    [as_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_move] (
@@ -497,7 +520,15 @@ CREATE TABLE [dbo].[u_move] (
     [state_zf] int NULL,
     [isprint] int NULL,
     [p3sums] decimal(18,4) NULL,
-    [ysums] decimal(18,4) NULL
+    [ysums] decimal(18,4) NULL,
+    [check_state] int NULL,
+    [send_bill] varchar(50) NULL,
+    [gy_bill] varchar(50) NULL,
+    [movetype] nvarchar(100) NULL,
+    [ar_date] datetime NULL,
+    [sums] decimal(18,4) NULL,
+    [tag] int NULL,
+    [sure_state] int NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -517,7 +548,10 @@ CREATE TABLE [dbo].[u_movestyle] (
     [get_s_price] decimal(18,4) NULL,
     [p3_price] decimal(18,4) NULL,
     [p3_rate] decimal(18,4) NULL,
-    [p3_zhe] decimal(18,4) NULL
+    [p3_zhe] decimal(18,4) NULL,
+    [pid] varchar(50) NULL,
+    [sortid] varchar(50) NULL,
+    [dbnum] int NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -538,7 +572,8 @@ CREATE TABLE [dbo].[u_movesub] (
     [mstyle_id] varchar(50) NULL,
     [p3_price] decimal(18,4) NULL,
     [p3_rate] decimal(18,4) NULL,
-    [p3_zhe] decimal(18,4) NULL
+    [p3_zhe] decimal(18,4) NULL,
+    [base_style_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (

@@ -504,8 +504,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// </summary>
         public void UpdateMoveSummany(DbBase db, object data, string code)
         {
-            // The move header is matched on its code column, not on id.
-            db.Update("u_move", data, new { code });
+            db.Update("u_move", data, new { id = code });
         }
 
         /// <summary>

@@ -104,6 +104,7 @@ namespace Cloud.Public
             var values = list != null
                 ? Columns(table).Zip(list, (c, v) => new KeyValuePair<string, object>(c, v)).ToList()
                 : Values(data);
+            values = Dates(table, values);
             string sql = $"INSERT INTO {Quote(table)} ({string.Join(",", values.Select(v => Quote(v.Key)))}) " +
                          $"VALUES ({string.Join(",", values.Select((v, i) => "@p" + i))})";
             using var cmd = Raw(sql);
@@ -175,6 +176,19 @@ namespace Cloud.Public
             using var reader = cmd.ExecuteReader();
             while (reader.Read()) names.Add(reader.GetString(0));
             return names;
+        }
+
+        /// <summary>A number stored into a datetime column is, as SQL Server converts it, that many days after 1900-01-01.</summary>
+        private List<KeyValuePair<string, object>> Dates(string table, List<KeyValuePair<string, object>> values)
+        {
+            if (!values.Any(v => v.Value is int)) return values;
+            using var cmd = Raw("SELECT column_name FROM information_schema.columns WHERE table_name=@t AND domain_name='datetime'");
+            cmd.Parameters.AddWithValue("t", table.ToLowerInvariant());
+            var dates = new HashSet<string>();
+            using (var reader = cmd.ExecuteReader())
+                while (reader.Read()) dates.Add(reader.GetString(0));
+            return values.Select(v => v.Value is int n && dates.Contains(v.Key.ToLowerInvariant())
+                ? new KeyValuePair<string, object>(v.Key, new DateTime(1900, 1, 1).AddDays(n)) : v).ToList();
         }
 
         /// <summary>Named values of a DbObject, a dictionary, an object's properties, or of each element of an object[].</summary>

@@ -114,6 +114,31 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
+        public void LORMEDEX_ships_as_delivery_note_with_warehouse_transfer_or_from_a_store_as_store_delivery()
+        {
+            FiveOrders(Lzj);
+            var (res, printed) = Run("LORMEDEX");
+
+            AssertFiveRun(res, Lzj);
+            var o1 = Src(Lzj, "O1");
+            Assert.Equal(("1", "1"), State(o1));
+            Doc("u_sell", "code", o1.GetString("sellid"), "code", 2, 3, 4, 88m);
+            string move = Doc("u_move", "bill", o1.GetString("moveid"), "pid", 2, 2, 2, 43m);
+            var moveRow = Db.Row("SELECT * FROM u_move");
+            Assert.Equal(("G-O1", o1.GetString("sellid")), (moveRow.GetString("gy_bill"), moveRow.GetString("send_bill")));
+            Assert.Contains($"ChkSureMove(GetSure, {move}", printed);
+            var o2 = Src(Lzj, "O2");
+            Assert.Equal(("1", "-2"), State(o2));
+            Doc("u_sell", "code", o2.GetString("sellid"), "code", 2, 3, 4, 88m);
+            foreach (var key in new[] { "O3", "O4" })
+            {
+                var o = Src(Lzj, key);
+                Assert.Equal(("-2", "1"), State(o));
+                Assert.Contains($"ChkSureMoveSellGet(GetSure, {Doc("u_msell", "code", o.GetString("moveid"), "code", 2, 3, 4, 88m)}", printed);
+            }
+        }
+
+        [Fact]
         public void Locked_orders_wait_three_hours_and_orders_with_an_unmapped_line_are_not_picked()
         {
             Order(Lzj, "O1", "W1", "P1", issell: 10, delivery: DateTime.Now.AddHours(-1));
