@@ -349,9 +349,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var styleSkuAdd = new
                     {
                         sub_id = this.self.NewId,                                       // 明细SKUID
-                        u_g_sizl_d_id = m_id,                                           // 发货单ID
+                        code = m_id,                                                    // 发货单ID
                         style_dno = taoban_style.GetValue(itemSku.GetString("style_id")),   // 款式明细ID
-                        s_clothing_id = itemSku.GetValue("clothing_id"),                // SKUID
+                        clothing_id = itemSku.GetValue("clothing_id"),                  // SKUID
                         nums = itemSku.GetValue("nums"),                                // 总数量
                         j_cost = itemSku.GetValue("j_cost"),                            // 吊牌价格
                         j_price = itemSku.GetValue("j_price"),                          // 结算价格/标准价格(由管易的ERP是否启用外网标准价来确定)
@@ -511,7 +511,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 self.TableInsert(db, "u_movesub", new
                                 {
                                     sub_id = self.NewId,                                // 明细ID
-                                    u_g_mov_d_id = XinDing_Bill_dbno,                   // 调拨单ID
+                                    code = XinDing_Bill_dbno,                           // 调拨单ID
                                     style_dno = st_style.GetValue(itemSku.GetString("style_id")), // 款式明细ID
                                     s_clothing_id = itemSku.GetString("clothing_id"),   // SKUID
                                     nums = itemSku.GetInt32("dbnum"),                   // 数量
@@ -813,7 +813,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var styleSkuAdd = new
                     {
                         sub_id = this.self.NewId,                                       // 明细SKUID
-                        u_g_msizel_d_id = m_id,                                         // 发货单ID
+                        code = m_id,                                                    // 发货单ID
                         style_dno = taoban_style.GetValue(itemSku.GetString("style_id")),   // 款式明细ID
                         s_clothing_id = itemSku.GetValue("clothing_id"),                // SKUID
                         nums = itemSku.GetValue("nums"),                                // 总数量
@@ -862,7 +862,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         new
                             {
                                 id = self.NewId,                                            // ID
-                                u_g_msize_d_id = m_id,                                      // FID-发货单
+                                code = m_id,                                                // FID-发货单
                                 datemade = self.GetDate,                                    // 生成日期
                                 company = c_main.GetString("get_company"),                  // 物流公司
                                 address_name = c_main.GetString("get_name"),                // 收货抬头

@@ -335,7 +335,20 @@ CREATE TABLE [dbo].[u_sell] (
     [sums] decimal(18,4) NULL,
     [rebate] decimal(18,4) NULL,
     [tag] int NULL,
-    [sure_state] int NULL
+    [sure_state] int NULL,
+    [isstate] int NULL,
+    [sizetype] nvarchar(100) NULL,
+    [u_sell_d_type] int NULL,
+    [datemade] datetime NULL,
+    [finance_check] int NULL,
+    [s_nums] int NULL,
+    [s_costs] decimal(18,4) NULL,
+    [s_prices] decimal(18,4) NULL,
+    [x_prices] decimal(18,4) NULL,
+    [j_prices] decimal(18,4) NULL,
+    [send_check_nums] int NULL,
+    [sendaddr_date] datetime NULL,
+    [finance_date] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -349,7 +362,10 @@ CREATE TABLE [dbo].[u_sellstyle] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [style_dno] varchar(50) NULL,
+    [u_g_size_d_id] varchar(50) NULL,
+    [bill] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_sellsub] (
@@ -365,7 +381,9 @@ CREATE TABLE [dbo].[u_sellsub] (
     [s_price] decimal(18,4) NULL,
     [comment] nvarchar(500) NULL,
     [mstyle_id] varchar(50) NULL,
-    [base_style_id] varchar(50) NULL
+    [base_style_id] varchar(50) NULL,
+    [sub_id] varchar(50) NULL,
+    [style_dno] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -421,7 +439,23 @@ CREATE TABLE [dbo].[u_msell] (
     [tag] int NULL,
     [sure_state] int NULL,
     [asums] decimal(18,4) NULL,
-    [arebate] decimal(18,4) NULL
+    [arebate] decimal(18,4) NULL,
+    [isstate] int NULL,
+    [sizetype] nvarchar(100) NULL,
+    [sell_sizetype] nvarchar(100) NULL,
+    [u_msell_d_type] int NULL,
+    [datemade] datetime NULL,
+    [finance_check] int NULL,
+    [s_nums] int NULL,
+    [s_costs] decimal(18,4) NULL,
+    [s_prices] decimal(18,4) NULL,
+    [x_prices] decimal(18,4) NULL,
+    [j_prices] decimal(18,4) NULL,
+    [send_check_nums] int NULL,
+    [sendaddr_date] datetime NULL,
+    [finance_date] datetime NULL,
+    [set_x_prices] decimal(18,4) NULL,
+    [set_s_prices] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellstyle] (
@@ -444,7 +478,13 @@ CREATE TABLE [dbo].[u_msellstyle] (
     [p3_zhe] decimal(18,4) NULL,
     [ax_price] decimal(18,4) NULL,
     [adiscount] decimal(18,4) NULL,
-    [as_price] decimal(18,4) NULL
+    [as_price] decimal(18,4) NULL,
+    [style_dno] varchar(50) NULL,
+    [u_g_msizedetail_d_id] varchar(50) NULL,
+    [bill] varchar(50) NULL,
+    [set_x_price] decimal(18,4) NULL,
+    [set_discount] decimal(18,4) NULL,
+    [set_s_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellsub] (
@@ -469,7 +509,13 @@ CREATE TABLE [dbo].[u_msellsub] (
     [base_style_id] varchar(50) NULL,
     [ax_price] decimal(18,4) NULL,
     [adiscount] decimal(18,4) NULL,
-    [as_price] decimal(18,4) NULL
+    [as_price] decimal(18,4) NULL,
+    [sub_id] varchar(50) NULL,
+    [style_dno] varchar(50) NULL,
+    [s_clothing_id] varchar(50) NULL,
+    [set_x_price] decimal(18,4) NULL,
+    [set_discount] decimal(18,4) NULL,
+    [set_s_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_move] (
@@ -528,7 +574,18 @@ CREATE TABLE [dbo].[u_move] (
     [ar_date] datetime NULL,
     [sums] decimal(18,4) NULL,
     [tag] int NULL,
-    [sure_state] int NULL
+    [sure_state] int NULL,
+    [isstate] int NULL,
+    [sellbill] varchar(50) NULL,
+    [sizetype] nvarchar(100) NULL,
+    [setsizetype] nvarchar(100) NULL,
+    [u_move_d_type] int NULL,
+    [datemade] datetime NULL,
+    [s_nums] int NULL,
+    [s_costs] decimal(18,4) NULL,
+    [s_prices] decimal(18,4) NULL,
+    [x_prices] decimal(18,4) NULL,
+    [j_prices] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -551,7 +608,10 @@ CREATE TABLE [dbo].[u_movestyle] (
     [p3_zhe] decimal(18,4) NULL,
     [pid] varchar(50) NULL,
     [sortid] varchar(50) NULL,
-    [dbnum] int NULL
+    [dbnum] int NULL,
+    [style_dno] varchar(50) NULL,
+    [u_g_mov_d_id] varchar(50) NULL,
+    [bill] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -573,7 +633,10 @@ CREATE TABLE [dbo].[u_movesub] (
     [p3_price] decimal(18,4) NULL,
     [p3_rate] decimal(18,4) NULL,
     [p3_zhe] decimal(18,4) NULL,
-    [base_style_id] varchar(50) NULL
+    [base_style_id] varchar(50) NULL,
+    [sub_id] varchar(50) NULL,
+    [style_dno] varchar(50) NULL,
+    [s_clothing_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
@@ -773,7 +836,14 @@ CREATE TABLE [dbo].[u_logistics] (
     [exp_name] nvarchar(50) NULL,
     [exp_number] varchar(50) NULL,
     [send_date] datetime NULL,
-    [cr_name] nvarchar(50) NULL
+    [cr_name] nvarchar(50) NULL,
+    [datemade] datetime NULL,
+    [company] nvarchar(100) NULL,
+    [address_name] nvarchar(50) NULL,
+    [address_phone] varchar(50) NULL,
+    [address_detail] nvarchar(200) NULL,
+    [outdate] datetime NULL,
+    [cr_user] varchar(50) NULL
 );
 
 -- Barcode log, written through DbLabel.

@@ -139,6 +139,28 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
+        public void LORRATEC_ships_as_delivery_note_with_warehouse_transfer_or_from_a_store_as_store_delivery_with_logistics()
+        {
+            FiveOrders(Lzj);
+            var (res, printed) = Run("LORRATEC");
+
+            AssertFiveRun(res, Lzj);
+            var o1 = Src(Lzj, "O1");
+            Assert.Equal(("1", "1"), State(o1));
+            string sell = Doc("u_sell", "bill", o1.GetString("sellid"), "u_g_size_d_id", 2, 3, 4, 88m, "s_nums", "s_prices");
+            Doc("u_move", "bill", o1.GetString("moveid"), "u_g_mov_d_id", 2, 2, 2, 43m, "s_nums", "s_prices");
+            Assert.Contains($"ChkSureSellGet(SureGetAccount, {sell}", printed);
+            Assert.Equal(("1", "-2"), State(Src(Lzj, "O2")));
+            var o3 = Src(Lzj, "O3");
+            Assert.Equal(("-2", "1"), State(o3));
+            string msell = Doc("u_msell", "bill", o3.GetString("moveid"), "u_g_msizedetail_d_id", 2, 3, 4, 88m, "s_nums", "s_prices");
+            var logistics = Db.Row("SELECT * FROM u_logistics WHERE code=@msell", new { msell });
+            Assert.Equal(("P1", "Admin"), (logistics.GetString("company"), logistics.GetString("cr_user")));
+            Assert.Equal(2, Db.Rows("SELECT * FROM u_logistics").Count);
+            Assert.Equal(2, Db.Rows("SELECT * FROM u_msell").Count);
+        }
+
+        [Fact]
         public void Locked_orders_wait_three_hours_and_orders_with_an_unmapped_line_are_not_picked()
         {
             Order(Lzj, "O1", "W1", "P1", issell: 10, delivery: DateTime.Now.AddHours(-1));
