@@ -270,7 +270,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var styleinfo = new
                     {
                         id = u_sellstyle_id,
-                        sell_id = henID,
+                        code = henID,
                         boxid = "L" + styleData.GetString("boxid").PadLeft(5, '0'),
                         style_id = styleData.GetValue("style_id"),
                         nums = styleData.GetValue("nums"),
@@ -299,7 +299,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var skuinfo = new
                     {
                         id = base.self.NewId,
-                        sell_id = henID,
+                        code = henID,
                         sellstyle_id = dbstyle.GetValue(skuData.GetString("style_id")),
                         clothing_id = skuData.GetValue("clothing_id"),
                         nums = skuData.GetValue("nums"),
@@ -441,7 +441,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 var skuinfo_Move = new
                                 {
                                     id = base.self.NewId,
-                                    move_id = moveSelld_id,
+                                    code = moveSelld_id,
                                     movestyle_id = dbstyle_move.GetValue(skuData_Move.GetString("style_id")),
                                     clothing_id = skuData_Move.GetString("clothing_id"),
                                     nums = skuData_Move.GetInt32("dbnum"),

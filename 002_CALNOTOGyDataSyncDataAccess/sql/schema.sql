@@ -348,7 +348,12 @@ CREATE TABLE [dbo].[u_sell] (
     [j_prices] decimal(18,4) NULL,
     [send_check_nums] int NULL,
     [sendaddr_date] datetime NULL,
-    [finance_date] datetime NULL
+    [finance_date] datetime NULL,
+    [mod_date] datetime NULL,
+    [g_znums] int NULL,
+    [g_spsums] decimal(18,4) NULL,
+    [g_xpsums] decimal(18,4) NULL,
+    [g_jpsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -383,7 +388,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [mstyle_id] varchar(50) NULL,
     [base_style_id] varchar(50) NULL,
     [sub_id] varchar(50) NULL,
-    [style_dno] varchar(50) NULL
+    [style_dno] varchar(50) NULL,
+    [sellstyle_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -585,7 +591,9 @@ CREATE TABLE [dbo].[u_move] (
     [s_costs] decimal(18,4) NULL,
     [s_prices] decimal(18,4) NULL,
     [x_prices] decimal(18,4) NULL,
-    [j_prices] decimal(18,4) NULL
+    [j_prices] decimal(18,4) NULL,
+    [sell_code] varchar(50) NULL,
+    [mod_date] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -611,7 +619,8 @@ CREATE TABLE [dbo].[u_movestyle] (
     [dbnum] int NULL,
     [style_dno] varchar(50) NULL,
     [u_g_mov_d_id] varchar(50) NULL,
-    [bill] varchar(50) NULL
+    [bill] varchar(50) NULL,
+    [move_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -636,7 +645,8 @@ CREATE TABLE [dbo].[u_movesub] (
     [base_style_id] varchar(50) NULL,
     [sub_id] varchar(50) NULL,
     [style_dno] varchar(50) NULL,
-    [s_clothing_id] varchar(50) NULL
+    [s_clothing_id] varchar(50) NULL,
+    [movestyle_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (

@@ -161,6 +161,32 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
+        public void MIRARA_ships_every_order_as_delivery_note_and_only_a_central_warehouse_gets_a_transfer()
+        {
+            Order(Lzj, "O1", "W1", "P1");
+            Order(Lzj, "O2", "W1", "P2");
+            Order(Lzj, "O3", "W1", "S3");   // a shop that is no online shop: "店铺发货"
+            Order(Lzj, "O4", "S1", "P1");
+            Order(Lzj, "O5", "W1", "P1", code: "");
+            var (res, printed) = Run("MIRARA");
+
+            AssertFiveRun(res, Lzj);
+            var o1 = Src(Lzj, "O1");
+            Assert.Equal(("1", "1"), State(o1));
+            Doc("u_sell", "code", o1.GetString("sellid"), "code", 2, 3, 4, 88m);
+            Assert.Contains($"ChkSureMove(SureAppD, {Doc("u_move", "code", o1.GetString("moveid"), "move_id", 2, 2, 2, 43m)}", printed);
+            foreach (var key in new[] { "O2", "O3", "O4" })
+            {
+                var o = Src(Lzj, key);
+                Assert.Equal(("1", "-2"), State(o));
+                Assert.Contains($"ChkSureSellGet(SureAppD, {Doc("u_sell", "code", o.GetString("sellid"), "code", 2, 3, 4, 88m)}", printed);
+            }
+            Assert.Equal("发货机构：店铺发货", Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE GYOrder='G-O3'").GetString("OpJson"));
+            Assert.Single(Db.Rows("SELECT * FROM u_move"));
+            Assert.Empty(Db.Rows("SELECT * FROM u_msell"));
+        }
+
+        [Fact]
         public void Locked_orders_wait_three_hours_and_orders_with_an_unmapped_line_are_not_picked()
         {
             Order(Lzj, "O1", "W1", "P1", issell: 10, delivery: DateTime.Now.AddHours(-1));
