@@ -284,13 +284,13 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     {
                         id = sell_detail_id
                     ,
-                        master_id = sell_id
+                        code = sell_id
                     ,
-                        typecode = "L" + s.GetString("boxid").PadLeft(5, '0')
+                        boxid = "L" + s.GetString("boxid").PadLeft(5, '0')
                     ,
                         style_id = s.GetValue("style_id")
                     ,
-                        sell_nums = s.GetValue("nums")
+                        nums = s.GetValue("nums")
                     ,
                         j_cost = s.GetValue("j_cost")
                     ,
@@ -322,7 +322,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     {
                         id = self.NewId
                     ,
-                        master_id = sell_id
+                        code = sell_id
                     ,
                         parent_id = dbj_s_Type.GetValue(d.GetString("style_id"))
                     ,
@@ -407,9 +407,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                             ,
                                 salestype = dbj_move_main.GetValue("salestype")
                                             ,
-                                d_type = dbj_move_main.GetValue("selltype")
+                                puttype = dbj_move_main.GetValue("selltype")
                                             ,
-                                puttype = enum_u_move_d_type.SpecialMove
+                                d_type = enum_u_move_d_type.SpecialMove
                                             ,
                                 setmerchant_id = dbj_move_main.GetValue("setmerchant_id")
                                             ,
@@ -504,13 +504,13 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 {
                                     id = base.self.NewId
                                                 ,
-                                    master_id = sell_dep_move_name
+                                    code = sell_dep_move_name
                                                 ,
                                     parent_id = styleArr.GetValue(d.GetString("style_id"))
                                                 ,
                                     clothing_id = d.GetString("clothing_id")
                                                 ,
-                                    dbnum = d.GetInt32("dbnum")
+                                    nums = d.GetInt32("dbnum")
                                                 ,
                                     j_cost = d.GetValue("j_cost")
                                                 ,
@@ -844,13 +844,13 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     {
                         id = sell_detail_id
                     ,
-                        master_id = sell_id
+                        code = sell_id
                     ,
-                        typecode = "L" + s.GetString("boxid").PadLeft(5, '0')
+                        boxid = "L" + s.GetString("boxid").PadLeft(5, '0')
                     ,
                         style_id = s.GetValue("style_id")
                     ,
-                        sell_nums = s.GetValue("nums")
+                        nums = s.GetValue("nums")
                     ,
                         j_cost = s.GetValue("j_cost")
                     ,
@@ -888,7 +888,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     {
                         id = self.NewId
                     ,
-                        master_id = sell_id
+                        code = sell_id
                     ,
                         parent_id = dbj_s_Type.GetValue(d.GetString("style_id"))
                     ,

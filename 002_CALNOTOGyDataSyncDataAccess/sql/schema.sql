@@ -353,7 +353,14 @@ CREATE TABLE [dbo].[u_sell] (
     [g_znums] int NULL,
     [g_spsums] decimal(18,4) NULL,
     [g_xpsums] decimal(18,4) NULL,
-    [g_jpsums] decimal(18,4) NULL
+    [g_jpsums] decimal(18,4) NULL,
+    [norm] int NULL,
+    [ba_type_amt] nvarchar(500) NULL,
+    [imports] int NULL,
+    [operate] int NULL,
+    [ylsums] decimal(18,4) NULL,
+    [discount] decimal(18,4) NULL,
+    [ordertime] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -389,7 +396,8 @@ CREATE TABLE [dbo].[u_sellsub] (
     [base_style_id] varchar(50) NULL,
     [sub_id] varchar(50) NULL,
     [style_dno] varchar(50) NULL,
-    [sellstyle_id] varchar(50) NULL
+    [sellstyle_id] varchar(50) NULL,
+    [parent_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -461,7 +469,16 @@ CREATE TABLE [dbo].[u_msell] (
     [sendaddr_date] datetime NULL,
     [finance_date] datetime NULL,
     [set_x_prices] decimal(18,4) NULL,
-    [set_s_prices] decimal(18,4) NULL
+    [set_s_prices] decimal(18,4) NULL,
+    [norm] int NULL,
+    [ba_type_amt] nvarchar(500) NULL,
+    [imports] int NULL,
+    [operate] int NULL,
+    [ylsums] decimal(18,4) NULL,
+    [discount] decimal(18,4) NULL,
+    [ordertime] datetime NULL,
+    [ztxpsums] decimal(18,4) NULL,
+    [ztspsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellstyle] (
@@ -490,7 +507,10 @@ CREATE TABLE [dbo].[u_msellstyle] (
     [bill] varchar(50) NULL,
     [set_x_price] decimal(18,4) NULL,
     [set_discount] decimal(18,4) NULL,
-    [set_s_price] decimal(18,4) NULL
+    [set_s_price] decimal(18,4) NULL,
+    [ztx_price] decimal(18,4) NULL,
+    [ztdiscount] decimal(18,4) NULL,
+    [ztj_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellsub] (
@@ -521,7 +541,11 @@ CREATE TABLE [dbo].[u_msellsub] (
     [s_clothing_id] varchar(50) NULL,
     [set_x_price] decimal(18,4) NULL,
     [set_discount] decimal(18,4) NULL,
-    [set_s_price] decimal(18,4) NULL
+    [set_s_price] decimal(18,4) NULL,
+    [parent_id] varchar(50) NULL,
+    [ztx_price] decimal(18,4) NULL,
+    [ztdiscount] decimal(18,4) NULL,
+    [ztj_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_move] (
@@ -593,7 +617,10 @@ CREATE TABLE [dbo].[u_move] (
     [x_prices] decimal(18,4) NULL,
     [j_prices] decimal(18,4) NULL,
     [sell_code] varchar(50) NULL,
-    [mod_date] datetime NULL
+    [mod_date] datetime NULL,
+    [norm] int NULL,
+    [wc_code] varchar(50) NULL,
+    [puttype] nvarchar(100) NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -620,7 +647,9 @@ CREATE TABLE [dbo].[u_movestyle] (
     [style_dno] varchar(50) NULL,
     [u_g_mov_d_id] varchar(50) NULL,
     [bill] varchar(50) NULL,
-    [move_id] varchar(50) NULL
+    [move_id] varchar(50) NULL,
+    [master_id] varchar(50) NULL,
+    [typecode] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -646,7 +675,8 @@ CREATE TABLE [dbo].[u_movesub] (
     [sub_id] varchar(50) NULL,
     [style_dno] varchar(50) NULL,
     [s_clothing_id] varchar(50) NULL,
-    [movestyle_id] varchar(50) NULL
+    [movestyle_id] varchar(50) NULL,
+    [parent_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
@@ -867,7 +897,11 @@ CREATE TABLE [dbo].[tm_formlist] (
     [nums] int NULL,
     [operator] nvarchar(50) NULL,
     [cr_date] datetime NULL,
-    [chk] int NULL
+    [chk] int NULL,
+    [menuid] varchar(50) NULL,
+    [code] varchar(50) NULL,
+    [cr_name] nvarchar(50) NULL,
+    [state] int NULL
 );
 
 -- Settings API: store/style pairs and the styles offered online.

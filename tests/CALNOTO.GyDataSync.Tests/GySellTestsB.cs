@@ -187,6 +187,31 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
+        public void SM_ships_from_the_brand_staging_and_writes_label_rows_for_each_document()
+        {
+            FiveOrders(Brilaro);
+            Db.Add(Brilaro + "SubUnique", new { order_key = "O1", sku_code = "K1", unique_code = "TM1", qty = 1 }, new { order_key = "O3", sku_code = "K2", unique_code = "TM3", qty = 1 });
+            var (res, printed) = Run("SM");
+
+            AssertFiveRun(res, Brilaro);
+            var o1 = Src(Brilaro, "O1");
+            Assert.Equal(("1", "1"), State(o1));
+            string sell = Doc("u_sell", "code", o1.GetString("sellid"), "code", 2, 3, 4, 88m);
+            string move = Doc("u_move", "code", o1.GetString("moveid"), "master_id", 2, 2, 2, 43m);
+            Assert.Equal((int)enum_u_move_d_type.SpecialMove, Db.Row("SELECT * FROM u_move").GetInt32("d_type"));
+            Assert.Contains($"ChkSureMove(MoveGet_Balance1, {move}", printed);
+            Assert.Equal(("1", "-2"), State(Src(Brilaro, "O2")));
+            var o3 = Src(Brilaro, "O3");
+            Assert.Equal(("-2", "1"), State(o3));
+            string msell = Doc("u_msell", "code", o3.GetString("moveid"), "code", 2, 3, 4, 88m);
+            Assert.Contains($"ChkSureMoveSellGet(MoveGet_Balance1, {msell}", printed);
+            var labels = Db.Rows("SELECT * FROM tm_formlist ORDER BY menuid");
+            Assert.Equal(new[] { "1021002", "1021010", "1022003", "1022004", "1022005", "1022006" }, labels.Select(l => l.GetString("menuid")));
+            Assert.Equal(new[] { sell, sell, move, move, msell, msell }, labels.Select(l => l.GetString("code")));
+            Assert.Equal(("TM1", "C1", "User"), (labels[0].GetString("tmid"), labels[0].GetString("clothing_id"), labels[0].GetString("cr_name")));
+        }
+
+        [Fact]
         public void Locked_orders_wait_three_hours_and_orders_with_an_unmapped_line_are_not_picked()
         {
             Order(Lzj, "O1", "W1", "P1", issell: 10, delivery: DateTime.Now.AddHours(-1));
