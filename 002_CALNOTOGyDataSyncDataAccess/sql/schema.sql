@@ -358,7 +358,49 @@ CREATE TABLE [dbo].[u_sell] (
     [s_sums] decimal(18,4) NULL,
     [j_sums] decimal(18,4) NULL,
     [x_sums] decimal(18,4) NULL,
-    [p_sums] decimal(18,4) NULL
+    [p_sums] decimal(18,4) NULL,
+    [deleted] int NULL,
+    [state_date] datetime NULL,
+    [state_sure1] int NULL,
+    [state_sure2] int NULL,
+    [isfeng] int NULL,
+    [istreasury] int NULL,
+    [state_zf] int NULL,
+    [state_move] int NULL,
+    [isgetsure1] int NULL,
+    [isgetsure2] int NULL,
+    [isprint] int NULL,
+    [check_state] int NULL,
+    [ar_date] datetime NULL,
+    [sums] decimal(18,4) NULL,
+    [rebate] decimal(18,4) NULL,
+    [tag] int NULL,
+    [sure_state] int NULL,
+    [isstate] int NULL,
+    [sizetype] nvarchar(100) NULL,
+    [u_sell_d_type] int NULL,
+    [datemade] datetime NULL,
+    [finance_check] int NULL,
+    [s_nums] int NULL,
+    [s_costs] decimal(18,4) NULL,
+    [s_prices] decimal(18,4) NULL,
+    [x_prices] decimal(18,4) NULL,
+    [j_prices] decimal(18,4) NULL,
+    [send_check_nums] int NULL,
+    [sendaddr_date] datetime NULL,
+    [finance_date] datetime NULL,
+    [mod_date] datetime NULL,
+    [g_znums] int NULL,
+    [g_spsums] decimal(18,4) NULL,
+    [g_xpsums] decimal(18,4) NULL,
+    [g_jpsums] decimal(18,4) NULL,
+    [norm] int NULL,
+    [ba_type_amt] nvarchar(500) NULL,
+    [imports] int NULL,
+    [operate] int NULL,
+    [ylsums] decimal(18,4) NULL,
+    [discount] decimal(18,4) NULL,
+    [ordertime] datetime NULL
 );
 
 CREATE TABLE [dbo].[u_sellstyle] (
@@ -372,7 +414,10 @@ CREATE TABLE [dbo].[u_sellstyle] (
     [x_price] decimal(18,4) NULL,
     [discount] decimal(18,4) NULL,
     [s_price] decimal(18,4) NULL,
-    [comment] nvarchar(500) NULL
+    [comment] nvarchar(500) NULL,
+    [style_dno] varchar(50) NULL,
+    [u_g_size_d_id] varchar(50) NULL,
+    [bill] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_sellsub] (
@@ -392,7 +437,12 @@ CREATE TABLE [dbo].[u_sellsub] (
     [orderStyleId] varchar(50) NULL,
     [style_id] varchar(50) NULL,
     [sellsku_id] varchar(50) NULL,
-    [styleid] varchar(50) NULL
+    [styleid] varchar(50) NULL,
+    [mstyle_id] varchar(50) NULL,
+    [base_style_id] varchar(50) NULL,
+    [sub_id] varchar(50) NULL,
+    [style_dno] varchar(50) NULL,
+    [parent_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_msell] (
@@ -442,7 +492,54 @@ CREATE TABLE [dbo].[u_msell] (
     [s_sums] decimal(18,4) NULL,
     [j_sums] decimal(18,4) NULL,
     [x_sums] decimal(18,4) NULL,
-    [p_sums] decimal(18,4) NULL
+    [p_sums] decimal(18,4) NULL,
+    [deleted] int NULL,
+    [state_date] datetime NULL,
+    [state_sure1] int NULL,
+    [state_sure2] int NULL,
+    [isfeng] int NULL,
+    [istreasury] int NULL,
+    [state_zf] int NULL,
+    [state_move] int NULL,
+    [isgetsure1] int NULL,
+    [isgetsure2] int NULL,
+    [isprint] int NULL,
+    [p3sums] decimal(18,4) NULL,
+    [ysums] decimal(18,4) NULL,
+    [check_state] int NULL,
+    [gy_bill] varchar(50) NULL,
+    [ar_date] datetime NULL,
+    [sums] decimal(18,4) NULL,
+    [rebate] decimal(18,4) NULL,
+    [tag] int NULL,
+    [sure_state] int NULL,
+    [asums] decimal(18,4) NULL,
+    [arebate] decimal(18,4) NULL,
+    [isstate] int NULL,
+    [sizetype] nvarchar(100) NULL,
+    [sell_sizetype] nvarchar(100) NULL,
+    [u_msell_d_type] int NULL,
+    [datemade] datetime NULL,
+    [finance_check] int NULL,
+    [s_nums] int NULL,
+    [s_costs] decimal(18,4) NULL,
+    [s_prices] decimal(18,4) NULL,
+    [x_prices] decimal(18,4) NULL,
+    [j_prices] decimal(18,4) NULL,
+    [send_check_nums] int NULL,
+    [sendaddr_date] datetime NULL,
+    [finance_date] datetime NULL,
+    [set_x_prices] decimal(18,4) NULL,
+    [set_s_prices] decimal(18,4) NULL,
+    [norm] int NULL,
+    [ba_type_amt] nvarchar(500) NULL,
+    [imports] int NULL,
+    [operate] int NULL,
+    [ylsums] decimal(18,4) NULL,
+    [discount] decimal(18,4) NULL,
+    [ordertime] datetime NULL,
+    [ztxpsums] decimal(18,4) NULL,
+    [ztspsums] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellstyle] (
@@ -462,7 +559,22 @@ CREATE TABLE [dbo].[u_msellstyle] (
     [comment] nvarchar(500) NULL,
     [dfx_price] decimal(18,4) NULL,
     [dfx_discount] decimal(18,4) NULL,
-    [dfx_s_price] decimal(18,4) NULL
+    [dfx_s_price] decimal(18,4) NULL,
+    [p3_price] decimal(18,4) NULL,
+    [p3_rate] decimal(18,4) NULL,
+    [p3_zhe] decimal(18,4) NULL,
+    [ax_price] decimal(18,4) NULL,
+    [adiscount] decimal(18,4) NULL,
+    [as_price] decimal(18,4) NULL,
+    [style_dno] varchar(50) NULL,
+    [u_g_msizedetail_d_id] varchar(50) NULL,
+    [bill] varchar(50) NULL,
+    [set_x_price] decimal(18,4) NULL,
+    [set_discount] decimal(18,4) NULL,
+    [set_s_price] decimal(18,4) NULL,
+    [ztx_price] decimal(18,4) NULL,
+    [ztdiscount] decimal(18,4) NULL,
+    [ztj_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_msellsub] (
@@ -484,7 +596,25 @@ CREATE TABLE [dbo].[u_msellsub] (
     [dfx_price] decimal(18,4) NULL,
     [dfx_discount] decimal(18,4) NULL,
     [dfx_s_price] decimal(18,4) NULL,
-    [styleid] varchar(50) NULL
+    [styleid] varchar(50) NULL,
+    [mstyle_id] varchar(50) NULL,
+    [p3_price] decimal(18,4) NULL,
+    [p3_rate] decimal(18,4) NULL,
+    [p3_zhe] decimal(18,4) NULL,
+    [base_style_id] varchar(50) NULL,
+    [ax_price] decimal(18,4) NULL,
+    [adiscount] decimal(18,4) NULL,
+    [as_price] decimal(18,4) NULL,
+    [sub_id] varchar(50) NULL,
+    [style_dno] varchar(50) NULL,
+    [s_clothing_id] varchar(50) NULL,
+    [set_x_price] decimal(18,4) NULL,
+    [set_discount] decimal(18,4) NULL,
+    [set_s_price] decimal(18,4) NULL,
+    [parent_id] varchar(50) NULL,
+    [ztx_price] decimal(18,4) NULL,
+    [ztdiscount] decimal(18,4) NULL,
+    [ztj_price] decimal(18,4) NULL
 );
 
 CREATE TABLE [dbo].[u_move] (
@@ -549,7 +679,45 @@ CREATE TABLE [dbo].[u_move] (
     [s_sums] decimal(18,4) NULL,
     [j_sums] decimal(18,4) NULL,
     [x_sums] decimal(18,4) NULL,
-    [p_sums] decimal(18,4) NULL
+    [p_sums] decimal(18,4) NULL,
+    [deleted] int NULL,
+    [tagtype] nvarchar(100) NULL,
+    [state_date] datetime NULL,
+    [state_sure1] int NULL,
+    [state_sure2] int NULL,
+    [isgetsure1] int NULL,
+    [isgetsure2] int NULL,
+    [state_move] int NULL,
+    [objsgetfirst_date] datetime NULL,
+    [isfeng] int NULL,
+    [istreasury] int NULL,
+    [state_zf] int NULL,
+    [isprint] int NULL,
+    [p3sums] decimal(18,4) NULL,
+    [ysums] decimal(18,4) NULL,
+    [check_state] int NULL,
+    [send_bill] varchar(50) NULL,
+    [gy_bill] varchar(50) NULL,
+    [ar_date] datetime NULL,
+    [sums] decimal(18,4) NULL,
+    [tag] int NULL,
+    [sure_state] int NULL,
+    [isstate] int NULL,
+    [sellbill] varchar(50) NULL,
+    [sizetype] nvarchar(100) NULL,
+    [setsizetype] nvarchar(100) NULL,
+    [u_move_d_type] int NULL,
+    [datemade] datetime NULL,
+    [s_nums] int NULL,
+    [s_costs] decimal(18,4) NULL,
+    [s_prices] decimal(18,4) NULL,
+    [x_prices] decimal(18,4) NULL,
+    [j_prices] decimal(18,4) NULL,
+    [sell_code] varchar(50) NULL,
+    [mod_date] datetime NULL,
+    [norm] int NULL,
+    [wc_code] varchar(50) NULL,
+    [puttype] nvarchar(100) NULL
 );
 
 CREATE TABLE [dbo].[u_movestyle] (
@@ -581,7 +749,17 @@ CREATE TABLE [dbo].[u_movestyle] (
     [xprice] decimal(18,4) NULL,
     [stax] decimal(18,4) NULL,
     [addmemo] nvarchar(500) NULL,
-    [mainid] varchar(50) NULL
+    [mainid] varchar(50) NULL,
+    [p3_price] decimal(18,4) NULL,
+    [p3_rate] decimal(18,4) NULL,
+    [p3_zhe] decimal(18,4) NULL,
+    [pid] varchar(50) NULL,
+    [sortid] varchar(50) NULL,
+    [style_dno] varchar(50) NULL,
+    [u_g_mov_d_id] varchar(50) NULL,
+    [bill] varchar(50) NULL,
+    [master_id] varchar(50) NULL,
+    [typecode] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_movesub] (
@@ -604,7 +782,16 @@ CREATE TABLE [dbo].[u_movesub] (
     [amount] decimal(18,4) NULL,
     [style_id] varchar(50) NULL,
     [addmemo] nvarchar(500) NULL,
-    [styleid] varchar(50) NULL
+    [styleid] varchar(50) NULL,
+    [mstyle_id] varchar(50) NULL,
+    [p3_price] decimal(18,4) NULL,
+    [p3_rate] decimal(18,4) NULL,
+    [p3_zhe] decimal(18,4) NULL,
+    [base_style_id] varchar(50) NULL,
+    [sub_id] varchar(50) NULL,
+    [style_dno] varchar(50) NULL,
+    [s_clothing_id] varchar(50) NULL,
+    [parent_id] varchar(50) NULL
 );
 
 CREATE TABLE [dbo].[u_retail] (
@@ -1025,7 +1212,14 @@ CREATE TABLE [dbo].[u_logistics] (
     [exp_name] nvarchar(50) NULL,
     [exp_number] varchar(50) NULL,
     [send_date] datetime NULL,
-    [cr_name] nvarchar(50) NULL
+    [cr_name] nvarchar(50) NULL,
+    [datemade] datetime NULL,
+    [company] nvarchar(100) NULL,
+    [address_name] nvarchar(50) NULL,
+    [address_phone] varchar(50) NULL,
+    [address_detail] nvarchar(200) NULL,
+    [outdate] datetime NULL,
+    [cr_user] varchar(50) NULL
 );
 
 -- Barcode log, written through DbLabel.
