@@ -58,7 +58,7 @@ namespace CALNOTO.GyDataSync.DataAccess
     }
 
     /// <summary>
-    /// A u_retailstyle line; code is the header id.
+    /// A style line (u_retailstyle, u_outindentsetstyle); code is the header id.
     /// </summary>
     public class el_uRetailStyle
     {
@@ -233,33 +233,10 @@ namespace CALNOTO.GyDataSync.DataAccess
     /// <summary>
     /// A u_outindentsetstyle line; code is the header id.
     /// </summary>
-    public class e_u_outindentset_style
+    public class e_u_outindentset_style : el_uRetailStyle
     {
         public e_u_outindentset_style(string _id, string _code, string _boxid, object _style_id, object _nums, object _j_cost, object _j_price, object _x_price, object _discount, object _s_price, object _comment)
-        {
-            this.id = _id;
-            this.code = _code;
-            this.boxid = _boxid;
-            this.style_id = _style_id;
-            this.nums = _nums;
-            this.j_cost = _j_cost;
-            this.j_price = _j_price;
-            this.x_price = _x_price;
-            this.discount = _discount;
-            this.s_price = _s_price;
-            this.comment = _comment;
-        }
-        public string id { get; set; }
-        public string code { get; set; }
-        public string boxid { get; set; }
-        public object style_id { get; set; }
-        public object nums { get; set; }
-        public object j_cost { get; set; }
-        public object j_price { get; set; }
-        public object x_price { get; set; }
-        public object discount { get; set; }
-        public object s_price { get; set; }
-        public object comment { get; set; }
+            : base(_id, _code, _boxid, _style_id, _nums, _j_cost, _j_price, _x_price, _discount, _s_price, _comment) { }
     }
 
     public class new_u_outindent_set_d : e_u_outindentset_style
