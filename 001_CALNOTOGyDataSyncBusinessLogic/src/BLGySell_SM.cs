@@ -233,7 +233,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 ,
                     cr_date = self.GetDate
                 ,
-                    ba_type_amt = dbj_main.GetValue("comment")
+                    comment = dbj_main.GetValue("comment")
                 ,
                     backdate = dbj_main.GetValue("backdate")
                 ,
@@ -794,7 +794,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 ,
                     cr_date = self.GetDate
                 ,
-                    ba_type_amt = dbj_main.GetValue("comment")
+                    comment = dbj_main.GetValue("comment")
                 ,
                     backdate = dbj_main.GetValue("backdate")
                 ,

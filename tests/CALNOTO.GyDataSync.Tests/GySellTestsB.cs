@@ -199,11 +199,13 @@ namespace CALNOTO.GyDataSync.Tests
             string sell = Doc("u_sell", "code", o1.GetString("sellid"), "code", 2, 3, 4, 88m);
             string move = Doc("u_move", "code", o1.GetString("moveid"), "master_id", 2, 2, 2, 43m);
             Assert.Equal((int)enum_u_move_d_type.SpecialMove, Db.Row("SELECT * FROM u_move").GetInt32("d_type"));
+            Assert.Equal("PL-O1 库存不足,自动产生调拨单[" + o1.GetString("moveid") + "]至此仓", Db.Row("SELECT * FROM u_sell WHERE id=@sell", new { sell }).GetString("comment"));
             Assert.Contains($"ChkSureMove(MoveGet_Balance1, {move}", printed);
             Assert.Equal(("1", "-2"), State(Src(Brilaro, "O2")));
             var o3 = Src(Brilaro, "O3");
             Assert.Equal(("-2", "1"), State(o3));
             string msell = Doc("u_msell", "code", o3.GetString("moveid"), "code", 2, 3, 4, 88m);
+            Assert.Equal("PL-O3", Db.Row("SELECT * FROM u_msell WHERE id=@msell", new { msell }).GetString("comment"));
             Assert.Contains($"ChkSureMoveSellGet(MoveGet_Balance1, {msell}", printed);
             var labels = Db.Rows("SELECT * FROM tm_formlist ORDER BY menuid");
             Assert.Equal(new[] { "1021002", "1021010", "1022003", "1022004", "1022005", "1022006" }, labels.Select(l => l.GetString("menuid")));
