@@ -41,10 +41,10 @@ namespace Cloud.Public.Entity
         public CloudParam Get(string name) => items.TryGetValue(name, out var p) ? p : new CloudParam(name, "");
     }
 
-    /// <summary>What a job returns to the host.</summary>
+    /// <summary>What a job returns to the host: it reads as success until the job sets Success false.</summary>
     public class CloudDataEntity
     {
-        public bool Success { get; set; }
+        public bool Success { get; set; } = true;
         public string MessageInfo { get; set; }
         public int RecordCount { get; set; }
         public object Value { get; set; }

@@ -118,6 +118,11 @@ namespace Cloud.Public
                 // MERGE ... WHEN MATCHED THEN UPDATE SET alias.col = ...  ->  UPDATE SET col = ...
                 t.RemoveRange(n, 2);
             }
+            else if (Is(s, "LIKE"))
+            {
+                // SQL Server's default collation compares regardless of case
+                t[i] = "ILIKE";
+            }
             else if ((Is(s, "varchar") || Is(s, "nvarchar")) && InCreate(t, i))
             {
                 // column type (n)varchar(n) -> text: an untyped parameter that is both compared with a column and

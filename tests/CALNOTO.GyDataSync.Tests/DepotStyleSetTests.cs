@@ -45,6 +45,7 @@ namespace CALNOTO.GyDataSync.Tests
         {
             var (res, _) = Db.Run(Job + "SelGYDptList", "UserId=u1");
 
+            Assert.True(res.Success);
             Assert.Equal("D01,D02", Field(res.Data, "depotid"));
             Assert.Equal("Shop One,Shop Two", Field(res.Data, "f_name"));
             Assert.Equal("EC1,EC2", Field(res.Data, "ec_depotid"));
@@ -134,7 +135,7 @@ namespace CALNOTO.GyDataSync.Tests
         [Theory]
         [InlineData("2", "2", "", "S03", 3)]
         [InlineData("3", "2", "", "", 3)]
-        [InlineData("1", "5", "hir", "S02", 1)]
+        [InlineData("1", "5", "HIR", "S02", 1)]  // the keyword matches "Shirt" regardless of case
         [InlineData("1", "5", "03", "S03", 1)]
         public void Store_pager_pages_and_filters(string index, string size, string keywords, string styles, int total)
         {
