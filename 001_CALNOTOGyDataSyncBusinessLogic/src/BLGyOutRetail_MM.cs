@@ -186,6 +186,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 dChange.Set("order_key", order_key);
                 dChange.Set("gy_code", gy_code);
                 dChange.Set("retailid", code);
+                DbArray skubarla = null;
                 DbArray stylelist = dac.Get_GY_RetSellStyle(dbb, dobj);
                 if (stylelist != null && stylelist.Count > 0)
                 {
@@ -224,22 +225,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     // Header totals are recalculated only after all SKU lines exist.
                     dac.Update_u_retail_Summany(dbb, id);
                     //关联条码池
-                    DbArray skubarla = dacgp.GetGySellSubUniqueNew(dbb, order_key);
-                    if(skubarla!=null&&skubarla.Count>0)
-                    {
-                        // Barcode links are written through a separate label connection, outside
-                        // the transaction on dbb. A later rollback or exception does not remove
-                        // them.
-                        using (DbLabel dll = self.GetDbLabel())
-                        {
-                          foreach (DbObject skubar in skubarla)
-                          {
-                              en_w_Gy_UniqueFormlist enity = new en_w_Gy_UniqueFormlist(self.NewId, 2001001, id,
-                           skubar.GetValue("tmid"), skubar.GetValue("clothingid"), skubar.GetValue("clothing_id"), skubar.GetValue("nums"), cr_name, self.GetDate, 0);
-                              dacgp.AddGySellSubFormlist(dll, enity);
-                          }
-                        }
-                    }
+                    skubarla = dacgp.GetGySellSubUniqueNew(dbb, order_key);
 
                     //验证是否为有权限登帐仓库
                     if (!dac.ChkSubSku(dbb, dChange))
@@ -277,6 +263,21 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The state update sits in the same transaction as the slip, so the source row is
                 // marked only if the slip commits.
                 dac.EditGYOutRetailState(dbb, dChange);
+                if (skubarla != null && skubarla.Count > 0)
+                {
+                    // Barcode links are written through a separate label connection, outside
+                    // the transaction on dbb, after the lock-date check, approval and posting.
+                    // A later rollback does not remove them.
+                    using (DbLabel dll = self.GetDbLabel())
+                    {
+                        foreach (DbObject skubar in skubarla)
+                        {
+                            en_w_Gy_UniqueFormlist enity = new en_w_Gy_UniqueFormlist(self.NewId, 2001001, id,
+                         skubar.GetValue("tmid"), skubar.GetValue("clothingid"), skubar.GetValue("clothing_id"), skubar.GetValue("nums"), cr_name, self.GetDate, 0);
+                            dacgp.AddGySellSubFormlist(dll, enity);
+                        }
+                    }
+                }
                 resp.Data = code;
                 resp.Success = true;
                 dbb.Commit();
