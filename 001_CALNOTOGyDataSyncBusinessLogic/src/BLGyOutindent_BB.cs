@@ -99,12 +99,13 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                         dalog.SetProgressState(dblog, progress);
 
-                        // Any row whose outcome is not 1 (failed result or exception) has its
-                        // source order reset: both bill links cleared and isout set back to 0, so
+                        // Any row whose outcome is not 1 (failed result or exception), other than one
+                        // not found or already generated, has its source order reset: both bill links
+                        // cleared and isout set back to 0, so
                         // the order is picked up again on the next run. This reset runs on the
                         // outer connection, after the per-order transaction has already rolled
                         // back or never committed.
-                        if (progress.NowStatus != 1)
+                        if (progress.NowStatus != 1 && progress.WorkInfo != "单据不存在或已生成!")
                         {
                             //重置gyout的收退货单的状态值
                             DbObject gyoutobj = new DbObject();
