@@ -78,7 +78,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic {
                             // Records from this warehouse never become a sale. They are only
                             // marked with isretail -2, and they count as successes.
                             if (SellDepot != "唯品发货") {
-                                send_cloudData = OneAdd_GYSellRetail(dobj);
+                                send_cloudData = string.IsNullOrEmpty(u_sell_code) && !string.IsNullOrEmpty(u_msell_code) ? OneAdd_GYMSellRetail(dobj) : OneAdd_GYSellRetail(dobj);
                             }
                             else {
                                 DbObject dobj_t = new DbObject();
@@ -285,31 +285,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic {
                 #endregion
 
 
-                #region 管易扫码处理
-                // Scanned labels for the order are attached to the new sale. They are written
-                // through the label connection, not through dbBase's transaction.
-                DbArray dt = daGySell.GetGySellSubUniqueNew(dbBase, order_key);
-                if (dt != null && dt.Count > 0) {
-                    using (DbLabel labeldb = self.GetDbLabel()) {
-                        foreach (DbObject dt_dobj in dt) {
-                            object[] para_unique = new object[]{
-							self.NewId,
-							(int)enm_u_unittag_d.销售单,
-							formId,
-							dt_dobj.GetValue("tmid"),
-							dt_dobj.GetValue("clothingid"),
-							dt_dobj.GetValue("clothing_id"),
-							dt_dobj.GetValue("nums"),
-							cr_name,
-							self.GetDate,
-							0
-						};
-                            daGySell.AddGySellSubFormlist(labeldb, para_unique);
-                        }
-                    }
-                }
-                #endregion
-
                 CloudParamEntity cloudparam = new CloudParamEntity();
                 cloudparam.UserId = cr_user;
                 cloudparam.UserName = cr_name;
@@ -335,6 +310,31 @@ namespace CALNOTO.GyDataSync.BusinessLogic {
                 // The record is marked as converted (isretail 1, retailid set to the sale code)
                 // inside the transaction, so the mark and the sale commit together.
                 daGyRetail.EditGYRetailState(dbBase, dobj_sell);
+
+                #region 管易扫码处理
+                // Scanned labels for the order are attached to the new sale. They are written
+                // through the label connection, not through dbBase's transaction.
+                DbArray dt = daGySell.GetGySellSubUniqueNew(dbBase, order_key);
+                if (dt != null && dt.Count > 0) {
+                    using (DbLabel labeldb = self.GetDbLabel()) {
+                        foreach (DbObject dt_dobj in dt) {
+                            object[] para_unique = new object[]{
+							self.NewId,
+							(int)enm_u_unittag_d.销售单,
+							formId,
+							dt_dobj.GetValue("tmid"),
+							dt_dobj.GetValue("clothingid"),
+							dt_dobj.GetValue("clothing_id"),
+							dt_dobj.GetValue("nums"),
+							cr_name,
+							self.GetDate,
+							0
+						};
+                            daGySell.AddGySellSubFormlist(labeldb, para_unique);
+                        }
+                    }
+                }
+                #endregion
 
                 cloudData.Data = formCode;
                 cloudData.MessageInfo = "正常销售单生成成功!";
