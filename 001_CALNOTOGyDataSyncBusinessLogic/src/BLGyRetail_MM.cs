@@ -235,6 +235,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // retailid on the order row receives the readable code W_Code, not the internal
                 // W_FormID.
                 W_GY103Obj.Set("retailid", W_Code);
+                DbArray pgYGSellSubDBArray = null;
 
                 //生成销售单款式明细
                 DbArray W_GYSellStyle = DAGyRetail.GetGySellStyle(DB, dobj);
@@ -303,33 +304,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         DAGyRetail.Update_u_retail_Summany(DB, W_FormID);
 
 
-                        DbArray pgYGSellSubDBArray = pDAGySell.GetGySellSubUniqueNew(DB, order_key);
-                        if (pgYGSellSubDBArray != null && pgYGSellSubDBArray.Count > 0)
-                        {
-                            // These form-list rows go through a separate label connection, not
-                            // through the DB transaction begun above.
-                            using (var dbLabel = self.GetDbLabel())
-                            {
-                                foreach (DbObject item in pgYGSellSubDBArray)
-                                {
-                                    var formlistDBObj = new
-                                    {
-                                        u_formlistid = this.self.NewId,
-                                        formtype = 2001001,
-                                        formid = W_FormID,
-                                        tmid = item.GetValue("tmid"),
-                                        clothingid = item.GetValue("clothingid"),
-                                        clothing_id = item.GetValue("clothing_id"),
-                                        nums = item.GetValue("nums"),
-                                        formproperty = cr_name,
-                                        cr_date = this.self.GetDate,
-                                        deletetag = 0
-                                    };
-
-                                    pDAGySell.AddGySellSubFormlist(dbLabel, formlistDBObj);
-                                }
-                            }
-                        }
+                        pgYGSellSubDBArray = pDAGySell.GetGySellSubUniqueNew(DB, order_key);
 
 
                         // When ChkSubSku returns false, the slip is approved and then posted.
@@ -373,6 +348,34 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The order's final state is written in the same transaction as the slip, so both
                 // are committed together.
                 DAGyRetail.EditGYRetailState(DB, W_GY103Obj);
+
+                if (pgYGSellSubDBArray != null && pgYGSellSubDBArray.Count > 0)
+                {
+                    // These form-list rows go through a separate label connection, not
+                    // through the DB transaction begun above, so they are written only after
+                    // the slip steps that can fail have run.
+                    using (var dbLabel = self.GetDbLabel())
+                    {
+                        foreach (DbObject item in pgYGSellSubDBArray)
+                        {
+                            var formlistDBObj = new
+                            {
+                                u_formlistid = this.self.NewId,
+                                formtype = 2001001,
+                                formid = W_FormID,
+                                tmid = item.GetValue("tmid"),
+                                clothingid = item.GetValue("clothingid"),
+                                clothing_id = item.GetValue("clothing_id"),
+                                nums = item.GetValue("nums"),
+                                formproperty = cr_name,
+                                cr_date = this.self.GetDate,
+                                deletetag = 0
+                            };
+
+                            pDAGySell.AddGySellSubFormlist(dbLabel, formlistDBObj);
+                        }
+                    }
+                }
 
                 DE.Data = W_Code;
                 DE.Success = true;
