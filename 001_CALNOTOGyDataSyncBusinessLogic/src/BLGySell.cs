@@ -331,12 +331,54 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 info.UpdateGySummany(db, varSummany, sellid);
 
+                //审核验证参数
+                CloudParamEntity para = new CloudParamEntity();
+                para.UserId = userid;
+                para.UserName = userName;
+                para.Set("id", sellid, CloudDataType.String);
+
+                //锁定月份判断
+                BLFormCheckCommon CheckBL = new BLFormCheckCommon(para);
+                // The locked-month check runs on the sending depot and set date, and must come
+                // before review.
+                CheckBL.CheckLockzmDate(db, setdepot_id, SetDate);
+
+
+                //验证并审核发货订单
+                BLFormSureDomain auditSell = new BLFormSureDomain(para, db);
+                // The order is fixed: review, then post the shipment, then review and post its
+                // receipt. Each step uses a fresh BLFormSureDomain.
+                auditSell.ChkSureSell(EnumFormSureType.CHECK, sellid, SetDate, "管易发货单自动审核");
+
+                //验证并记帐发货订单
+                auditSell = new BLFormSureDomain(para, db);
+                auditSell.ChkSureSell(EnumFormSureType.SURE, sellid, SetDate, "管易发货单自动登帐");
+
+
+                auditSell = new BLFormSureDomain(para, db);
+                auditSell.ChkSureSellGet(EnumFormSureType.GETCHECK, sellid, SetDate, "管易发货收货单自动审核");
+
+                auditSell = new BLFormSureDomain(para, db);
+                auditSell.ChkSureSellGet(EnumFormSureType.GETSURE, sellid, SetDate, "管易发货收货单自动登帐");
+
+                //加入F100更新成功标识
+                DbObject objWrback = new DbObject();
+
+                objWrback.Set("order_key", order_key);
+                objWrback.Set("gy_code", gy_code);
+                // The write-back stores the document code, not its id, and marks the record
+                // generated with ISSell "1".
+                objWrback.Set("sellid", sellcode);
+                objWrback.Set("ISSell", "1");
+                info.EditGySellState(db, objWrback);
+
+
                 //条码信息
                 DbArray bBarcode = info.GetGySellSubUniqueOld(db, order_key);
                 if (bBarcode != null && bBarcode.Count>0)
                 {
                     // These rows are written through a separate label connection, not through db,
-                    // so they are not rolled back if the shipment transaction fails.
+                    // so they are written only after the steps that can fail.
                     using (DbLabel XDl = this.self.GetDbLabel())
                     {
                         //添加
@@ -380,49 +422,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     }
                     
                 }
-
-            
-                //审核验证参数
-                CloudParamEntity para = new CloudParamEntity();
-                para.UserId = userid;
-                para.UserName = userName;
-                para.Set("id", sellid, CloudDataType.String);
-
-                //锁定月份判断
-                BLFormCheckCommon CheckBL = new BLFormCheckCommon(para);
-                // The locked-month check runs on the sending depot and set date, and must come
-                // before review.
-                CheckBL.CheckLockzmDate(db, setdepot_id, SetDate);
-
-
-                //验证并审核发货订单
-                BLFormSureDomain auditSell = new BLFormSureDomain(para, db);
-                // The order is fixed: review, then post the shipment, then review and post its
-                // receipt. Each step uses a fresh BLFormSureDomain.
-                auditSell.ChkSureSell(EnumFormSureType.CHECK, sellid, SetDate, "管易发货单自动审核");
-
-                //验证并记帐发货订单
-                auditSell = new BLFormSureDomain(para, db);
-                auditSell.ChkSureSell(EnumFormSureType.SURE, sellid, SetDate, "管易发货单自动登帐");
-
-
-                auditSell = new BLFormSureDomain(para, db);
-                auditSell.ChkSureSellGet(EnumFormSureType.GETCHECK, sellid, SetDate, "管易发货收货单自动审核");
-
-                auditSell = new BLFormSureDomain(para, db);
-                auditSell.ChkSureSellGet(EnumFormSureType.GETSURE, sellid, SetDate, "管易发货收货单自动登帐");
-
-                //加入F100更新成功标识
-                DbObject objWrback = new DbObject();
-
-                objWrback.Set("order_key", order_key);
-                objWrback.Set("gy_code", gy_code);
-                // The write-back stores the document code, not its id, and marks the record
-                // generated with ISSell "1".
-                objWrback.Set("sellid", sellcode);
-                objWrback.Set("ISSell", "1");
-                info.EditGySellState(db, objWrback);
-
 
                 resultEntity.Data = sellcode;
                 resultEntity.MessageInfo = "发货单生成成功!";
