@@ -394,8 +394,52 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // outid_lpDB is non-empty, and ismove below is set from it.
                 string outid_lp = "";
                 string outid_lpDB = "";
+                #endregion
+
+                #region //审核登帐
+                // The approval steps act as cr_user and cr_name from the source order, not as the
+                // caller.
+                CloudParamEntity Param = new CloudParamEntity();
+                Param.UserId = cr_user;
+                Param.UserName = cr_name;
+                Param.Set("id", ZypInfo_sellid1, CloudDataType.DataString100);
+                BLFormCheckCommon blcheck = new BLFormCheckCommon(Param);
+                // The store day-close check runs against the settling depot and set_date before
+                // any approval step.
+                blcheck.CheckLockzmDate(dbase, setdepot_id_sell1, set_date);//判断门店日结
+                // The order matters: approve sending, post sending, approve receiving, post
+                // receiving. Each step gets a new BLFormSureDomain on the same dbase, so all of
+                // them commit or roll back with the document.
+                BLFormSureDomain bllogic = new BLFormSureDomain(Param, dbase);
+                bllogic.ChkSureSell(EnumFormSureType.u_sell_qr, ZypInfo_sellid1, set_date, "管易发货单自动审核");
+                bllogic = new BLFormSureDomain(Param, dbase);
+                bllogic.ChkSureSell(EnumFormSureType.u_sell_qr_dz, ZypInfo_sellid1, set_date, "管易发货单自动登帐");
+
+                bllogic = new BLFormSureDomain(Param, dbase);
+                bllogic.ChkSureSellGet(EnumFormSureType.u_sell_getqr, ZypInfo_sellid1, set_date, "管易发货收货单自动审核");
+                bllogic = new BLFormSureDomain(Param, dbase);
+                bllogic.ChkSureSellGet(EnumFormSureType.u_sell_getqr_dz, ZypInfo_sellid1, set_date, "管易发货收货单自动登帐");
+                #endregion
+                
+                // Data carries the generated document code, which the caller stores as ZhxOrder on
+                // the progress entry.
+                Resultinfo.Data = ZhxCode_sell1;
+                Resultinfo.MessageInfo = "发货单生成成功!";
+                Resultinfo.Success = true;
+                DbObject dbup = new DbObject();
+                dbup.Set("order_key", order_key);
+                dbup.Set("gy_code", gy_code);
+                dbup.Set("sellid", ZhxCode_sell1);
+                dbup.Set("ISSell", "1");
+                dbup.Set("moveid", outid_lpDB);
+                // ismove is "-2" when there is no transfer id and "1" when there is one.
+                dbup.Set("ismove", string.IsNullOrEmpty(outid_lpDB) ? "-2" : "1");
+                // The source order is marked converted inside the same transaction, so the mark
+                // and the document commit together. A later failure leaves the order pending.
+                da.EditGyMoveSellState(dbase, dbup);
                 // Pick-list rows are written only when the source order has detail rows here.
-                // Otherwise this block is skipped and approval proceeds.
+                // They go through the label connection, so they are written only after the steps
+                // that can fail.
                 DbArray GyMoveSell = da.GetGySellSubUnique(dbase, order_key);
                 if (GyMoveSell != null && GyMoveSell.Count > 0)
                 {
@@ -451,49 +495,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                     }
                 }
-                #endregion
-
-                #region //审核登帐
-                // The approval steps act as cr_user and cr_name from the source order, not as the
-                // caller.
-                CloudParamEntity Param = new CloudParamEntity();
-                Param.UserId = cr_user;
-                Param.UserName = cr_name;
-                Param.Set("id", ZypInfo_sellid1, CloudDataType.DataString100);
-                BLFormCheckCommon blcheck = new BLFormCheckCommon(Param);
-                // The store day-close check runs against the settling depot and set_date before
-                // any approval step.
-                blcheck.CheckLockzmDate(dbase, setdepot_id_sell1, set_date);//判断门店日结
-                // The order matters: approve sending, post sending, approve receiving, post
-                // receiving. Each step gets a new BLFormSureDomain on the same dbase, so all of
-                // them commit or roll back with the document.
-                BLFormSureDomain bllogic = new BLFormSureDomain(Param, dbase);
-                bllogic.ChkSureSell(EnumFormSureType.u_sell_qr, ZypInfo_sellid1, set_date, "管易发货单自动审核");
-                bllogic = new BLFormSureDomain(Param, dbase);
-                bllogic.ChkSureSell(EnumFormSureType.u_sell_qr_dz, ZypInfo_sellid1, set_date, "管易发货单自动登帐");
-
-                bllogic = new BLFormSureDomain(Param, dbase);
-                bllogic.ChkSureSellGet(EnumFormSureType.u_sell_getqr, ZypInfo_sellid1, set_date, "管易发货收货单自动审核");
-                bllogic = new BLFormSureDomain(Param, dbase);
-                bllogic.ChkSureSellGet(EnumFormSureType.u_sell_getqr_dz, ZypInfo_sellid1, set_date, "管易发货收货单自动登帐");
-                #endregion
-                
-                // Data carries the generated document code, which the caller stores as ZhxOrder on
-                // the progress entry.
-                Resultinfo.Data = ZhxCode_sell1;
-                Resultinfo.MessageInfo = "发货单生成成功!";
-                Resultinfo.Success = true;
-                DbObject dbup = new DbObject();
-                dbup.Set("order_key", order_key);
-                dbup.Set("gy_code", gy_code);
-                dbup.Set("sellid", ZhxCode_sell1);
-                dbup.Set("ISSell", "1");
-                dbup.Set("moveid", outid_lpDB);
-                // ismove is "-2" when there is no transfer id and "1" when there is one.
-                dbup.Set("ismove", string.IsNullOrEmpty(outid_lpDB) ? "-2" : "1");
-                // The source order is marked converted inside the same transaction, so the mark
-                // and the document commit together. A later failure leaves the order pending.
-                da.EditGyMoveSellState(dbase, dbup);
                 // Commit is reached only after every insert, approval and the state update
                 // succeed.
                 dbase.Commit();
