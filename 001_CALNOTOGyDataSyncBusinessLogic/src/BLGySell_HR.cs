@@ -239,7 +239,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     bill = SellMain.GetValue("bill"),
                     selltype = SellMain.GetValue("selltype"),
                     salestype = SellMain.GetValue("salestype"),
-                    d_type = enum_u_sell_d_type.批发退货,
+                    d_type = SellMain.GetValue("d_type"),
                     setmerchant_id = SellMain.GetString("setmerchant_id"),
                     setdepot_id = SellMain.GetString("setdepot_id"),
                     depot_id = SellMain.GetString("depot_id"),
