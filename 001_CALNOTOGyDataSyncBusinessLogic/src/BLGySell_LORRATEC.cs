@@ -554,7 +554,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             // approved and posted on the receiving side, in that order. Each step
                             // uses a new BLFormSureDomain on the same transaction, so a failing
                             // step aborts the whole order. These steps use DateTime.Now, while the
-                            // shipping order below uses sellDate.
+                            // shipping order below uses the date chosen by SellSureDate.
                             CloudParamEntity para_move = new CloudParamEntity();
                             para_move.UserId = c_user;                  // 2017年12月27日 18:33:41
                             para_move.UserName = c_name;                // 2017年12月27日 18:33:49
@@ -609,17 +609,21 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
 
                 // Order of steps: approve, then post the shipping order, then approve, then post
-                // its receipt. All four are stamped with sellDate and share the open transaction.
+                // its receipt. All are stamped with the SellSureDate date and share the open transaction.
+                DateTime sureDate = SellSureDate == 2 ? self.GetDate : sellDate;
                 BLFormSureDomain bl = new BLFormSureDomain(para_student, db);
-                bl.ChkSureSell(EnumFormSureType.SureOrder, m_id, sellDate, "管易发货单自动审核");
-                bl = new BLFormSureDomain(para_student, db);
-                bl.ChkSureSell(EnumFormSureType.SureAccount, m_id, sellDate, "管易发货单自动登帐");
+                bl.ChkSureSell(EnumFormSureType.SureOrder, m_id, sureDate, "管易发货单自动审核");
+                if (SellSureDate != 0)
+                {
+                    bl = new BLFormSureDomain(para_student, db);
+                    bl.ChkSureSell(EnumFormSureType.SureAccount, m_id, sureDate, "管易发货单自动登帐");
 
-                // 收货单审核登帐
-                bl = new BLFormSureDomain(para_student, db);
-                bl.ChkSureSellGet(EnumFormSureType.SureGetOrder, m_id, sellDate, "管易发货收货单自动审核");
-                bl = new BLFormSureDomain(para_student, db);
-                bl.ChkSureSellGet(EnumFormSureType.SureGetAccount, m_id, sellDate, "管易发货收货单自动登帐");
+                    // 收货单审核登帐
+                    bl = new BLFormSureDomain(para_student, db);
+                    bl.ChkSureSellGet(EnumFormSureType.SureGetOrder, m_id, sureDate, "管易发货收货单自动审核");
+                    bl = new BLFormSureDomain(para_student, db);
+                    bl.ChkSureSellGet(EnumFormSureType.SureGetAccount, m_id, sureDate, "管易发货收货单自动登帐");
+                }
 
                 #endregion
 
@@ -889,19 +893,23 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 checkSell.CheckLockzmDate(db, m_setdepot_id, sellDate);                 // 指定发货仓店机构
 
                 // Order of steps: approve, then post the sending side, then approve, then post the
-                // receiving side, all at sellDate within the open transaction.
+                // receiving side, all at the SellSureDate date within the open transaction.
+                DateTime sureDate = SellSureDate == 2 ? self.GetDate : sellDate;
                 BLFormSureDomain bl = new BLFormSureDomain(para_student, db);
                 // 审核发货
-                bl.ChkSureMoveSell(EnumFormSureType.SureOrder, m_id, sellDate, "管易调拨发货单自动审核");
-                // 审核登帐
-                bl = new BLFormSureDomain(para_student, db);
-                bl.ChkSureMoveSell(EnumFormSureType.SureAccount, m_id, sellDate, "管易调拨发货单自动登帐");
+                bl.ChkSureMoveSell(EnumFormSureType.SureOrder, m_id, sureDate, "管易调拨发货单自动审核");
+                if (SellSureDate != 0)
+                {
+                    // 审核登帐
+                    bl = new BLFormSureDomain(para_student, db);
+                    bl.ChkSureMoveSell(EnumFormSureType.SureAccount, m_id, sureDate, "管易调拨发货单自动登帐");
 
-                // 收货单审核登帐
-                bl = new BLFormSureDomain(para_student, db);
-                bl.ChkSureMoveSellGet(EnumFormSureType.SureGetOrder, m_id, sellDate, "管易调拨收货单自动审核");
-                bl = new BLFormSureDomain(para_student, db);
-                bl.ChkSureMoveSellGet(EnumFormSureType.SureGetAccount, m_id, sellDate, "管易调拨收货单自动登帐");
+                    // 收货单审核登帐
+                    bl = new BLFormSureDomain(para_student, db);
+                    bl.ChkSureMoveSellGet(EnumFormSureType.SureGetOrder, m_id, sureDate, "管易调拨收货单自动审核");
+                    bl = new BLFormSureDomain(para_student, db);
+                    bl.ChkSureMoveSellGet(EnumFormSureType.SureGetAccount, m_id, sureDate, "管易调拨收货单自动登帐");
+                }
 
                 #endregion
 
