@@ -102,7 +102,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         }
 
          /// <summary>
-         /// One row per style. discount is summed amount over the clothing x_price, with 0 or null
+         /// One row per style. discount is amount per unit over the clothing x_price, with 0 or null
          /// treated as 1; s_price is amount per unit, e.g. 250 over 5 units gives 50. Post_feeCheck
          /// is not used by the SQL.
          /// </summary>
@@ -118,7 +118,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 		                MAX(ISNULL(E.[J_price],0)) AS j_price,
 		                MAX(ISNULL(E.[x_price],0)) AS x_price,
 					
-	                   CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 	   
 	                   SUBSTRING(MAX(B.[note]),0,298) AS comment
@@ -165,7 +165,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        MAX(ISNULL(E.[J_price],0)) AS j_price,
 	                        MAX(ISNULL(E.[x_price],0)) AS x_price,
 
-	                        CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 
 	                        SUBSTRING(MAX(B.[note]),0,298) AS comment
