@@ -126,7 +126,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public Cloud.Public.DbArray GetGYOutindentStyle(Cloud.Public.DbBase db, string order_key, string gy_code, int Post_feeCheck)
         {
             // Groups the item lines by style and skips lines whose real_in is 0 or null. discount
-            // divides amount_after by the clothing x_price, with 0 or null treated as 1. For
+            // divides amount_after per unit by the clothing x_price, with 0 or null treated as 1. For
             // example, an amount of 180 on x_price 200 gives 0.9. s_price is the amount per unit,
             // so 180 over 2 units gives 90. The note is cut to 297 characters, and @Post_feeCheck
             // is passed in but not referenced.
@@ -140,7 +140,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 		                MAX(ISNULL(E.[J_price],0)) AS j_price,
 		                MAX(ISNULL(E.[x_price],0)) AS x_price,
 					
-	                   CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 	   
 	                   SUBSTRING(MAX(B.[note]),0,298) AS comment
@@ -191,7 +191,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        MAX(ISNULL(E.[J_price],0)) AS j_price,
 	                        MAX(ISNULL(E.[x_price],0)) AS x_price,
 
-	                        CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 
 	                        SUBSTRING(MAX(B.[note]),0,298) AS comment
