@@ -25,7 +25,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_RetSell] SET [isout]=0 
                             WHERE ISNULL(isout, 0)=10 
                             AND ISNULL([outsetid],'')=''
-                            AND DATEDIFF(HOUR,[receive_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([outdate],[receive_date]),GETDATE())>3 ;
 
 			                --生成退货退货单
                             SELECT 
@@ -44,7 +44,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
             
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_RetSell SET isout=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
+                            UPDATE LZJ_GY_RetSell SET isout=10,[outdate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
                             SELECT * FROM #GY_RetSell;
             ";
             return db.QueryTable(sql);
@@ -143,7 +143,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         }
 	
         /// <summary>
-        /// One row per SKU with the same price rules as the style query; rows are ordered by item
+        /// One row per SKU; s_price follows the style query and discount is unit price over x_price; rows are ordered by item
         /// and SKU code so the detail lines come out in source order.
         /// </summary>
         public DbArray GetGYOutindentSku(DbBase db, string order_key, string gy_code, Int32 Post_feeCheck)
@@ -159,7 +159,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        MAX(ISNULL(E.[J_price],0)) AS j_price,
 	                        MAX(ISNULL(E.[x_price],0)) AS x_price,
 
-	                        CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 
 	                        SUBSTRING(MAX(B.[note]),0,298) AS comment
