@@ -421,15 +421,15 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id)
         {
 
-            // dbnum is the shortfall for the style. When total stock is positive, it is the summed
-            // sell_nums minus stock_nums. For example, sell 5 against stock 2 gives 3. When stock
-            // is 0 or below, the full sell quantity is moved.
+            // dbnum is the shortfall for the style, summed per sku. Where a sku's stock is positive,
+            // it adds nums minus k_num. For example, sell 5 against stock 2 gives 3. Where a sku's
+            // stock is 0 or below, its full sell quantity is moved.
             string sql = @"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
