@@ -21,7 +21,8 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             // The batch runs as one statement, so the stale-lock reset comes first and orders it
             // frees can be picked in the same pass. Only rows with issell 10 and no sellid are
-            // reset, and only when delivery_date is more than three hours old. An order with any
+            // reset, and only when the lock, stamped in selldate when the order is picked, is more
+            // than three hours old (delivery_date is used if no stamp exists). An order with any
             // detail line lacking sku_code is skipped and stays at 0 for a later run. Picked
             // orders are set to 10 before they are returned. A second caller therefore cannot
             // select the same order again until the lock expires or the order is written back.
@@ -30,10 +31,10 @@ namespace CALNOTO.GyDataSync.DataAccess
 			                IF OBJECT_ID('tempdb..#GY_Sell')<>0 drop table #GY_Sell;
 
                             --将超过3个小时[正在生成中]的单据状态恢复成未生成状态
-                            UPDATE [dbo].[BRILARO_GY_Sell] SET [issell]=0 
+                            UPDATE [dbo].[BRILARO_GY_Sell] SET [issell]=0, [selldate]=NULL 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -56,7 +57,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE BRILARO_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
+                            UPDATE BRILARO_GY_Sell SET issell=10, [selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
 
             return db.QueryTable(sql);
