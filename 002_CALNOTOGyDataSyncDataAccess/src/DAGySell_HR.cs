@@ -21,9 +21,9 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             // Runs as one batch, so the steps must stay in this order. The temp table is dropped
             // first so that repeated calls on the same connection can recreate #GY_Sell. Orders
-            // stuck at issell=10 with no sellid are released back to 0 once delivery_date is more
-            // than 3 hours old. The time is measured from delivery_date, not from when the lock
-            // was taken. Only orders at issell=0 are picked, and only those where every line has a
+            // stuck at issell=10 with no sellid are released back to 0 once the lock is more
+            // than 3 hours old. The time is measured from selldate, which is stamped when the lock
+            // is taken. Only orders at issell=0 are picked, and only those where every line has a
             // sku_code; an order with any blank sku line is skipped. The picked rows are then set
             // to 10, so a second run cannot pick them again, and the locked rows are returned
             // oldest crdate first.
@@ -34,7 +34,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[BRILARO_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -57,7 +57,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE BRILARO_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
+                            UPDATE BRILARO_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
             // The returned table holds only the orders this call has just moved to issell=10.
             return ((DbFactory)db).QueryTable(strSql);
@@ -648,9 +648,8 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         public DbObject GetGyMSell(DbBase db, string order_key, string gy_code, int issell)
         {
             // Same as GetGySell except for selltype. When the shop's s_name contains the marker,
-            // selltype is the 12 characters after '@@'. If there is no '@@', CHARINDEX returns 0,
-            // so the substring starts at position 2. Example: with no '@@', selltype is characters
-            // 2 to 13 of platform_code.
+            // selltype is the 12 characters after '@@'. If there is no '@@', selltype is
+            // '管易唯品发货'.
             return ((DbFactory)db).Single(@"
                         SELECT
 							--@sellid AS id,
@@ -700,7 +699,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype
