@@ -16,8 +16,9 @@ namespace CALNOTO.GyDataSync.DataAccess
             // then takes orders in state 0 whose every line has a sku_code, tags each with a
             // SellDepot and MoveType text, and sets them to 10 before returning them, so another
             // run does not pick up the same orders. Orders whose depot codes match no b_depot row
-            // are left untouched in state 0. The 3-hour age is measured from delivery_date; a NULL
-            // delivery_date makes DATEDIFF NULL, so such an order is never released.
+            // are left untouched in state 0. The 3-hour age is measured from selldate, stamped when
+            // the order is locked, or from delivery_date when selldate is NULL; if both are NULL the
+            // order is never released.
             string sql = @"
 			                IF OBJECT_ID('tempdb..#GY_Sell')<>0 drop table #GY_Sell;
 
@@ -25,7 +26,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -47,7 +48,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
             // The returned rows are the orders that were just locked; each one must later be set
             // to a final state by EditGySellState or EditGyMoveSellState, otherwise it waits for
@@ -424,16 +425,15 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id)
         {
             // Style-level rows for the transfer, limited to the same shortage lines as ExistsMove.
-            // dbnum per style subtracts stock across all lines only when the style's total stock
-            // is above zero; a line with negative stock inside such a style then adds more than
-            // its ordered quantity. The INNER JOIN to E drops every row when the shipping depot
+            // dbnum per style is the sum of the per-line dbnum used by GetMoveSellSku, so a line
+            // with negative stock adds only its ordered quantity. The INNER JOIN to E drops every row when the shipping depot
             // has no st_bank_name match, so an empty result means no supplying depot was found.
             string sql = @"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
