@@ -20,7 +20,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // them, all in one batch. The temp table is dropped first so a rerun on the same
             // connection does not fail on an existing #GY_Sell. Status rule: issell 0 means
             // waiting and 10 means being built. A row left at 10 with no sellid for more than 3
-            // hours after delivery_date goes back to 0 so it is picked up again. Without the
+            // hours after it was locked (selldate) goes back to 0 so it is picked up again. Without the
             // reset, an order from a crashed run would never be processed. Orders with any sub
             // line whose sku_code is empty or null are skipped until every line has a SKU. Both
             // depots must exist in b_depot, or the order is not selected. Rows are returned oldest
@@ -32,7 +32,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -54,7 +54,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
             // The lock to 10 uses the same order_key and code pairs that are returned here. A row
             // selected here is therefore not selected again by a concurrent or later run until it
