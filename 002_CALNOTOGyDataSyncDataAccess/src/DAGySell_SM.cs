@@ -16,7 +16,7 @@ namespace CALNOTO.GyDataSync.DataAccess {
         /// <returns></returns>
         public DataTable Sel_GYSellSource(DbBase db) {
             // Three steps run as one batch. First, any row locked as 10 for more than 3 hours by
-            // delivery_date that still has no sellid is reset to 0, so it can be picked up again.
+            // lock time (selldate) that still has no sellid is reset to 0, so it can be picked up again.
             // Then the candidate rows go into #GY_Sell. Then those same rows are locked. The temp
             // table is dropped at the start so a reused connection does not fail on the SELECT
             // INTO.
@@ -27,7 +27,7 @@ namespace CALNOTO.GyDataSync.DataAccess {
                             UPDATE [dbo].[BRILARO_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -49,7 +49,7 @@ namespace CALNOTO.GyDataSync.DataAccess {
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE BRILARO_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
+                            UPDATE BRILARO_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
 
             // The rows returned are exactly the rows this batch just set to issell=10. Callers
