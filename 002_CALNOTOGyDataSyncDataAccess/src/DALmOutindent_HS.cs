@@ -128,7 +128,7 @@ SELECT
        --CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
        --CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
        --SUBSTRING(MAX(B.[note]),0,298) AS comment
-       CAST(ISNULL(SUM(B.goodsAmount),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+       CAST(ISNULL(SUM(B.goodsAmount),0)/ISNULL(SUM(B.qty),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
        CAST(ISNULL(SUM(B.goodsAmount),0)/ISNULL(SUM(B.qty),1)  AS DECIMAL(18,6)) AS s_price,
        NULL AS comment
        
@@ -176,7 +176,7 @@ SELECT
     --CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
     --CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
     --SUBSTRING(MAX(B.[note]),0,298) AS comment
-	CAST(ISNULL(SUM(B.goodsAmount),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	CAST(ISNULL(SUM(B.goodsAmount),0)/ISNULL(SUM(B.qty),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	CAST(ISNULL(SUM(B.goodsAmount),0)/ISNULL(SUM(B.qty),1)  AS DECIMAL(18,6)) AS s_price,
 	NULL AS comment
        
