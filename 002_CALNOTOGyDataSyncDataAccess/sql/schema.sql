@@ -143,7 +143,6 @@ CREATE TABLE [dbo].[LZJ_GY_RetSellSub] (
 CREATE TABLE [dbo].[LZJ_LM_Order] (
     [order_key] varchar(50) NULL,
     [ordersn] varchar(50) NULL,
-    [code] varchar(50) NULL,
     [orderoriginsn] varchar(50) NULL,
     [depotid] varchar(50) NULL,
     [warehouseid] varchar(50) NULL,

@@ -400,7 +400,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         //获取调拨单款式表
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id)
         {
-            // dbnum is the shortfall per style. When k_num is positive it is nums minus k_num, so
+            // dbnum is the shortfall per style, summed per item. When k_num is positive it is nums minus k_num, so
             // selling 5 with 2 in stock moves 3. Otherwise the whole nums is moved, so negative
             // stock never increases the transfer. Unlike GetMoveSellMain, the inner join on E
             // drops every row when there is no source depot.
@@ -409,7 +409,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
@@ -489,7 +489,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// </summary>
         public void EditGyMoveSellState(DbBase db, object data)
         {
-            // This matches on [code] rather than the [orderSn] used by the other order updates.
+            // This matches on [orderSn], like the other order updates.
             string strsql = @"
                         UPDATE
                             [dbo].LZJ_LM_Order
@@ -501,7 +501,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                             movedate= GETDATE() ,
                             moveid = @moveid
                         WHERE
-                            [order_key] = @order_key AND [code] = @gy_code 
+                            [order_key] = @order_key AND [orderSn] = @gy_code 
                         ";
             ((DbFactory)db).Execute(strsql, data);
         }
