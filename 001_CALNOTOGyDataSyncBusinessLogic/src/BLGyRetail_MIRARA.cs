@@ -67,11 +67,11 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             dobj.Set("selltype", selltype);
                             CloudDataEntity ret = new CloudDataEntity();
                             // The check is an exact match against the trimmed SellDepot text. Any
-                            // other value, including an empty one, goes down the normal
-                            // sales-document path.
+                            // other value, including an empty one, builds a sale: from the transfer
+                            // document when only a transfer code is set, else from the shipment.
                             if (SellDepot != "唯品发货")//不为唯品发货，生成正常销售单
                             {
-                                ret= OneAdd_GYSellRetail(dobj);
+                                ret= string.IsNullOrEmpty(u_sale_code) && !string.IsNullOrEmpty(u_msale_code) ? OneAdd_GYMSellRetail(dobj) : OneAdd_GYSellRetail(dobj);
                             }
                             else //为唯品发货则标记为不生成
                             {
