@@ -110,11 +110,11 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         #endregion
 
                         #region 错误的订单状态还原
-                        // Any non-success resets the order's document ids and sets isout to "0",
+                        // Any non-success, other than an order not found or already generated, resets the order's document ids and sets isout to "0",
                         // so the order can be picked up again in a later run. This reset runs on
                         // the outer connection, outside the rolled-back transaction of the failed
                         // order.
-                        if (progress.NowStatus != 1)
+                        if (progress.NowStatus != 1 && progress.WorkInfo != "单据不存在或已生成!")
                         {
                             /*
                              * 取消导入还原单据发货进度

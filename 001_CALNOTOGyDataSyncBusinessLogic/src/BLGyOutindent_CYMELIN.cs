@@ -78,7 +78,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             SKUErrorCount++;
                         }
                         dalog.SetProgressState(dblog, _Progress);
-                        if (_Progress.NowStatus != 1)
+                        if (_Progress.NowStatus != 1 && _Progress.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject _set = new DbObject();
                             _set.Set("order_key", order_key);

@@ -94,10 +94,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             failnum++;
                         }
                         dALog.SetProgressState(dbl, processs);
-                        // Any order that did not end with status 1 is reset to isout 0 with empty
+                        // Any order that did not end with status 1, other than one not found or already generated, is reset to isout 0 with empty
                         // document codes, using the outer connection. This covers both a returned
                         // failure and an exception.
-                        if (processs.NowStatus != 1)
+                        if (processs.NowStatus != 1 && processs.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject confirobj = new DbObject();
                             confirobj.Set("order_key", order_key);

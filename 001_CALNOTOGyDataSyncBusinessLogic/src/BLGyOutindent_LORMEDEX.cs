@@ -124,9 +124,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             InvalidCount++;
                         }
                         dal.SetProgressState(dblog, progess);
-                        // Any row not marked 1, whether it returned failure or threw, is reset to
+                        // Any row not marked 1, whether it returned failure or threw, is reset (unless it was not found or already generated) to
                         // isout 0 with empty document codes, so a later run can pick it up again.
-                        if (progess.NowStatus != 1)
+                        if (progess.NowStatus != 1 && progess.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject dobj = new DbObject();
                             dobj.Set("order_key", gyorder_key);//管易订单编号                       

@@ -94,10 +94,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             fail++;
                         }
                         daLog.SetProgressState(DBLOG, tempStatus);
-                        // Any row that did not end with status 1 is reset to isout = "0" with
+                        // Any row that did not end with status 1, other than one not found or already generated, is reset to isout = "0" with
                         // empty document codes. This covers a thrown exception as well as a
                         // returned failure, so the order is picked up again on the next run.
-                        if (tempStatus.NowStatus != 1)
+                        if (tempStatus.NowStatus != 1 && tempStatus.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject po = new DbObject();
                             po.Set("order_key", order_key);//原始订单号[gy_same_sell]

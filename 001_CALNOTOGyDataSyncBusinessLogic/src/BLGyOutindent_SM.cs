@@ -90,11 +90,11 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                         daLog.SetProgressState(log, pro);
 
-                        // Any row that did not finish with status 1 is set to isout "0" with empty
+                        // Any row that did not finish with status 1, other than one not found or already generated, is set to isout "0" with empty
                         // document numbers. The inline comment says this keeps the row from being
                         // read again. This write goes through the outer connection, so it is not
                         // undone by the per-order rollback.
-                        if (pro.NowStatus != 1)
+                        if (pro.NowStatus != 1 && pro.WorkInfo != "单据不存在或已生成!")
                         {
                             //标记中间表为不可再次读取
                             DbObject param = new DbObject();

@@ -110,7 +110,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                         sdal.SetProgressState(logDb, Process);
                         //回写ERP平台
-                        if (Process.NowStatus != 1)
+                        if (Process.NowStatus != 1 && Process.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject objBackWr = new DbObject();
                             objBackWr.Set("order_key", ordreKey);

@@ -119,11 +119,11 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         dalog.SetProgressState(logDbBase, SP);
 
 
-                        // A failed row is reset to ISSell "0" with an empty sellid, so the order
+                        // A failed row, other than one not found or already generated, is reset to ISSell "0" with an empty sellid, so the order
                         // is selected again on a later run. A successful row is instead marked
                         // ISSell "1" inside OneAdd_GySell before its commit. This update runs on
                         // the outer dbBase, not inside the per-order transaction.
-                        if (SP.NowStatus != 1)
+                        if (SP.NowStatus != 1 && SP.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject obj_upd = new DbObject();
                             obj_upd.Set("order_key", order_key);

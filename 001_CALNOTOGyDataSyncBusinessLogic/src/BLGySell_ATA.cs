@@ -105,9 +105,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         // order and the loop moves on to the next.
                         daLog.SetProgressState(dblog, Progress);
                         // Any status other than 1, whether from a failed result or a thrown
-                        // exception, resets the source order to ISSell 0 with an empty sellid, so
+                        // exception, except an order not found or already generated, resets the source order to ISSell 0 with an empty sellid, so
                         // the next run picks it up again.
-                        if (Progress.NowStatus != 1)
+                        if (Progress.NowStatus != 1 && Progress.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject sobj = new DbObject();
                             sobj.Set("order_key", order_key);

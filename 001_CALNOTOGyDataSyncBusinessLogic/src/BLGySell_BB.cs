@@ -113,11 +113,11 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             mErrNum = mErrNum + 1;
                         }
                         dlog.SetProgressState(dl, mPro);
-                        // Whenever NowStatus is not 1, the order is written back with an empty
+                        // Whenever NowStatus is not 1, except for an order not found or already generated, the order is written back with an empty
                         // sellid and ISSell "0". This runs on the outer connection, not inside the
                         // rolled-back transaction, so the order becomes eligible again on the next
                         // run.
-                        if (mPro.NowStatus != 1)//发货单出错，修改明细附件生成状态
+                        if (mPro.NowStatus != 1 && mPro.WorkInfo != "单据不存在或已生成!")//发货单出错，修改明细附件生成状态
                         {
                             DbObject dobj = new DbObject();
                             dobj.Set("order_key", order_key);

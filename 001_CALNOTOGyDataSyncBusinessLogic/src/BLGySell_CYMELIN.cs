@@ -106,7 +106,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                         da_log.SetProgressState(dbLog, progress);
                         //生成不成功删除管易表的发货单号数据
-                        if (progress.NowStatus != 1)
+                        if (progress.NowStatus != 1 && progress.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject mobj = new DbObject();
                             mobj.Set("order_key", order_key);

@@ -121,11 +121,11 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             i_Error++;
                         }
                         o_DL.SetProgressState(log, o_PE);
-                        // A failed order, whether it returned Success = false or threw, is reset
+                        // A failed order, whether it returned Success = false or threw, is reset, unless it was not found or already generated,
                         // to sellid "" and ISSell "0" so the next run picks it up again. This
                         // write goes through the outer db handle, not the per-order transaction,
                         // which has already rolled back by this point.
-                        if (o_PE.NowStatus != 1)
+                        if (o_PE.NowStatus != 1 && o_PE.WorkInfo != "单据不存在或已生成!")
                         {
                             //数据回滚
                             DbObject dataobj = new DbObject();

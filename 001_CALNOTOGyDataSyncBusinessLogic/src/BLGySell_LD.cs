@@ -146,10 +146,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                         //进度状态显示
                         DALogCls.SetProgressState(DBLog, progress);
-                        // A failed order has its generated-sell mark cleared (sellid empty, ISSell
+                        // A failed order, other than one not found or already generated, has its generated-sell mark cleared (sellid empty, ISSell
                         // back to "0"), so the next run picks it up again. Successful orders were
                         // already marked inside their own transaction.
-                        if (progress.NowStatus != 1)
+                        if (progress.NowStatus != 1 && progress.WorkInfo != "单据不存在或已生成!")
                         {
                             //若失败，回更F100生成状态
                             DbObject etDbObject = new DbObject();

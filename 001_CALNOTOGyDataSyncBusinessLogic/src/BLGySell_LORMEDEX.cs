@@ -117,7 +117,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                         dalLog.SetProgressState(log, PlanProgress);
                         //生成失败时进行状态更新
-                        if (PlanProgress.NowStatus != 1)
+                        if (PlanProgress.NowStatus != 1 && PlanProgress.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject dbObj = new DbObject();
                             dbObj.Set("order_key", order_key);

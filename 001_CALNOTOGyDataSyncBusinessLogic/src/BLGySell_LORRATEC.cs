@@ -137,7 +137,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         daLog.SetProgressState(log, progressModel);
 
                         // 单据生成完成修改状态
-                        if (progressModel.NowStatus != 1)
+                        if (progressModel.NowStatus != 1 && progressModel.WorkInfo != "单据不存在或已生成!")
                         {
                             // 非成功都置状态
                             var dboj = new DbObject();

@@ -115,10 +115,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             dbErrorNum = dbErrorNum + 1;
                         }
                         daLog.SetProgressState(dbLog, progress);
-                        // A failed order is set back to ISSell "0" with an empty sellid, so a
+                        // A failed order, other than one not found or already generated, is set back to ISSell "0" with an empty sellid, so a
                         // later run can pick it up again. This write uses the outer connection,
                         // not the rolled-back transaction.
-                        if (progress.NowStatus != 1)
+                        if (progress.NowStatus != 1 && progress.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject dbobj1 = new DbObject();
                             dbobj1.Set("order_key", order_key);

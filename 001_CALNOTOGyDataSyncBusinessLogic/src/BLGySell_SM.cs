@@ -106,7 +106,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         log.SetProgressState(dbLog, progress);
 
                         //如果生成失败，则修改发货单的反生状态
-                        if (progress.NowStatus != 1)
+                        if (progress.NowStatus != 1 && progress.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject d = new DbObject();
                             d.Set("order_key", orderkey);

@@ -118,7 +118,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         // Progress is written once per record, after the outcome is known.
                         sdal.SetProgressState(logDb, Process);
                         //回写ERP平台
-                        if (Process.NowStatus != 1)
+                        if (Process.NowStatus != 1 && Process.WorkInfo != "单据不存在或已生成!")
                         {
                             DbObject objBackWr = new DbObject();
                             objBackWr.Set("order_key", ordreKey);

@@ -111,9 +111,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                         dalogic.SetProgressState(log, nowstate);
                         //如果不成功,尝试状态还原
-                        if (!(nowstate.NowStatus == 1))
+                        if (!(nowstate.NowStatus == 1) && nowstate.WorkInfo != "单据不存在或已生成!")
                         {
-                            // On any failure, sellid is cleared and ISSell is set to 0. This
+                            // On any failure other than an order not found or already generated, sellid is cleared and ISSell is set to 0. This
                             // returns the order to the pending state for a later run.
                             DbObject newobj = new DbObject();
                             newobj.Set("order_key", order_key);
