@@ -121,7 +121,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 		                MAX(ISNULL(E.[J_price],0)) AS j_price,
 		                MAX(ISNULL(E.[x_price],0)) AS x_price,
 						
-	                   CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 	   
 	                   SUBSTRING(MAX(B.[note]),0,298) AS comment
@@ -191,7 +191,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        MAX(ISNULL(E.[J_price],0)) AS j_price,
 	                        MAX(ISNULL(E.[x_price],0)) AS x_price,
 
-	                        CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 
 	                        SUBSTRING(MAX(B.[note]),0,298) AS comment

@@ -96,9 +96,9 @@ namespace CALNOTO.GyDataSync.DataAccess
         }
 
          /// <summary>
-         /// One row per style. discount is total amount over the clothing x_price, with 0 or null
-         /// x_price treated as 1, so 300 over x_price 100 gives 3. s_price is amount over quantity,
-         /// e.g. 300 / 3 = 100. Post_feeCheck is passed but the SQL does not read it.
+         /// One row per style. discount is amount per unit over the clothing x_price, with 0 or null
+         /// x_price treated as 1, so 300 for 3 units over x_price 200 gives 0.5. s_price is amount
+         /// over quantity, e.g. 300 / 3 = 100. Post_feeCheck is passed but the SQL does not read it.
          /// </summary>
          public DbArray GetGYOutindentStyle(DbBase db, string order_key, string gy_code, Int32 Post_feeCheck)
          {
@@ -112,7 +112,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 		                MAX(ISNULL(E.[J_price],0)) AS j_price,
 		                MAX(ISNULL(E.[x_price],0)) AS x_price,
 					
-	                   CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 	   
 	                   SUBSTRING(MAX(B.[note]),0,298) AS comment
