@@ -457,17 +457,16 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// <returns></returns>
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id)
         {
-            // dbnum is the shortfall for each style. When summed stock is positive, it is the sum
-            // of (nums - k_num) over the short SKUs. Otherwise it is the full nums. For example,
-            // nums 5 and k_num 2 give 3. nums 5 and k_num -1 give 5, not 6, because stock that is
-            // not positive is ignored. Only rows with stock below nums are included. The INNER
+            // dbnum is the shortfall for each style, summed per SKU: nums - k_num where k_num is
+            // positive, otherwise the full nums. For example, nums 5 and k_num 2 give 3. nums 5
+            // and k_num -1 give 5, not 6, because stock that is not positive is ignored. Only rows with stock below nums are included. The INNER
             // JOINs drop the order when the set depot's st_bank_name matches no depot.
             string sql = @"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,

@@ -479,7 +479,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,

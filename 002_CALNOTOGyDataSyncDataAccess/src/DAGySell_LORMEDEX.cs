@@ -418,15 +418,15 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id)
         {
             // Only lines whose stock falls short are included. Rows drop out if st_bank_name
-            // matches no depot. dbnum is the quantity to move. It is tested on the style's summed
-            // stock. When that sum is above 0, the result is sell minus stock: selling 5 with 2 in
-            // stock moves 3. Otherwise the full sell quantity moves.
+            // matches no depot. dbnum is the quantity to move, summed per line. Where a line's
+            // stock is above 0, it is sell minus stock: selling 5 with 2 in stock moves 3. Otherwise
+            // the line's full sell quantity moves.
             string sql = $@"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,

@@ -523,8 +523,8 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             #region 获取指定零售单号的调拨款式数据集
             // Only SKUs short of stock are included, with the same filter as ExistsMove. dbnum is
-            // the quantity to transfer. With positive stock it is sales minus stock, for example 5
-            // sold and 2 in stock give 3. With zero or negative stock it is the full sale. The
+            // the quantity to transfer, summed per SKU. With positive stock it is sales minus stock,
+            // for example 5 sold and 2 in stock give 3. With zero or negative stock it is the full sale. The
             // settling depot's st_bank_name must match a depotid, or rows drop out through the
             // inner join. Prices are the maximum over the style's SKU lines.
             string sql = @"SELECT
@@ -532,7 +532,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,

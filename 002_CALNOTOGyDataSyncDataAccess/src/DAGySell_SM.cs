@@ -443,8 +443,8 @@ namespace CALNOTO.GyDataSync.DataAccess {
         /// <param name="u_sell_id">单据id</param>
         /// <returns>遍历体</returns>
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id) {
-			// dbnum is the shortfall when some stock exists. When the stock summed across the
-			// style is zero, it is the full quantity. Example: one sku with nums 5 and k_num 2
+			// dbnum is the shortfall summed per sku: nums - k_num where the sku's stock is
+			// positive, otherwise the full quantity. Example: one sku with nums 5 and k_num 2
 			// gives dbnum 3. The inner joins on D and E drop every row whose setdepot has no
 			// matching st_bank_name depot.
 			var strSql = @"SELECT
@@ -452,7 +452,7 @@ namespace CALNOTO.GyDataSync.DataAccess {
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
