@@ -27,7 +27,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[BRILARO_GY_RetSell] SET [isretail]=0 
                             WHERE ISNULL(isretail, 0)=10 
                             AND ISNULL([retailid],'')=''
-                            AND DATEDIFF(HOUR,[receive_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([retaildate],[receive_date]),GETDATE())>3 ;
 
                             --生成零售单
                             SELECT 
@@ -48,7 +48,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate]
                 
                             --将单据状态锁定，避免生成重复
-                            UPDATE BRILARO_GY_RetSell SET isretail=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetRetail B WHERE B.[order_key]=BRILARO_GY_RetSell.[order_key] AND B.[code]=BRILARO_GY_RetSell.[code]);
+                            UPDATE BRILARO_GY_RetSell SET isretail=10,[retaildate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetRetail B WHERE B.[order_key]=BRILARO_GY_RetSell.[order_key] AND B.[code]=BRILARO_GY_RetSell.[code]);
                             SELECT * FROM #GY_RetRetail ";
             return db.QueryTable(sql);
         }

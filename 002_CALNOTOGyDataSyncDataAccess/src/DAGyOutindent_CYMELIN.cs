@@ -25,7 +25,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_RetSell] SET [isout]=0 
                             WHERE ISNULL(isout, 0)=10 
                             AND ISNULL([outsetid],'')=''
-                            AND DATEDIFF(HOUR,[receive_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([outdate],[receive_date]),GETDATE())>3 ;
 
 			                --生成退货退货单
                             SELECT 
@@ -47,7 +47,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
             
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_RetSell SET isout=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
+                            UPDATE LZJ_GY_RetSell SET isout=10,[outdate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
                             SELECT * FROM #GY_RetSell;
             ";
             return db.QueryTable(sql);

@@ -17,7 +17,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DataTable Sel_GYOutindentSource(Cloud.Public.DbBase db)
         {
             // Releases returns that stayed locked (isout=10) with no outsetid for more than three
-            // hours after receive_date, so a crashed run does not strand them, then picks those at
+            // hours after the lock (outdate), so a crashed run does not strand them, then picks those at
             // isout=0 whose items all carry a sku_code. Both depots must match depotid, and the
             // warehouse must have d_type 0 or 1. The picked rows are set to isout=10 before they
             // are returned, so a second run skips them.
@@ -28,7 +28,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_RetSell] SET [isout]=0 
                             WHERE ISNULL(isout, 0)=10 
                             AND ISNULL([outsetid],'')=''
-                            AND DATEDIFF(HOUR,[receive_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([outdate],[receive_date]),GETDATE())>3 ;
 
 			                --生成退货退货单
                             SELECT 
@@ -49,7 +49,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
             
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_RetSell SET isout=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
+                            UPDATE LZJ_GY_RetSell SET isout=10,[outdate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
                             SELECT * FROM #GY_RetSell;
             ";
             // The whole batch runs as one command, so the release, the pick and the lock come back

@@ -18,7 +18,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DataTable Sel_GYOutindentSource(DbBase db)
         {
             // Resets stale locks first, then selects, then locks: isout 10 marks a refund as being
-            // generated, and one still at 10 with no outsetid more than 3 hours after receive_date
+            // generated, and one still at 10 with no outsetid more than 3 hours after the lock (outdate)
             // goes back to 0 so a crashed run can be retried. Only warehouses with d_type 0 or 1
             // qualify, and a refund with any line lacking sku_code is skipped until that line is
             // filled.
@@ -29,7 +29,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[BRILARO_GY_RetSell] SET [isout]=0 
                             WHERE ISNULL(isout, 0)=10 
                             AND ISNULL([outsetid],'')=''
-                            AND DATEDIFF(HOUR,[receive_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([outdate],[receive_date]),GETDATE())>3 ;
 
 			                --生成退货退货单
                             SELECT 
@@ -48,7 +48,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
             
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE BRILARO_GY_RetSell SET isout=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=BRILARO_GY_RetSell.[order_key] AND B.[code]=BRILARO_GY_RetSell.[code]);
+                            UPDATE BRILARO_GY_RetSell SET isout=10,[outdate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=BRILARO_GY_RetSell.[order_key] AND B.[code]=BRILARO_GY_RetSell.[code]);
                             SELECT * FROM #GY_RetSell;
             ";
             // Rows come back already locked at isout 10; the caller must later set the final state

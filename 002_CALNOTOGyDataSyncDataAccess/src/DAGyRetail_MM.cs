@@ -18,7 +18,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DataTable Sel_GYRetailSource(DbBase db)
         {
             // The batch runs in this order. First it frees stale locks: rows left at 10 with no
-            // retailid more than 3 hours after delivery_date go back to 0. Then it snapshots the
+            // retailid more than 3 hours after the lock (retaildate) go back to 0. Then it snapshots the
             // candidates into #GY_Retail, oldest crdate first. Then it locks exactly that snapshot
             // on order_key plus code. Moving the lock before the snapshot would leave nothing to
             // select.
@@ -29,7 +29,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [isretail]=0 
                             WHERE ISNULL(isretail, 0)=10 
                             AND ISNULL(retailid,'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([retaildate],[delivery_date]),GETDATE())>3 ;
 
                             SELECT 
 	                            a.[order_key],
@@ -60,7 +60,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate]
                 
                             --将单据状态锁定，避免生成重复
-                            UPDATE LZJ_GY_Sell SET isretail=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Retail B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET isretail=10,[retaildate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Retail B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Retail ";
             // Only the final SELECT's rows come back. The earlier UPDATE statements still take
             // effect even if the caller discards the table.

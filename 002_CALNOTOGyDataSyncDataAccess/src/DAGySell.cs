@@ -14,7 +14,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DataTable Sel_GYSellSource(DbBase db)
         {
             // The batch runs in a fixed order. Rows left at issell=10 for more than 3 hours after
-            // delivery_date with no sellid go back to 0 first, so the same pass can pick them up
+            // the lock (selldate) with no sellid go back to 0 first, so the same pass can pick them up
             // again. Orders then qualify only at issell=0, and only when every LZJ_GY_SellSub line
             // has a sku_code. They are locked to 10 before being returned, so a second download
             // never sees them at 0.
@@ -25,7 +25,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -44,11 +44,11 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
 
             // The returned rows are already locked at issell=10. A caller that fails on one of
-            // them leaves it at 10 until the next call more than 3 hours after delivery_date
+            // them leaves it at 10 until the next call more than 3 hours after the lock
             // resets it.
             return db.QueryTable(select_sql);
 

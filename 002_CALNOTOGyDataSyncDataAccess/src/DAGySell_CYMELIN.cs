@@ -25,7 +25,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -51,7 +51,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
             // The result can be empty when no order is pending or when a warehouse or shop code
             // has no matching b_depot.ec_depotid. Callers must treat an empty table as nothing to

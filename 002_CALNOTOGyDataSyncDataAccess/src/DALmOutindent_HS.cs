@@ -25,7 +25,7 @@ IF OBJECT_ID('tempdb..#LM_Rrefund')<>0 drop table #LM_Rrefund;
 UPDATE [dbo].[LZJ_LM_Rrefund] SET [isout]=0 
 WHERE ISNULL(isout, 0)=10 
 AND ISNULL([outsetid],'')=''
-AND DATEDIFF(HOUR,CONVERT(DATETIME,[modifyTime]),GETDATE())>3 ;
+AND DATEDIFF(HOUR,ISNULL([outdate],CONVERT(DATETIME,[modifyTime])),GETDATE())>3 ;
 
 --生成退货退货单
 SELECT 
@@ -45,7 +45,7 @@ ORDER BY
     A.[crdate];
 
 --将单据状态锁定，避免生成的过程中重复下载
-UPDATE LZJ_LM_Rrefund SET isout=10 WHERE EXISTS (SELECT TOP 1 1 FROM #LM_Rrefund B WHERE B.[order_key]=LZJ_LM_Rrefund.[order_key] AND B.[code]=LZJ_LM_Rrefund.returnSn);
+UPDATE LZJ_LM_Rrefund SET isout=10,[outdate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #LM_Rrefund B WHERE B.[order_key]=LZJ_LM_Rrefund.[order_key] AND B.[code]=LZJ_LM_Rrefund.returnSn);
 SELECT * FROM #LM_Rrefund;
             ";
 

@@ -31,7 +31,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_LM_Order] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,CONVERT(DATETIME,[modifyTime]),GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],CONVERT(DATETIME,[modifyTime])),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -51,7 +51,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_LM_Order SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #LM_Sell B WHERE B.[order_key]=LZJ_LM_Order.[order_key] AND B.[code]=LZJ_LM_Order.[orderSn]);
+                            UPDATE LZJ_LM_Order SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #LM_Sell B WHERE B.[order_key]=LZJ_LM_Order.[order_key] AND B.[code]=LZJ_LM_Order.[orderSn]);
                             SELECT * FROM #LM_Sell ";
 
             // The rows come back ordered by crdate, oldest first, and are already locked at
