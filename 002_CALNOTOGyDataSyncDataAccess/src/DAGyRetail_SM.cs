@@ -20,8 +20,8 @@ namespace CALNOTO.GyDataSync.DataAccess
             // warehouse, split by whether st_bank_account is set. MoveType is filled only for
             // other depot types, comparing the parentid of the warehouse with that of the shop.
             // For shops whose name contains the marker text, selltype is the 12 characters after
-            // '@@' in platform_code. When '@@' is absent, CHARINDEX gives 0 and the substring
-            // starts at position 2.
+            // '@@' in platform_code. When '@@' is absent, it is
+            // '管易唯品发货'.
             string sql = @"
 			                IF OBJECT_ID('tempdb..#GY_Retail')<>0 drop table #GY_Retail;
 
@@ -36,7 +36,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 (CASE WHEN B.[d_type] IN (0,1) THEN (CASE WHEN ISNULL( B.st_bank_account,'') !='' THEN '唯品发货' ELSE '总仓发货' END) ELSE '店铺发货' END ) AS SellDepot,
                                 (CASE WHEN B.[d_type] NOT IN (0,1) THEN (CASE WHEN B.[parentid]=C.[parentid] THEN '同区调拨' ELSE '跨区调拨' END)  ELSE '' END) AS MoveType,
                                 (CASE WHEN CHARINDEX('唯品',C.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype  
                             into #GY_Retail
                             FROM

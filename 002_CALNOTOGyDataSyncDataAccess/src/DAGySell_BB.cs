@@ -611,8 +611,8 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         public DbObject GetGyMSell(DbBase db, string order_key, string gy_code, int issell)
         {
             // This is the same as GetGySell except for selltype. Here selltype takes up to 12
-            // characters starting just after '@@'. When '@@' is absent, CHARINDEX is 0, so it
-            // reads from the 2nd character instead.
+            // characters starting just after '@@'. When '@@' is absent, it is
+            // '管易唯品发货'.
             string sql =
                         @"
                         SELECT
@@ -663,7 +663,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype

@@ -518,8 +518,8 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         {
             // This is the brand-company variant. Here the warehouse must be a non-warehouse depot
             // (d_type not in 0,1), and the shop depot is not filtered by type. Unlike GetGySell,
-            // selltype takes 12 characters after the first '@@'. If '@@' is absent, CHARINDEX
-            // returns 0, so the substring starts at position 2. Receiver and express fields are
+            // selltype takes 12 characters after the first '@@'. If '@@' is absent, it is
+            // '管易唯品发货'. Receiver and express fields are
             // added. The phone uses receiver_mobile and falls back to receiver_phone, and then to
             // an empty string.
             string sql = @"
@@ -571,7 +571,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype,

@@ -576,8 +576,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         public DbObject GetGyMoveOrMSell(DbBase db, string order_key, string gy_code, Int32 issell)
         {
             // Same as GetGySell except selltype for those shops is the 12 characters after '@@'.
-            // When there is no '@@', CHARINDEX returns 0 and the substring starts at position 2,
-            // so the first character of platform_code is dropped.
+            // When there is no '@@', it is '管易唯品发货'.
             return ((DbFactory)db).Single(@"
                         SELECT
 							--@sellid AS id,
@@ -627,7 +626,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype

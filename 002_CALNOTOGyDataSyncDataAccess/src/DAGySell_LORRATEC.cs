@@ -527,7 +527,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         //获取客户单据表数据
         public DbObject GetGyMSell(DbBase db, string order_key, string gy_code, int issell) {
             // selltype for marker shops takes 12 characters after the first '@@'. When '@@' is
-            // absent, CHARINDEX is 0 and the substring starts at character 2.
+            // absent, it is '管易唯品发货'.
             string sql = @"
                         SELECT
 							--@sellid AS id,
@@ -577,7 +577,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype,

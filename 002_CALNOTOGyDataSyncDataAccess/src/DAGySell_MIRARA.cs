@@ -701,7 +701,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
             #region 获取当前的口岸或发货仓对应的管易管易发货单
             // This differs from GetGySell only in selltype. When the shop name contains the
             // marker, selltype is up to 12 characters after the first '@@'. If there is no '@@',
-            // CHARINDEX returns 0 and the substring starts at the second character.
+            // it is '管易唯品发货'.
             return db.Single(@"
                         SELECT
 							--@sellid AS id,
@@ -751,7 +751,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype

@@ -596,8 +596,8 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// <returns></returns>
         public DbObject GetGyMSell(DbBase db, string order_key, string gy_code, int issell) {
             // This differs from GetGySell only in selltype. Here it takes 12 characters after the
-            // first @@. When @@ is absent, CHARINDEX returns 0, so the value starts at position 2
-            // of platform_code.
+            // first @@. When @@ is absent, it is
+            // '管易唯品发货'.
             var strSql = @"
                         SELECT
 							--@sellid AS id,
@@ -647,7 +647,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype
