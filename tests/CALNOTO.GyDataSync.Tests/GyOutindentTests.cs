@@ -74,6 +74,9 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal(("G1", "D2", "D1", "P-O1"), (set.GetString("bill"), set.GetString("setdepot_id"), set.GetString("depot_id"), set.GetString("comment")));
             Assert.Equal(2, Db.Rows("SELECT * FROM u_outindentsetstyle WHERE code=@setId", new { setId }).Count);
             Assert.Equal(3, Db.Rows("SELECT * FROM u_outindentsetsub WHERE code=@setId", new { setId }).Count);
+            // 2 x K3 for 100 at a list price of 50: the discount is per unit
+            Assert.Equal((1m, 1m), (Db.Row("SELECT * FROM u_outindentsetstyle WHERE code=@setId AND style_id='ST2'", new { setId }).GetDecimal("discount"),
+                Db.Row("SELECT * FROM u_outindentsetsub WHERE code=@setId AND clothing_id='C3'", new { setId }).GetDecimal("discount")));
             var get = Db.Row("SELECT * FROM u_outindent WHERE @no IN (code, bill)", new { no = source.GetString("outgetid") });
             string getId = get.GetString("id");
             Assert.Equal(2, Db.Rows("SELECT * FROM u_outindentstyle WHERE code=@getId", new { getId }).Count);

@@ -135,18 +135,21 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
-        public void Bb_every_order_but_vip_becomes_a_sale_written_positionally_with_labels()
+        public void Bb_every_order_but_vip_becomes_a_sale_from_its_note_or_transfer_written_positionally_with_labels()
         {
             Order("BRILARO_GY_Sell", "O1", "W1", sellid: "S1");
             Order("BRILARO_GY_Sell", "O2", "W2", sellid: "S2", moveid: "M2");
             Order("BRILARO_GY_Sell", "O3", "W3", sellid: "S3");
             Order("BRILARO_GY_Sell", "O4", "W1", sellid: "S4", code: "");
+            Order("BRILARO_GY_Sell", "O5", "W2", moveid: "M5");
             Doc("u_sell", "S1");
             Doc("u_sell", "S2");
+            Doc("u_msell", "M5");
             Db.Add("LZJ_GY_SellSubUnique", new { order_key = "O1", sku_code = "SKU1", unique_code = "TM1", qty = 1 });
             var (res, printed) = Db.Run("BLGyRetail_BB.GYRetailSource", "ProgressID=p1");
 
-            AssertRun(res, 4, 1);
+            AssertRun(res, 5, 1);
+            Assert.Equal("1/" + AssertDoc("u_sell_code", "M5", "code").GetString("code"), State("BRILARO_GY_Sell", "O5"));
             var sale = AssertDoc("u_sell_code", "S1", "code");
             Assert.Equal((4, 0, 70m), (sale.GetInt32("d_type"), sale.GetInt32("state"), sale.GetDecimal("rpsums")));
             Assert.Equal("1/" + sale.GetString("code"), State("BRILARO_GY_Sell", "O1"));

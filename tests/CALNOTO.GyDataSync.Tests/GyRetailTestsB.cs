@@ -130,19 +130,21 @@ namespace CALNOTO.GyDataSync.Tests
         }
 
         [Fact]
-        public void Mirara_turns_every_non_vip_shop_order_into_a_posted_sale_from_its_delivery_note()
+        public void Mirara_turns_every_non_vip_shop_order_into_a_posted_sale_from_its_delivery_note_or_transfer()
         {
             Order("O1", "W1", sellid: "S1"); Note("u_sell", "S1", "D1");
             Order("O2", "W1", sellid: "S2", shop: "SV");
             Order("O3", "W1", sellid: "S3", code: ""); Note("u_sell", "S3", "D1");
+            Order("O4", "S2", moveid: "M4"); Note("u_msell", "M4", "D2");
             var (res, printed) = Db.Run("BLGyRetail_MIRARA.GYRetailSource", "ProgressID=p1");
 
             Assert.Equal(1, res.RecordCount);
-            Assert.Equal("处理完成,本次共获取3,成功2,失败1", res.Value);
+            Assert.Equal("处理完成,本次共获取4,成功3,失败1", res.Value);
             var sale = Document("inputno", "S1", "id", "d_id", 2, 3);
             Assert.Equal((3, 70m, 70m), (sale.GetInt32("znums"), sale.GetDecimal("spsums"), sale.GetDecimal("jsums")));
             Assert.Equal("D1", sale.GetString("warehouse_id"));
-            Assert.Single(Db.Rows("SELECT * FROM u_retail"));
+            Assert.Equal("1", Staged("O4").GetString("isretail"));
+            Document("inputno", "M4", "id", "d_id", 2, 3);
             Assert.Equal(("1", sale.GetString("v_retail_no")), (Staged("O1").GetString("isretail"), Staged("O1").GetString("retailid")));
             Assert.Equal("-2", Staged("O2").GetString("isretail"));
             Assert.Equal("0", Staged("O3").GetString("isretail"));

@@ -36,9 +36,9 @@ namespace CALNOTO.GyDataSync.Tests
 
         /// <summary>An order of 4 items in 2 styles: 88 with the post fee, 86 without; W1 lacks 2 of them (43).</summary>
         private static void Order(string table, string key, string warehouse, string shop, string code = null, int issell = 0,
-            DateTime? delivery = null, string user = "u1", bool lines = true)
+            DateTime? delivery = null, string user = "u1", bool lines = true, DateTime? locked = null)
         {
-            Db.Add(table, new { order_key = key, code = code ?? "G-" + key, platform_code = "PL-" + key, warehouse_code = warehouse, shop_code = shop, zhx_user = user, delivery_date = delivery ?? Day, crdate = Day, issell });
+            Db.Add(table, new { order_key = key, code = code ?? "G-" + key, platform_code = "PL-" + key, warehouse_code = warehouse, shop_code = shop, zhx_user = user, delivery_date = delivery ?? Day, crdate = Day, issell, selldate = locked });
             if (lines)
                 Db.Add(table + "Sub",
                     new { order_key = key, item_code = "I1", sku_code = "K1", qty = 1, amount_after = 18, post_fee = 2 },
@@ -220,10 +220,12 @@ namespace CALNOTO.GyDataSync.Tests
             Order(Lzj, "O2", "W1", "P1", issell: 10, delivery: DateTime.Now.AddDays(-1));
             Order(Lzj, "O3", "W1", "P1");
             Db.Add(Lzj + "Sub", new { order_key = "O3", item_code = "I3", sku_code = "", qty = 1 });
+            Order(Lzj, "O4", "W1", "P1", issell: 10, delivery: DateTime.Now.AddDays(-1), locked: DateTime.Now.AddHours(-1));
             var (res, _) = Run("LD");
 
             Assert.Equal("处理完成,本次共获取1,成功1,失败0", res.Value);
             Assert.Equal("10", Src(Lzj, "O1").GetString("issell"));
+            Assert.Equal("10", Src(Lzj, "O4").GetString("issell"));
             Assert.Equal("1", Src(Lzj, "O2").GetString("issell"));
             Assert.Equal("0", Src(Lzj, "O3").GetString("issell"));
             Assert.Single(Db.Rows("SELECT * FROM u_sell"));
@@ -246,6 +248,34 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal("单据款式明细不存在!", Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE GYOrder='G-O3'").GetString("WorkInfo"));
             foreach (var key in new[] { "O2", "O3" })
                 Assert.Equal(("0", ""), (Src(Lzj, key).GetString("issell"), Src(Lzj, key).GetString("sellid")));
+        }
+
+        [Fact]
+        public void An_order_staged_twice_gets_one_note_and_keeps_it()
+        {
+            Order(Lzj, "O1", "W3", "P1", lines: false);
+            Order(Lzj, "O1", "W3", "P1");
+            Depot("W3", 0, "R0");
+            var (res, _) = Run("LD");
+
+            Assert.Equal("处理完成,本次共获取2,成功1,失败1", res.Value);
+            Assert.Equal("单据不存在或已生成!", Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE NowStatus=-1").GetString("WorkInfo"));
+            Assert.Single(Db.Rows("SELECT * FROM u_sell"));
+            Assert.All(Db.Rows("SELECT * FROM lzj_gy_sell"), o => Assert.Equal(("1", false), (o.GetString("issell"), string.IsNullOrEmpty(o.GetString("sellid")))));
+        }
+
+        [Fact]
+        public void A_transfer_style_moves_the_sum_of_its_sku_shortfalls()
+        {
+            Db.Add("b_clothing", Sku("C4", "K4", "ST2"));
+            Db.Add("view_b_stock", new { depot_id = "DW1", clothing_id = "C4", k_num = -2 });
+            Order(Lzj, "O1", "W1", "P1");
+            Db.Add(Lzj + "Sub", new { order_key = "O1", item_code = "I2", sku_code = "K4", qty = 1, amount_after = 25, post_fee = 0 });
+            Run("LD");
+
+            var style = Db.Row("SELECT * FROM u_movestyle WHERE style_id='ST2'");
+            var skus = Db.Rows("SELECT * FROM u_movesub WHERE mstyle_id=@id", new { id = style.GetString("id") });
+            Assert.Equal((2, 2), (style.GetInt32("nums"), skus.Sum(r => r.GetInt32("nums"))));
         }
 
         [Fact]
