@@ -143,8 +143,9 @@ namespace CALNOTO.GyDataSync.DataAccess
         }
 	
         /// <summary>
-        /// One row per SKU; s_price follows the style query and discount is unit price over x_price; rows are ordered by item
-        /// and SKU code so the detail lines come out in source order.
+        /// One row per SKU; s_price follows the style query and discount is unit price over
+        /// x_price; rows are ordered by item and SKU code so the detail lines come out in source
+        /// order.
         /// </summary>
         public DbArray GetGYOutindentSku(DbBase db, string order_key, string gy_code, Int32 Post_feeCheck)
         {

@@ -459,8 +459,9 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             // dbnum is the shortfall for each style, summed per SKU: nums - k_num where k_num is
             // positive, otherwise the full nums. For example, nums 5 and k_num 2 give 3. nums 5
-            // and k_num -1 give 5, not 6, because stock that is not positive is ignored. Only rows with stock below nums are included. The INNER
-            // JOINs drop the order when the set depot's st_bank_name matches no depot.
+            // and k_num -1 give 5, not 6, because stock that is not positive is ignored. Only rows
+            // with stock below nums are included. The INNER JOINs drop the order when the set
+            // depot's st_bank_name matches no depot.
             string sql = @"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],

@@ -426,8 +426,9 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             // Style-level rows for the transfer, limited to the same shortage lines as ExistsMove.
             // dbnum per style is the sum of the per-line dbnum used by GetMoveSellSku, so a line
-            // with negative stock adds only its ordered quantity. The INNER JOIN to E drops every row when the shipping depot
-            // has no st_bank_name match, so an empty result means no supplying depot was found.
+            // with negative stock adds only its ordered quantity. The INNER JOIN to E drops every
+            // row when the shipping depot has no st_bank_name match, so an empty result means no
+            // supplying depot was found.
             string sql = @"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],
