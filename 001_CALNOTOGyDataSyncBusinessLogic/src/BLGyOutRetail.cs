@@ -290,34 +290,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     // Header totals are recalculated only after all detail rows have been
                     // inserted.
                     dagy.Update_u_retail_Summany(db, Retailid);
-                    #region 写入扫码记录
-                    var entityArySub = dags.GetGySellSubUniqueOld(db, order_key);
-                    if (entityArySub != null && entityArySub.Count > 0)
-                    {
-                        using (DbLabel dllabel = self.GetDbLabel())
-                        {
-                            foreach (var itemEntity in entityArySub)
-                            {
-                                // Each scan is written once against the retail document, under the
-                                // fixed code 2001001 with the retail id as termno.
-                                var entityD = new
-                                {
-                                    id = self.NewId,
-                                    code = 2001001,
-                                    termno = Retailid,
-                                    tmid = itemEntity.GetValue("tmid"),
-                                    clothingid = itemEntity.GetValue("clothingid"),
-                                    clothingcode = itemEntity.GetValue("clothing_id"),
-                                    nums = itemEntity.GetValue("nums"),
-                                    cr_user = cr_name,
-                                    cr_date = self.GetDate,
-                                    sendcode = 0,
-                                };
-                                dags.AddGySellSubFormlist(dllabel, entityD);
-                            }
-                        }
-                    }
-                    #endregion
                     #region 审核与登账
                     var cep = new CloudParamEntity();
                     cep.UserId = cr_user;
@@ -390,6 +362,34 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     dbgystate.Set("retailid", retailcode);
                     dbgystate.Set("isretail", "1");
                     dagy.EditGYOutRetailState(db, dbgystate);
+                    #region 写入扫码记录
+                    var entityArySub = dags.GetGySellSubUniqueOld(db, order_key);
+                    if (entityArySub != null && entityArySub.Count > 0)
+                    {
+                        using (DbLabel dllabel = self.GetDbLabel())
+                        {
+                            foreach (var itemEntity in entityArySub)
+                            {
+                                // Each scan is written once against the retail document, under the
+                                // fixed code 2001001 with the retail id as termno.
+                                var entityD = new
+                                {
+                                    id = self.NewId,
+                                    code = 2001001,
+                                    termno = Retailid,
+                                    tmid = itemEntity.GetValue("tmid"),
+                                    clothingid = itemEntity.GetValue("clothingid"),
+                                    clothingcode = itemEntity.GetValue("clothing_id"),
+                                    nums = itemEntity.GetValue("nums"),
+                                    cr_user = cr_name,
+                                    cr_date = self.GetDate,
+                                    sendcode = 0,
+                                };
+                                dags.AddGySellSubFormlist(dllabel, entityD);
+                            }
+                        }
+                    }
+                    #endregion
 
                     result.Data = retailcode;
                     result.MessageInfo = "退货销售单生成成功!";

@@ -156,8 +156,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
         /// <summary>
         /// Builds one negative sales document from a return record inside a single transaction. The
-        /// steps are header, style lines, item lines, summary, barcode log, lock-date check, audit,
-        /// posting, and status write-back. Commit happens only at the end, so any earlier return or
+        /// steps are header, style lines, item lines, summary, lock-date check, audit, posting, status
+        /// write-back, and barcode log. Commit happens only at the end, so any earlier return or
         /// exception leaves no partial document on this connection.
         /// </summary>
         private CloudDataEntity OneAdd_GYOutRetail(DbObject dobj)
@@ -327,41 +327,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //写入销售单列表展示数据
                 daout.Update_u_retail_Summany(dbBase, retailid);
 
-
-                #region === u_tm 写条码日志记录 ===
-                //更新u_tm条码记录变动,异常金额忽略
-                DbArray dttmstate = dagysell.GetGySellSubUnique(dbBase, sorder_key);
-                // Barcode entries are optional; with none found the document is still audited and
-                // posted.
-                if (dttmstate != null && dttmstate.Count > 0)
-                {
-                    // Barcode rows go through a separate label connection that is not part of
-                    // dbBase's transaction. A later failure and rollback here does not remove rows
-                    // already written there.
-                    using (DbLabel dbLabel = self.GetDbLabel())
-                    {
-                        foreach (DbObject dm1 in dttmstate)
-                        {
-                            var param1 = new
-                            {
-                                id = self.NewId,
-                                labelsourcestyle = 2001001, //正常销售出库记录
-                                sourceid = retailid, //销售单号
-                                tmid = dm1.GetValue("tmid"), //xth_u_tm表条码记录
-                                clothingid = dm1.GetValue("clothingid"),
-                                clothing_id = dm1.GetValue("clothing_id"),
-                                nums = dm1.GetValue("nums"),
-                                @operator = ocr_name,
-                                cr_date = self.GetDate,
-                                chk = 0
-                            };
-                            dagysell.AddGySellSubFormlist(dbLabel, param1);
-                        }
-                    }
-
-                }
-                #endregion
-
                 #region === 单据锁定=审核=入账 ===
 
                 CloudParamEntity reqentity = new CloudParamEntity();
@@ -394,6 +359,39 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 daout.EditGYOutRetailState(dbBase, param2);
 
                 #endregion 
+
+                #region === u_tm 写条码日志记录 ===
+                //更新u_tm条码记录变动,异常金额忽略
+                DbArray dttmstate = dagysell.GetGySellSubUnique(dbBase, sorder_key);
+                // Barcode entries are optional; with none found the document is still audited and
+                // posted.
+                if (dttmstate != null && dttmstate.Count > 0)
+                {
+                    // Barcode rows go through a separate label connection that is not part of
+                    // dbBase's transaction, so they are written only after the steps that can fail.
+                    using (DbLabel dbLabel = self.GetDbLabel())
+                    {
+                        foreach (DbObject dm1 in dttmstate)
+                        {
+                            var param1 = new
+                            {
+                                id = self.NewId,
+                                labelsourcestyle = 2001001, //正常销售出库记录
+                                sourceid = retailid, //销售单号
+                                tmid = dm1.GetValue("tmid"), //xth_u_tm表条码记录
+                                clothingid = dm1.GetValue("clothingid"),
+                                clothing_id = dm1.GetValue("clothing_id"),
+                                nums = dm1.GetValue("nums"),
+                                @operator = ocr_name,
+                                cr_date = self.GetDate,
+                                chk = 0
+                            };
+                            dagysell.AddGySellSubFormlist(dbLabel, param1);
+                        }
+                    }
+
+                }
+                #endregion
                 res.Data = zhxcode;
                 res.MessageInfo = "退货销售单生成成功!";
                 res.Success = true;

@@ -288,36 +288,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Header totals are recomputed only after every SKU line exists.
                 dagyOutRetail.Update_u_retail_Summany(dbb, retailID);
 
-
-                DbArray gySellSub = daGySell_HR.GetGySellSubUnique(dbb,order_key);
-
-                if (gySellSub != null && gySellSub.Count > 0)
-                {
-                    // Barcode rows go through a separate label connection outside the slip
-                    // transaction, so they stay written even if audit or posting later fails.
-                    using (DbLabel dbL = self.GetDbLabel())
-                    {
-                        foreach (DbObject item in gySellSub)
-                        {
-                            var dbItem = new
-                            {
-                                id = self.NewId,
-                                type = 2001001,
-                                scode = retailID,
-                                tmid = item.GetValue("tmid"),
-                                clothingid = item.GetValue("clothingid"),
-                                clothing_id = item.GetValue("clothing_id"),
-                                nums = item.GetValue("nums"),
-                                cr_user = sys_username,
-                                cr_date = self.GetDate,
-                                isdelete = 0
-                            };
-                            daGySell_HR.AddGySellSubFormlist(dbL, dbItem);
-                        }
-                    }
-                }
-
-
                 #region 单据审核与登账
                 //以下是审核及登账
                 CloudParamEntity pmEnt = new CloudParamEntity();
@@ -349,6 +319,34 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The return is marked done inside the same transaction, so the flag commits only
                 // together with the posted slip.
                 dagyOutRetail.EditGYOutRetailState(dbb, UpString);
+
+                DbArray gySellSub = daGySell_HR.GetGySellSubUnique(dbb,order_key);
+
+                if (gySellSub != null && gySellSub.Count > 0)
+                {
+                    // Barcode rows go through a separate label connection outside the slip
+                    // transaction, so they are written only after the steps that can fail.
+                    using (DbLabel dbL = self.GetDbLabel())
+                    {
+                        foreach (DbObject item in gySellSub)
+                        {
+                            var dbItem = new
+                            {
+                                id = self.NewId,
+                                type = 2001001,
+                                scode = retailID,
+                                tmid = item.GetValue("tmid"),
+                                clothingid = item.GetValue("clothingid"),
+                                clothing_id = item.GetValue("clothing_id"),
+                                nums = item.GetValue("nums"),
+                                cr_user = sys_username,
+                                cr_date = self.GetDate,
+                                isdelete = 0
+                            };
+                            daGySell_HR.AddGySellSubFormlist(dbL, dbItem);
+                        }
+                    }
+                }
 
                 CldEnt.Data = formCode;
                 CldEnt.MessageInfo = "退货销售单生成成功!";

@@ -228,24 +228,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // reads them.
                 dac.Update_u_retail_Summany(dbb, id);
 
-                //关联条码池
-                DbArray skubarla = dacgh.GetGySellSubUnique(dbb, order_key);
-                if (skubarla != null && skubarla.Count > 0)
-                {
-                    // The label connection is separate from dbb, so these links persist even if
-                    // the slip later rolls back.
-                    using (DbLabel dll = self.GetDbLabel())
-                    {
-                        foreach (DbObject skubar in skubarla)
-                        {
-                            en_w_Gy_UniqueFormlist enity = new en_w_Gy_UniqueFormlist(self.NewId, 2001001, id,
-                         skubar.GetValue("tmid"), skubar.GetValue("clothingid"), skubar.GetValue("clothing_id"), skubar.GetValue("nums"), cr_name, self.GetDate, 0);
-                            dacgh.AddGySellSubFormlist(dll, enity);
-                        }
-                    }
-                }
-
-
                 CloudParamEntity ps = new CloudParamEntity();
                 ps.UserId = cr_user;
                 ps.UserName = cr_name;
@@ -267,6 +249,22 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The row is marked posted (isretail 1) inside the transaction, so the mark and
                 // the slip commit together.
                 dac.EditGYOutRetailState(dbb, dChange);
+                //关联条码池
+                DbArray skubarla = dacgh.GetGySellSubUnique(dbb, order_key);
+                if (skubarla != null && skubarla.Count > 0)
+                {
+                    // The label connection is separate from dbb, so these links are written only
+                    // after the steps that can fail.
+                    using (DbLabel dll = self.GetDbLabel())
+                    {
+                        foreach (DbObject skubar in skubarla)
+                        {
+                            en_w_Gy_UniqueFormlist enity = new en_w_Gy_UniqueFormlist(self.NewId, 2001001, id,
+                         skubar.GetValue("tmid"), skubar.GetValue("clothingid"), skubar.GetValue("clothing_id"), skubar.GetValue("nums"), cr_name, self.GetDate, 0);
+                            dacgh.AddGySellSubFormlist(dll, enity);
+                        }
+                    }
+                }
                 resp.Data = code;
                 resp.MessageInfo = "退货销售单生成成功!";
                 resp.Success = true;

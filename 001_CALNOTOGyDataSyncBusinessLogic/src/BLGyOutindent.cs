@@ -166,8 +166,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
         /// <summary>
         /// Creates, checks and books one return shipping document (1020), then one return receiving
-        /// document (1021) based on it. It then queues isolation records and marks the source order
-        /// as generated. Any early return rolls back everything inserted for this order.
+        /// document (1021) based on it. It then marks the source order as generated and queues
+        /// isolation records. Any early return rolls back everything inserted for this order.
         /// </summary>
         private CloudDataEntity OneAdd_GyOutindent(DbObject dobj)
         {
@@ -409,6 +409,18 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 formDomain = new BLFormSureDomain(enti, dbbase);
                 formDomain.ChkSureOutIndent(EnumFormSureType.enum_form_sure_acc, get_id, cr_date, "管易退货收货单自动登帐");
 
+                #region 管易标识已生成
+                // Setting isout to "1" together with both document codes marks the order as
+                // generated. This is the last dbbase write before commit, so it rolls back with
+                // everything else on failure.
+                DbObject dobjpatam = new DbObject();
+                dobjpatam.Set("order_key", order_key);
+                dobjpatam.Set("gy_code", gy_code);
+                dobjpatam.Set("outsetid", set_code);
+                dobjpatam.Set("outgetid", get_code);
+                dobjpatam.Set("isout", "1");
+                daGy.EditGYOutindentState(dbbase, dobjpatam);
+                #endregion
 
                 //重新发货收货隔离领用同步到款式明细表(前提发货单必须出库，温馨提醒用户)
                 DbArray sell_IsolatedArray = daGySell.GetGySellSubUniqueOld(dbbase, order_key);
@@ -453,20 +465,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                     }
                 }
-
-                #region 管易标识已生成
-                // Setting isout to "1" together with both document codes marks the order as
-                // generated. This is the last write before commit, so it rolls back with
-                // everything else on failure.
-                DbObject dobjpatam = new DbObject();
-                dobjpatam.Set("order_key", order_key);
-                dobjpatam.Set("gy_code", gy_code);
-                dobjpatam.Set("outsetid", set_code);
-                dobjpatam.Set("outgetid", get_code);
-                dobjpatam.Set("isout", "1");
-                daGy.EditGYOutindentState(dbbase, dobjpatam);
-                #endregion
-
 
                 dataentity.Data = set_code;
                 dataentity.MessageInfo = "退货单生成成功!";

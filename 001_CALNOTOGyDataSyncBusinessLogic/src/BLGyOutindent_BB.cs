@@ -168,8 +168,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
             using (DbBase dbase = self.GetDbBase())
             {
                 
-                // Everything below, from both bills to the serial-code records and the state
-                // change, is meant to commit together; each early exit rolls back before
+                // Everything below, from both bills to the state change and the serial-code
+                // records, is meant to commit together; each early exit rolls back before
                 // returning.
                 dbase.BeginTransaction();
 
@@ -418,6 +418,16 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 blform = new BLFormSureDomain(cpEntity, dbase);
                 blform.ChkSureOutIndent(EnumFormSureType.SureBook, fbid121, setdate, "管易退货收货单自动登帐");
 
+                //记录gyout与收退货单的关联
+                DbObject dowcp = new DbObject();
+                dowcp.Set("order_key", order_key);
+                dowcp.Set("gy_code", gy_code);
+                dowcp.Set("outsetid", bill120);
+                dowcp.Set("outgetid", bill121);
+                dowcp.Set("isout", "1");
+                // The source order is marked 1 with both new bill numbers only after everything
+                // else succeeded, in the same transaction, so a rollback leaves it unmarked.
+                dagyout.EditGYOutindentState(dbase, dowcp); 
 
                 //序列码登帐记录
                 DbArray skusubArr = dagysell.GetGySellSubUniqueNew(dbase, order_key);
@@ -427,8 +437,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 if (skusubArr != null && skusubArr.Count > 0)
                 {
                     // These records go through a separate label connection, not dbase, so they are
-                    // not part of the transaction and stay written even if a later step fails and
-                    // rolls back.
+                    // not part of the transaction and are written only after the steps that can fail.
                     using (DbLabel dblabel = self.GetDbLabel())
                     {
                         List<DbArray> listarr = new List<DbArray>();
@@ -468,17 +477,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                     }
                 }
-
-                //记录gyout与收退货单的关联
-                DbObject dowcp = new DbObject();
-                dowcp.Set("order_key", order_key);
-                dowcp.Set("gy_code", gy_code);
-                dowcp.Set("outsetid", bill120);
-                dowcp.Set("outgetid", bill121);
-                dowcp.Set("isout", "1");
-                // The source order is marked 1 with both new bill numbers only after everything
-                // else succeeded, in the same transaction, so a rollback leaves it unmarked.
-                dagyout.EditGYOutindentState(dbase, dowcp); 
                 #endregion
 
                 // Data returns the dispatch bill number; the caller shows it as the generated

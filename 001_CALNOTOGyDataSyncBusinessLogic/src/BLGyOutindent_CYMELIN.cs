@@ -308,6 +308,13 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 bl.ChkSureOutIndent(EnumFormSureType.setDate, getID, setdate, "管易退货收货单自动登帐");
                 #endregion
 
+                DbObject uedata = new DbObject();
+                uedata.Set("order_key", order_key);
+                uedata.Set("gy_code", gy_code);
+                uedata.Set("outsetid", inNo);
+                uedata.Set("outgetid", getNo);
+                uedata.Set("isout", "1");
+                da.EditGYOutindentState(db, uedata);
                 DbArray _list = dasell.GetGySellSubUniqueOld(db, order_key);
                 if (_list != null && _list.Count > 0)
                 {
@@ -334,13 +341,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                     }
                 }
-                DbObject uedata = new DbObject();
-                uedata.Set("order_key", order_key);
-                uedata.Set("gy_code", gy_code);
-                uedata.Set("outsetid", inNo);
-                uedata.Set("outgetid", getNo);
-                uedata.Set("isout", "1");
-                da.EditGYOutindentState(db, uedata);
 
                 ret.Data = inNo;
                 ret.MessageInfo = "退货单生成成功!";

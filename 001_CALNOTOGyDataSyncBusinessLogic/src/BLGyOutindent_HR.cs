@@ -298,13 +298,22 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         blsure.ChkSureOutIndent(EnumFormSureType.登帐, gysellidget_hr, sellDate, "管易退货收货单自动登帐");
                         #endregion
 
+                        DbObject confirobj = new DbObject();
+                        confirobj.Set("order_key", order_key);
+                        confirobj.Set("gy_code", gy_code);
+                        // The source row records the generated document codes, not their ids, and
+                        // is marked isout 1. This is what keeps it from being picked up again.
+                        confirobj.Set("outsetid", setcode);
+                        confirobj.Set("outgetid", storecodeget_hr);
+                        confirobj.Set("isout", "1");
+                        dAGyOutindent.EditGYOutindentState(dba, confirobj);//设置状态
                         #region 串码更新
                         DbArray darsubcode = dAGySell.GetGySellSubUnique(dba, order_key);
                         if (darsubcode != null && darsubcode.Count > 0)
                         {
                             // Serial codes are written through a separate label connection, not
                             // through dba. These inserts are therefore outside the transaction
-                            // above and are not undone by a later rollback.
+                            // above, so they are written only after the steps that can fail.
                             using (DbLabel dbl = base.self.GetDbLabel())
                             {
                                 // Two targets, the dispatch under menu 1023004 and the receipt
@@ -346,15 +355,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             }
                         }
                         #endregion
-                        DbObject confirobj = new DbObject();
-                        confirobj.Set("order_key", order_key);
-                        confirobj.Set("gy_code", gy_code);
-                        // The source row records the generated document codes, not their ids, and
-                        // is marked isout 1. This is what keeps it from being picked up again.
-                        confirobj.Set("outsetid", setcode);
-                        confirobj.Set("outgetid", storecodeget_hr);
-                        confirobj.Set("isout", "1");
-                        dAGyOutindent.EditGYOutindentState(dba, confirobj);//设置状态
                         // The dispatch code is returned so the caller can show it as the matching
                         // ERP order number.
                         uiDataEntity.Data = setcode;

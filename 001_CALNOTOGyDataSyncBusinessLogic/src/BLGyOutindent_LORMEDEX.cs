@@ -416,6 +416,15 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     blsure = new BLFormSureDomain(cep, db);
                     blsure.ChkSureOutIndent(EnumFormSureType.fb, outid, set_date, "管易退货收货单自动登帐");
 
+                    DbObject dbgystate = new DbObject();
+                    dbgystate.Set("order_key", order_key);
+                    dbgystate.Set("gy_code", gy_code);
+                    // The state row stores document codes, not ids. The retail job later reads
+                    // them back as outsetid.
+                    dbgystate.Set("outsetid", outsetcode);
+                    dbgystate.Set("outgetid", outcode);
+                    dbgystate.Set("isout", "1");
+                    dagy.EditGYOutindentState(db, dbgystate);
                     #region 写入SKU扫码记录
                     // Scan records are written twice, once for each document. Menu 1023004 gets
                     // the transfer-in id and menu 1023005 gets the transfer-out id, so n scans
@@ -424,7 +433,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     if (dbt1 != null && dbt1.Count > 0)
                     {
                         // These rows are written through a separate label connection, not the main
-                        // transaction. If a later step fails, they stay written.
+                        // transaction, so they are written only after the steps that can fail.
                         using (DbLabel dllabel = self.GetDbLabel())
                         {
                             var formellIn = new List<DbArray>();
@@ -461,15 +470,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                     }
                     #endregion
-                    DbObject dbgystate = new DbObject();
-                    dbgystate.Set("order_key", order_key);
-                    dbgystate.Set("gy_code", gy_code);
-                    // The state row stores document codes, not ids. The retail job later reads
-                    // them back as outsetid.
-                    dbgystate.Set("outsetid", outsetcode);
-                    dbgystate.Set("outgetid", outcode);
-                    dbgystate.Set("isout", "1");
-                    dagy.EditGYOutindentState(db, dbgystate);
 
                     result.Data = outsetcode;
                     result.MessageInfo = "退货单生成成功!";

@@ -332,11 +332,21 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 businessSureGet = new BLFormSureDomain(modelGet, db);
                 businessSureGet.ChkSureOutIndent(EnumFormSureType.记账, lId, HsureDate, "管易退货收货单自动登帐");
                 #endregion 生成退货单
+                #region 修改中间状态表
+                DbObject statusmodel = new DbObject();//更改状态
+                statusmodel.Set("order_key", order_key);//原始订单号[gy_same_sell]
+                statusmodel.Set("gy_code", gy_code);
+                // The status row stores the document codes, not the ids. The batch loop reads
+                // hCode back from result.Data for its progress entry.
+                statusmodel.Set("outsetid", hCode);
+                statusmodel.Set("outgetid", lCode);
+                statusmodel.Set("isout", "1");
+                da.EditGYOutindentState(db, statusmodel);
+                #endregion 修改中间状态表
                 #region "生成订单  并赋销售单附加表数据"
    
                 // Source-document links are written through a separate DbLabel connection, not the
-                // transaction on db. If a later step throws, these link rows are not undone by the
-                // rollback.
+                // transaction on db, so they are written only after the steps that can fail.
                 DbArray dataSelllistOld = daSell.GetGySellSubUniqueOld(db, order_key);
                 if (dataSelllistOld != null && dataSelllistOld.Count > 0)
                 {
@@ -374,17 +384,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     }
                 }
                 #endregion
-                #region 修改中间状态表
-                DbObject statusmodel = new DbObject();//更改状态
-                statusmodel.Set("order_key", order_key);//原始订单号[gy_same_sell]
-                statusmodel.Set("gy_code", gy_code);
-                // The status row stores the document codes, not the ids. The batch loop reads
-                // hCode back from result.Data for its progress entry.
-                statusmodel.Set("outsetid", hCode);
-                statusmodel.Set("outgetid", lCode);
-                statusmodel.Set("isout", "1");
-                da.EditGYOutindentState(db, statusmodel);
-                #endregion 修改中间状态表
 
                 result.Data = hCode;
                 result.MessageInfo = "退货单生成成功!";

@@ -355,6 +355,17 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 #endregion
 
+                #region 标记平台
+                // isout "1" and both document numbers are saved in the same transaction, so they
+                // are only kept if the commit succeeds.
+                DbObject param2 = new DbObject();
+                param2.Set("order_key", order_key);
+                param2.Set("gy_code", gy_code);
+                param2.Set("outsetid", wic_setBill);
+                param2.Set("outgetid", wic_out);
+                param2.Set("isout", "1");   //单据生成成功
+                dao.EditGYOutindentState(db, param2);
+                #endregion
                 #region 返回单据Key
 
                 // Links are only written when the order has sales detail rows. Otherwise this step
@@ -402,17 +413,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
                 #endregion
 
-                #region 标记平台
-                // isout "1" and both document numbers are saved in the same transaction, so they
-                // are only kept if the commit succeeds.
-                DbObject param2 = new DbObject();
-                param2.Set("order_key", order_key);
-                param2.Set("gy_code", gy_code);
-                param2.Set("outsetid", wic_setBill);
-                param2.Set("outgetid", wic_out);
-                param2.Set("isout", "1");   //单据生成成功
-                dao.EditGYOutindentState(db, param2);
-                #endregion
                 res.Data = wic_setBill;
                 res.MessageInfo = "退货单生成成功!";
                 res.Success = true;

@@ -323,38 +323,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //写入销售单列表展示数据
                 darcv.Update_u_retail_Summany(dbBase, retailid);
 
-
-                #region === u_tm 写条码日志记录 ===
-                //更新u_tm条码记录变动,异常金额忽略
-                DbArray dttmstate = dagy.GetGySellSubUniqueOld(dbBase, sorder_key);
-                if (dttmstate != null && dttmstate.Count > 0)
-                {
-                    // Barcode rows use a separate label connection outside dbBase's transaction,
-                    // so a later rollback does not remove them.
-                    using (DbLabel dbLabel = self.GetDbLabel())
-                    {
-                        foreach (DbObject dm in dttmstate)
-                        {
-                            var param1 = new
-                            {
-                                id = self.NewId,
-                                labelsourcestyle = 2001001, //正常销售出库记录
-                                sourceid = retailid, //销售单号
-                                tmid = dm.GetValue("tmid"), //xth_u_tm表条码记录
-                                clothingid = dm.GetValue("clothingid"),
-                                clothing_id = dm.GetValue("clothing_id"),
-                                nums = dm.GetValue("nums"),
-                                @operator = ocr_name,
-                                cr_date = self.GetDate,
-                                chk = 0
-                            };
-                            dagy.AddGySellSubFormlist(dbLabel, param1);
-                        }
-                    }
-
-                }
-                #endregion
-
                 #region === 单据锁定=审核=入账 ===
 
                 CloudParamEntity reqentity = new CloudParamEntity();
@@ -386,6 +354,37 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 darcv.EditGYRetailState(dbBase, param2);
 
                 #endregion
+                #region === u_tm 写条码日志记录 ===
+                //更新u_tm条码记录变动,异常金额忽略
+                DbArray dttmstate = dagy.GetGySellSubUniqueOld(dbBase, sorder_key);
+                if (dttmstate != null && dttmstate.Count > 0)
+                {
+                    // Barcode rows use a separate label connection outside dbBase's transaction,
+                    // so they are written only after the steps that can fail.
+                    using (DbLabel dbLabel = self.GetDbLabel())
+                    {
+                        foreach (DbObject dm in dttmstate)
+                        {
+                            var param1 = new
+                            {
+                                id = self.NewId,
+                                labelsourcestyle = 2001001, //正常销售出库记录
+                                sourceid = retailid, //销售单号
+                                tmid = dm.GetValue("tmid"), //xth_u_tm表条码记录
+                                clothingid = dm.GetValue("clothingid"),
+                                clothing_id = dm.GetValue("clothing_id"),
+                                nums = dm.GetValue("nums"),
+                                @operator = ocr_name,
+                                cr_date = self.GetDate,
+                                chk = 0
+                            };
+                            dagy.AddGySellSubFormlist(dbLabel, param1);
+                        }
+                    }
+
+                }
+                #endregion
+
                 res.Data = zhxcode;
                 res.MessageInfo = "正常销售单生成成功!";
                 res.Success = true;

@@ -357,35 +357,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //-------分表更新-----
                 dal.Update_u_retail_Summany(dbBase, newId);
                 #endregion
-                #region 序列号统计
-                // Serial numbers are read by order_key from the online order, not from the
-                // shipping document.
-                DbArray serialNoArr = GyDal.GetGySellSubUnique(dbBase, order_key);
-                if (serialNoArr!=null&& serialNoArr.Count > 0)
-                {
-                    // These rows go through a separate DbLabel object, not dbBase. The Rollback
-                    // and Commit calls in this method therefore do not cover them.
-                    using (DbLabel dbLabel = self.GetDbLabel())
-                    {
-                        foreach (DbObject row in serialNoArr)
-                        {
-                            DbObject rowobj = new DbObject();
-                            rowobj.Set("id", self.NewId);
-                            rowobj.Set("firid", 2001001);
-                            rowobj.Set("f_id", newId);
-                            rowobj.Set("tm_id", row.GetValue("tmid"));
-                            rowobj.Set("clothingid", row.GetValue("clothingid"));
-                            rowobj.Set("clothing_id", row.GetValue("clothing_id"));
-                            rowobj.Set("sqlnums", row.GetValue("nums"));
-                            // The serial records carry the source creator's name and today's date.
-                            rowobj.Set("sqlname", username);
-                            rowobj.Set("sqldate", self.GetDate);
-                            rowobj.Set("sqlstate", 0);
-                            GyDal.AddGySellSubFormlist(dbLabel, rowobj);
-                        }
-                    }
-                }
-                #endregion
                 #region 自动审核及登账
                 CloudParamEntity parameter = new CloudParamEntity();
                 parameter.UserId = usercode;
@@ -414,6 +385,35 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Setting the order to "1" together with the document number happens inside the
                 // transaction. It becomes visible only together with the sale.
                 dal.EditGYRetailState(dbBase, dbobjStrat);
+                #region 序列号统计
+                // Serial numbers are read by order_key from the online order, not from the
+                // shipping document.
+                DbArray serialNoArr = GyDal.GetGySellSubUnique(dbBase, order_key);
+                if (serialNoArr!=null&& serialNoArr.Count > 0)
+                {
+                    // These rows go through a separate DbLabel object, not dbBase, so they are
+                    // written only after the steps that can fail.
+                    using (DbLabel dbLabel = self.GetDbLabel())
+                    {
+                        foreach (DbObject row in serialNoArr)
+                        {
+                            DbObject rowobj = new DbObject();
+                            rowobj.Set("id", self.NewId);
+                            rowobj.Set("firid", 2001001);
+                            rowobj.Set("f_id", newId);
+                            rowobj.Set("tm_id", row.GetValue("tmid"));
+                            rowobj.Set("clothingid", row.GetValue("clothingid"));
+                            rowobj.Set("clothing_id", row.GetValue("clothing_id"));
+                            rowobj.Set("sqlnums", row.GetValue("nums"));
+                            // The serial records carry the source creator's name and today's date.
+                            rowobj.Set("sqlname", username);
+                            rowobj.Set("sqldate", self.GetDate);
+                            rowobj.Set("sqlstate", 0);
+                            GyDal.AddGySellSubFormlist(dbLabel, rowobj);
+                        }
+                    }
+                }
+                #endregion
                 //返回对象
                 model.Data = orderid;
                 model.MessageInfo = "正常销售单生成成功!";

@@ -331,35 +331,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // come after both detail loops.
                 dal.Update_u_retail_Summany(db, id);
 
-
-                //零售单吊牌处理
-                DbArray dt_ukey = dalgysell.GetGySellSubUnique(db, order_key);
-                if (dt_ukey != null && dt_ukey.Count > 0)
-                {
-                    #region 生成标签登帐
-                    // Tags are written through a separate label connection, not inside the db
-                    // transaction, so a later rollback does not remove them.
-                    using (DbLabel dblabel = this.self.GetDbLabel())
-                    {
-                        foreach (DbObject one in dt_ukey)
-                        {
-                            ep_u_retail_form_list retailForm = new ep_u_retail_form_list(
-                                this.self.NewId,//让标签附件里面的UID为主键,具有唯一性,直接用uniqueid
-                                2001001,
-                                id,
-                                one.GetValue("tmid"),
-                                one.GetValue("clothingid"),
-                                one.GetValue("clothing_id"),
-                                one.GetValue("nums"),
-                                username,
-                                this.self.GetDate,
-                                0
-                            );
-                            dalgysell.AddGySellSubFormlist(dblabel, retailForm);
-                        }
-                    }
-                    #endregion 生成标签登帐
-                }
                 //综合参数体
                 CloudParamEntity retModel = new CloudParamEntity();
                 retModel.UserId = usernameid;
@@ -391,6 +362,34 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The order is marked done (isretail 1, retailid = new number) inside the same
                 // transaction, so the mark and the sale commit or roll back together.
                 dal.EditGYRetailState(db, dbret);
+                //零售单吊牌处理
+                DbArray dt_ukey = dalgysell.GetGySellSubUnique(db, order_key);
+                if (dt_ukey != null && dt_ukey.Count > 0)
+                {
+                    #region 生成标签登帐
+                    // Tags are written through a separate label connection, not inside the db
+                    // transaction, so they are written only after the steps that can fail.
+                    using (DbLabel dblabel = this.self.GetDbLabel())
+                    {
+                        foreach (DbObject one in dt_ukey)
+                        {
+                            ep_u_retail_form_list retailForm = new ep_u_retail_form_list(
+                                this.self.NewId,//让标签附件里面的UID为主键,具有唯一性,直接用uniqueid
+                                2001001,
+                                id,
+                                one.GetValue("tmid"),
+                                one.GetValue("clothingid"),
+                                one.GetValue("clothing_id"),
+                                one.GetValue("nums"),
+                                username,
+                                this.self.GetDate,
+                                0
+                            );
+                            dalgysell.AddGySellSubFormlist(dblabel, retailForm);
+                        }
+                    }
+                    #endregion 生成标签登帐
+                }
                 result.Data = id_no;
                 result.MessageInfo = "正常销售单生成成功!";
                 result.Success = true;
@@ -549,36 +548,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Totals must be recomputed after all lines are inserted.
                 dal.Update_u_retail_Summany(db, id);
 
-
-
-                //调拨单吊牌处理
-                DbArray dt_ukey = dalgysell.GetGySellSubUnique(db, order_key);
-                if (dt_ukey != null && dt_ukey.Count > 0)
-                {
-                    #region 生成标签登帐
-                    // The label connection is separate from db; these rows stay even if the
-                    // transaction later rolls back.
-                    using (DbLabel dblabel = this.self.GetDbLabel())
-                    {
-                        foreach (DbObject one in dt_ukey)
-                        {
-                            ep_u_retail_form_list retailForm = new ep_u_retail_form_list(
-                                this.self.NewId,//让标签附件里面的UID为主键,具有唯一性,直接用uniqueid
-                                2001001,
-                                id,
-                                one.GetValue("tmid"),
-                                one.GetValue("clothingid"),
-                                one.GetValue("clothing_id"),
-                                one.GetValue("nums"),
-                                username,
-                                this.self.GetDate,
-                                0
-                            );
-                            dalgysell.AddGySellSubFormlist(dblabel, retailForm);
-                        }
-                    }
-                    #endregion 生成标签登帐
-                }
                 //综合参数体
                 CloudParamEntity retModel = new CloudParamEntity();
                 retModel.UserId = usernameid;
@@ -608,6 +577,34 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 dbret.Set("isretail", "1");
                 // Done mark and sale are committed together at the Commit below.
                 dal.EditGYRetailState(db, dbret);
+                //调拨单吊牌处理
+                DbArray dt_ukey = dalgysell.GetGySellSubUnique(db, order_key);
+                if (dt_ukey != null && dt_ukey.Count > 0)
+                {
+                    #region 生成标签登帐
+                    // The label connection is separate from db; these rows are written only
+                    // after the steps that can fail.
+                    using (DbLabel dblabel = this.self.GetDbLabel())
+                    {
+                        foreach (DbObject one in dt_ukey)
+                        {
+                            ep_u_retail_form_list retailForm = new ep_u_retail_form_list(
+                                this.self.NewId,//让标签附件里面的UID为主键,具有唯一性,直接用uniqueid
+                                2001001,
+                                id,
+                                one.GetValue("tmid"),
+                                one.GetValue("clothingid"),
+                                one.GetValue("clothing_id"),
+                                one.GetValue("nums"),
+                                username,
+                                this.self.GetDate,
+                                0
+                            );
+                            dalgysell.AddGySellSubFormlist(dblabel, retailForm);
+                        }
+                    }
+                    #endregion 生成标签登帐
+                }
                 result.Data = id_no;
                 result.MessageInfo = "调拨销售单生成成功!";
                 result.Success = true;

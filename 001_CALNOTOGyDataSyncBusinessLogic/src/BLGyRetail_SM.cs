@@ -340,33 +340,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 da.Update_u_retail_Summany(dbase, retailid);
                 #endregion
 
-                // Orders without scanned labels skip label linking and are still audited and
-                // posted.
-                DbArray scanDt = dalSell.GetGySellSubUnique(dbase, order_key);
-                if (scanDt != null && scanDt.Count > 0)
-                {
-                    // Scanned labels are written through a separate label connection, not through
-                    // the dbase transaction. A rollback of dbase does not cover these rows.
-                    using (DbLabel dbLabel = self.GetDbLabel())
-                    {
-                        foreach (DbObject drow in scanDt)
-                        {
-                            DbObject dobj_u_formlist = new DbObject();
-                            dobj_u_formlist.Set("id", self.NewId);
-                            dobj_u_formlist.Set("type", 2001001);
-                            dobj_u_formlist.Set("FormID", retailid);
-                            dobj_u_formlist.Set("labelid", drow.GetValue("tmid"));
-                            dobj_u_formlist.Set("styleid", drow.GetValue("clothingid"));
-                            dobj_u_formlist.Set("clothingid", drow.GetValue("clothing_id"));
-                            dobj_u_formlist.Set("nums", drow.GetValue("nums"));
-                            dobj_u_formlist.Set("user", formUserName);
-                            dobj_u_formlist.Set("date", self.GetDate);
-                            dobj_u_formlist.Set("_system", 0);
-                            dalSell.AddGySellSubFormlist(dbLabel, dobj_u_formlist);
-                        }
-                    }
-                }
-
                 #region 审核正常销售单
                 CloudParamEntity cpeUser = new CloudParamEntity();
                 cpeUser.UserId = formUser;
@@ -402,6 +375,33 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // done when everything else commits.
                 da.EditGYRetailState(dbase, dset);
                 #endregion
+
+                // Orders without scanned labels skip label linking and are still audited and
+                // posted.
+                DbArray scanDt = dalSell.GetGySellSubUnique(dbase, order_key);
+                if (scanDt != null && scanDt.Count > 0)
+                {
+                    // Scanned labels are written through a separate label connection, not through
+                    // the dbase transaction, so they are written only after the steps that can fail.
+                    using (DbLabel dbLabel = self.GetDbLabel())
+                    {
+                        foreach (DbObject drow in scanDt)
+                        {
+                            DbObject dobj_u_formlist = new DbObject();
+                            dobj_u_formlist.Set("id", self.NewId);
+                            dobj_u_formlist.Set("type", 2001001);
+                            dobj_u_formlist.Set("FormID", retailid);
+                            dobj_u_formlist.Set("labelid", drow.GetValue("tmid"));
+                            dobj_u_formlist.Set("styleid", drow.GetValue("clothingid"));
+                            dobj_u_formlist.Set("clothingid", drow.GetValue("clothing_id"));
+                            dobj_u_formlist.Set("nums", drow.GetValue("nums"));
+                            dobj_u_formlist.Set("user", formUserName);
+                            dobj_u_formlist.Set("date", self.GetDate);
+                            dobj_u_formlist.Set("_system", 0);
+                            dalSell.AddGySellSubFormlist(dbLabel, dobj_u_formlist);
+                        }
+                    }
+                }
 
                 result.Data = formcode;
                 result.MessageInfo = "正常销售单生成成功!";
@@ -568,29 +568,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 da.Update_u_retail_Summany(dbase, retailid);
                 #endregion
 
-                DbArray scanDt = dalSell.GetGySellSubUnique(dbase, order_key);
-                if (scanDt != null && scanDt.Count > 0)
-                {
-                    using (DbLabel dbLabel = self.GetDbLabel())
-                    {
-                        foreach (DbObject drow in scanDt)
-                        {
-                            DbObject dobj_u_formlist = new DbObject();
-                            dobj_u_formlist.Set("id", self.NewId);
-                            dobj_u_formlist.Set("type", 2001001);
-                            dobj_u_formlist.Set("FormID", retailid);
-                            dobj_u_formlist.Set("labelid", drow.GetValue("tmid"));
-                            dobj_u_formlist.Set("styleid", drow.GetValue("clothingid"));
-                            dobj_u_formlist.Set("clothingid", drow.GetValue("clothing_id"));
-                            dobj_u_formlist.Set("nums", drow.GetValue("nums"));
-                            dobj_u_formlist.Set("user", formUserName);
-                            dobj_u_formlist.Set("date", self.GetDate);
-                            dobj_u_formlist.Set("_system", 0);
-                            dalSell.AddGySellSubFormlist(dbLabel, dobj_u_formlist);
-                        }
-                    }
-                }
-
                 #region 审核正常销售单
                 CloudParamEntity cpeUser = new CloudParamEntity();
                 cpeUser.UserId = formUser;
@@ -619,6 +596,29 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 dset.Set("isretail", "1");
                 da.EditGYRetailState(dbase, dset);
                 #endregion
+
+                DbArray scanDt = dalSell.GetGySellSubUnique(dbase, order_key);
+                if (scanDt != null && scanDt.Count > 0)
+                {
+                    using (DbLabel dbLabel = self.GetDbLabel())
+                    {
+                        foreach (DbObject drow in scanDt)
+                        {
+                            DbObject dobj_u_formlist = new DbObject();
+                            dobj_u_formlist.Set("id", self.NewId);
+                            dobj_u_formlist.Set("type", 2001001);
+                            dobj_u_formlist.Set("FormID", retailid);
+                            dobj_u_formlist.Set("labelid", drow.GetValue("tmid"));
+                            dobj_u_formlist.Set("styleid", drow.GetValue("clothingid"));
+                            dobj_u_formlist.Set("clothingid", drow.GetValue("clothing_id"));
+                            dobj_u_formlist.Set("nums", drow.GetValue("nums"));
+                            dobj_u_formlist.Set("user", formUserName);
+                            dobj_u_formlist.Set("date", self.GetDate);
+                            dobj_u_formlist.Set("_system", 0);
+                            dalSell.AddGySellSubFormlist(dbLabel, dobj_u_formlist);
+                        }
+                    }
+                }
 
                 result.Data = formcode;
                 result.MessageInfo = "调拨销售单生成成功!";

@@ -168,8 +168,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
         /// <summary>
         /// Builds one sales shipment from an imported order, inside a single transaction on its own
         /// DbBase. The steps are: header, style lines, SKU lines and totals. If stock is short, it
-        /// also builds a transfer and posts it. It then writes label rows, posts the shipment and
-        /// its receipt, and marks the source order as done. Every early return rolls back, and
+        /// also builds a transfer and posts it. It then posts the shipment and its receipt, marks
+        /// the source order as done, and writes label rows. Every early return rolls back, and
         /// Commit is reached only at the end.
         /// </summary>
         private CloudDataEntity OneAdd_GySell(DbObject dobj)
@@ -551,18 +551,71 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     BLFSD_M.ChkSureMove(EnumFormSureType.Get_Sure, moveId, DateTime.Now, memo);
                 }
 
+                //锁定仓库的日期，在此日期之前的数据修改必需要解锁
+                CloudParamEntity paramData = new CloudParamEntity();
+                paramData.UserId = zhxUserId;
+                paramData.UserName = zhxUserName;
+                paramData.Set("id", zhxFormId, CloudDataType.CloudDataString);
+
+                BLFormCheckCommon BLFCC = new BLFormCheckCommon(paramData);
+                // The warehouse lock date is checked against setdepot_id and set_date before the
+                // shipment is posted.
+                BLFCC.CheckLockzmDate(dbBase, setdepot_id, set_date);
 
 
 
 
+                //发货单审核登帐，发货收货单审核登帐
+
+
+                if (!string.IsNullOrEmpty(moveCode))
+                {
+                    DbObject dobjSellUpd = new DbObject();
+                    dobjSellUpd.Set("id", zhxFormId);
+                    dobjSellUpd.Set("cz_code", moveCode);
+                    dobjSellUpd.Set("comment", " 库存不足,自动产生调拨单[" + moveCode + "]至此仓");
+
+                    DA.EditSell_CZ(dbBase, dobjSellUpd);
+                }
+
+                // The shipment is checked and posted, and then its receipt is checked and posted,
+                // all dated set_date. This order must be kept.
+                BLFormSureDomain BLFSD = new BLFormSureDomain(paramData, dbBase);
+                BLFSD.ChkSureSell(EnumFormSureType.Check, zhxFormId, set_date, "管易发货单自动审核");
+
+                BLFSD = new BLFormSureDomain(paramData, dbBase);
+                BLFSD.ChkSureSell(EnumFormSureType.Sure, zhxFormId, set_date, "管易发货单自动登帐");
+
+                BLFSD = new BLFormSureDomain(paramData, dbBase);
+                BLFSD.ChkSureSellGet(EnumFormSureType.Get_Check, zhxFormId, set_date, "管易发货收货单自动审核");
+
+                BLFSD = new BLFormSureDomain(paramData, dbBase);
+                BLFSD.ChkSureSellGet(EnumFormSureType.Get_Sure, zhxFormId, set_date, "管易发货收货单自动登帐");
+
+
+
+                
+                // This marks the source order as done, with ISSell "1" and the shipment code. It
+                // happens in the same transaction, so the mark is committed only if everything
+                // above succeeded.
+                DbObject dobjUd = new DbObject();
+                dobjUd.Set("order_key", order_key);
+                dobjUd.Set("gy_code", gy_code);
+                dobjUd.Set("sellid", zhxFormCode);
+                dobjUd.Set("ISSell", "1");
+                dobjUd.Set("moveid", moveCode);
+                // ismove is "1" when a transfer was created and "-2" when none was needed.
+                dobjUd.Set("ismove", (!string.IsNullOrEmpty(moveCode) ? "1" : "-2"));
+
+                DA.EditGyMoveSellState(dbBase, dobjUd);
 
                 // Label rows are written only when the order has entries from
                 // GetGySellSubUniqueOld.
                 DbArray gysellSubKylU = DA.GetGySellSubUniqueOld(dbBase, order_key);
                 if (gysellSubKylU != null && gysellSubKylU.Count > 0)
                 {
-                    // Label rows go through darlog, not dbBase, so the Rollback and Commit calls
-                    // on dbBase are not made for them.
+                    // Label rows go through darlog, not dbBase, so they are written only after
+                    // the steps that can fail.
                     using (DbLabel darlog = self.GetDbLabel())
                     {
                         //菜单编号与单据表标签
@@ -626,69 +679,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                     }
                 }
-
-                
-                
-                
-                
-                //锁定仓库的日期，在此日期之前的数据修改必需要解锁
-                CloudParamEntity paramData = new CloudParamEntity();
-                paramData.UserId = zhxUserId;
-                paramData.UserName = zhxUserName;
-                paramData.Set("id", zhxFormId, CloudDataType.CloudDataString);
-
-                BLFormCheckCommon BLFCC = new BLFormCheckCommon(paramData);
-                // The warehouse lock date is checked against setdepot_id and set_date before the
-                // shipment is posted.
-                BLFCC.CheckLockzmDate(dbBase, setdepot_id, set_date);
-
-
-
-
-                //发货单审核登帐，发货收货单审核登帐
-
-
-                if (!string.IsNullOrEmpty(moveCode))
-                {
-                    DbObject dobjSellUpd = new DbObject();
-                    dobjSellUpd.Set("id", zhxFormId);
-                    dobjSellUpd.Set("cz_code", moveCode);
-                    dobjSellUpd.Set("comment", " 库存不足,自动产生调拨单[" + moveCode + "]至此仓");
-
-                    DA.EditSell_CZ(dbBase, dobjSellUpd);
-                }
-
-                // The shipment is checked and posted, and then its receipt is checked and posted,
-                // all dated set_date. This order must be kept.
-                BLFormSureDomain BLFSD = new BLFormSureDomain(paramData, dbBase);
-                BLFSD.ChkSureSell(EnumFormSureType.Check, zhxFormId, set_date, "管易发货单自动审核");
-
-                BLFSD = new BLFormSureDomain(paramData, dbBase);
-                BLFSD.ChkSureSell(EnumFormSureType.Sure, zhxFormId, set_date, "管易发货单自动登帐");
-
-                BLFSD = new BLFormSureDomain(paramData, dbBase);
-                BLFSD.ChkSureSellGet(EnumFormSureType.Get_Check, zhxFormId, set_date, "管易发货收货单自动审核");
-
-                BLFSD = new BLFormSureDomain(paramData, dbBase);
-                BLFSD.ChkSureSellGet(EnumFormSureType.Get_Sure, zhxFormId, set_date, "管易发货收货单自动登帐");
-
-
-
-                
-                // This marks the source order as done, with ISSell "1" and the shipment code. It
-                // happens in the same transaction, so the mark is committed only if everything
-                // above succeeded.
-                DbObject dobjUd = new DbObject();
-                dobjUd.Set("order_key", order_key);
-                dobjUd.Set("gy_code", gy_code);
-                dobjUd.Set("sellid", zhxFormCode);
-                dobjUd.Set("ISSell", "1");
-                dobjUd.Set("moveid", moveCode);
-                // ismove is "1" when a transfer was created and "-2" when none was needed.
-                dobjUd.Set("ismove", (!string.IsNullOrEmpty(moveCode) ? "1" : "-2"));
-
-                DA.EditGyMoveSellState(dbBase, dobjUd);
-
 
 
                 

@@ -481,63 +481,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
                 #endregion
 
-                #region 订单条码标志
-                //订单条码标志
-                DbArray _array_u = da.GetGySellSubUnique(db, order_key);
-                if (_array_u != null && _array_u.Count > 0)
-                {
-                    // Barcode rows go through dbLabel, a connection separate from db, and are
-                    // written before the shipment commit.
-                    using (DbLabel dbLabel = self.GetDbLabel())
-                    {
-                        //1021002发货单 1021010店发货单 1022003调拨单 1022004单品调拨确认
-                        List<DbArray> farray = new List<DbArray>();
-                        // Each entry holds the menu id at index 0 and the document id at index 1,
-                        // and the loop below reads them by those positions.
-                        DbArray farray_dobj = new DbArray();
-                        farray_dobj.Add(new DbObject("menuid", "1021002"));
-                        farray_dobj.Add(new DbObject("code", gsell_id));
-                        farray.Add(farray_dobj);
-                        farray_dobj = new DbArray();
-                        farray_dobj.Add(new DbObject("menuid", "1021010"));
-                        farray_dobj.Add(new DbObject("code", gsell_id));
-                        farray.Add(farray_dobj);
-                        // The two transfer menus are added only when a transfer was created. Each
-                        // barcode is written once per entry. For example, 3 barcodes with a
-                        // transfer give 3 × 4 = 12 rows, and without a transfer they give 6.
-                        if (!string.IsNullOrEmpty(cz_code))
-                        {
-                            farray_dobj = new DbArray();
-                            farray_dobj.Add(new DbObject("menuid", "1022003"));
-                            farray_dobj.Add(new DbObject("code", cz_id));
-                            farray.Add(farray_dobj);
-                            farray_dobj = new DbArray();
-                            farray_dobj.Add(new DbObject("menuid", "1022004"));
-                            farray_dobj.Add(new DbObject("code", cz_id));
-                            farray.Add(farray_dobj);
-                        }
-                        for (int i = 0; i < farray.Count; i++)
-                        {
-                            foreach (DbObject _obj in _array_u)
-                            {
-                                DbObject uniquedobj = new DbObject();
-                                uniquedobj.Set("id", self.NewId);
-                                uniquedobj.Set("BillID", farray[i][0]["menuid"].ToString());
-                                uniquedobj.Set("BillCode", farray[i][1]["code"].ToString());
-                                uniquedobj.Set("UniqueCode", _obj.GetValue("tmid"));
-                                uniquedobj.Set("ClothingID", _obj.GetValue("clothingid"));
-                                uniquedobj.Set("ClothingCode", _obj.GetValue("clothing_id"));
-                                uniquedobj.Set("Nums", _obj.GetValue("nums"));
-                                uniquedobj.Set("CrUser", username);
-                                uniquedobj.Set("CrTime", self.GetDate);
-                                uniquedobj.Set("StockState", 0);
-                                da.AddGySellSubFormlist(dbLabel, uniquedobj);
-                            }
-                        }
-                    }
-                }
-                #endregion
-
                 #region 审核登帐
                 CloudParamEntity cedom = new CloudParamEntity();
                 cedom.UserId = userid;
@@ -597,6 +540,62 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 #endregion
 
+                #region 订单条码标志
+                //订单条码标志
+                DbArray _array_u = da.GetGySellSubUnique(db, order_key);
+                if (_array_u != null && _array_u.Count > 0)
+                {
+                    // Barcode rows go through dbLabel, a connection separate from db, and are
+                    // written only after the steps that can fail, just before the commit.
+                    using (DbLabel dbLabel = self.GetDbLabel())
+                    {
+                        //1021002发货单 1021010店发货单 1022003调拨单 1022004单品调拨确认
+                        List<DbArray> farray = new List<DbArray>();
+                        // Each entry holds the menu id at index 0 and the document id at index 1,
+                        // and the loop below reads them by those positions.
+                        DbArray farray_dobj = new DbArray();
+                        farray_dobj.Add(new DbObject("menuid", "1021002"));
+                        farray_dobj.Add(new DbObject("code", gsell_id));
+                        farray.Add(farray_dobj);
+                        farray_dobj = new DbArray();
+                        farray_dobj.Add(new DbObject("menuid", "1021010"));
+                        farray_dobj.Add(new DbObject("code", gsell_id));
+                        farray.Add(farray_dobj);
+                        // The two transfer menus are added only when a transfer was created. Each
+                        // barcode is written once per entry. For example, 3 barcodes with a
+                        // transfer give 3 × 4 = 12 rows, and without a transfer they give 6.
+                        if (!string.IsNullOrEmpty(cz_code))
+                        {
+                            farray_dobj = new DbArray();
+                            farray_dobj.Add(new DbObject("menuid", "1022003"));
+                            farray_dobj.Add(new DbObject("code", cz_id));
+                            farray.Add(farray_dobj);
+                            farray_dobj = new DbArray();
+                            farray_dobj.Add(new DbObject("menuid", "1022004"));
+                            farray_dobj.Add(new DbObject("code", cz_id));
+                            farray.Add(farray_dobj);
+                        }
+                        for (int i = 0; i < farray.Count; i++)
+                        {
+                            foreach (DbObject _obj in _array_u)
+                            {
+                                DbObject uniquedobj = new DbObject();
+                                uniquedobj.Set("id", self.NewId);
+                                uniquedobj.Set("BillID", farray[i][0]["menuid"].ToString());
+                                uniquedobj.Set("BillCode", farray[i][1]["code"].ToString());
+                                uniquedobj.Set("UniqueCode", _obj.GetValue("tmid"));
+                                uniquedobj.Set("ClothingID", _obj.GetValue("clothingid"));
+                                uniquedobj.Set("ClothingCode", _obj.GetValue("clothing_id"));
+                                uniquedobj.Set("Nums", _obj.GetValue("nums"));
+                                uniquedobj.Set("CrUser", username);
+                                uniquedobj.Set("CrTime", self.GetDate);
+                                uniquedobj.Set("StockState", 0);
+                                da.AddGySellSubFormlist(dbLabel, uniquedobj);
+                            }
+                        }
+                    }
+                }
+                #endregion
 
                 entry.Data = code;
                 entry.MessageInfo = "发货单生成成功!";

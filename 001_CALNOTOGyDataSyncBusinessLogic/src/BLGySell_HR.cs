@@ -524,70 +524,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                     }
                 }
-                //发货单款式SKU执行日志记录
-                DbArray dataSellSub = o_DA.GetGySellSubUnique(db, order_key);
-                if (dataSellSub != null && dataSellSub.Count > 0)
-                {
-                    // Barcode log rows go through a separate DbLabel handle from GetDbLabel, not
-                    // through the db transaction handle used for the documents.
-                    using (DbLabel labs = self.GetDbLabel())
-                    {
-                        List<DbArray> oplist = new List<DbArray>();
-                        DbArray o_list = new DbArray();
-                        o_list.Add(new DbObject("menuid", "1021002"));//发货单
-                        o_list.Add(new DbObject("code", Sellid));
-                        oplist.Add(o_list);
-
-                        o_list = new DbArray();
-                        o_list.Add(new DbObject("menuid", "1021010"
-                        ));//运费
-                        o_list.Add(new DbObject("code", Sellid));
-                        oplist.Add(o_list);
-
-                        // SellCz is only non-empty when the central-warehouse transfer was
-                        // actually created (Cususml == 1), so the two transfer menu entries are
-                        // added only then.
-                        if (!string.IsNullOrEmpty(SellCz))
-                        {
-                            o_list = new DbArray();
-                            o_list.Add(new DbObject("menuid", "1022003"
-                            ));//仓间调拨单
-                            o_list.Add(new DbObject("code", SellCzid));
-                            oplist.Add(o_list);
-
-                            o_list = new DbArray();
-                            o_list.Add(new DbObject("menuid", "1022004"
-                            ));//仓间调拨收货单
-                            o_list.Add(new DbObject("code", SellCzid));
-                            oplist.Add(o_list);
-                        }
-
-
-                        // Each unique SKU row is logged once per menu entry. For example, 3 SKU
-                        // rows and 4 menu entries (a central-warehouse transfer was made) write 12
-                        // log rows; without a transfer, 3 rows and 2 entries write 6.
-                        for (int j = 0; j < oplist.Count; j++)
-                        {
-                            foreach (DbObject item in dataSellSub)
-                            {
-                                var obj = new
-                                {
-                                    id = self.NewId,
-                                    menuid = ((DbObject)oplist[j][0])["menuid"].ToString(),
-                                    code = ((DbObject)oplist[j][1])["code"].ToString(),
-                                    tmid = item.GetValue("tmid"),
-                                    clothingid = item.GetValue("clothingid"),
-                                    clothing_id = item.GetValue("clothing_id"),
-                                    nums = item.GetValue("nums"),
-                                    cr_name = crName,
-                                    cr_date = self.GetDate,
-                                    status = 0
-                                };
-                                o_DA.AddGySellSubFormlist(labs, obj);
-                            }
-                        }
-                    }
-                }
 
                 // Purchase and sale prices are refreshed only for source order types of 80 and
                 // above.
@@ -660,6 +596,70 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // where stock was short but no transfer warehouse was configured.
                 datagy.Set("ismove", string.IsNullOrEmpty(SellCz) ? "-2" : "1");
                 o_DA.EditGyMoveSellState(db, datagy);
+                //发货单款式SKU执行日志记录
+                DbArray dataSellSub = o_DA.GetGySellSubUnique(db, order_key);
+                if (dataSellSub != null && dataSellSub.Count > 0)
+                {
+                    // Barcode log rows go through a separate DbLabel handle from GetDbLabel, not
+                    // through the db transaction handle used for the documents.
+                    using (DbLabel labs = self.GetDbLabel())
+                    {
+                        List<DbArray> oplist = new List<DbArray>();
+                        DbArray o_list = new DbArray();
+                        o_list.Add(new DbObject("menuid", "1021002"));//发货单
+                        o_list.Add(new DbObject("code", Sellid));
+                        oplist.Add(o_list);
+
+                        o_list = new DbArray();
+                        o_list.Add(new DbObject("menuid", "1021010"
+                        ));//运费
+                        o_list.Add(new DbObject("code", Sellid));
+                        oplist.Add(o_list);
+
+                        // SellCz is only non-empty when the central-warehouse transfer was
+                        // actually created (Cususml == 1), so the two transfer menu entries are
+                        // added only then.
+                        if (!string.IsNullOrEmpty(SellCz))
+                        {
+                            o_list = new DbArray();
+                            o_list.Add(new DbObject("menuid", "1022003"
+                            ));//仓间调拨单
+                            o_list.Add(new DbObject("code", SellCzid));
+                            oplist.Add(o_list);
+
+                            o_list = new DbArray();
+                            o_list.Add(new DbObject("menuid", "1022004"
+                            ));//仓间调拨收货单
+                            o_list.Add(new DbObject("code", SellCzid));
+                            oplist.Add(o_list);
+                        }
+
+
+                        // Each unique SKU row is logged once per menu entry. For example, 3 SKU
+                        // rows and 4 menu entries (a central-warehouse transfer was made) write 12
+                        // log rows; without a transfer, 3 rows and 2 entries write 6.
+                        for (int j = 0; j < oplist.Count; j++)
+                        {
+                            foreach (DbObject item in dataSellSub)
+                            {
+                                var obj = new
+                                {
+                                    id = self.NewId,
+                                    menuid = ((DbObject)oplist[j][0])["menuid"].ToString(),
+                                    code = ((DbObject)oplist[j][1])["code"].ToString(),
+                                    tmid = item.GetValue("tmid"),
+                                    clothingid = item.GetValue("clothingid"),
+                                    clothing_id = item.GetValue("clothing_id"),
+                                    nums = item.GetValue("nums"),
+                                    cr_name = crName,
+                                    cr_date = self.GetDate,
+                                    status = 0
+                                };
+                                o_DA.AddGySellSubFormlist(labs, obj);
+                            }
+                        }
+                    }
+                }
                 o_CE.Data = CodeSell;
                 o_CE.MessageInfo = "发货单生成成功!";
                 o_CE.Success = true;
@@ -846,53 +846,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // This must follow both detail loops, since the totals are read from the rows
                 // inserted under coodox.
                 o_DA.UpdateGyMSellSummany(db, MoveSellsummany, coodox);
-                //发货单款式SKU执行日志记录
-                DbArray dataMoveSellSub = o_DA.GetGySellSubUnique(db, order_key);
-
-
-                if (dataMoveSellSub != null && dataMoveSellSub.Count > 0)
-                {
-
-                    using (DbLabel labs = self.GetDbLabel())
-                    {
-                        List<DbArray> oplist = new List<DbArray>();
-                        DbArray o_list = new DbArray();
-                        o_list.Add(new DbObject("menuid", "1022005"
-                        ));//发货调拨单
-                        o_list.Add(new DbObject("code", coodox));
-                        oplist.Add(o_list);
-
-
-                        o_list = new DbArray();
-                        o_list.Add(new DbObject("menuid", "1022006"
-                        ));//登帐调拨单
-                        o_list.Add(new DbObject("code", coodox));
-                        oplist.Add(o_list);
-
-                        // Each unique SKU row is logged under both menu entries. For example, 5
-                        // rows produce 10 log rows.
-                        for (int j = 0; j < oplist.Count; j++)
-                        {
-                            foreach (DbObject item in dataMoveSellSub)
-                            {
-                                var obj = new
-                                {
-                                    id = self.NewId,
-                                    menuid = ((DbObject)oplist[j][0])["menuid"].ToString(),
-                                    code = ((DbObject)oplist[j][1])["code"].ToString(),
-                                    tmid = item.GetValue("tmid"),
-                                    clothingid = item.GetValue("clothingid"),
-                                    clothing_id = item.GetValue("clothing_id"),
-                                    nums = item.GetValue("nums"),
-                                    cr_name = crName,
-                                    cr_date = self.GetDate,
-                                    status = 0
-                                };
-                                o_DA.AddGySellSubFormlist(labs, obj);
-                            }
-                        }
-                    }
-                }
 
                 if (get_d_type >= 80)
                 {
@@ -943,6 +896,53 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 datagy.Set("ismove", "1");
 
                 o_DA.EditGyMSellState(db, datagy);
+                //发货单款式SKU执行日志记录
+                DbArray dataMoveSellSub = o_DA.GetGySellSubUnique(db, order_key);
+
+
+                if (dataMoveSellSub != null && dataMoveSellSub.Count > 0)
+                {
+
+                    using (DbLabel labs = self.GetDbLabel())
+                    {
+                        List<DbArray> oplist = new List<DbArray>();
+                        DbArray o_list = new DbArray();
+                        o_list.Add(new DbObject("menuid", "1022005"
+                        ));//发货调拨单
+                        o_list.Add(new DbObject("code", coodox));
+                        oplist.Add(o_list);
+
+
+                        o_list = new DbArray();
+                        o_list.Add(new DbObject("menuid", "1022006"
+                        ));//登帐调拨单
+                        o_list.Add(new DbObject("code", coodox));
+                        oplist.Add(o_list);
+
+                        // Each unique SKU row is logged under both menu entries. For example, 5
+                        // rows produce 10 log rows.
+                        for (int j = 0; j < oplist.Count; j++)
+                        {
+                            foreach (DbObject item in dataMoveSellSub)
+                            {
+                                var obj = new
+                                {
+                                    id = self.NewId,
+                                    menuid = ((DbObject)oplist[j][0])["menuid"].ToString(),
+                                    code = ((DbObject)oplist[j][1])["code"].ToString(),
+                                    tmid = item.GetValue("tmid"),
+                                    clothingid = item.GetValue("clothingid"),
+                                    clothing_id = item.GetValue("clothing_id"),
+                                    nums = item.GetValue("nums"),
+                                    cr_name = crName,
+                                    cr_date = self.GetDate,
+                                    status = 0
+                                };
+                                o_DA.AddGySellSubFormlist(labs, obj);
+                            }
+                        }
+                    }
+                }
                 o_CE.Data = CodeMove;
                 o_CE.MessageInfo = "跨区发货单生成成功!";
                 o_CE.Success = true;

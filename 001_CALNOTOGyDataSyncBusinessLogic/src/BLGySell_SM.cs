@@ -571,17 +571,68 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     }
                 }
 
+                #region 反生发货单保存后需要审核收货单
+                CloudParamEntity paraChk = new CloudParamEntity();
+                paraChk.UserId = cr_user;
+                paraChk.UserName = cr_name;
+                paraChk.Set("id", sell_id);
+                BLFormCheckCommon blChkComm = new BLFormCheckCommon(paraChk);
+                // This runs before any shipment posting, using the shipping depot and the source
+                // posting date.
+                blChkComm.CheckLockzmDate(db, become_bank_id, set_date); //检验限制操作登账
+                // A -1 state still writes a note. In that case cz_code is set to the empty
+                // move_code.
+                if (sell_dep_move != 0)
+                {
+                    DbObject editSellCz = new DbObject();
+                    editSellCz.Set("id", sell_id);
+                    editSellCz.Set("cz_code", move_code);
+                    if (sell_dep_move == 1)
+                        editSellCz.Set("comment", " 库存不足,自动产生调拨单[" + move_code + "]至此仓");
+                    else
+                        editSellCz.Set("comment", " 库存不足,但发货仓店对应的调拨仓未设置,不生成成品仓库至此仓的自动调拨单!");
+                    da.EditSell_CZ(db, editSellCz);
+                }
+                // The shipment is audited and posted, then its receiving side is audited and
+                // posted. All four steps use set_date and run on db, inside this transaction.
+                BLFormSureDomain bLFromSureSell = new BLFormSureDomain(paraChk, db); //建立数据释放资源操作对象
+                bLFromSureSell.ChkSureSell(EnumFormSureType.MoveSureCheck, sell_id, set_date, "管易发货单自动审核"); //审核
+                bLFromSureSell = new BLFormSureDomain(paraChk, db);
+                bLFromSureSell.ChkSureSell(EnumFormSureType.Move_Balance1, sell_id, set_date, "管易发货单自动登帐"); //登帐
+
+                bLFromSureSell = new BLFormSureDomain(paraChk, db);
+                bLFromSureSell.ChkSureSellGet(EnumFormSureType.MoveGetSureCheck, sell_id, set_date, "管易发货收货单自动审核"); //审核
+                bLFromSureSell = new BLFormSureDomain(paraChk, db);
+                bLFromSureSell.ChkSureSellGet(EnumFormSureType.MoveGet_Balance1, sell_id, set_date, "管易发货收货单自动登帐"); //登帐
+
+                #endregion
+
+                #region 设置GY发货单ZHX_ORDER
+                // The source row gets the shipment number and ISSell 1 only on this success path,
+                // inside the same transaction as the documents.
+                DbObject editGySell = new DbObject();
+                editGySell.Set("order_key", gy_order_key);
+                editGySell.Set("gy_code", gy_code);
+                editGySell.Set("sellid", sell_code);
+                editGySell.Set("ISSell", "1"); //反生成功为1
+                editGySell.Set("moveid", move_code);
+                // ismove is 1 only when a transfer was created. Both "no transfer needed" and "no
+                // special depot" give -2.
+                editGySell.Set("ismove", string.IsNullOrEmpty(move_code) ? "-2" : "1");
+                da.EditGyMoveSellState(db, editGySell);
+                #endregion
+
                 #region 反生发货单的可发货单
                 //开始反生发货单到收货单及调拨单
                 DbArray aChssellget = da.GetGySellSubUnique(db, gy_order_key);		//获取可反生 发货收货单 的发货单或收货单对应款式
 
                 // When the lookup returns nothing, no form entries are queued, but the shipment is
-                // still audited and posted below.
+                // still audited and posted above.
                 if (aChssellget != null && aChssellget.Count > 0)
                 {
                     #region 循环需要登帐的单
                     // Entries here go through dbL, not db, so they are not part of the transaction
-                    // begun on db.
+                    // begun on db; they are written only after the steps that can fail.
                     using (DbLabel dbL = self.GetDbLabel())		//连接数据库
                     {
                         // Each entry is a two-item array: index 0 holds the menuid and index 1
@@ -643,57 +694,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     }
                     #endregion
                 }
-                #endregion
-
-                #region 反生发货单保存后需要审核收货单
-                CloudParamEntity paraChk = new CloudParamEntity();
-                paraChk.UserId = cr_user;
-                paraChk.UserName = cr_name;
-                paraChk.Set("id", sell_id);
-                BLFormCheckCommon blChkComm = new BLFormCheckCommon(paraChk);
-                // This runs before any shipment posting, using the shipping depot and the source
-                // posting date.
-                blChkComm.CheckLockzmDate(db, become_bank_id, set_date); //检验限制操作登账
-                // A -1 state still writes a note. In that case cz_code is set to the empty
-                // move_code.
-                if (sell_dep_move != 0)
-                {
-                    DbObject editSellCz = new DbObject();
-                    editSellCz.Set("id", sell_id);
-                    editSellCz.Set("cz_code", move_code);
-                    if (sell_dep_move == 1)
-                        editSellCz.Set("comment", " 库存不足,自动产生调拨单[" + move_code + "]至此仓");
-                    else
-                        editSellCz.Set("comment", " 库存不足,但发货仓店对应的调拨仓未设置,不生成成品仓库至此仓的自动调拨单!");
-                    da.EditSell_CZ(db, editSellCz);
-                }
-                // The shipment is audited and posted, then its receiving side is audited and
-                // posted. All four steps use set_date and run on db, inside this transaction.
-                BLFormSureDomain bLFromSureSell = new BLFormSureDomain(paraChk, db); //建立数据释放资源操作对象
-                bLFromSureSell.ChkSureSell(EnumFormSureType.MoveSureCheck, sell_id, set_date, "管易发货单自动审核"); //审核
-                bLFromSureSell = new BLFormSureDomain(paraChk, db);
-                bLFromSureSell.ChkSureSell(EnumFormSureType.Move_Balance1, sell_id, set_date, "管易发货单自动登帐"); //登帐
-
-                bLFromSureSell = new BLFormSureDomain(paraChk, db);
-                bLFromSureSell.ChkSureSellGet(EnumFormSureType.MoveGetSureCheck, sell_id, set_date, "管易发货收货单自动审核"); //审核
-                bLFromSureSell = new BLFormSureDomain(paraChk, db);
-                bLFromSureSell.ChkSureSellGet(EnumFormSureType.MoveGet_Balance1, sell_id, set_date, "管易发货收货单自动登帐"); //登帐
-
-                #endregion
-
-                #region 设置GY发货单ZHX_ORDER
-                // The source row gets the shipment number and ISSell 1 only on this success path,
-                // inside the same transaction as the documents.
-                DbObject editGySell = new DbObject();
-                editGySell.Set("order_key", gy_order_key);
-                editGySell.Set("gy_code", gy_code);
-                editGySell.Set("sellid", sell_code);
-                editGySell.Set("ISSell", "1"); //反生成功为1
-                editGySell.Set("moveid", move_code);
-                // ismove is 1 only when a transfer was created. Both "no transfer needed" and "no
-                // special depot" give -2.
-                editGySell.Set("ismove", string.IsNullOrEmpty(move_code) ? "-2" : "1");
-                da.EditGyMoveSellState(db, editGySell);
                 #endregion
 
                 result.Data = sell_code;
@@ -936,6 +936,41 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }, sell_id);
                 #endregion
 
+                #region 反生发货单保存后需要审核收货单 此部分需要登账
+                CloudParamEntity paraChk = new CloudParamEntity();
+                paraChk.UserId = cr_user;
+                paraChk.UserName = cr_name;
+                paraChk.Set("id", sell_id);
+                BLFormCheckCommon blChkComm = new BLFormCheckCommon(paraChk);
+                // The posting-date lock on the shipping depot is checked before any of the four
+                // audit and posting steps.
+                blChkComm.CheckLockzmDate(db, become_bank_id, set_date); //检验限制操作登账
+                // The document is audited and posted, then its receiving side is audited and
+                // posted. Each step uses a new BLFormSureDomain on db, with set_date as the date.
+                BLFormSureDomain bLFromSureSell = new BLFormSureDomain(paraChk, db); //建立数据释放资源操作对象
+                bLFromSureSell.ChkSureMoveSell(EnumFormSureType.MoveSureCheck, sell_id, set_date, "管易调拨发货单自动审核"); //审核
+                bLFromSureSell = new BLFormSureDomain(paraChk, db);
+                bLFromSureSell.ChkSureMoveSell(EnumFormSureType.Move_Balance1, sell_id, set_date, "管易调拨发货单自动登帐"); //登帐
+
+                bLFromSureSell = new BLFormSureDomain(paraChk, db);
+                bLFromSureSell.ChkSureMoveSellGet(EnumFormSureType.MoveGetSureCheck, sell_id, set_date, "管易调拨收货单自动审核"); //审核
+                bLFromSureSell = new BLFormSureDomain(paraChk, db);
+                bLFromSureSell.ChkSureMoveSellGet(EnumFormSureType.MoveGet_Balance1, sell_id, set_date, "管易调拨收货单自动登帐"); //登帐
+                #endregion
+
+                #region 设置GY发货单ZHX_ORDER
+                DbObject editGyMSell = new DbObject();
+                editGyMSell.Set("order_key", gy_order_key);
+                editGyMSell.Set("gy_code", gy_code);
+                // The new document number is stored in moveid, not sellid. ISSell is set to -2,
+                // not 1, so this row is marked as needing no further shipment work.
+                editGyMSell.Set("sellid", "");
+                editGyMSell.Set("ISSell", "-2"); //不必后续操作
+                editGyMSell.Set("moveid", sell_code);
+                editGyMSell.Set("ismove", "1");
+                da.EditGyMSellState(db, editGyMSell);
+                #endregion
+
                 #region 反生发货单的可发货单
                 //开始反生发货单到收货单及调拨单
                 DbArray aChssellget = da.GetGySellSubUnique(db, gy_order_key);		//获取可反生 发货收货单 的发货单或收货单对应款式
@@ -944,7 +979,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     #region 循环需要登帐的单
                     // Entries here go through dbL, not db, so they are not part of the transaction
-                    // begun on db.
+                    // begun on db; they are written only after the steps that can fail.
                     using (DbLabel dbL = self.GetDbLabel())		//连接数据库
                     {
                         // Each entry is a two-item array: index 0 holds the menuid and index 1
@@ -994,41 +1029,6 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     }
                     #endregion
                 }
-                #endregion
-
-                #region 反生发货单保存后需要审核收货单 此部分需要登账
-                CloudParamEntity paraChk = new CloudParamEntity();
-                paraChk.UserId = cr_user;
-                paraChk.UserName = cr_name;
-                paraChk.Set("id", sell_id);
-                BLFormCheckCommon blChkComm = new BLFormCheckCommon(paraChk);
-                // The posting-date lock on the shipping depot is checked before any of the four
-                // audit and posting steps.
-                blChkComm.CheckLockzmDate(db, become_bank_id, set_date); //检验限制操作登账
-                // The document is audited and posted, then its receiving side is audited and
-                // posted. Each step uses a new BLFormSureDomain on db, with set_date as the date.
-                BLFormSureDomain bLFromSureSell = new BLFormSureDomain(paraChk, db); //建立数据释放资源操作对象
-                bLFromSureSell.ChkSureMoveSell(EnumFormSureType.MoveSureCheck, sell_id, set_date, "管易调拨发货单自动审核"); //审核
-                bLFromSureSell = new BLFormSureDomain(paraChk, db);
-                bLFromSureSell.ChkSureMoveSell(EnumFormSureType.Move_Balance1, sell_id, set_date, "管易调拨发货单自动登帐"); //登帐
-
-                bLFromSureSell = new BLFormSureDomain(paraChk, db);
-                bLFromSureSell.ChkSureMoveSellGet(EnumFormSureType.MoveGetSureCheck, sell_id, set_date, "管易调拨收货单自动审核"); //审核
-                bLFromSureSell = new BLFormSureDomain(paraChk, db);
-                bLFromSureSell.ChkSureMoveSellGet(EnumFormSureType.MoveGet_Balance1, sell_id, set_date, "管易调拨收货单自动登帐"); //登帐
-                #endregion
-
-                #region 设置GY发货单ZHX_ORDER
-                DbObject editGyMSell = new DbObject();
-                editGyMSell.Set("order_key", gy_order_key);
-                editGyMSell.Set("gy_code", gy_code);
-                // The new document number is stored in moveid, not sellid. ISSell is set to -2,
-                // not 1, so this row is marked as needing no further shipment work.
-                editGyMSell.Set("sellid", "");
-                editGyMSell.Set("ISSell", "-2"); //不必后续操作
-                editGyMSell.Set("moveid", sell_code);
-                editGyMSell.Set("ismove", "1");
-                da.EditGyMSellState(db, editGyMSell);
                 #endregion
 
                 result.Data = sell_code;
