@@ -27,7 +27,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[BRILARO_GY_RetSell] SET [isretail]=0 
                             WHERE ISNULL(isretail, 0)=10 
                             AND ISNULL([retailid],'')=''
-                            AND DATEDIFF(HOUR,[receive_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([retaildate],[receive_date]),GETDATE())>3 ;
 
                             --生成零售单
                             SELECT 
@@ -48,7 +48,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate]
                 
                             --将单据状态锁定，避免生成重复
-                            UPDATE BRILARO_GY_RetSell SET isretail=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetRetail B WHERE B.[order_key]=BRILARO_GY_RetSell.[order_key] AND B.[code]=BRILARO_GY_RetSell.[code]);
+                            UPDATE BRILARO_GY_RetSell SET isretail=10,[retaildate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetRetail B WHERE B.[order_key]=BRILARO_GY_RetSell.[order_key] AND B.[code]=BRILARO_GY_RetSell.[code]);
                             SELECT * FROM #GY_RetRetail ";
             return db.QueryTable(sql);
         }
@@ -106,7 +106,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 		                MAX(ISNULL(E.[J_price],0)) AS j_price,
 		                MAX(ISNULL(E.[x_price],0)) AS x_price,
 					
-	                   CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                   CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS discount,
 	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 	   
 	                   SUBSTRING(MAX(B.[note]),0,298) AS comment
@@ -148,7 +148,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        MAX(ISNULL(E.[J_price],0)) AS j_price,
 	                        MAX(ISNULL(E.[x_price],0)) AS x_price,
 
-	                        CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                        CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS discount,
 	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 
 	                        SUBSTRING(MAX(B.[note]),0,298) AS comment

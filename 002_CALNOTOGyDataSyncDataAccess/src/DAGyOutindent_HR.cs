@@ -17,7 +17,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DataTable Sel_GYOutindentSource(Cloud.Public.DbBase db)
         {
             // Releases returns that stayed locked (isout=10) with no outsetid for more than three
-            // hours after receive_date, so a crashed run does not strand them, then picks those at
+            // hours after the lock (outdate), so a crashed run does not strand them, then picks those at
             // isout=0 whose items all carry a sku_code. Both depots must match depotid, and the
             // warehouse must have d_type 0 or 1. The picked rows are set to isout=10 before they
             // are returned, so a second run skips them.
@@ -28,7 +28,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_RetSell] SET [isout]=0 
                             WHERE ISNULL(isout, 0)=10 
                             AND ISNULL([outsetid],'')=''
-                            AND DATEDIFF(HOUR,[receive_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([outdate],[receive_date]),GETDATE())>3 ;
 
 			                --生成退货退货单
                             SELECT 
@@ -49,7 +49,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
             
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_RetSell SET isout=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
+                            UPDATE LZJ_GY_RetSell SET isout=10,[outdate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
                             SELECT * FROM #GY_RetSell;
             ";
             // The whole batch runs as one command, so the release, the pick and the lock come back
@@ -126,7 +126,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public Cloud.Public.DbArray GetGYOutindentStyle(Cloud.Public.DbBase db, string order_key, string gy_code, int Post_feeCheck)
         {
             // Groups the item lines by style and skips lines whose real_in is 0 or null. discount
-            // divides amount_after by the clothing x_price, with 0 or null treated as 1. For
+            // divides amount_after per unit by the clothing x_price, with 0 or null treated as 1. For
             // example, an amount of 180 on x_price 200 gives 0.9. s_price is the amount per unit,
             // so 180 over 2 units gives 90. The note is cut to 297 characters, and @Post_feeCheck
             // is passed in but not referenced.
@@ -140,7 +140,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 		                MAX(ISNULL(E.[J_price],0)) AS j_price,
 		                MAX(ISNULL(E.[x_price],0)) AS x_price,
 					
-	                   CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 	   
 	                   SUBSTRING(MAX(B.[note]),0,298) AS comment
@@ -191,7 +191,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        MAX(ISNULL(E.[J_price],0)) AS j_price,
 	                        MAX(ISNULL(E.[x_price],0)) AS x_price,
 
-	                        CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 
 	                        SUBSTRING(MAX(B.[note]),0,298) AS comment

@@ -18,7 +18,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DataTable Sel_GYOutindentSource(DbBase db)
         {
             // Resets stale locks first, then selects, then locks: isout 10 marks a refund as being
-            // generated, and one still at 10 with no outsetid more than 3 hours after receive_date
+            // generated, and one still at 10 with no outsetid more than 3 hours after the lock (outdate)
             // goes back to 0 so a crashed run can be retried. Only warehouses with d_type 0 or 1
             // qualify, and a refund with any line lacking sku_code is skipped until that line is
             // filled.
@@ -29,7 +29,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[BRILARO_GY_RetSell] SET [isout]=0 
                             WHERE ISNULL(isout, 0)=10 
                             AND ISNULL([outsetid],'')=''
-                            AND DATEDIFF(HOUR,[receive_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([outdate],[receive_date]),GETDATE())>3 ;
 
 			                --生成退货退货单
                             SELECT 
@@ -48,7 +48,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
             
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE BRILARO_GY_RetSell SET isout=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=BRILARO_GY_RetSell.[order_key] AND B.[code]=BRILARO_GY_RetSell.[code]);
+                            UPDATE BRILARO_GY_RetSell SET isout=10,[outdate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_RetSell B WHERE B.[order_key]=BRILARO_GY_RetSell.[order_key] AND B.[code]=BRILARO_GY_RetSell.[code]);
                             SELECT * FROM #GY_RetSell;
             ";
             // Rows come back already locked at isout 10; the caller must later set the final state
@@ -111,7 +111,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DbArray GetGYOutindentStyle(DbBase db, string order_key, string gy_code, int Post_feeCheck)
         {
             // One line per style. A zero x_price on B_clothing is treated as 1 so the discount
-            // division cannot fail, which makes discount the raw amount in that case. s_price is
+            // division cannot fail, which makes discount the per-unit amount in that case. s_price is
             // the amount divided by quantity: amount_after 300 over real_in 3 gives 100. Rows with
             // zero real_in are excluded, so that divisor is not zero. The Post_feeCheck value is
             // passed as is_post but the query does not use it.
@@ -125,7 +125,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 		                MAX(ISNULL(E.[J_price],0)) AS j_price,
 		                MAX(ISNULL(E.[x_price],0)) AS x_price,
 					
-	                   CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                   CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 	   
 	                   SUBSTRING(MAX(B.[note]),0,298) AS comment
@@ -171,7 +171,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        MAX(ISNULL(E.[J_price],0)) AS j_price,
 	                        MAX(ISNULL(E.[x_price],0)) AS x_price,
 
-	                        CAST(ISNULL(SUM(B.amount_after),0)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
+	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)/MAX((CASE WHEN ISNULL(D.[x_price],1)=0 THEN 1 ELSE ISNULL(D.[x_price],1) END))  AS DECIMAL(18,6)) AS discount,
 	                        CAST(ISNULL(SUM(B.amount_after),0)/ISNULL(SUM(B.real_in),1)  AS DECIMAL(18,6)) AS s_price,
 
 	                        SUBSTRING(MAX(B.[note]),0,298) AS comment

@@ -14,7 +14,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DataTable Sel_GYSellSource(DbBase db)
         {
             // The batch runs in a fixed order. Rows left at issell=10 for more than 3 hours after
-            // delivery_date with no sellid go back to 0 first, so the same pass can pick them up
+            // the lock (selldate) with no sellid go back to 0 first, so the same pass can pick them up
             // again. Orders then qualify only at issell=0, and only when every LZJ_GY_SellSub line
             // has a sku_code. They are locked to 10 before being returned, so a second download
             // never sees them at 0.
@@ -25,7 +25,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -44,11 +44,11 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
 
             // The returned rows are already locked at issell=10. A caller that fails on one of
-            // them leaves it at 10 until the next call more than 3 hours after delivery_date
+            // them leaves it at 10 until the next call more than 3 hours after the lock
             // resets it.
             return db.QueryTable(select_sql);
 
@@ -421,15 +421,15 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id)
         {
 
-            // dbnum is the shortfall for the style. When total stock is positive, it is the summed
-            // sell_nums minus stock_nums. For example, sell 5 against stock 2 gives 3. When stock
-            // is 0 or below, the full sell quantity is moved.
+            // dbnum is the shortfall for the style, summed per sku. Where a sku's stock is positive,
+            // it adds nums minus k_num. For example, sell 5 against stock 2 gives 3. Where a sku's
+            // stock is 0 or below, its full sell quantity is moved.
             string sql = @"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,

@@ -21,7 +21,8 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             // The batch runs as one statement, so the stale-lock reset comes first and orders it
             // frees can be picked in the same pass. Only rows with issell 10 and no sellid are
-            // reset, and only when delivery_date is more than three hours old. An order with any
+            // reset, and only when the lock, stamped in selldate when the order is picked, is more
+            // than three hours old (delivery_date is used if no stamp exists). An order with any
             // detail line lacking sku_code is skipped and stays at 0 for a later run. Picked
             // orders are set to 10 before they are returned. A second caller therefore cannot
             // select the same order again until the lock expires or the order is written back.
@@ -30,10 +31,10 @@ namespace CALNOTO.GyDataSync.DataAccess
 			                IF OBJECT_ID('tempdb..#GY_Sell')<>0 drop table #GY_Sell;
 
                             --将超过3个小时[正在生成中]的单据状态恢复成未生成状态
-                            UPDATE [dbo].[BRILARO_GY_Sell] SET [issell]=0 
+                            UPDATE [dbo].[BRILARO_GY_Sell] SET [issell]=0, [selldate]=NULL 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -56,7 +57,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE BRILARO_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
+                            UPDATE BRILARO_GY_Sell SET issell=10, [selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
 
             return db.QueryTable(sql);
@@ -456,17 +457,17 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// <returns></returns>
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id)
         {
-            // dbnum is the shortfall for each style. When summed stock is positive, it is the sum
-            // of (nums - k_num) over the short SKUs. Otherwise it is the full nums. For example,
-            // nums 5 and k_num 2 give 3. nums 5 and k_num -1 give 5, not 6, because stock that is
-            // not positive is ignored. Only rows with stock below nums are included. The INNER
-            // JOINs drop the order when the set depot's st_bank_name matches no depot.
+            // dbnum is the shortfall for each style, summed per SKU: nums - k_num where k_num is
+            // positive, otherwise the full nums. For example, nums 5 and k_num 2 give 3. nums 5
+            // and k_num -1 give 5, not 6, because stock that is not positive is ignored. Only rows
+            // with stock below nums are included. The INNER JOINs drop the order when the set
+            // depot's st_bank_name matches no depot.
             string sql = @"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
@@ -611,8 +612,8 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         public DbObject GetGyMSell(DbBase db, string order_key, string gy_code, int issell)
         {
             // This is the same as GetGySell except for selltype. Here selltype takes up to 12
-            // characters starting just after '@@'. When '@@' is absent, CHARINDEX is 0, so it
-            // reads from the 2nd character instead.
+            // characters starting just after '@@'. When '@@' is absent, it is
+            // '管易唯品发货'.
             string sql =
                         @"
                         SELECT
@@ -663,7 +664,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype

@@ -25,7 +25,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -51,7 +51,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
             // The result can be empty when no order is pending or when a warehouse or shop code
             // has no matching b_depot.ec_depotid. Callers must treat an empty table as nothing to
@@ -397,7 +397,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
@@ -518,8 +518,8 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         {
             // This is the brand-company variant. Here the warehouse must be a non-warehouse depot
             // (d_type not in 0,1), and the shop depot is not filtered by type. Unlike GetGySell,
-            // selltype takes 12 characters after the first '@@'. If '@@' is absent, CHARINDEX
-            // returns 0, so the substring starts at position 2. Receiver and express fields are
+            // selltype takes 12 characters after the first '@@'. If '@@' is absent, it is
+            // '管易唯品发货'. Receiver and express fields are
             // added. The phone uses receiver_mobile and falls back to receiver_phone, and then to
             // an empty string.
             string sql = @"
@@ -571,7 +571,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype,

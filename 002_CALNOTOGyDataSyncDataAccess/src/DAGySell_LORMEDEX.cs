@@ -34,7 +34,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -56,7 +56,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
             // The returned rows are the ones just set to 10, so each one must later be written
             // back through EditGySellState or EditGyMoveSellState. Otherwise it only becomes
@@ -418,15 +418,15 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id)
         {
             // Only lines whose stock falls short are included. Rows drop out if st_bank_name
-            // matches no depot. dbnum is the quantity to move. It is tested on the style's summed
-            // stock. When that sum is above 0, the result is sell minus stock: selling 5 with 2 in
-            // stock moves 3. Otherwise the full sell quantity moves.
+            // matches no depot. dbnum is the quantity to move, summed per line. Where a line's
+            // stock is above 0, it is sell minus stock: selling 5 with 2 in stock moves 3. Otherwise
+            // the line's full sell quantity moves.
             string sql = $@"SELECT
 	                            --'00001' AS boxid,
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
@@ -557,7 +557,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         public DbObject GetGyMSell(DbBase db, string order_key, string gy_code, int issell)
         {
             // The same header shape as GetGySell, for returns. Here selltype takes 12 characters
-            // starting just after '@@' in platform_code, with no check that '@@' is present.
+            // starting just after '@@' in platform_code, or '管易唯品发货' when '@@' is absent.
             return db.Single(@"
                         SELECT
 							--@sellid AS id,
@@ -607,7 +607,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype

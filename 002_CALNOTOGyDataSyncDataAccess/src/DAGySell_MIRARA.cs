@@ -20,7 +20,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // them, all in one batch. The temp table is dropped first so a rerun on the same
             // connection does not fail on an existing #GY_Sell. Status rule: issell 0 means
             // waiting and 10 means being built. A row left at 10 with no sellid for more than 3
-            // hours after delivery_date goes back to 0 so it is picked up again. Without the
+            // hours after it was locked (selldate) goes back to 0 so it is picked up again. Without the
             // reset, an order from a crashed run would never be processed. Orders with any sub
             // line whose sku_code is empty or null are skipped until every line has a SKU. Both
             // depots must exist in b_depot, or the order is not selected. Rows are returned oldest
@@ -32,7 +32,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE [dbo].[LZJ_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -54,7 +54,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE LZJ_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
+                            UPDATE LZJ_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=LZJ_GY_Sell.[order_key] AND B.[code]=LZJ_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
             // The lock to 10 uses the same order_key and code pairs that are returned here. A row
             // selected here is therefore not selected again by a concurrent or later run until it
@@ -523,8 +523,8 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             #region 获取指定零售单号的调拨款式数据集
             // Only SKUs short of stock are included, with the same filter as ExistsMove. dbnum is
-            // the quantity to transfer. With positive stock it is sales minus stock, for example 5
-            // sold and 2 in stock give 3. With zero or negative stock it is the full sale. The
+            // the quantity to transfer, summed per SKU. With positive stock it is sales minus stock,
+            // for example 5 sold and 2 in stock give 3. With zero or negative stock it is the full sale. The
             // settling depot's st_bank_name must match a depotid, or rows drop out through the
             // inner join. Prices are the maximum over the style's SKU lines.
             string sql = @"SELECT
@@ -532,7 +532,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
@@ -701,7 +701,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
             #region 获取当前的口岸或发货仓对应的管易管易发货单
             // This differs from GetGySell only in selltype. When the shop name contains the
             // marker, selltype is up to 12 characters after the first '@@'. If there is no '@@',
-            // CHARINDEX returns 0 and the substring starts at the second character.
+            // it is '管易唯品发货'.
             return db.Single(@"
                         SELECT
 							--@sellid AS id,
@@ -751,7 +751,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype

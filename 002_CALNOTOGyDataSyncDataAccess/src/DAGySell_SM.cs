@@ -16,7 +16,7 @@ namespace CALNOTO.GyDataSync.DataAccess {
         /// <returns></returns>
         public DataTable Sel_GYSellSource(DbBase db) {
             // Three steps run as one batch. First, any row locked as 10 for more than 3 hours by
-            // delivery_date that still has no sellid is reset to 0, so it can be picked up again.
+            // lock time (selldate) that still has no sellid is reset to 0, so it can be picked up again.
             // Then the candidate rows go into #GY_Sell. Then those same rows are locked. The temp
             // table is dropped at the start so a reused connection does not fail on the SELECT
             // INTO.
@@ -27,7 +27,7 @@ namespace CALNOTO.GyDataSync.DataAccess {
                             UPDATE [dbo].[BRILARO_GY_Sell] SET [issell]=0 
                             WHERE ISNULL(issell, 0)=10 
                             AND ISNULL([sellid],'')=''
-                            AND DATEDIFF(HOUR,[delivery_date],GETDATE())>3 ;
+                            AND DATEDIFF(HOUR,ISNULL([selldate],[delivery_date]),GETDATE())>3 ;
 
 			                --生成发货单
                             SELECT
@@ -49,7 +49,7 @@ namespace CALNOTO.GyDataSync.DataAccess {
                                 A.[crdate];
                 
                             --将单据状态锁定，避免生成的过程中重复下载
-                            UPDATE BRILARO_GY_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
+                            UPDATE BRILARO_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
 
             // The rows returned are exactly the rows this batch just set to issell=10. Callers
@@ -443,8 +443,8 @@ namespace CALNOTO.GyDataSync.DataAccess {
         /// <param name="u_sell_id">单据id</param>
         /// <returns>遍历体</returns>
         public DbArray GetMoveSellStyle(DbFactory db, string u_sell_id) {
-			// dbnum is the shortfall when some stock exists. When the stock summed across the
-			// style is zero, it is the full quantity. Example: one sku with nums 5 and k_num 2
+			// dbnum is the shortfall summed per sku: nums - k_num where the sku's stock is
+			// positive, otherwise the full quantity. Example: one sku with nums 5 and k_num 2
 			// gives dbnum 3. The inner joins on D and E drop every row whose setdepot has no
 			// matching st_bank_name depot.
 			var strSql = @"SELECT
@@ -452,7 +452,7 @@ namespace CALNOTO.GyDataSync.DataAccess {
                                 F.[style_id],
                                 SUM(ISNULL(T2.[nums],0)) as sell_nums,
                                 SUM(ISNULL(C.[k_num],0)) as stock_nums,
-                                (CASE WHEN SUM(ISNULL(C.[k_num],0))>0 THEN SUM(ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0)) ELSE SUM(ISNULL(T2.[nums],0)) END) AS dbnum,
+                                SUM(CASE WHEN ISNULL(C.[k_num],0)>0 THEN ISNULL(T2.[nums],0)-ISNULL(C.[k_num],0) ELSE ISNULL(T2.[nums],0) END) AS dbnum,
                                 MAX(T2.j_cost) AS j_cost,
                                 MAX(T2.j_price) AS j_price,
                                 MAX(T2.x_price) AS x_price,
@@ -596,8 +596,8 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// <returns></returns>
         public DbObject GetGyMSell(DbBase db, string order_key, string gy_code, int issell) {
             // This differs from GetGySell only in selltype. Here it takes 12 characters after the
-            // first @@. When @@ is absent, CHARINDEX returns 0, so the value starts at position 2
-            // of platform_code.
+            // first @@. When @@ is absent, it is
+            // '管易唯品发货'.
             var strSql = @"
                         SELECT
 							--@sellid AS id,
@@ -647,7 +647,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							--NULL AS [backrate] ,
 							A.[delivery_date]+30 AS backdate,
 							(CASE WHEN CHARINDEX('唯品',D.[s_name])>0 
-								  THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12)
+								  THEN (CASE WHEN CHARINDEX('@@',A.[platform_code])>0 THEN SUBSTRING(A.[platform_code],CHARINDEX('@@',A.[platform_code])+2,12) ELSE '管易唯品发货' END)
 							      ELSE '管易电商发货' END) AS selltype,
 
                             '管易销售' AS salestype
