@@ -134,7 +134,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public DbObject GetMoveSummany(DbBase db, string id)
         {
-            return (db as DbFactory).Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where code=@id
              ", new
             {
@@ -148,7 +148,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// </summary>
         public void UpdateMoveSummany(DbBase db, object data, string code)
         {
-            (db as DbFactory).Update("u_move", data, new { id = code });
+            db.Update("u_move", data, new { id = code });
         }
     }
 }

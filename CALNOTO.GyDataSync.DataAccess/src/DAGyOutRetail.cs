@@ -42,8 +42,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE LZJ_GY_RetSell SET isretail=10 WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Retail B WHERE B.[order_key]=LZJ_GY_RetSell.[order_key] AND B.[code]=LZJ_GY_RetSell.[code]);
                             SELECT * FROM #GY_Retail ";
 
-            return (db as DbFactory)
-                .QueryTable(sql);
+            return db.QueryTable(sql);
         }
 
         /// <summary>
@@ -52,7 +51,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public DbObject Get_u_outindentset(DbBase db, object data)
         {
-            return (db as DbFactory).Single(@"
+            return db.Single(@"
                             SELECT
                                 A.id as u_outset_id,
                                 A.[code] as u_outset_code ,
@@ -73,7 +72,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         }
         public void AddSellRetail(DbBase db, object data)
         {
-            (db as DbFactory).Insert("u_retail", data);
+            db.Insert("u_retail", data);
         }
 
         /// <summary>
@@ -101,7 +100,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                         WHERE
                             A.[code]=@u_outset_id
                 ";
-            return (db as DbFactory).Query(sql, data);
+            return db.Query(sql, data);
         }
 
         /// <summary>
@@ -136,7 +135,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 				GROUP BY D.style_id
                 ORDER BY D.style_id
                 ";
-            return (db as DbFactory).Query(sql, new
+            return db.Query(sql, new
             {
                 order_key,
                 gy_code,
@@ -146,7 +145,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 
         public void Add_u_retailstyle(DbBase db, object data)
         {
-            (db as DbFactory).Insert("u_retailstyle", data);
+            db.Insert("u_retailstyle", data);
         }
 
         /// <summary>
@@ -175,7 +174,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                     WHERE
                         A.[code] = @u_outset_id
                 ";
-            return (db as DbFactory).Query(sql, data);
+            return db.Query(sql, data);
         }
 
         public DbArray GetGYOutindentSku(DbBase db, string order_key, string gy_code, int Post_feeCheck)
@@ -206,7 +205,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                         GROUP BY D.[id]
                         ORDER BY MAX(B.[item_code]),MAX(B.[sku_code])
                 ";
-            return (db as DbFactory).Query(sql, new
+            return db.Query(sql, new
             {
                 order_key,
                 gy_code,
@@ -216,7 +215,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 
         public void Add_u_retailsub(DbBase db, object data)
         {
-            (db as DbFactory).Insert("u_retailsub", data);
+            db.Insert("u_retailsub", data);
         }
 
         /// <summary>
@@ -224,7 +223,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public DbObject GetGySellSummany(DbBase db, string code)
         {
-            return (db as DbFactory).Single(@"
+            return db.Single(@"
                     SELECT
                         SUM(nums) AS znums ,
                         SUM(nums * s_price) AS spsums ,
@@ -247,7 +246,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 
         public DataTable GetSummany(DbBase db, string code)
         {
-            return (db as DbFactory).QueryTable(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.QueryTable(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where code=@code", new
             {
                 code = code
@@ -271,7 +270,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
                 jpsums = u_retail.Rows[0]["jpsums"],
                 ystsums = u_retail.Rows[0]["spsums"],
             };
-            (db as DbFactory).Update("u_retail", data, new { id = code });
+            db.Update("u_retail", data, new { id = code });
         }
 
         /// <summary>
@@ -281,13 +280,13 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_retailsub where c
         {
             string sql = "UPDATE [dbo].LZJ_GY_RetSell SET isretail =@isretail,[retaildate]=GETDATE(),[retailid]=@retailid WHERE [order_key]=@order_key and [code] = @gy_code";
 
-            (db as DbFactory).Execute(sql, data);
+            db.Execute(sql, data);
         }
 
         public void BackGYRetailState(DbBase db, object data)
         {
             string sql = "UPDATE [dbo].LZJ_GY_RetSell SET isretail =0 WHERE [order_key]=@order_key and [code] = @gy_code";
-            (db as DbFactory).Execute(sql, data);
+            db.Execute(sql, data);
         }
 
         #region 2019-9-25  添加退货专属定价取值和 系数版
@@ -333,7 +332,7 @@ WHERE a.states>0 AND b.id=@style_id";
 FROM dbo.u_retailsub a
 INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
 WHERE a.code=@id";
-            return (db as DbFactory).Query(sql, new
+            return db.Query(sql, new
               {
                   id = id
               });

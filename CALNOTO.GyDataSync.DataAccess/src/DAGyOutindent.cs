@@ -51,8 +51,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             SELECT * FROM #GY_RetSell;
             ";
 
-            return (db as DbFactory)
-                .QueryTable(sql);
+            return db.QueryTable(sql);
         }
 
         /// <summary>
@@ -62,7 +61,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public DbObject GetGYOutindent(DbBase db, string order_key, string gy_code, int isout)
         {
-            return (db as DbFactory).Single(@"
+            return db.Single(@"
                         SELECT
                             --[order_key] ,
                             A.CODE AS bill,
@@ -99,7 +98,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 
         public void AddGYOutindent(DbBase db, object data)
         {
-            (db as DbFactory).Insert("u_outindentset", data);
+            db.Insert("u_outindentset", data);
         }
 
         /// <summary>
@@ -136,7 +135,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 				GROUP BY D.style_id
                 ORDER BY D.style_id
                 ";
-            return (db as DbFactory).Query(sql, new
+            return db.Query(sql, new
             {
                 order_key,
                 gy_code,
@@ -146,7 +145,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 
         public void AddGYOutindentStyle(DbBase db, object data)
         {
-            (db as DbFactory).Insert("u_outindentsetstyle", data);
+            db.Insert("u_outindentsetstyle", data);
         }
 
 
@@ -182,7 +181,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                         GROUP BY D.[id]
                         ORDER BY MAX(B.[item_code]),MAX(B.[sku_code])
                 ";
-            return (db as DbFactory).Query(sql, new
+            return db.Query(sql, new
             {
                 order_key,
                 gy_code,
@@ -192,14 +191,14 @@ namespace CALNOTO.GyDataSync.DataAccess
 
         public void AddGYOutindentSub(DbBase db, object data)
         {
-            (db as DbFactory).Insert("u_outindentsetsub", data);
+            db.Insert("u_outindentsetsub", data);
         }
         /// <summary>
         /// Totals the size lines of one shipment. A shipment with no lines returns nulls.
         /// </summary>
         public DbObject GetGYOutindentSummany(DbBase db, string code)
         {
-            return (db as DbFactory).Single(@"
+            return db.Single(@"
                                 SELECT
                                     SUM(nums) AS znums ,
                                     SUM(nums * s_price) AS spsums ,
@@ -222,7 +221,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public void UpdateGySummany(DbBase db, object data, string id)
         {
-            (db as DbFactory).Update("u_outindentset", data, new { id = id });
+            db.Update("u_outindentset", data, new { id = id });
         }
 
         /// <summary>
@@ -233,12 +232,12 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             string sql = "UPDATE [dbo].LZJ_GY_RetSell SET isout =@isout,[outdate]=GETDATE(),[outsetid]=@outsetid,outgetid=@outgetid WHERE [order_key]=@order_key and [code] = @gy_code";
 
-            (db as DbFactory).Execute(sql, data);
+            db.Execute(sql, data);
         }
 
         public DbObject getOutindentset(DbBase db, string id)
         {
-            return (db as DbFactory).QueryItem("select * from u_outindentset where id=@id", new { id = id });
+            return db.QueryItem("select * from u_outindentset where id=@id", new { id = id });
         }
 
         public void SetOutindentsetSub(DbBase db, string id, string code)
@@ -256,7 +255,7 @@ SELECT dbo.func_newid(),@code,b.id,a.clothing_id,a.nums,a.j_cost,a.j_price,a.x_p
 FROM u_outindentsetsub a,dbo.b_clothing c,u_outindentstyle b
 WHERE a.code=@id AND b.code=@code AND a.clothing_id=c.id AND c.style_id = b.style_id;";
 
-            (db as DbFactory).Execute(sql, new
+            db.Execute(sql, new
             {
                 id = id,
                 code = code

@@ -56,7 +56,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // The result can be empty when no order is pending or when a warehouse or shop code
             // has no matching b_depot.ec_depotid. Callers must treat an empty table as nothing to
             // do, because the lock only touched the rows returned.
-            return ((DbFactory)db).QueryTable(sql);
+            return db.QueryTable(sql);
 
         }
 
@@ -172,13 +172,13 @@ namespace CALNOTO.GyDataSync.DataAccess
 						WHERE A.[order_key]=@order_key AND A.[code] = @gy_code AND ISNULL(A.issell, 0) = @issell ";
             // Single returns no row when the order's state no longer equals issell or a depot join
             // fails. Callers should check for this before inserting.
-            return ((DbFactory)db).Single(sql, new { order_key = order_key, gy_code = gy_code, issell = issell });
+            return db.Single(sql, new { order_key = order_key, gy_code = gy_code, issell = issell });
         }
 
         //增加发货单主表
         public void AddGySell(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sell", data);
+            db.Insert("u_sell", data);
         }
 
         //获取销售款式
@@ -216,13 +216,13 @@ namespace CALNOTO.GyDataSync.DataAccess
 				GROUP BY D.style_id
                 ORDER BY D.style_id
                 ";
-            return ((DbFactory)db).Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
+            return db.Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
         }
 
         //增加销售款式
         public void AddGySellStyle(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellstyle", data);
+            db.Insert("u_sellstyle", data);
         }
 
         //获取销售明细
@@ -261,13 +261,13 @@ namespace CALNOTO.GyDataSync.DataAccess
                         GROUP BY D.[id]
                         ORDER BY MAX(B.[item_code]),MAX(B.[sku_code]);
                 ";
-            return ((DbFactory)db).Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
+            return db.Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
         }
 
         //增加销售明细
         public void AddGySellSub(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellsub", data);
+            db.Insert("u_sellsub", data);
         }
 
 
@@ -287,13 +287,13 @@ namespace CALNOTO.GyDataSync.DataAccess
                                     u_sellsub
                                 WHERE
                                     code = @code ";
-            return ((DbFactory)db).Single(sql, new { code = code});
+            return db.Single(sql, new { code = code});
         }
 
         //销售完成后更新发货主表的箱号，数量，金额
         public void UpdateGySummany(DbBase db, object data, string id)
         {
-            ((DbFactory)db).Update("u_sell", data, new { id = id });
+            db.Update("u_sell", data, new { id = id });
         }
 
         //获取完成后单据的明细，准备生成条码拣配单
@@ -317,19 +317,19 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        A.[order_key]=@order_key
                         ORDER BY A.[unique_code]
                 ";
-            return ((DbFactory)db).Query(sql, new { order_key = order_key });
+            return db.Query(sql, new { order_key = order_key });
         }
 
         //生成的单据对应的条码表
         public void AddGySellSubFormlist(DbLabel db, object data)
         {
-            ((DbFactory)db).Insert("tm_formlist", data);
+            db.Insert("tm_formlist", data);
         }
 
         //更新电商订单状态
         public void EditGySellState(DbBase db, object data)
         {
-            ((DbFactory)db).Execute(@"UPDATE [dbo].LZJ_GY_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and [code] = @gy_code", data);
+            db.Execute(@"UPDATE [dbo].LZJ_GY_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and [code] = @gy_code", data);
         }
 
         /// <summary>
@@ -464,13 +464,13 @@ namespace CALNOTO.GyDataSync.DataAccess
             string sql = @"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where code=@id
              ";
-            return ((DbFactory)db).Single(sql, new { id = id});
+            return db.Single(sql, new { id = id});
         }
 
         //调拨完成后更新调拨发货主表的箱号，数量，金额
         public void UpdateMoveSummany(DbBase db, object data, string code)
         {
-            ((DbFactory)db).Update("u_move", data, new { id = code });
+            db.Update("u_move", data, new { id = code });
         }
 
         //调拨生成后更新下载的销售单状态
@@ -491,7 +491,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [order_key] = @order_key AND [code] = @gy_code 
                         ";
-            ((DbFactory)db).Execute(sql, data);
+            db.Execute(sql, data);
         }
 
         //更新到调拨表的销售单
@@ -509,7 +509,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [id] = @id
                         ";
-            ((DbFactory)db).Execute(sql, data);
+            db.Execute(sql, data);
         }
 
 
@@ -626,13 +626,13 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 							LEFT JOIN plat_user U ON A.zhx_user=U.[userid]
 						WHERE A.[order_key]=@order_key AND A.[code] = @gy_code AND ISNULL(A.issell, 0) = @issell ";
             // Gives no row when the order's state differs from issell or either depot join fails.
-            return ((DbFactory)db).Single(sql, new { order_key = order_key, gy_code = gy_code, issell = issell });
+            return db.Single(sql, new { order_key = order_key, gy_code = gy_code, issell = issell });
         }
 
         //增加销售M__品牌公司发货单主表
         public void AddGyMSell(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_msell", data);
+            db.Insert("u_msell", data);
         }
 
         //获取销售款式
@@ -669,13 +669,13 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
 				GROUP BY D.style_id
                 ORDER BY D.style_id
                 ";
-            return ((DbFactory)db).Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
+            return db.Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
         }
 
         //增加销售M__品牌公司款式
         public void AddGyMSellStyle(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_msellstyle", data);
+            db.Insert("u_msellstyle", data);
         }
 
         //获取销售明细
@@ -710,13 +710,13 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         GROUP BY D.[id]
                         ORDER BY MAX(B.[item_code]),MAX(B.[sku_code]);
                 ";
-            return ((DbFactory)db).Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
+            return db.Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
         }
 
         //增加销售M__品牌公司明细
         public void AddGyMSellSub(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_msellsub", data);
+            db.Insert("u_msellsub", data);
         }
 
         /// <summary>
@@ -750,13 +750,13 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                                     u_msellsub
                                 WHERE
                                     code = @code ";
-            return ((DbFactory)db).Single(sql, new { code = code });
+            return db.Single(sql, new { code = code });
         }
 
         //管易销售M__品牌公司完成后更新发货主表的箱号，数量，金额
         public void UpdateGyMSellSummany(DbBase db, object data, string id)
         {
-            ((DbFactory)db).Update("u_msell", data, new { id = id });
+            db.Update("u_msell", data, new { id = id });
         }
 
         //管易销售__品牌公司生成后更新下载的销售单状态
@@ -777,7 +777,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [order_key] = @order_key AND [code] = @gy_code 
                         ";
-            ((DbFactory)db).Execute(sql, data);
+            db.Execute(sql, data);
         }
     }
 }

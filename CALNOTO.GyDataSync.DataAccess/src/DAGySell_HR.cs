@@ -60,14 +60,14 @@ namespace CALNOTO.GyDataSync.DataAccess
                             UPDATE BRILARO_GY_Sell SET issell=10,[selldate]=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #GY_Sell B WHERE B.[order_key]=BRILARO_GY_Sell.[order_key] AND B.[code]=BRILARO_GY_Sell.[code]);
                             SELECT * FROM #GY_Sell ";
             // The returned table holds only the orders this call has just moved to issell=10.
-            return ((DbFactory)db).QueryTable(strSql);
+            return db.QueryTable(strSql);
         }
 
         public DbObject GetGySell(DbBase db, string order_key, string gy_code, int issell)
         {
             // A row comes back only when the order's current issell equals the issell argument.
             // Pass the state the order holds at that moment, or Single finds nothing.
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                         SELECT
 							--@sellid AS id,
 							--0 AS states,
@@ -181,7 +181,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// <param name="data"></param>
         public void AddGySell(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sell", data);
+            db.Insert("u_sell", data);
 
         }
         /// <summary>
@@ -223,7 +223,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                 ";
             // Post_feeCheck: 0 leaves the logistics fee out of the price and discount, and any
             // value above 0 adds it in.
-            return ((DbFactory)db).Query(sql, new
+            return db.Query(sql, new
             {
                 order_key=order_key,
                 gy_code = gy_code,
@@ -237,7 +237,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// <param name="data"></param>
         public void AddGySellStyle(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellstyle", data);
+            db.Insert("u_sellstyle", data);
 
         }
         /// <summary>
@@ -281,7 +281,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                         ORDER BY MAX(B.[item_code]),MAX(B.[sku_code]);
                 ";
             // The flag has the same meaning here as in GetGySellStyle.
-            return ((DbFactory)db).Query(sql, new
+            return db.Query(sql, new
             {
                 order_key=order_key,
                 gy_code = gy_code,
@@ -295,7 +295,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// <param name="data"></param>
         public void AddGySellSub(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellsub", data);
+            db.Insert("u_sellsub", data);
         }
         /// <summary>
         /// 获取发货单汇总数据
@@ -308,7 +308,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // Totals are recomputed from the u_sellsub rows whose code matches. With no matching
             // rows, every sum is NULL, not 0. Each total weights the unit value by nums; example:
             // nums 2 at s_price 110 gives spsums 220.
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                                 SELECT
                                     SUM(nums) AS znums ,
                                     SUM(nums * s_price) AS spsums ,
@@ -333,7 +333,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// <param name="id"></param>
         public void UpdateGySummany(DbBase db, object data, string id)
         {
-            ((DbFactory)db).Update("u_sell", data, new
+            db.Update("u_sell", data, new
             {
                 id = id
             });
@@ -365,7 +365,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                         ORDER BY A.[unique_code]
                 ";
             // Filters only by order_key, unlike the sell queries, which also match code.
-            return ((DbFactory)db).Query(strSql, new
+            return db.Query(strSql, new
             {
                 order_key = order_key
             });
@@ -377,7 +377,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public void AddGySellSubFormlist(DbLabel db, object data)
         {
-            ((DbFactory)db).Insert("tm_formlist", data);
+            db.Insert("tm_formlist", data);
         }
 
         /// <summary>
@@ -387,7 +387,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// <param name="data"></param>
         public void EditGySellState(DbBase db, object data)
         {           
-            ((DbFactory)db).Execute("UPDATE [dbo].BRILARO_GY_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and [code] = @gy_code", data);
+            db.Execute("UPDATE [dbo].BRILARO_GY_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and [code] = @gy_code", data);
         }
         /// <summary>
         /// 判断指定发货归属店铺设库信息是否存在
@@ -563,7 +563,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             // Totals come from u_movesub rows whose code equals the move id. They are NULL when
             // none exist. Each amount is nums times the unit value.
-            return ((DbFactory)db).Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where code=@id
              ",
                             new
@@ -579,7 +579,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// <param name="code"></param>
         public void UpdateMoveSummany(DbBase db, object data, string code)
         {
-            ((DbFactory)db).Update("u_move", data, new
+            db.Update("u_move", data, new
             {
                 id = code
             });
@@ -610,7 +610,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [order_key] = @order_key AND [code] = @gy_code 
                         ";
-            ((DbFactory)db).Execute(strSql, data);
+            db.Execute(strSql, data);
         }
 
         /// <summary>
@@ -632,7 +632,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [id] = @id
                         ";
-            ((DbFactory)db).Execute(strSql, data);
+            db.Execute(strSql, data);
         }
         #endregion
 
@@ -650,7 +650,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
             // Same as GetGySell except for selltype. When the shop's s_name contains the marker,
             // selltype is the 12 characters after '@@'. If there is no '@@', selltype is
             // '管易唯品发货'.
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                         SELECT
 							--@sellid AS id,
 							--0 AS states,
@@ -758,7 +758,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// <param name="data"></param>
         public void AddGyMSell(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_msell", data);
+            db.Insert("u_msell", data);
         }
         /// <summary>
         /// 获取发货按款汇总数据
@@ -800,7 +800,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                 ORDER BY D.style_id
                 ";
             // The flag has the same meaning as in GetGySellStyle.
-            return ((DbFactory)db).Query(sql, new
+            return db.Query(sql, new
             {
                 order_key = order_key,
                 gy_code = gy_code,
@@ -814,7 +814,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// <param name="data"></param>
         public void AddGyMSellStyle(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_msellstyle", data);
+            db.Insert("u_msellstyle", data);
         }
         /// <summary>
         /// 获取发货按SKU汇总数据
@@ -857,7 +857,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         ORDER BY MAX(B.[item_code]),MAX(B.[sku_code]);
                 ";
             // The flag has the same meaning as in GetGySellStyle.
-            return ((DbFactory)db).Query(sql, new
+            return db.Query(sql, new
             {
                 order_key = order_key,
                 gy_code = gy_code,
@@ -871,7 +871,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// <param name="data"></param>
         public void AddGyMSellSub(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_msellsub", data);
+            db.Insert("u_msellsub", data);
         }
         /// <summary>
         /// 获取发货单汇总数据
@@ -882,7 +882,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         public DbObject GetGyMSellSummany(DbBase db, string code)
         {
             // Totals are taken from u_msellsub by code. They are NULL when there are no rows.
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                                 SELECT
                                     SUM(nums) AS znums ,
                                     SUM(nums * s_price) AS spsums ,
@@ -907,7 +907,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// <param name="id"></param>
         public void UpdateGyMSellSummany(DbBase db, object data, string id)
         {
-            ((DbFactory)db).Update("u_msell", data, new
+            db.Update("u_msell", data, new
             {
                 id = id
             });
@@ -935,7 +935,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [order_key] = @order_key AND [code] = @gy_code 
                         ";
-            ((DbFactory)db).Execute(strSql, data);
+            db.Execute(strSql, data);
         }
         #endregion
     }

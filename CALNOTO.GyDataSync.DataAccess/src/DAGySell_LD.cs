@@ -53,7 +53,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // The returned rows are the orders that were just locked; each one must later be set
             // to a final state by EditGySellState or EditGyMoveSellState, otherwise it waits for
             // the 3-hour release.
-            return ((DbFactory)db).QueryTable(sql);
+            return db.QueryTable(sql);
 
         }
 
@@ -69,7 +69,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // the shop word, selltype is the last 10 characters of platform_code when it holds
             // '@@', otherwise a fixed label. backdate is NULL when delivery_date is NULL, even
             // though the other dates fall back to GETDATE().
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                         SELECT
 							--@sellid AS id,
 							--0 AS states,
@@ -178,7 +178,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public void AddGySell(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sell", data);
+            db.Insert("u_sell", data);
         }
 
 
@@ -221,7 +221,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                 ORDER BY D.style_id
                 ";
 
-            return ((DbFactory)db).Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
+            return db.Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public void AddGySellStyle(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellstyle", data);
+            db.Insert("u_sellstyle", data);
         }
 
 
@@ -268,7 +268,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                         GROUP BY D.[id]
                         ORDER BY MAX(B.[item_code]),MAX(B.[sku_code]);
                 ";
-            return ((DbFactory)db).Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
+            return db.Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public void AddGySellSub(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellsub", data);
+            db.Insert("u_sellsub", data);
         }
 
 
@@ -288,7 +288,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // Header totals are summed from the u_sellsub rows saved under this header id, so call
             // this only after every detail row is inserted. With no rows, every sum is NULL rather
             // than 0.
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                                 SELECT
                                     SUM(nums) AS znums ,
                                     SUM(nums * s_price) AS spsums ,
@@ -307,7 +307,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public void UpdateGySummany(DbBase db, object data, string id)
         {
-            ((DbFactory)db).Update("u_sell", data, new { id = id });
+            db.Update("u_sell", data, new { id = id });
         }
 
         /// <summary>
@@ -332,7 +332,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 	                        A.[order_key]=@order_key
                         ORDER BY A.[unique_code]
                 ";
-            return ((DbFactory)db).Query(sql, new { order_key = order_key });
+            return db.Query(sql, new { order_key = order_key });
 
         }
 
@@ -342,7 +342,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public void AddGySellSubFormlist(DbLabel db, object data)
         {
-            ((DbFactory)db).Insert("tm_formlist", data);
+            db.Insert("tm_formlist", data);
         }
 
 
@@ -351,7 +351,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public void EditGySellState(DbBase db, object data)
         {
-            ((DbFactory)db).Execute("UPDATE [dbo].LZJ_GY_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and [code] = @gy_code", data);
+            db.Execute("UPDATE [dbo].LZJ_GY_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and [code] = @gy_code", data);
 
         }
 
@@ -503,7 +503,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         /// </summary>
         public DbObject GetMoveSummany(DbBase db, string id)
         {
-            return ((DbFactory)db).Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where code=@id
              ", new { id = id });
         }
@@ -513,7 +513,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// </summary>
         public void UpdateMoveSummany(DbBase db, object data, string code)
         {
-            ((DbFactory)db).Update("u_move", data, new { id = code });
+            db.Update("u_move", data, new { id = code });
         }
 
 
@@ -537,7 +537,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [order_key] = @order_key AND [code] = @gy_code 
                         ";
-            ((DbFactory)db).Execute(sql, data);
+            db.Execute(sql, data);
         }
 
 
@@ -560,7 +560,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                             [id] = @id
                         ";
 
-            ((DbFactory)db).Execute(sql, data);
+            db.Execute(sql, data);
 
         }
 
@@ -578,7 +578,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         {
             // Same as GetGySell except selltype for those shops is the 12 characters after '@@'.
             // When there is no '@@', it is '管易唯品发货'.
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                         SELECT
 							--@sellid AS id,
 							--0 AS states,
@@ -683,7 +683,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// <param name="tablename">主表</param>
         public void AddMoveMSell(DbBase db, string tablename, object data)
         {
-            ((DbFactory)db).Insert(tablename, data);
+            db.Insert(tablename, data);
         }
 
 
@@ -723,7 +723,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                 ORDER BY D.style_id
                 ";
 
-            return ((DbFactory)db).Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
+            return db.Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
         }
 
 
@@ -732,7 +732,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// </summary>
         public void AddMoveMSellStyle(DbBase db, string tablename, object data)
         {
-            ((DbFactory)db).Insert(tablename, data);
+            db.Insert(tablename, data);
         }
 
 
@@ -770,7 +770,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         GROUP BY D.[id]
                         ORDER BY MAX(B.[item_code]),MAX(B.[sku_code]);
                 ";
-            return ((DbFactory)db).Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
+            return db.Query(sql, new { order_key = order_key, gy_code = gy_code, Post_feeCheck = Post_feeCheck });
         }
 
 
@@ -779,7 +779,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// </summary>
         public void AddMoveMSellSub(DbBase db, string tablename, object data)
         {
-            ((DbFactory)db).Insert(tablename, data);
+            db.Insert(tablename, data);
         }
 
 
@@ -792,7 +792,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
             // tablenameSub is pasted straight into the SQL text and cannot be passed as a
             // parameter, so it must be a fixed table name from the calling code. With no rows,
             // every sum is NULL.
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                                 SELECT
                                     SUM(nums) AS znums ,
                                     SUM(nums * s_price) AS spsums ,
@@ -811,7 +811,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         /// </summary>
         public void UpdateMoveMSellSummany(DbBase db, string tablename, object data, string id)
         {
-            ((DbFactory)db).Update(tablename, data, new { id = id });
+            db.Update(tablename, data, new { id = id });
         }
 
 
@@ -833,7 +833,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [order_key] = @order_key AND [code] = @gy_code 
                         ";
-            ((DbFactory)db).Execute(sql, data);
+            db.Execute(sql, data);
 
         }
 

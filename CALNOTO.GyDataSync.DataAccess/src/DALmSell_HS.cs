@@ -56,7 +56,7 @@ namespace CALNOTO.GyDataSync.DataAccess
 
             // The rows come back ordered by crdate, oldest first, and are already locked at
             // issell=10, so the caller must finish each one or leave it to the 3-hour reset.
-            return ((DbFactory)db).QueryTable(strsql);
+            return db.QueryTable(strsql);
         }
 
         //获取发货主表数据
@@ -75,7 +75,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // zhx_user only leaves cr_user and cr_name null. backdate is modifyTime plus 30 days,
             // and it stays null when modifyTime is null, even though the other dates fall back to
             // GETDATE().
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                             SELECT
 							--@sellid AS id,
 							--0 AS states,
@@ -176,7 +176,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         //单据主表新增
         public void AddGySell(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sell", data);
+            db.Insert("u_sell", data);
         }
 
         //获取发货款式表数据
@@ -225,12 +225,12 @@ namespace CALNOTO.GyDataSync.DataAccess
                 Post_feeCheck = Post_feeCheck
             };
 
-            return ((DbFactory)db).Query(strsql, param);
+            return db.Query(strsql, param);
         }
         //单据款式表新增
         public void AddGySellStyle(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellstyle", data);
+            db.Insert("u_sellstyle", data);
         }
 
         //获取发货明细表数据
@@ -280,12 +280,12 @@ namespace CALNOTO.GyDataSync.DataAccess
                 Post_feeCheck = Post_feeCheck
             };
 
-            return ((DbFactory)db).Query(strsql, param);
+            return db.Query(strsql, param);
         }
         //单据明细表新增
         public void AddGySellSub(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellsub", data);
+            db.Insert("u_sellsub", data);
         }
 
         //单据汇总信息
@@ -293,7 +293,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         {
             // Run this only after all u_sellsub rows for the document are inserted. With no rows,
             // every SUM is null rather than 0.
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                                 SELECT
                                     SUM(nums) AS znums ,
                                     SUM(nums * s_price) AS spsums ,
@@ -309,7 +309,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         //汇总回写
         public void UpdateGySummany(DbBase db, object data, string id)
         {
-            ((DbFactory)db).Update("u_sell", data, (object)new { id = id });
+            db.Update("u_sell", data, (object)new { id = id });
         }
 
         //获取单据明细表唯一码
@@ -338,12 +338,12 @@ namespace CALNOTO.GyDataSync.DataAccess
                 order_key = order_key
             };
 
-            return ((DbFactory)db).Query(strsql, param);
+            return db.Query(strsql, param);
         }
         //唯一码新增
         public void AddGySellSubFormlist(DbLabel db, object data)
         {
-            ((DbFactory)db).Insert("tm_formlist", data);
+            db.Insert("tm_formlist", data);
         }
 
         //更新单据状态
@@ -352,7 +352,7 @@ namespace CALNOTO.GyDataSync.DataAccess
             // This clears the lock by setting the final ISSell and records sellid. Orders left
             // with an empty sellid are what the 3-hour reset in Sel_GYSellSource recovers.
             string strsql = @"UPDATE [dbo].LZJ_LM_Order SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and [orderSn] = @gy_code";
-            ((DbFactory)db).Execute(strsql, data);
+            db.Execute(strsql, data);
         }
 
         //是否存在可用库存不足、需要调拨的明细
@@ -471,7 +471,7 @@ namespace CALNOTO.GyDataSync.DataAccess
         public DbObject GetMoveSummany(DbBase db, string id)
         {
             // Run this after the u_movesub rows exist. With no rows, every SUM is null.
-            return ((DbFactory)db).Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where code=@id
              ", new { id = id });
         }
@@ -479,7 +479,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
         //调拨单汇总回写
         public void UpdateMoveSummany(DbBase db, object data, string code)
         {
-            ((DbFactory)db).Update("u_move", data, (object)new { id = code });
+            db.Update("u_move", data, (object)new { id = code });
         }
 
         #region 更新单据状态
@@ -503,7 +503,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [order_key] = @order_key AND [orderSn] = @gy_code 
                         ";
-            ((DbFactory)db).Execute(strsql, data);
+            db.Execute(strsql, data);
         }
 
         #endregion
@@ -524,7 +524,7 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where cod
                         WHERE
                             [id] = @id
                         ";
-            ((DbFactory)db).Execute(strsql, data);
+            db.Execute(strsql, data);
         }
 
         #endregion
