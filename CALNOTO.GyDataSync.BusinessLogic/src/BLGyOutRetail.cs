@@ -188,7 +188,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     // code is kept on the new header.
                     string retailid1 = dbgyobj.GetValue("u_outset_id").ToString();
                     DateTime set_date = Convert.ToDateTime(dbgyobj.GetValue("set_date"));
-                    string retaildepot = dbgyobj.GetString("depot_id").ToString();
+                    string retaildepot = dbgyobj.GetString("depot_id");
                     //2:新建通用变量
                     string Retailid = self.NewId;
                     string retailcode = SystemFormBill.GetID(db, enumFormType.F1036, cr_user, Retailid);

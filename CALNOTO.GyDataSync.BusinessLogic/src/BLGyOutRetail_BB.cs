@@ -179,7 +179,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string sys_username = dob.GetValue("cr_name").ToString();
                 string u_outset_id = dob.GetValue("u_outset_id").ToString();
                 DateTime setDate = Convert.ToDateTime(dob.GetValue("set_date"));
-                string depotID = dob.GetString("depot_id").ToString();
+                string depotID = dob.GetString("depot_id");
 
                 DASystemFormBill sfb = new DASystemFormBill();
                 string retailID = self.NewId;

@@ -202,7 +202,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Parsed once here for the lock-date check and the audit and posting calls. A null
                 // or unparseable value throws before anything is written.
                 DateTime set_date = Convert.ToDateTime(dbsell.GetValue("set_date"));
-                string depot_id = dbsell.GetString("depot_id").ToString();
+                string depot_id = dbsell.GetString("depot_id");
 
                 //2、获取志华单据号
                 DASystemFormBill cen = new DASystemFormBill();

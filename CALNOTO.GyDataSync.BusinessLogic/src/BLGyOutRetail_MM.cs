@@ -171,7 +171,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string cr_name = dTicket.GetValue("cr_name").ToString();
                 string shop_name = dTicket.GetValue("shop_name").ToString();
                 DateTime setdate = Convert.ToDateTime(dTicket.GetValue("set_date"));
-                string depot_id = dTicket.GetString("depot_id").ToString();
+                string depot_id = dTicket.GetString("depot_id");
                 DASystemFormBill ibill = new DASystemFormBill();
                 string id = self.NewId;
                 // The bill code is drawn from the numbering service before the header insert. The

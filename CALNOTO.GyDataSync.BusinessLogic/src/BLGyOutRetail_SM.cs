@@ -170,7 +170,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string cr_name = dTicket.GetValue("cr_name").ToString();
                 string u_outset_id = dTicket.GetValue("u_outset_id").ToString();
                 DateTime setdate = Convert.ToDateTime(dTicket.GetValue("set_date"));
-                string depot_id = dTicket.GetString("depot_id").ToString();
+                string depot_id = dTicket.GetString("depot_id");
                 DASystemFormBill ibill = new DASystemFormBill();
                 string id = self.NewId;
                 string code = ibill.GetID(dbb, EnumFormType.BillType_u_retail, cr_user, id);

@@ -223,8 +223,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // and as the confirmation date for both documents.
                 DateTime cr_date = Convert.ToDateTime(modeset.GetValue("set_date"));
 
-                string set_depot_id = modeset.GetString("setdepot_id").ToString();
-                string get_depot_id = modeset.GetString("depot_id").ToString();
+                string set_depot_id = modeset.GetString("setdepot_id");
+                string get_depot_id = modeset.GetString("depot_id");
 
 
 

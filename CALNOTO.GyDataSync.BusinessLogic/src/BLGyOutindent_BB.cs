@@ -226,8 +226,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 //需要登账用的球日期
                 DateTime setdate = Convert.ToDateTime(gyout.GetValue("set_date"));
-                string setdepot_id = gyout.GetString("setdepot_id").ToString();
-                string depot_id = gyout.GetString("depot_id").ToString();
+                string setdepot_id = gyout.GetString("setdepot_id");
+                string depot_id = gyout.GetString("depot_id");
 
                 var declare120 = new
                 {

@@ -157,8 +157,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string inID = self.NewId;
                 string inNo = syfb.GetID(db, EnumFormType.u_outindentset_d_type_16, settrueId, inID);//编号//退货单发货单通用
                 DateTime setdate = Convert.ToDateTime(head.GetValue("set_date"));
-                string setDepotid = head.GetString("setdepot_id").ToString();
-                string getDepotid = head.GetString("depot_id").ToString();
+                string setDepotid = head.GetString("setdepot_id");
+                string getDepotid = head.GetString("depot_id");
 
                 //插入发货单
                 var obj = new

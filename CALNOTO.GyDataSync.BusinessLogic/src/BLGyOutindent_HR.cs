@@ -192,8 +192,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     string setcode = dASysBill.GetID(dba, EnumFormType.退货发货单_志华, u_id, gysellid_hr);
                     DateTime sellDate = Convert.ToDateTime(gysobj.GetValue("set_date"));
 
-                    string branchid = gysobj.GetString("setdepot_id").ToString();
-                    string storeid_hr = gysobj.GetString("depot_id").ToString();
+                    string branchid = gysobj.GetString("setdepot_id");
+                    string storeid_hr = gysobj.GetString("depot_id");
 
 
                     var reobjset = new { id = gysellid_hr, isbj = 0, code = setcode, bill = gysobj.GetValue("bill"), selltype = gysobj.GetValue("selltype"), salestype = gysobj.GetValue("salestype"), d_type = enum_u_outindentset_d_type.管易退货, setmerchant_id = gysobj.GetString("setmerchant_id"), setdepot_id = gysobj.GetString("setdepot_id"), depot_id = gysobj.GetString("depot_id"), merchant_id = gysobj.GetString("merchant_id"), set_date = gysobj.GetValue("set_date"), get_date = gysobj.GetValue("get_date"), order_date = base.self.GetDate, comment = gysobj.GetValue("comment"), isout = 0, sendagent = 0, issure = 0, cr_date = gysobj.GetValue("cr_date"), cr_user = u_id, cr_name = u_name, };

@@ -229,8 +229,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     // transaction, so a rollback also discards this allocation's effects.
                     string outsetcode = SystemFormBill.GetID(db, enumFormType.F1020, cr_user, outsetid);
                     DateTime set_date = Convert.ToDateTime(dbgyobj.GetValue("set_date"));
-                    string setdepot = dbgyobj.GetString("setdepot_id").ToString();
-                    string depot = dbgyobj.GetString("depot_id").ToString();
+                    string setdepot = dbgyobj.GetString("setdepot_id");
+                    string depot = dbgyobj.GetString("depot_id");
 
                     var outset = new
                     {

@@ -201,8 +201,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // for both documents. A null value here becomes DateTime.MinValue and a non-date
                 // value throws.
                 DateTime HsureDate = Convert.ToDateTime(dataHead.GetValue("set_date"));
-                string HmId = dataHead.GetString("setdepot_id").ToString();
-                string LmId = dataHead.GetString("depot_id").ToString();
+                string HmId = dataHead.GetString("setdepot_id");
+                string LmId = dataHead.GetString("depot_id");
                 new_u_outindent_set HModel = new new_u_outindent_set(hId,
                        0, hCode,
                         dataHead.GetValue("bill"),

@@ -202,8 +202,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //生成发货方单据
                 enum_u_outindentset_d_type outindentType = enum_u_outindentset_d_type.Type_OTHER;
 
-                string setdepot_id = dobjGyOutindent.GetString("setdepot_id").ToString();
-                string depot_id = dobjGyOutindent.GetString("depot_id").ToString();
+                string setdepot_id = dobjGyOutindent.GetString("setdepot_id");
+                string depot_id = dobjGyOutindent.GetString("depot_id");
 
                 e_u_outindentset m_outindentset = new e_u_outindentset(rId, 0, wic_setBill, dobjGyOutindent.GetValue("bill")
                      , dobjGyOutindent.GetValue("selltype")

@@ -206,7 +206,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Parsed once for the lock-date check and the audit and posting calls. A null or
                 // unparseable value throws before any write.
                 DateTime set_date = Convert.ToDateTime(dbsell.GetValue("set_date"));
-                string depot_id = dbsell.GetString("depot_id").ToString();
+                string depot_id = dbsell.GetString("depot_id");
 
                 //2、获取志华单据号
                 DASystemFormBill cen = new DASystemFormBill();

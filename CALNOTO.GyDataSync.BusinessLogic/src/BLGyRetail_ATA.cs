@@ -200,7 +200,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string doc_name = dr.GetValue("cr_name").ToString();
                 string SaleRetailDocId = dr.GetValue("u_sell_id").ToString();
                 DateTime set_date = Convert.ToDateTime(dr.GetValue("set_date"));
-                string depot_id = dr.GetString("depot_id").ToString();
+                string depot_id = dr.GetString("depot_id");
                 DASystemFormBill _DASystemFormBill = new DASystemFormBill();
                 string ownid = self.NewId;
                 // The form number is drawn using the source document's creator and the new slip
@@ -421,7 +421,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string doc_name = dr.GetValue("cr_name").ToString();
                 string SaleRetailDocId = dr.GetValue("u_msell_id").ToString();
                 DateTime set_date = Convert.ToDateTime(dr.GetValue("set_date"));
-                string depot_id = dr.GetString("depot_id").ToString();
+                string depot_id = dr.GetString("depot_id");
                 DASystemFormBill _DASystemFormBill = new DASystemFormBill();
                 string ownid = self.NewId;
                 string form_no = _DASystemFormBill.GetID(db, EnumFormType.BILL_qzxsd, doc_user, ownid);

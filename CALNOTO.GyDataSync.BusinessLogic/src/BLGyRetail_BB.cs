@@ -191,7 +191,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic {
                 string u_sell_id = dobject.GetValue("u_sell_id").ToString();
                 // The document date drives the lock-date check, the audit and the posting.
                 DateTime dateS = Convert.ToDateTime(dobject.GetValue("set_date"));
-                string DepotId = dobject.GetString("depot_id").ToString();
+                string DepotId = dobject.GetString("depot_id");
 
                 DASystemFormBill daFormBill = new DASystemFormBill();
                 string formId = self.NewId;
@@ -399,7 +399,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic {
                 // normal builder.
                 string u_sell_id = dobject.GetValue("u_msell_id").ToString();
                 DateTime dateS = Convert.ToDateTime(dobject.GetValue("set_date"));
-                string DepotId = dobject.GetString("depot_id").ToString();
+                string DepotId = dobject.GetString("depot_id");
 
                 DASystemFormBill daFormBill = new DASystemFormBill();
                 string formId = self.NewId;

@@ -246,7 +246,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // SKU lines, while u_sell_code is the id stored on the new sale.
                 string hideId = _My_u_sell.GetValue("u_sell_id").ToString();
                 DateTime set_date = Convert.ToDateTime(_My_u_sell.GetValue("set_date"));
-                string depot_id = _My_u_sell.GetString("depot_id").ToString(); 
+                string depot_id = _My_u_sell.GetString("depot_id"); 
                 //生成新单据编号
                 DASystemFormBill formBill = new DASystemFormBill();
                 string newId = self.NewId;
@@ -482,7 +482,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string username = _My_u_msell.GetValue("cr_name").ToString();
                 string hideId = _My_u_msell.GetValue("u_msell_id").ToString();
                 DateTime set_date = Convert.ToDateTime(_My_u_msell.GetValue("set_date"));
-                string depot_id = _My_u_msell.GetString("depot_id").ToString();  
+                string depot_id = _My_u_msell.GetString("depot_id");  
                 //生成新单据编号
                 DASystemFormBill formBill = new DASystemFormBill();
                 string newId = self.NewId;

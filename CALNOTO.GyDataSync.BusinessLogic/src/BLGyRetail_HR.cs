@@ -231,7 +231,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // set_date must convert to a DateTime. It is used as the business date for the
                 // lock check, review and posting.
                 DateTime editdate = Convert.ToDateTime(msell.GetValue("set_date"));
-                string set_depot_id = msell.GetString("depot_id").ToString();// 调出机构即是调拨发货仓仓
+                string set_depot_id = msell.GetString("depot_id");// 调出机构即是调拨发货仓仓
                 DASystemFormBill dasysbill = new DASystemFormBill();
                 string id = this.self.NewId;
                 // The document number comes from the form-numbering service for the retail type,
@@ -453,7 +453,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string username = msell.GetValue("cr_name").ToString();
                 string sellid = msell.GetValue("u_msell_id").ToString();
                 DateTime editdate = Convert.ToDateTime(msell.GetValue("set_date"));
-                string set_depot_id = msell.GetString("depot_id").ToString();// 调出机构即是调拨发货仓仓
+                string set_depot_id = msell.GetString("depot_id");// 调出机构即是调拨发货仓仓
                 DASystemFormBill dasysbill = new DASystemFormBill();
                 string id = this.self.NewId;
                 string id_no = dasysbill.GetID(db, EnumFormType.retail_z, usernameid, id);

@@ -241,7 +241,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string cr_name = dsell.GetValue("cr_name").ToString();
                 string u_sell_id = dsell.GetValue("u_sell_id").ToString();
                 DateTime set_date = Convert.ToDateTime(dsell.GetValue("set_date"));
-                String depot_id = dsell.GetString("depot_id").ToString();
+                String depot_id = dsell.GetString("depot_id");
 
                 Cloud.Public.DataAccess.system.DASystemFormBill dfb = new Cloud.Public.DataAccess.system.DASystemFormBill();
                 string ID = self.NewId;
@@ -459,7 +459,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // key, whichever table was chosen.
                 string u_msell_id = dmove.GetValue("u_msell_id").ToString();
                 DateTime set_date = Convert.ToDateTime(dmove.GetValue("set_date"));
-                String depot_id = dmove.GetString("depot_id").ToString();
+                String depot_id = dmove.GetString("depot_id");
 
                 Cloud.Public.DataAccess.system.DASystemFormBill dfb = new Cloud.Public.DataAccess.system.DASystemFormBill();
                 string ID = self.NewId;

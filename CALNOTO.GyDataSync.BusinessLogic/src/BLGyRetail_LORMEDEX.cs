@@ -219,7 +219,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Convert.ToDateTime throws if set_date is null or not a date. The exception
                 // reaches the caller's catch block.
                 DateTime setdate = Convert.ToDateTime(obj.GetValue("set_date"));
-                string depcode = obj.GetString("depot_id").ToString();
+                string depcode = obj.GetString("depot_id");
 
                 //3.生成头表信息
                 Cloud.Public.DataAccess.system.DASystemFormBill dafb = new Cloud.Public.DataAccess.system.DASystemFormBill();
@@ -413,7 +413,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Convert.ToDateTime throws if set_date is null or not a date. The exception
                 // reaches the caller's catch block.
                 DateTime setdate = Convert.ToDateTime(obj.GetValue("set_date"));
-                string depcode = obj.GetString("depot_id").ToString();
+                string depcode = obj.GetString("depot_id");
 
                 //3.生成头表信息
                 Cloud.Public.DataAccess.system.DASystemFormBill dafb = new Cloud.Public.DataAccess.system.DASystemFormBill();

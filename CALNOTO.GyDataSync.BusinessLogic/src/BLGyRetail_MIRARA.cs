@@ -204,7 +204,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Convert.ToDateTime throws if set_date cannot be converted. The exception escapes
                 // to the caller's catch before anything has been inserted.
                 DateTime set_date = Convert.ToDateTime(dbobj_u_sell.GetValue("set_date"));
-                string warehouse_id = dbobj_u_sell.GetString("depot_id").ToString();
+                string warehouse_id = dbobj_u_sell.GetString("depot_id");
 
                 DASystemFormBill dasystemformbill = new DASystemFormBill();
                 // The new document id is generated first because GetID receives it when producing
@@ -400,7 +400,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string cr_name = dbobj_u_msell.GetValue("cr_name").ToString();
                 string u_msell_id = dbobj_u_msell.GetValue("u_msell_id").ToString();
                 DateTime set_date = Convert.ToDateTime(dbobj_u_msell.GetValue("set_date"));
-                string warehouse_id = dbobj_u_msell.GetString("depot_id").ToString();
+                string warehouse_id = dbobj_u_msell.GetString("depot_id");
 
                 DASystemFormBill dasystemformbill = new DASystemFormBill();
                 string id = base.self.NewId;

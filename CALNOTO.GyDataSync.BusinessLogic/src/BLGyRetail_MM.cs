@@ -198,7 +198,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string cr_name = W_GYSellObj.GetValue("cr_name").ToString();
                 string shop_name = W_GYSellObj.GetValue("shop_name").ToString();
                 DateTime set_date = Convert.ToDateTime(W_GYSellObj.GetValue("set_date"));
-                string depot_code = W_GYSellObj.GetString("depot_id").ToString();
+                string depot_code = W_GYSellObj.GetString("depot_id");
 
                 DASystemFormBill DASystemFormBill = new DASystemFormBill();
                 string W_FormID = self.NewId;
@@ -446,7 +446,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string cr_name = W_MSellObj.GetValue("cr_name").ToString();
                 string u_msell_id = W_MSellObj.GetValue("u_msell_id").ToString();
                 DateTime set_date = Convert.ToDateTime(W_MSellObj.GetValue("set_date"));
-                string depot_code = W_MSellObj.GetString("depot_id").ToString();
+                string depot_code = W_MSellObj.GetString("depot_id");
 
                 DASystemFormBill DASystemFormBill = new DASystemFormBill();
                 string W_FormID = self.NewId;

@@ -226,7 +226,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The source note's set_date, not the current date, is the date used for the lock
                 // check, audit and posting.
                 DateTime today = Convert.ToDateTime(hdobj.GetValue("set_date"));
-                string depotid = hdobj.GetString("depot_id").ToString();
+                string depotid = hdobj.GetString("depot_id");
 
                 #region 生成正常销售单
                 Cloud.Public.DataAccess.system.DASystemFormBill daFormBill = new Cloud.Public.DataAccess.system.DASystemFormBill();
@@ -471,7 +471,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 var formUserName = hdobj.GetValue("cr_name").ToString();
                 var u_msell_id = hdobj.GetValue("u_msell_id").ToString();
                 DateTime today = Convert.ToDateTime(hdobj.GetValue("set_date"));
-                string depotid = hdobj.GetString("depot_id").ToString();
+                string depotid = hdobj.GetString("depot_id");
 
                 #region 生成正常销售单
                 Cloud.Public.DataAccess.system.DASystemFormBill daFormBill = new Cloud.Public.DataAccess.system.DASystemFormBill();

@@ -209,8 +209,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string sellcode = formInfo.GetID(db, EnumFormType.u_sell, userid, sellid);
                 // Convert.ToDateTime throws on a null or unparseable set_date.
                 DateTime SetDate = Convert.ToDateTime(mSell.GetValue("set_date"));
-                string setdepot_id = mSell.GetString("setdepot_id").ToString();
-                string depot_id = mSell.GetString("depot_id").ToString();
+                string setdepot_id = mSell.GetString("setdepot_id");
+                string depot_id = mSell.GetString("depot_id");
 
 
                 var objSell = new

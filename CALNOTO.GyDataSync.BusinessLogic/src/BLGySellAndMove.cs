@@ -231,8 +231,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 DateTime set_date =Convert.ToDateTime (gysellMain.GetValue("set_date"));
 
-                string setdepot_id = gysellMain.GetString("setdepot_id").ToString();
-                string depot_id = gysellMain.GetString("depot_id").ToString();
+                string setdepot_id = gysellMain.GetString("setdepot_id");
+                string depot_id = gysellMain.GetString("depot_id");
 
                 var dobjAdd = new
                 {

@@ -196,8 +196,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The bill number is taken inside the transaction, keyed to the new AId.
                 string SellId = dsysBill.GetID(dbase, EnumFormType.SELL_F201, userId, AId);
                 DateTime dateSet = Convert.ToDateTime(obj.GetValue("set_date"));
-                string setDepotId = obj.GetString("setdepot_id").ToString();
-                string depotId = obj.GetString("depot_id").ToString();
+                string setDepotId = obj.GetString("setdepot_id");
+                string depotId = obj.GetString("depot_id");
                 var SellData_F201 = new
                 {
                     id = AId,
@@ -566,8 +566,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string MoveId = self.NewId;
                 string MoveBillId = dsysBill.GetID(dbase, EnumFormType.MOVE_D102, userId, MoveId);
                 DateTime dateSet = Convert.ToDateTime(obj.GetValue("set_date"));
-                string setDepotId = obj.GetString("setdepot_id").ToString();
-                string depotId = obj.GetString("depot_id").ToString();
+                string setDepotId = obj.GetString("setdepot_id");
+                string depotId = obj.GetString("depot_id");
 
                 var MoveData_D102 = new
                 {

@@ -211,8 +211,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //发货单-单据表  add_gysell
                 #region 发货单-单据表 add_gysell
                 DateTime set_date = Convert.ToDateTime(gy.GetValue("set_date"));
-                string setdepot_id_sell1 = gy.GetString("setdepot_id").ToString();
-                string SellDepot_FQ = gy.GetString("depot_id").ToString();
+                string setdepot_id_sell1 = gy.GetString("setdepot_id");
+                string SellDepot_FQ = gy.GetString("depot_id");
                 Tuple<string,
                                  int,
                                  string,
@@ -553,8 +553,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //发货单-单据表  add_gysell
                 #region 发货单-单据表 add_gysell
                 DateTime set_date = Convert.ToDateTime(gy.GetValue("set_date"));
-                string setdepot_id_sell1 = gy.GetString("setdepot_id").ToString();
-                string SellDepot_FQ = gy.GetString("depot_id").ToString();
+                string setdepot_id_sell1 = gy.GetString("setdepot_id");
+                string SellDepot_FQ = gy.GetString("depot_id");
                 Tuple<string,    int,   string,   object,   object,   object,   object,   string,   string,   string,   string, object,
                                  object,   DateTime,   object,   object,   int,   int,   int,   int,   int,   int,   int, int, int,  object,
                                 string,   string

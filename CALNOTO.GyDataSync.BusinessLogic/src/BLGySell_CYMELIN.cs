@@ -189,8 +189,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // code is later written back to the order row as sellid.
                 string code = dabill.GetID(db, EnumFormType.发货单, userid, gsell_id);
                 DateTime set_date = Convert.ToDateTime(mobj.GetValue("set_date"));
-                string setdepot_id = mobj.GetString("setdepot_id").ToString();
-                string depot_id = mobj.GetString("depot_id").ToString();
+                string setdepot_id = mobj.GetString("setdepot_id");
+                string depot_id = mobj.GetString("depot_id");
 
                 DbObject gs_dobj = new DbObject();
                 gs_dobj.Set("id", gsell_id);
@@ -651,8 +651,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // shipment sequence.
                 string code = dabill.GetID(db, EnumFormType.总部间发货单, userid, gsell_id);
                 DateTime set_date = Convert.ToDateTime(mobj.GetValue("set_date"));
-                string setdepot_id = mobj.GetString("setdepot_id").ToString();
-                string depot_id = mobj.GetString("depot_id").ToString();
+                string setdepot_id = mobj.GetString("setdepot_id");
+                string depot_id = mobj.GetString("depot_id");
 
                 DbObject gs_dobj = new DbObject();
                 gs_dobj.Set("id", gsell_id);

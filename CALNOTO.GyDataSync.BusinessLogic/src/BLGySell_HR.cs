@@ -229,8 +229,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // header insert that uses both.
                 string CodeSell = o_DA2.GetID(db, EnumFormType.发货单, crUser, Sellid);
                 DateTime setdate = Convert.ToDateTime(SellMain.GetValue("set_date"));
-                string setdepotid = SellMain.GetString("setdepot_id").ToString();
-                string depotid = SellMain.GetString("depot_id").ToString();
+                string setdepotid = SellMain.GetString("setdepot_id");
+                string depotid = SellMain.GetString("depot_id");
                 var SellMainData = new
                 {
                     id = Sellid,
@@ -725,8 +725,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // source d_type unchanged.
                 string CodeMove = o_DA2.GetID(db, EnumFormType.调拨发货单, crUser, coodox);
                 DateTime setdate = Convert.ToDateTime(MoveSellMainMain.GetValue("set_date"));
-                string setdepotid = MoveSellMainMain.GetString("setdepot_id").ToString();
-                string depotid = MoveSellMainMain.GetString("depot_id").ToString();
+                string setdepotid = MoveSellMainMain.GetString("setdepot_id");
+                string depotid = MoveSellMainMain.GetString("depot_id");
                 var MoveSellMainData = new
                 {
                     id = coodox,

@@ -253,8 +253,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // new id. Both become the header's id and code.
                 string sell_code = formBill.GetID(db, EnumFormType.销售, cr_user, sellid);
                 DateTime set_date = Convert.ToDateTime(GySellMain.GetValue("set_date"));
-                string sell_depot = GySellMain.GetString("setdepot_id").ToString();  //发货仓库
-                string move_depot = GySellMain.GetString("depot_id").ToString();     //收货仓库
+                string sell_depot = GySellMain.GetString("setdepot_id");  //发货仓库
+                string move_depot = GySellMain.GetString("depot_id");     //收货仓库
                 #endregion
                 #region 生成发货单主表
                 var GmmasSellMain = new
@@ -678,8 +678,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string sellstylename = sellstylepname + "style";
                 string sellstylesub = sellstylepname + "sub";
                 DateTime set_date = Convert.ToDateTime(GyMoveMSell.GetValue("set_date"));
-                string sell_depot = GyMoveMSell.GetString("setdepot_id").ToString();  //发货仓库
-                string move_depot = GyMoveMSell.GetString("depot_id").ToString();     //收货仓库
+                string sell_depot = GyMoveMSell.GetString("setdepot_id");  //发货仓库
+                string move_depot = GyMoveMSell.GetString("depot_id");     //收货仓库
                 #endregion
                 #region 生成发货类型单主表数据
                 var GmmasSellMain = new

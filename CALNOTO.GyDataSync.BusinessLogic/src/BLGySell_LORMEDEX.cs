@@ -218,8 +218,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // set_date drives both the locked-month check and every posting date.
                 DateTime set_date = System.Convert.ToDateTime(dsell.GetValue("set_date"));
 
-                string setdepot_id = dsell.GetString("setdepot_id").ToString();
-                string depot_id = dsell.GetString("depot_id").ToString();
+                string setdepot_id = dsell.GetString("setdepot_id");
+                string depot_id = dsell.GetString("depot_id");
                 #region 插入发货单主表  
                 //志华发货主表 
                 dal.AddGySell(db, new
@@ -652,8 +652,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 DateTime set_date = System.Convert.ToDateTime(dsell.GetValue("set_date"));
 
-                string setdepot_id = dsell.GetString("setdepot_id").ToString();
-                string depot_id = dsell.GetString("depot_id").ToString();
+                string setdepot_id = dsell.GetString("setdepot_id");
+                string depot_id = dsell.GetString("depot_id");
                 #region 插入发货单主表  
                 //志华发货主表 
                 dal.AddGyMSell(db, new

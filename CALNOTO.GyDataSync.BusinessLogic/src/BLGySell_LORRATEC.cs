@@ -251,8 +251,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 // 生成发货单
                 DateTime sellDate = Convert.ToDateTime(c_main.GetValue("set_date"));
-                string m_setdepot_id = c_main.GetString("setdepot_id").ToString();       // 发货方根机构编号
-                string m_depot_id = c_main.GetString("depot_id").ToString();             // 接收方根机构编号
+                string m_setdepot_id = c_main.GetString("setdepot_id");       // 发货方根机构编号
+                string m_depot_id = c_main.GetString("depot_id");             // 接收方根机构编号
 
                 // The header is inserted with all totals at zero. The real totals are written back
                 // after the lines exist.
@@ -719,8 +719,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string IDNo_sell = db1.GetID(db, EnumFormType.ft1017, c_user, m_id);
 
                 DateTime sellDate = Convert.ToDateTime(c_main.GetValue("set_date"));
-                string m_setdepot_id = c_main.GetString("setdepot_id").ToString();       // 发货方
-                string m_depot_id = c_main.GetString("depot_id").ToString();             // 接收方
+                string m_setdepot_id = c_main.GetString("setdepot_id");       // 发货方
+                string m_depot_id = c_main.GetString("depot_id");             // 接收方
                 // 生成发货单
                 var sellAdd = new
                 {

@@ -214,8 +214,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string code = daSystemFormBill.GetID(db, EnumFormType.GySell, user_id, henID);
                 DateTime setdate = Convert.ToDateTime(data.GetValue("set_date"));
 
-                string setdepot_id = data.GetString("setdepot_id").ToString();
-                string depot_id = data.GetString("depot_id").ToString();
+                string setdepot_id = data.GetString("setdepot_id");
+                string depot_id = data.GetString("depot_id");
                 var dinfo = new
                 {
                     id = henID,
@@ -616,8 +616,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string code = daSystemFormBill.GetID(db, EnumFormType.GyMSell, user_id, henID);
                 DateTime setdate = Convert.ToDateTime(data.GetValue("set_date"));
 
-                string setdepot_id = data.GetString("setdepot_id").ToString();
-                string depot_id = data.GetString("depot_id").ToString();
+                string setdepot_id = data.GetString("setdepot_id");
+                string depot_id = data.GetString("depot_id");
                 var dinfo = new
                 {
                     id = henID,

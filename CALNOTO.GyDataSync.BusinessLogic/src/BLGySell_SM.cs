@@ -199,8 +199,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // source row.
                 string sell_code = new DASystemFormBill().GetID(db, bill_sell, cr_user, sell_id);
                 DateTime set_date = Convert.ToDateTime(dbj_main.GetValue("set_date")); //登帐日期
-                string become_bank_id = dbj_main.GetString("setdepot_id").ToString(); //发货
-                string prodepot_id = dbj_main.GetString("depot_id").ToString(); //收货
+                string become_bank_id = dbj_main.GetString("setdepot_id"); //发货
+                string prodepot_id = dbj_main.GetString("depot_id"); //收货
 
                 //添加发货单主数据
                 da.AddGySell(db, new
@@ -761,8 +761,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // shipment type.
                 string sell_code = new DASystemFormBill().GetID(db, bill_sell, cr_user, sell_id);
                 DateTime set_date = Convert.ToDateTime(dbj_main.GetValue("set_date")); //登帐日期
-                string become_bank_id = dbj_main.GetString("setdepot_id").ToString(); //发货
-                string prodepot_id = dbj_main.GetString("depot_id").ToString(); //收货
+                string become_bank_id = dbj_main.GetString("setdepot_id"); //发货
+                string prodepot_id = dbj_main.GetString("depot_id"); //收货
                 //插入发货单主数据
                 da.AddGyMSell(db, new
                 {

@@ -220,7 +220,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string cr_name = p_set.GetValue("cr_name").ToString();
                 string sourceId = p_set.GetValue("u_outset_id").ToString();
                 DateTime set_date = Convert.ToDateTime(p_set.GetValue("set_date"));
-                string depot_id = p_set.GetString("depot_id").ToString();
+                string depot_id = p_set.GetString("depot_id");
 
                 #endregion
 

@@ -227,8 +227,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Convert.ToDateTime throws on a null or unparseable set_date. SetDate is used
                 // later for the lock check and the review dates.
                 DateTime SetDate = Convert.ToDateTime(mSell.GetValue("set_date"));
-                string setdepot_id = mSell.GetString("setdepot_id").ToString();
-                string depot_id = mSell.GetString("depot_id").ToString();
+                string setdepot_id = mSell.GetString("setdepot_id");
+                string depot_id = mSell.GetString("depot_id");
 
                 // All totals start at 0 here and are filled in by UpdateGySummany after the lines
                 // are inserted.

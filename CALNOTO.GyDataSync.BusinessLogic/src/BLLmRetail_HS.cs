@@ -214,7 +214,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The source document's set_date is used later as both the lock-period check date
                 // and the approval and posting date. It must be a valid date, or Convert throws.
                 DateTime set_date = Convert.ToDateTime(cdobj.GetValue("set_date"));
-                string setdepot_id = cdobj.GetString("depot_id").ToString();
+                string setdepot_id = cdobj.GetString("depot_id");
 
                 //--------------------执行添加---------
 

@@ -216,8 +216,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // approval and posting step below.
                 DateTime FBillSureDate = Convert.ToDateTime(cdobj.GetValue("set_date"));
                 //对发货门店进行账套.锁帐日期检查
-                string setmerchant_id = cdobj.GetString("setdepot_id").ToString();
-                string setdepot_id = cdobj.GetString("depot_id").ToString();
+                string setmerchant_id = cdobj.GetString("setdepot_id");
+                string setdepot_id = cdobj.GetString("depot_id");
                 //--------------------执行添加---------
 
                 var addfhdg = new
