@@ -45,8 +45,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 dlog.SetLogMessage(dblog, logMessage);
                 dlog.SetProgressState(dblog, progress);
                 int gitotalcount = 0; //总记录数
-                int punick = 0; //成功数量
-                int unick = 0; //失败数量
+                int successCount = 0; //成功数量
+                int errorCount = 0; //失败数量
                 int index = 0;
                 DataTable dt = Dac.Sel_GYOutRetailSource(dbb);
                 if (dt != null && dt.Rows.Count > 0)
@@ -80,12 +80,12 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             if (enity.Success)
                             {
                                 progress.NowStatus = 1;
-                                punick++;
+                                successCount++;
                             }
                             else
                             {
                                 progress.NowStatus = -1;
-                                unick++;
+                                errorCount++;
                                 // This runs only for a clean failure that OneAdd_GYOutRetail
                                 // reports. An exception skips it and gets only the reset below.
                                 BackGYRetailState(order_key, gycode);
@@ -95,7 +95,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         {
                             progress.NowStatus = -1;
                             progress.WorkInfo = "生成出错:" + em.Message;
-                            unick++;
+                            errorCount++;
                         }
                         dlog.SetProgressState(dblog, progress);
                         // Every failed row, whether reported or thrown, is set back to isretail 0
@@ -122,7 +122,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
                 else
                 {
-                    progress.WorkInfo = "处理完成,本次共获取" + gitotalcount.ToString() + ",成功" + punick.ToString() + ",失败" + unick.ToString();
+                    progress.WorkInfo = "处理完成,本次共获取" + gitotalcount.ToString() + ",成功" + successCount.ToString() + ",失败" + errorCount.ToString();
                 }
                 logMessage.workState = 1;
                 logMessage.workMessage = progress.WorkInfo;
@@ -132,7 +132,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 resp.MessageInfo = "处理完成!";
                 // RecordCount carries the failure count, not the total. The batch itself always
                 // reports success.
-                resp.RecordCount = unick;
+                resp.RecordCount = errorCount;
                 resp.Value = progress.WorkInfo;
             }
             return resp;
@@ -186,7 +186,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 dChange.Set("order_key", order_key);
                 dChange.Set("gy_code", gy_code);
                 dChange.Set("retailid", code);
-                DbArray skubarla = null;
+                DbArray gySellSub = null;
                 DbArray stylelist = dac.Get_GY_RetSellStyle(dbb, dobj);
                 if (stylelist != null && stylelist.Count > 0)
                 {
@@ -225,7 +225,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     // Header totals are recalculated only after all SKU lines exist.
                     dac.Update_u_retail_Summany(dbb, id);
                     //关联条码池
-                    skubarla = dacgp.GetGySellSubUniqueNew(dbb, order_key);
+                    gySellSub = dacgp.GetGySellSubUniqueNew(dbb, order_key);
 
                     //验证是否为有权限登帐仓库
                     if (!dac.ChkSubSku(dbb, dChange))
@@ -263,14 +263,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The state update sits in the same transaction as the slip, so the source row is
                 // marked only if the slip commits.
                 dac.EditGYOutRetailState(dbb, dChange);
-                if (skubarla != null && skubarla.Count > 0)
+                if (gySellSub != null && gySellSub.Count > 0)
                 {
                     // Barcode links are written through a separate label connection, outside
                     // the transaction on dbb, after the lock-date check, approval and posting.
                     // A later rollback does not remove them.
                     using (DbLabel dll = self.GetDbLabel())
                     {
-                        foreach (DbObject skubar in skubarla)
+                        foreach (DbObject skubar in gySellSub)
                         {
                             en_w_Gy_UniqueFormlist enity = new en_w_Gy_UniqueFormlist(self.NewId, 2001001, id,
                          skubar.GetValue("tmid"), skubar.GetValue("clothingid"), skubar.GetValue("clothing_id"), skubar.GetValue("nums"), cr_name, self.GetDate, 0);

@@ -44,8 +44,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 dlog.SetLogMessage(dblog, logMessage);
                 dlog.SetProgressState(dblog, progress);
                 int gitotalcount = 0; //总记录数
-                int punick = 0; //成功数量
-                int unick = 0; //失败数量
+                int successCount = 0; //成功数量
+                int errorCount = 0; //失败数量
                 int index = 0;
                 DataTable dt = Dac.Sel_GYOutRetailSource(dbb);
                 if (dt != null && dt.Rows.Count > 0)
@@ -75,12 +75,12 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             if (enity.Success)
                             {
                                 progress.NowStatus = 1;
-                                punick++;
+                                successCount++;
                             }
                             else
                             {
                                 progress.NowStatus = -1;
-                                unick++;
+                                errorCount++;
                                 // This runs only for a reported failure. Thrown exceptions get
                                 // only the generic reset below.
                                 BackGYRetailState(order_key, gycode);
@@ -90,7 +90,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         {
                             progress.NowStatus = -1;
                             progress.WorkInfo = "生成出错:" + em.Message;
-                            unick++;
+                            errorCount++;
                         }
                         dlog.SetProgressState(dblog, progress);
                         // Any row that did not succeed is set back to isretail 0 with an empty
@@ -117,7 +117,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
                 else
                 {
-                    progress.WorkInfo = "处理完成,本次共获取" + gitotalcount.ToString() + ",成功" + punick.ToString() + ",失败" + unick.ToString();
+                    progress.WorkInfo = "处理完成,本次共获取" + gitotalcount.ToString() + ",成功" + successCount.ToString() + ",失败" + errorCount.ToString();
                 }
                 logMessage.workState = 1;
                 logMessage.workMessage = progress.WorkInfo;
@@ -126,7 +126,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 resp.Success = true;
                 resp.MessageInfo = "处理完成!";
                 // RecordCount holds the number of failed rows. The batch result is always success.
-                resp.RecordCount = unick;
+                resp.RecordCount = errorCount;
                 resp.Value = progress.WorkInfo;
             }
             return resp;
@@ -250,14 +250,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // the slip commit together.
                 dac.EditGYOutRetailState(dbb, dChange);
                 //关联条码池
-                DbArray skubarla = dacgh.GetGySellSubUnique(dbb, order_key);
-                if (skubarla != null && skubarla.Count > 0)
+                DbArray gySellSub = dacgh.GetGySellSubUnique(dbb, order_key);
+                if (gySellSub != null && gySellSub.Count > 0)
                 {
                     // The label connection is separate from dbb, so these links are written only
                     // after the steps that can fail.
                     using (DbLabel dll = self.GetDbLabel())
                     {
-                        foreach (DbObject skubar in skubarla)
+                        foreach (DbObject skubar in gySellSub)
                         {
                             en_w_Gy_UniqueFormlist enity = new en_w_Gy_UniqueFormlist(self.NewId, 2001001, id,
                          skubar.GetValue("tmid"), skubar.GetValue("clothingid"), skubar.GetValue("clothing_id"), skubar.GetValue("nums"), cr_name, self.GetDate, 0);

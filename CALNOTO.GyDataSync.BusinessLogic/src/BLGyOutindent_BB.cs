@@ -35,10 +35,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
             using (DbBase dbase = self.GetDbBase())
             {
                 DbLog dblog = self.GetDbLog();
-                string ccspwg_name = "205退货单生成-veldaren";
+                string workName = "205退货单生成-veldaren";
                 string pid = self.Get("ProgressID").Value;
-                en_LogMessage msgobj = new en_LogMessage(ccspwg_name, pid, ccspwg_name, 1, "开始处理");
-                en_Progress progress = new en_Progress(pid, ccspwg_name, "获取检查开始", 1, 0, 1, "获取检查开始");
+                en_LogMessage msgobj = new en_LogMessage(workName, pid, workName, 1, "开始处理");
+                en_Progress progress = new en_Progress(pid, workName, "获取检查开始", 1, 0, 1, "获取检查开始");
                 dalog.SetLogMessage(dblog, msgobj);
                 dalog.SetProgressState(dblog, progress);
 
@@ -51,7 +51,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     countall = dt.Rows.Count;
-                    progress = new en_Progress(pid, ccspwg_name, "获取数据开始", countall, 1, 1, "已获取:" + countall.ToString() + "条数据,批量处理中...");
+                    progress = new en_Progress(pid, workName, "获取数据开始", countall, 1, 1, "已获取:" + countall.ToString() + "条数据,批量处理中...");
                     dalog.SetProgressState(dblog, progress);
 
                     // Each order is generated in its own call with its own connection and
@@ -65,7 +65,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         try
                         {
                             //记录进度：正在生成
-                            progress = new en_Progress(pid, ccspwg_name, "正在生成", countall, now, 0, "", "", code, "");
+                            progress = new en_Progress(pid, workName, "正在生成", countall, now, 0, "", "", code, "");
 
                             DbObject gydo = new DbObject();
                             gydo.Set("order_key", order_key);
@@ -121,7 +121,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     }
 
                     //完成
-                    progress = new en_Progress(pid, ccspwg_name, "同步结束", 1, 1, 1, "", "", "", "");
+                    progress = new en_Progress(pid, workName, "同步结束", 1, 1, 1, "", "", "", "");
                 }
                 // When no rows came back, progress still holds the "start of fetch" object from
                 // before the loop, and only its WorkInfo is replaced for the summary.
@@ -361,7 +361,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
 
                 //管易收退登帐记录
-                DbObject redeclare = dagyout.getOutindentset(dbase, fbid120);
+                DbObject outsetobj = dagyout.getOutindentset(dbase, fbid120);
                 string fbid121 = self.NewId;
                 string bill121 = dafb.GetID(dbase, EnumFormType.u_ousetMerch, crid, fbid121);
 
@@ -370,30 +370,30 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     id = fbid121,
                     state = 0,
                     bill = bill121,
-                    ousetperson_bill = redeclare.GetValue("bill"),
-                    ousetperson_id = redeclare.GetValue(EnumField.id.ToString()),
-                    ousetperson_code = redeclare.GetValue(EnumField.code.ToString()),
+                    ousetperson_bill = outsetobj.GetValue("bill"),
+                    ousetperson_id = outsetobj.GetValue(EnumField.id.ToString()),
+                    ousetperson_code = outsetobj.GetValue(EnumField.code.ToString()),
                     d_type = enum_u_outindent_d_type.RG__Merch_return_indepot,
-                    setmerchant_id = redeclare.GetString("setmerchant_id"),
-                    setdepot_id = redeclare.GetString("setdepot_id"),
-                    merchant_id = redeclare.GetString("merchant_id"),
-                    depot_id = redeclare.GetString("depot_id"),
-                    set_date = redeclare.GetValue("set_date"),
-                    get_date = redeclare.GetValue("get_date"),
+                    setmerchant_id = outsetobj.GetString("setmerchant_id"),
+                    setdepot_id = outsetobj.GetString("setdepot_id"),
+                    merchant_id = outsetobj.GetString("merchant_id"),
+                    depot_id = outsetobj.GetString("depot_id"),
+                    set_date = outsetobj.GetValue("set_date"),
+                    get_date = outsetobj.GetValue("get_date"),
                     bill_date = self.GetDate,
-                    bill_comment = redeclare.GetValue("comment"),
-                    selltype = redeclare.GetValue("selltype"),
-                    salestype = redeclare.GetValue("salestype"),
+                    bill_comment = outsetobj.GetValue("comment"),
+                    selltype = outsetobj.GetValue("selltype"),
+                    salestype = outsetobj.GetValue("salestype"),
                     isvat = 0,
                     isfactory = 0,
                     cr_date = self.GetDate,
                     cr_user = crid,
                     cr_name = crname,
-                    znums = redeclare.GetValue(EnumField.znums.ToString()),
-                    spsums = redeclare.GetValue(EnumField.spsums.ToString()),
-                    j_cost = redeclare.GetValue(EnumField.jcsums.ToString()),
-                    x_price = redeclare.GetValue(EnumField.xpsums.ToString()),
-                    j_price = redeclare.GetValue(EnumField.jpsums.ToString())
+                    znums = outsetobj.GetValue(EnumField.znums.ToString()),
+                    spsums = outsetobj.GetValue(EnumField.spsums.ToString()),
+                    j_cost = outsetobj.GetValue(EnumField.jcsums.ToString()),
+                    x_price = outsetobj.GetValue(EnumField.xpsums.ToString()),
+                    j_price = outsetobj.GetValue(EnumField.jpsums.ToString())
                 };
 
                 self.TableInsert(dbase, "u_outindent", declare121);
@@ -409,7 +409,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 cpEntity.Set(EnumField.id.ToString(), fbid121, CloudDataType.otString);
                 blfcc = new BLFormCheckCommon(cpEntity);
-                // Uses depot_id taken from the source order, not from redeclare.
+                // Uses depot_id taken from the source order, not from outsetobj.
                 blfcc.CheckLockzmDate(dbase, depot_id, setdate);
 
                 blform = new BLFormSureDomain(cpEntity, dbase);
@@ -419,15 +419,15 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 blform.ChkSureOutIndent(EnumFormSureType.SureBook, fbid121, setdate, "管易退货收货单自动登帐");
 
                 //记录gyout与收退货单的关联
-                DbObject dowcp = new DbObject();
-                dowcp.Set("order_key", order_key);
-                dowcp.Set("gy_code", gy_code);
-                dowcp.Set("outsetid", bill120);
-                dowcp.Set("outgetid", bill121);
-                dowcp.Set("isout", "1");
+                DbObject gyoutobj = new DbObject();
+                gyoutobj.Set("order_key", order_key);
+                gyoutobj.Set("gy_code", gy_code);
+                gyoutobj.Set("outsetid", bill120);
+                gyoutobj.Set("outgetid", bill121);
+                gyoutobj.Set("isout", "1");
                 // The source order is marked 1 with both new bill numbers only after everything
                 // else succeeded, in the same transaction, so a rollback leaves it unmarked.
-                dagyout.EditGYOutindentState(dbase, dowcp); 
+                dagyout.EditGYOutindentState(dbase, gyoutobj); 
 
                 //序列码登帐记录
                 DbArray skusubArr = dagysell.GetGySellSubUniqueNew(dbase, order_key);

@@ -39,17 +39,17 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 daLog.SetProgressState(DBLOG, tempStatus);
 
                 int nums = 0, success = 0, fail = 0, index = 0;
-                DataTable DtDate = da.Sel_GYOutindentSource(db);
-                if (DtDate != null && DtDate.Rows.Count > 0)
+                DataTable dt = da.Sel_GYOutindentSource(db);
+                if (dt != null && dt.Rows.Count > 0)
                 {
-                    nums = DtDate.Rows.Count;
+                    nums = dt.Rows.Count;
                     tempStatus = new en_Progress(StatusUid, workName, "获取数据开始", nums, 1, 1, "已获取:" + nums + "条数据,批量处理中...");
                     daLog.SetProgressState(DBLOG, tempStatus);
-                    for (int i = 0; i < DtDate.Rows.Count; i++)
+                    for (int i = 0; i < dt.Rows.Count; i++)
                     {
                         index = i + 1;
-                        string order_key = DtDate.Rows[i]["order_key"].ToString();//原始订单号
-                        string gy_code = DtDate.Rows[i]["code"].ToString(); //对方code
+                        string order_key = dt.Rows[i]["order_key"].ToString();//原始订单号
+                        string gy_code = dt.Rows[i]["code"].ToString(); //对方code
                         try
                         {
                             tempStatus = new en_Progress(StatusUid, workName, "正在生成",

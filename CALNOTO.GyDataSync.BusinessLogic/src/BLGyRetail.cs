@@ -164,7 +164,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
         {
             CloudDataEntity res = new CloudDataEntity();
             //获取DAL处理方法
-            DAGyRetail darcv = new DAGyRetail();
+            DAGyRetail da = new DAGyRetail();
             DAGySell dagy = new DAGySell();
 
             using (DbBase dbBase = self.GetDbBase())
@@ -189,7 +189,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 #region === 处理销售主表 ===
                 //5、获取志华原始单据
-                DbObject dbsell = darcv.Get_u_sell(dbBase, dobj);
+                DbObject dbsell = da.Get_u_sell(dbBase, dobj);
                 // Only this early return resets the source state itself; the other early returns
                 // rely on the caller to do it.
                 if (dbsell == null || dbsell.Count <= 0)
@@ -237,7 +237,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 };
                 // dj_date is stamped with the current time, while set_date keeps the source date
                 // used for locking and posting.
-                darcv.AddSellRetail(dbBase, param);
+                da.AddSellRetail(dbBase, param);
                 #endregion
 
                 //写ecm_u_sellstyle款式
@@ -248,7 +248,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 #region === 销售单款式写入记录 ===
                 DbObject dbolw = new DbObject();
                 dbolw.Set("u_sell_id", osellid);
-                DbArray dt1 = darcv.Get_u_sellstyle(dbBase, dbolw);
+                DbArray dt1 = da.Get_u_sellstyle(dbBase, dbolw);
                 // A document with no style lines is rejected, and the header just written is
                 // discarded by the rollback.
                 if (dt1 == null || dt1.Count <= 0)
@@ -279,7 +279,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         s_price = dm.GetValue("s_price"),
                         comment = dm.GetValue("comment")
                     };
-                    darcv.Add_u_retailstyle(dbBase, paramdc);
+                    da.Add_u_retailstyle(dbBase, paramdc);
                 }
                 #endregion
                 //写ecm_u_sellstyle款式
@@ -287,7 +287,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 #region === 销售单sku写入记录 ===
                 DbObject dbolwstyle = new DbObject();
                 dbolwstyle.Set("u_sell_id", osellid);
-                DbArray dt2 = darcv.Get_u_sellsub(dbBase, dbolwstyle);
+                DbArray dt2 = da.Get_u_sellsub(dbBase, dbolwstyle);
                 // A document with no item lines is rejected, discarding the header and style
                 // lines.
                 if (dt2 == null || dt2.Count <= 0)
@@ -316,12 +316,12 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         comment = dm.GetValue("comment"),
                         ecsorderid = 0
                     };
-                    darcv.Add_u_retailsub(dbBase, paramdc);
+                    da.Add_u_retailsub(dbBase, paramdc);
                 }
 
                 #endregion
                 //写入销售单列表展示数据
-                darcv.Update_u_retail_Summany(dbBase, retailid);
+                da.Update_u_retail_Summany(dbBase, retailid);
 
                 #region === 单据锁定=审核=入账 ===
 
@@ -351,7 +351,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // document, so both commit together.
                 param2.Set("retailid", zhxcode);
                 param2.Set("isretail", "1");
-                darcv.EditGYRetailState(dbBase, param2);
+                da.EditGYRetailState(dbBase, param2);
 
                 #endregion
                 #region === u_tm 写条码日志记录 ===

@@ -297,18 +297,18 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 param.UserId = doc_user;//处理人
                 param.UserName = doc_name;//处理人名
                 param.Set("id", ownid, CloudDataType.DbIdType);
-                BLFormCheckCommon _CLA0702040 = new BLFormCheckCommon(param);
+                BLFormCheckCommon formCheckCommon = new BLFormCheckCommon(param);
                 // The period-lock check runs against the source document's depot and set date
                 // before auditing. A locked period throws, and nothing in the transaction is
                 // committed.
-                _CLA0702040.CheckLockzmDate(db, depot_id, set_date);
-                BLFormSureDomain SVE0702040 = new BLFormSureDomain(param,db);
+                formCheckCommon.CheckLockzmDate(db, depot_id, set_date);
+                BLFormSureDomain blRetailSure1 = new BLFormSureDomain(param,db);
                 // Audit must precede posting. Each step uses a fresh form-confirmation object
                 // sharing the same connection and transaction, acting as the source document's
                 // creator.
-                SVE0702040.ChkSureRetail(EnumFormSureType.审核, ownid, set_date, "管易正常销售单自动审核");
-                BLFormSureDomain sve2 = new BLFormSureDomain(param, db);
-                sve2.ChkSureRetail(EnumFormSureType.登帐, ownid, set_date, "管易正常销售单自动登帐");
+                blRetailSure1.ChkSureRetail(EnumFormSureType.审核, ownid, set_date, "管易正常销售单自动审核");
+                BLFormSureDomain blRetailSure2 = new BLFormSureDomain(param, db);
+                blRetailSure2.ChkSureRetail(EnumFormSureType.登帐, ownid, set_date, "管易正常销售单自动登帐");
                 //3.零售价处理
                 try
                 {
@@ -514,14 +514,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 param.UserId = doc_user;//处理人
                 param.UserName = doc_name;//处理人名
                 param.Set("id", ownid, CloudDataType.DbIdType);
-                BLFormCheckCommon _CLA0702040 = new BLFormCheckCommon(param);
+                BLFormCheckCommon formCheckCommon = new BLFormCheckCommon(param);
                 // The lock check must pass before audit and posting. A thrown error leaves the
                 // transaction uncommitted and is caught by the caller.
-                _CLA0702040.CheckLockzmDate(db, depot_id, set_date);
-                BLFormSureDomain SVE0702040 = new BLFormSureDomain(param, db);
-                SVE0702040.ChkSureRetail(EnumFormSureType.审核, ownid, set_date, "管易调拨销售单自动审核");
-                BLFormSureDomain sve2 = new BLFormSureDomain(param, db);
-                sve2.ChkSureRetail(EnumFormSureType.登帐, ownid, set_date, "管易调拨销售单自动登帐");
+                formCheckCommon.CheckLockzmDate(db, depot_id, set_date);
+                BLFormSureDomain blRetailSure1 = new BLFormSureDomain(param, db);
+                blRetailSure1.ChkSureRetail(EnumFormSureType.审核, ownid, set_date, "管易调拨销售单自动审核");
+                BLFormSureDomain blRetailSure2 = new BLFormSureDomain(param, db);
+                blRetailSure2.ChkSureRetail(EnumFormSureType.登帐, ownid, set_date, "管易调拨销售单自动登帐");
                 try
                 {
                     //判断管易单据-正常销售单是否依据实际成本计算成本价，实际成本计算成本价=吊牌价*成本系数

@@ -74,18 +74,18 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         try
                         {
                             plog = new en_Progress(ProgressID, WorkAction, "正在生成", allcount, countIndex, 0, "", "", gy_code, "");
-                            DbObject mydargv = new DbObject();
-                            mydargv.Set("order_key", order_key);
-                            mydargv.Set("gy_code", gy_code);
-                            mydargv.Set("u_sell_code", u_sell_code);
-                            mydargv.Set("u_msell_code", u_msell_code);
-                            mydargv.Set("warehouse_code", warehouse_code);
-                            mydargv.Set("selltype", tmpselltype);
+                            DbObject dobj = new DbObject();
+                            dobj.Set("order_key", order_key);
+                            dobj.Set("gy_code", gy_code);
+                            dobj.Set("u_sell_code", u_sell_code);
+                            dobj.Set("u_msell_code", u_msell_code);
+                            dobj.Set("warehouse_code", warehouse_code);
+                            dobj.Set("selltype", tmpselltype);
 
                             // The flag is read from the request once per order and handed to the
                             // detail queries; a value that is not an integer throws here and lands
                             // in the catch.
-                            mydargv.Set("Post_feeCheck", Convert.ToInt32(this.self.Get("Post_feeCheck").Value));
+                            dobj.Set("Post_feeCheck", Convert.ToInt32(this.self.Get("Post_feeCheck").Value));
 
 
                             CloudDataEntity sret = new CloudDataEntity();
@@ -95,11 +95,11 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             if (SellDepot == "店铺发货")
                             {
                                 opjson = opjson + "，生成：" + MoveType;
-                                sret = this.OneAdd_GYMSellRetail(mydargv);
+                                sret = this.OneAdd_GYMSellRetail(dobj);
                             }
                             else if (SellDepot == "总仓发货")
                             {
-                                sret = this.OneAdd_GYSellRetail(mydargv);
+                                sret = this.OneAdd_GYSellRetail(dobj);
                             }
                             else
                             {

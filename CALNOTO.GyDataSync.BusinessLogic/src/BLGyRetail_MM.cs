@@ -63,22 +63,22 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         {
                             // 一条一条添加
                             trPro = new en_Progress(ProgressID, ReName, "正在生成", W_count, pCount, en_Progress.EnumStatus.NowRuning, "", "", W_gy_code, "");
-                            DbObject troj = new DbObject();
-                            troj.Set("order_key", W_order_key);
-                            troj.Set("gy_code", W_gy_code);
+                            DbObject dobj = new DbObject();
+                            dobj.Set("order_key", W_order_key);
+                            dobj.Set("gy_code", W_gy_code);
                             // Convert.ToInt32 throws when the parameter is not numeric. Because
                             // this is inside the try, each order then counts as a failure instead
                             // of ending the whole run.
-                            troj.Set("Post_feeCheck", Convert.ToInt32(self.Get("Post_feeCheck").Value));
-                            troj.Set("SellSureDate", Convert.ToInt32(self.Get("SellSureDate").Value));
+                            dobj.Set("Post_feeCheck", Convert.ToInt32(self.Get("Post_feeCheck").Value));
+                            dobj.Set("SellSureDate", Convert.ToInt32(self.Get("SellSureDate").Value));
 
                             // isretail 10 is only passed along in dobj to the data-access lookups
                             // in OneAdd_GYSellRetail. It is not the value written back as the
                             // order's final state.
-                            troj.Set("isretail", 10);
+                            dobj.Set("isretail", 10);
 
                             CloudDataEntity OneAddDE = new CloudDataEntity();
-                            OneAddDE = OneAdd_GYSellRetail(troj);
+                            OneAddDE = OneAdd_GYSellRetail(dobj);
                             trPro.WorkInfo = OneAddDE.MessageInfo;
                             trPro.ZhxOrder = OneAddDE.Data;
                             trPro.NowStatus = OneAddDE.Success ? (int)en_Progress.EnumStatus.Successed : (int)en_Progress.EnumStatus.Faled;

@@ -611,12 +611,12 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 // Label rows are written only when the order has entries from
                 // GetGySellSubUniqueOld.
-                DbArray gysellSubKylU = DA.GetGySellSubUniqueOld(dbBase, order_key);
-                if (gysellSubKylU != null && gysellSubKylU.Count > 0)
+                DbArray gysellSub = DA.GetGySellSubUniqueOld(dbBase, order_key);
+                if (gysellSub != null && gysellSub.Count > 0)
                 {
-                    // Label rows go through darlog, not dbBase, so they are written only after
+                    // Label rows go through dbLabel, not dbBase, so they are written only after
                     // the steps that can fail.
-                    using (DbLabel darlog = self.GetDbLabel())
+                    using (DbLabel dbLabel = self.GetDbLabel())
                     {
                         //菜单编号与单据表标签
                         //1021002  发货单，表标签：formlist1021002
@@ -656,7 +656,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         // a transfer give 4 × 3 = 12 rows, and without a transfer 2 × 3 = 6.
                         for (int i = 0; i < lo.Count; i++)
                         {
-                            foreach (DbObject dosubl in gysellSubKylU)
+                            foreach (DbObject dosubl in gysellSub)
                             {
 
                                 var doAdd = new
@@ -674,7 +674,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 };
 
 
-                                DA.AddGySellSubFormlist(darlog, doAdd);
+                                DA.AddGySellSubFormlist(dbLabel, doAdd);
                             }
                         }
                     }

@@ -53,23 +53,23 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 int PageID = 0;
                 // An empty or null result skips the loop, and the run reports that no valid data
                 // was found.
-                DataTable dr = da.Sel_GYSellSource(db);
-                if (dr != null && dr.Rows.Count > 0)
+                DataTable dt = da.Sel_GYSellSource(db);
+                if (dt != null && dt.Rows.Count > 0)
                 {
-                    NowTotalNum = dr.Rows.Count;
+                    NowTotalNum = dt.Rows.Count;
                     mPro = new en_Progress(WorkID, WorkList, "获取数据开始", NowTotalNum, (int)enum_EventWork.IsWorking, (int)enum_EventWork.IsWorking, "已获取:" + NowTotalNum.ToString() + "条数据,批量处理中...");
                     dlog.SetProgressState(dl, mPro);
                     // Each row is one source order. PageID is its 1-based position, which the
                     // progress entries use as the current step out of NowTotalNum.
-                    for (int i = 0; i < dr.Rows.Count; i++)
+                    for (int i = 0; i < dt.Rows.Count; i++)
                     {
                         PageID = i + 1;
-                        string order_key = dr.Rows[i]["order_key"].ToString();//管易单据ID
-                        string gy_code = dr.Rows[i]["code"].ToString();//单号
+                        string order_key = dt.Rows[i]["order_key"].ToString();//管易单据ID
+                        string gy_code = dt.Rows[i]["code"].ToString();//单号
                         // SellDepot is trimmed and used here only to build the opjson label saved
                         // with the progress entry.
-                        string SellDepot = dr.Rows[i]["SellDepot"].ToString().Trim();//发货仓别
-                        string MoveType = dr.Rows[i]["MoveType"].ToString().Trim();//销售方式
+                        string SellDepot = dt.Rows[i]["SellDepot"].ToString().Trim();//发货仓别
+                        string MoveType = dt.Rows[i]["MoveType"].ToString().Trim();//销售方式
                         string opjson = "发货机构：" + SellDepot;
                         // Conversion errors, missing parameters and exceptions from approval or
                         // posting all land in the catch below. That turns them into a per-order
@@ -440,8 +440,8 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Pick-list rows are written only when the source order has detail rows here.
                 // They go through the label connection, so they are written only after the steps
                 // that can fail.
-                DbArray GyMoveSell = da.GetGySellSubUnique(dbase, order_key);
-                if (GyMoveSell != null && GyMoveSell.Count > 0)
+                DbArray GySellSub = da.GetGySellSubUnique(dbase, order_key);
+                if (GySellSub != null && GySellSub.Count > 0)
                 {
                     // Pick-list rows are written through dlabel, not through dbase.
                     using (DbLabel dlabel = self.GetDbLabel())
@@ -474,7 +474,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         //1022004	调拨单-拣配明细
                         for (int i = 0; i < DBMenu.Count; i++)
                         {
-                            foreach (DbObject DBSubDetail in GyMoveSell)
+                            foreach (DbObject DBSubDetail in GySellSub)
                             {
                                 //增加发货单求配/拣配,调拨单求配/拣配明细
                                 Tuple<string, string, string, object, object, object, object, string, DateTime, int> Add_SubFormList =

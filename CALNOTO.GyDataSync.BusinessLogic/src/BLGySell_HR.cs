@@ -52,26 +52,26 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 int i_NoSubmit = 0;
 
                 //区分跨区发货后，进行获取
-                DataTable dt_DbLabel = o_DA.Sel_GYSellSource(db);
-                if (dt_DbLabel != null && dt_DbLabel.Rows.Count > 0)
+                DataTable dt = o_DA.Sel_GYSellSource(db);
+                if (dt != null && dt.Rows.Count > 0)
                 {
-                    i_Count = dt_DbLabel.Rows.Count;
+                    i_Count = dt.Rows.Count;
                     o_PE = new en_Progress(op_Id, op_type, "获取数据开始", i_Count, 1, 1, "已获取:" + i_Count.ToString() + "条数据,批量处理中...");
                     o_DL.SetProgressState(log, o_PE);
                     string JsonStr = "";
-                    for (int i = 0; i < dt_DbLabel.Rows.Count; i++)
+                    for (int i = 0; i < dt.Rows.Count; i++)
                     {
                         // This is the 1-based position of the current order, shown as progress
                         // against i_Count.
                         i_NoSubmit = i + 1;
-                        string order_key = dt_DbLabel.Rows[i]["order_key"].ToString();
-                        string gy_code = dt_DbLabel.Rows[i]["code"].ToString();
-                        string SellDepot = dt_DbLabel.Rows[i]["SellDepot"].ToString().Trim();//发货机构
-                        string MoveType = dt_DbLabel.Rows[i]["MoveType"].ToString().Trim();
+                        string order_key = dt.Rows[i]["order_key"].ToString();
+                        string gy_code = dt.Rows[i]["code"].ToString();
+                        string SellDepot = dt.Rows[i]["SellDepot"].ToString().Trim();//发货机构
+                        string MoveType = dt.Rows[i]["MoveType"].ToString().Trim();
                         // JsonStr is rebuilt for each order, so the progress entry only carries
                         // the current order's depot.
                         JsonStr = "发货机构：" + SellDepot;
-                        int get_d_type = Convert.ToInt32(dt_DbLabel.Rows[i]["d_type"]);
+                        int get_d_type = Convert.ToInt32(dt.Rows[i]["d_type"]);
                         try
                         {
                             // The progress entry is created before any work, so the catch block
@@ -347,10 +347,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //调拨数据序列
                 string SellCz = "";//总仓调拨单单据编号
                 string SellCzid = "";//总仓调拨单唯一编号
-                // Cususml is 0 when no transfer is needed or the order does not ship from the
+                // IsCreatDB is 0 when no transfer is needed or the order does not ship from the
                 // central warehouse, 1 when a transfer document was created, and -1 when stock is
                 // short but the sending depot has no transfer warehouse configured.
-                int Cususml = 0;
+                int IsCreatDB = 0;
                 if (SellDepot == "总仓发货")
                 {
                     // The shortage check runs against the shipping lines already inserted under
@@ -359,7 +359,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     {
                         if (o_DA.ExistsSetdepotBankName(db, setdepotid))
                         {
-                            Cususml = 1;
+                            IsCreatDB = 1;
                             #region "总仓调拨"
                             SellCzid = self.NewId;
                             // The transfer code is drawn under the current job user (self.UserId),
@@ -520,7 +520,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         }
                         else
                         {
-                            Cususml = -1;
+                            IsCreatDB = -1;
                         }
                     }
                 }
@@ -548,15 +548,15 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 BLFormSureDomain blFormSureDomain1;
 
-                // A non-zero Cususml means stock was short. The shortage note and transfer code
+                // A non-zero IsCreatDB means stock was short. The shortage note and transfer code
                 // are stamped on the shipping document before it is confirmed below.
-                if (Cususml != 0)
+                if (IsCreatDB != 0)
                 {
                     //执行调拨自动生成
                     DbObject cz_CE = new DbObject();
                     cz_CE.Set("id", Sellid);
                     cz_CE.Set("cz_code", SellCz);
-                    if (Cususml == 1)
+                    if (IsCreatDB == 1)
                     {
                         cz_CE.Set("comment", " 库存不足,自动产生调拨单[" + SellCz + "]至此仓");
                     }
@@ -617,7 +617,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         oplist.Add(o_list);
 
                         // SellCz is only non-empty when the central-warehouse transfer was
-                        // actually created (Cususml == 1), so the two transfer menu entries are
+                        // actually created (IsCreatDB == 1), so the two transfer menu entries are
                         // added only then.
                         if (!string.IsNullOrEmpty(SellCz))
                         {
@@ -720,16 +720,16 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string crUser = MoveSellMainMain.GetValue("cr_user").ToString();
                 string crName = MoveSellMainMain.GetValue("cr_name").ToString();
                 //调拨发货单唯一标识
-                string coodox = self.NewId;
+                string MoveId = self.NewId;
                 // The code is drawn as a transfer-shipping document type, and the header keeps the
                 // source d_type unchanged.
-                string CodeMove = o_DA2.GetID(db, EnumFormType.调拨发货单, crUser, coodox);
+                string CodeMove = o_DA2.GetID(db, EnumFormType.调拨发货单, crUser, MoveId);
                 DateTime setdate = Convert.ToDateTime(MoveSellMainMain.GetValue("set_date"));
                 string setdepotid = MoveSellMainMain.GetString("setdepot_id");
                 string depotid = MoveSellMainMain.GetString("depot_id");
                 var MoveSellMainData = new
                 {
-                    id = coodox,
+                    id = MoveId,
                     status = 0,
                     code = CodeMove,
                     bill = MoveSellMainMain.GetValue("bill"),
@@ -782,7 +782,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var MoveSellMain = new
                     {
                         id = rowidMain,
-                        code = coodox,
+                        code = MoveId,
                         boxid = "L" + item.GetString("boxid").PadLeft(5, '0'),
                         style_id = item.GetValue("style_id"),
                         nums = item.GetValue("nums"),
@@ -813,7 +813,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var MoveSellsub = new
                     {
                         id = self.NewId,
-                        code = coodox,
+                        code = MoveId,
                         styleid = styleids.GetValue(item.GetString("style_id")),
                         clothing_id = item.GetValue("clothing_id"),
                         nums = item.GetValue("nums"),
@@ -832,7 +832,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
 
                 //统计款式金额
-                DbObject ac = o_DA.GetGyMSellSummany(db, coodox);
+                DbObject ac = o_DA.GetGyMSellSummany(db, MoveId);
                 var MoveSellsummany = new
                 {
                     znums = ac.GetValue("znums"),
@@ -844,21 +844,21 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     get_spsums = ac.GetValue("spsums")
                 };
                 // This must follow both detail loops, since the totals are read from the rows
-                // inserted under coodox.
-                o_DA.UpdateGyMSellSummany(db, MoveSellsummany, coodox);
+                // inserted under MoveId.
+                o_DA.UpdateGyMSellSummany(db, MoveSellsummany, MoveId);
 
                 if (get_d_type >= 80)
                 {
                     //执行刷新进销价
                     BLStylePriceRefreshPublic sp = new BLStylePriceRefreshPublic(self.Params);
-                    sp.RefreshPricePublic(db, coodox, 1022005);
+                    sp.RefreshPricePublic(db, MoveId, 1022005);
                 }
 
                 //确认执行组
                 CloudParamEntity cloudParamEntity1 = new CloudParamEntity();
                 cloudParamEntity1.UserId = crUser;
                 cloudParamEntity1.UserName = crName;
-                cloudParamEntity1.Set("id", coodox, CloudDataType.String);
+                cloudParamEntity1.Set("id", MoveId, CloudDataType.String);
 
                 //锁定日期
                 BLFormCheckCommon blCheckSell = new BLFormCheckCommon(cloudParamEntity1);
@@ -872,16 +872,16 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 blFormSureDomain1 = new BLFormSureDomain(cloudParamEntity1, db);
                 // The confirmation order is check, write, check receipt, write receipt, all on
                 // this order's transaction.
-                blFormSureDomain1.ChkSureMoveSell(EnumFormSureType.Check, coodox, setdate, "管易调拨发货单自动审核");
+                blFormSureDomain1.ChkSureMoveSell(EnumFormSureType.Check, MoveId, setdate, "管易调拨发货单自动审核");
                 //2=>登帐
                 blFormSureDomain1 = new BLFormSureDomain(cloudParamEntity1, db);
-                blFormSureDomain1.ChkSureMoveSell(EnumFormSureType.Write, coodox, setdate, "管易调拨发货单自动登帐");
+                blFormSureDomain1.ChkSureMoveSell(EnumFormSureType.Write, MoveId, setdate, "管易调拨发货单自动登帐");
                 //5=>审核收货
                 blFormSureDomain1 = new BLFormSureDomain(cloudParamEntity1, db);
-                blFormSureDomain1.ChkSureMoveSellGet(EnumFormSureType.CheckGet, coodox, setdate, "管易调拨收货单自动审核");
+                blFormSureDomain1.ChkSureMoveSellGet(EnumFormSureType.CheckGet, MoveId, setdate, "管易调拨收货单自动审核");
                 //6=>登帐收货
                 blFormSureDomain1 = new BLFormSureDomain(cloudParamEntity1, db);
-                blFormSureDomain1.ChkSureMoveSellGet(EnumFormSureType.WriteGet, coodox, setdate, "管易调拨收货单自动登帐");
+                blFormSureDomain1.ChkSureMoveSellGet(EnumFormSureType.WriteGet, MoveId, setdate, "管易调拨收货单自动登帐");
                 #endregion
 
                 //写入管易单据表
@@ -909,14 +909,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         DbArray o_list = new DbArray();
                         o_list.Add(new DbObject("menuid", "1022005"
                         ));//发货调拨单
-                        o_list.Add(new DbObject("code", coodox));
+                        o_list.Add(new DbObject("code", MoveId));
                         oplist.Add(o_list);
 
 
                         o_list = new DbArray();
                         o_list.Add(new DbObject("menuid", "1022006"
                         ));//登帐调拨单
-                        o_list.Add(new DbObject("code", coodox));
+                        o_list.Add(new DbObject("code", MoveId));
                         oplist.Add(o_list);
 
                         // Each unique SKU row is logged under both menu entries. For example, 5

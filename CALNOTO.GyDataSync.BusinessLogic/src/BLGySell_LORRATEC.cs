@@ -241,13 +241,13 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
 
                 // 获取新单号(发货单)
-                DASystemFormBill db1 = new DASystemFormBill();
+                DASystemFormBill daFormBill = new DASystemFormBill();
                 string c_user = c_main.GetValue("cr_user").ToString();
                 string c_name = c_main.GetValue("cr_name").ToString();
                 string m_id = this.self.NewId;
                 // The bill number is drawn for form type ft1013 and tied to the new id m_id. The
                 // cross-store path draws from ft1017 instead.
-                string IDNo_sell = db1.GetID(db, EnumFormType.ft1013, c_user, m_id);
+                string IDNo_sell = daFormBill.GetID(db, EnumFormType.ft1013, c_user, m_id);
 
                 // 生成发货单
                 DateTime sellDate = Convert.ToDateTime(c_main.GetValue("set_date"));
@@ -404,7 +404,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             IsCreatDB = 1;   //生成调拨
                             XinDing_Bill_dbno = this.self.NewId;
                             // 主表，子表
-                            XinDing_Bill_dbno_main = db1.GetID(db, EnumFormType.ft1016, this.self.UserId, XinDing_Bill_dbno);
+                            XinDing_Bill_dbno_main = daFormBill.GetID(db, EnumFormType.ft1016, this.self.UserId, XinDing_Bill_dbno);
 
                             string ms_comment = "发货单[" + IDNo_sell + "]库存不足,自动生成仓间调拨单";
                             DbObject c_table_main = da.GetMoveSellMain(db, m_id);// 主表查询
@@ -543,11 +543,11 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             da.UpdateMoveSummany(db, moveSummanyUpdate, XinDing_Bill_dbno);
 
                             //给直营 办事处 代理商 加盟商 ,型机构的调拨单如过没有价格则更改其价格
-                            BLStylePriceRefreshPublic str=new BLStylePriceRefreshPublic(self.Params);//价格公共类
+                            BLStylePriceRefreshPublic sp=new BLStylePriceRefreshPublic(self.Params);//价格公共类
                             // Fills in prices on the new transfer for the organisation types named
                             // above. It must come after the lines exist and before the transfer is
                             // approved.
-                            str.RefreshPricePublic(db, XinDing_Bill_dbno, 1022003);
+                            sp.RefreshPricePublic(db, XinDing_Bill_dbno, 1022003);
 
                             #region 调拨单审核登账
                             // The transfer is approved and posted on the sending side, then
@@ -580,13 +580,13 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 #region 发货单审核登账
 
-                CloudParamEntity para_student = new CloudParamEntity();
-                para_student.UserId = c_user;                   // 2017年12月27日 18:33:41
-                para_student.UserName = c_name;                 // 2017年12月27日 18:33:49
-                para_student.Set("id", m_id, CloudDataType.DtString);       // 指定单据ID
+                CloudParamEntity para_sell = new CloudParamEntity();
+                para_sell.UserId = c_user;                   // 2017年12月27日 18:33:41
+                para_sell.UserName = c_name;                 // 2017年12月27日 18:33:49
+                para_sell.Set("id", m_id, CloudDataType.DtString);       // 指定单据ID
 
                 // 获取发货单检查对象
-                BLFormCheckCommon checkSell = new BLFormCheckCommon(para_student);
+                BLFormCheckCommon checkSell = new BLFormCheckCommon(para_sell);
                 // Checks the lock date of the sending depot against the shipment date, before any
                 // approval. It is called for its side effect, and its return value is not used.
                 checkSell.CheckLockzmDate(db, m_setdepot_id, sellDate);                 // 指定发货仓店机构
@@ -611,17 +611,17 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Order of steps: approve, then post the shipping order, then approve, then post
                 // its receipt. All are stamped with the SellSureDate date and share the open transaction.
                 DateTime sureDate = SellSureDate == 2 ? self.GetDate : sellDate;
-                BLFormSureDomain bl = new BLFormSureDomain(para_student, db);
+                BLFormSureDomain bl = new BLFormSureDomain(para_sell, db);
                 bl.ChkSureSell(EnumFormSureType.SureOrder, m_id, sureDate, "管易发货单自动审核");
                 if (SellSureDate != 0)
                 {
-                    bl = new BLFormSureDomain(para_student, db);
+                    bl = new BLFormSureDomain(para_sell, db);
                     bl.ChkSureSell(EnumFormSureType.SureAccount, m_id, sureDate, "管易发货单自动登帐");
 
                     // 收货单审核登帐
-                    bl = new BLFormSureDomain(para_student, db);
+                    bl = new BLFormSureDomain(para_sell, db);
                     bl.ChkSureSellGet(EnumFormSureType.SureGetOrder, m_id, sureDate, "管易发货收货单自动审核");
-                    bl = new BLFormSureDomain(para_student, db);
+                    bl = new BLFormSureDomain(para_sell, db);
                     bl.ChkSureSellGet(EnumFormSureType.SureGetAccount, m_id, sureDate, "管易发货收货单自动登帐");
                 }
 
@@ -710,13 +710,13 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
 
                 // 获取新单号(发货单)
-                DASystemFormBill db1 = new DASystemFormBill();
+                DASystemFormBill daFormBill = new DASystemFormBill();
                 string c_user = c_main.GetValue("cr_user").ToString();
                 string c_name = c_main.GetValue("cr_name").ToString();
                 string m_id = this.self.NewId;
                 // Bill numbers come from ft1017, a separate sequence from the ft1013 shipping
                 // orders.
-                string IDNo_sell = db1.GetID(db, EnumFormType.ft1017, c_user, m_id);
+                string IDNo_sell = daFormBill.GetID(db, EnumFormType.ft1017, c_user, m_id);
 
                 DateTime sellDate = Convert.ToDateTime(c_main.GetValue("set_date"));
                 string m_setdepot_id = c_main.GetString("setdepot_id");       // 发货方
@@ -882,12 +882,12 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 #region 发货单审核登账
 
-                CloudParamEntity para_student = new CloudParamEntity();
-                para_student.UserId = c_user;                   // 2017年12月27日 18:33:41
-                para_student.UserName = c_name;                 // 2017年12月27日 18:33:49
-                para_student.Set("id", m_id, CloudDataType.DtString);       // 指定单据ID
+                CloudParamEntity para_sell = new CloudParamEntity();
+                para_sell.UserId = c_user;                   // 2017年12月27日 18:33:41
+                para_sell.UserName = c_name;                 // 2017年12月27日 18:33:49
+                para_sell.Set("id", m_id, CloudDataType.DtString);       // 指定单据ID
 
-                BLFormCheckCommon checkSell = new BLFormCheckCommon(para_student);
+                BLFormCheckCommon checkSell = new BLFormCheckCommon(para_sell);
                 // Same lock-date check on the sending depot as on the shipping-order path. It must
                 // run before the approvals.
                 checkSell.CheckLockzmDate(db, m_setdepot_id, sellDate);                 // 指定发货仓店机构
@@ -895,19 +895,19 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // Order of steps: approve, then post the sending side, then approve, then post the
                 // receiving side, all at the SellSureDate date within the open transaction.
                 DateTime sureDate = SellSureDate == 2 ? self.GetDate : sellDate;
-                BLFormSureDomain bl = new BLFormSureDomain(para_student, db);
+                BLFormSureDomain bl = new BLFormSureDomain(para_sell, db);
                 // 审核发货
                 bl.ChkSureMoveSell(EnumFormSureType.SureOrder, m_id, sureDate, "管易调拨发货单自动审核");
                 if (SellSureDate != 0)
                 {
                     // 审核登帐
-                    bl = new BLFormSureDomain(para_student, db);
+                    bl = new BLFormSureDomain(para_sell, db);
                     bl.ChkSureMoveSell(EnumFormSureType.SureAccount, m_id, sureDate, "管易调拨发货单自动登帐");
 
                     // 收货单审核登帐
-                    bl = new BLFormSureDomain(para_student, db);
+                    bl = new BLFormSureDomain(para_sell, db);
                     bl.ChkSureMoveSellGet(EnumFormSureType.SureGetOrder, m_id, sureDate, "管易调拨收货单自动审核");
-                    bl = new BLFormSureDomain(para_student, db);
+                    bl = new BLFormSureDomain(para_sell, db);
                     bl.ChkSureMoveSellGet(EnumFormSureType.SureGetAccount, m_id, sureDate, "管易调拨收货单自动登帐");
                 }
 

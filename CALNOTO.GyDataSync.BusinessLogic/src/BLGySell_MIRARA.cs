@@ -208,17 +208,17 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //用指定用户编写生成
                 string user_id = data.GetValue("cr_user").ToString();
                 string user_name = data.GetValue("cr_name").ToString();
-                string henID = base.self.NewId;
-                // The document code is drawn inside this transaction under user_id, and henID is
+                string u_sell_id = base.self.NewId;
+                // The document code is drawn inside this transaction under user_id, and u_sell_id is
                 // passed in. After a rollback the code is not written to any document.
-                string code = daSystemFormBill.GetID(db, EnumFormType.GySell, user_id, henID);
+                string code = daSystemFormBill.GetID(db, EnumFormType.GySell, user_id, u_sell_id);
                 DateTime setdate = Convert.ToDateTime(data.GetValue("set_date"));
 
                 string setdepot_id = data.GetString("setdepot_id");
                 string depot_id = data.GetString("depot_id");
                 var dinfo = new
                 {
-                    id = henID,
+                    id = u_sell_id,
                     sure = 0,
                     code = code,
                     bill = data.GetValue("bill"),
@@ -270,7 +270,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var styleinfo = new
                     {
                         id = u_sellstyle_id,
-                        code = henID,
+                        code = u_sell_id,
                         boxid = "L" + styleData.GetString("boxid").PadLeft(5, '0'),
                         style_id = styleData.GetValue("style_id"),
                         nums = styleData.GetValue("nums"),
@@ -299,7 +299,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var skuinfo = new
                     {
                         id = base.self.NewId,
-                        code = henID,
+                        code = u_sell_id,
                         sellstyle_id = dbstyle.GetValue(skuData.GetString("style_id")),
                         clothing_id = skuData.GetValue("clothing_id"),
                         nums = skuData.GetValue("nums"),
@@ -315,7 +315,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
 
                 //最后要更新主表上的合计数据，先取得合计数据..发货金额
-                DbObject summany = dagFormBill.GetGySellSummany(db, henID);
+                DbObject summany = dagFormBill.GetGySellSummany(db, u_sell_id);
                 var summanyinfo = new
                 {
                     znums = summany.GetValue("znums"),
@@ -324,7 +324,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     xpsums = summany.GetValue("xpsums"),
                     jpsums = summany.GetValue("jpsums")
                 };
-                dagFormBill.UpdateGySummany(db, summanyinfo, henID);
+                dagFormBill.UpdateGySummany(db, summanyinfo, u_sell_id);
 
                 //根据需要来生成调拨单------------------------------------默认总仓发货方式才生成调拨单
                 string moveSelld_id = "";
@@ -336,9 +336,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // gets no transfer note.
                 if (SellDepot == "总仓发货")
                 {
-                    // ExistsMove checks against the document just inserted under henID, so it
+                    // ExistsMove checks against the document just inserted under u_sell_id, so it
                     // depends on the detail rows and totals above already being written.
-                    if (dagFormBill.ExistsMove(db, henID))
+                    if (dagFormBill.ExistsMove(db, u_sell_id))
                     {
                         // When a transfer is needed but the warehouse has no mapped transfer
                         // store, iSctype becomes -1. No transfer is created, and only a note is
@@ -353,7 +353,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             //生成调拨单的描述信息
                             string moveSelldContentInfo = "发货单[" + code + "]库存不足,自动生成仓间调拨单";
 
-                            DbObject msellinfo = dagFormBill.GetMoveSellMain(db, henID);
+                            DbObject msellinfo = dagFormBill.GetMoveSellMain(db, u_sell_id);
                             if (msellinfo == null || msellinfo.Count <= 0)
                             {
                                 ret.Success = false;
@@ -393,7 +393,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             base.self.TableInsert(db, "u_move", info);
 
                             //生成调拨单的款式明细
-                            DbArray styleArray_move = dagFormBill.GetMoveSellStyle(db, henID);
+                            DbArray styleArray_move = dagFormBill.GetMoveSellStyle(db, u_sell_id);
                             DbObject dbstyle_move = new DbObject();
                             int move_index = 1;
                             if (styleArray_move == null || styleArray_move.Count <= 0)
@@ -428,7 +428,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                 move_index++;
                             }
                             //取得发货单SKU明细
-                            DbArray skuArray_Move = dagFormBill.GetMoveSellSku(db, henID);
+                            DbArray skuArray_Move = dagFormBill.GetMoveSellSku(db, u_sell_id);
                             if (skuArray_Move == null || skuArray_Move.Count <= 0)
                             {
                                 ret.Success = false;
@@ -504,7 +504,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 CloudParamEntity paramsInfo2 = new CloudParamEntity();
                 paramsInfo2.UserId = user_id;
                 paramsInfo2.UserName = user_name;
-                paramsInfo2.Set("id", henID, CloudDataType.StringType);
+                paramsInfo2.Set("id", u_sell_id, CloudDataType.StringType);
                 BLFormCheckCommon blFormCheckCommon1 = new BLFormCheckCommon(paramsInfo2);
                 // The date check runs against setdepot_id and set_date after all inserts and
                 // before any approval of the shipping document. If it throws, nothing is committed
@@ -517,7 +517,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 {
                     //更新发货单上的调拨单号及备注
                     DbObject dbobj = new DbObject();
-                    dbobj.Set("id", henID);
+                    dbobj.Set("id", u_sell_id);
                     dbobj.Set("cz_code", moveSelld_code);
                     if (iSctype == 1)
                     {
@@ -534,14 +534,14 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 // The approval steps run in order: approve and post the shipping document, then
                 // approve and post its receipt. Later steps work on the state the earlier ones
                 // leave.
-                blSure1.ChkSureSell(EnumFormSureType.Sure, henID, setdate, "管易发货单自动审核");
+                blSure1.ChkSureSell(EnumFormSureType.Sure, u_sell_id, setdate, "管易发货单自动审核");
                 blSure1 = new BLFormSureDomain(paramsInfo2, db);
-                blSure1.ChkSureSell(EnumFormSureType.SureApp, henID, setdate, "管易发货单自动登帐");
+                blSure1.ChkSureSell(EnumFormSureType.SureApp, u_sell_id, setdate, "管易发货单自动登帐");
                 //加入收货收据的的情况
                 blSure1 = new BLFormSureDomain(paramsInfo2, db);
-                blSure1.ChkSureSellGet(EnumFormSureType.SureAppY, henID, setdate, "管易发货收货单自动审核");
+                blSure1.ChkSureSellGet(EnumFormSureType.SureAppY, u_sell_id, setdate, "管易发货收货单自动审核");
                 blSure1 = new BLFormSureDomain(paramsInfo2, db);
-                blSure1.ChkSureSellGet(EnumFormSureType.SureAppD, henID, setdate, "管易发货收货单自动登帐");
+                blSure1.ChkSureSellGet(EnumFormSureType.SureAppD, u_sell_id, setdate, "管易发货收货单自动登帐");
 
                 //更新关联单据
                 DbObject dbobj1 = new DbObject();
@@ -612,15 +612,15 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 //用指定用户编写生成
                 string user_id = data.GetValue("cr_user").ToString();
                 string user_name = data.GetValue("cr_name").ToString();
-                string henID = base.self.NewId;
-                string code = daSystemFormBill.GetID(db, EnumFormType.GyMSell, user_id, henID);
+                string u_m_sell_id = base.self.NewId;
+                string code = daSystemFormBill.GetID(db, EnumFormType.GyMSell, user_id, u_m_sell_id);
                 DateTime setdate = Convert.ToDateTime(data.GetValue("set_date"));
 
                 string setdepot_id = data.GetString("setdepot_id");
                 string depot_id = data.GetString("depot_id");
                 var dinfo = new
                 {
-                    id = henID,
+                    id = u_m_sell_id,
                     sure = 0,
                     code = code,
                     bill = data.GetValue("bill"),
@@ -670,7 +670,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var styleinfo = new
                     {
                         id = u_m_sellstyle_id,
-                        m_sell_id = henID,
+                        m_sell_id = u_m_sell_id,
                         boxid = "L" + styleData.GetString("boxid").PadLeft(5, '0'),
                         style_id = styleData.GetValue("style_id"),
                         nums = styleData.GetValue("nums"),
@@ -702,7 +702,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     var skuinfo = new
                     {
                         id = base.self.NewId,
-                        m_sell_id = henID,
+                        m_sell_id = u_m_sell_id,
                         m_sellstyle_id = dbstyle.GetValue(skuData.GetString("style_id")),
                         clothing_id = skuData.GetValue("clothing_id"),
                         nums = skuData.GetValue("nums"),
@@ -721,7 +721,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 }
 
                 //最后要更新主表上的合计数据，先取得合计数据..发货金额
-                DbObject summany = dagFormBill.GetGyMSellSummany(db, henID);
+                DbObject summany = dagFormBill.GetGyMSellSummany(db, u_m_sell_id);
                 var summanyinfo = new
                 {
                     znums = summany.GetValue("znums"),
@@ -732,26 +732,26 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     g_xpsums = summany.GetValue("xpsums"),
                     g_spsums = summany.GetValue("spsums")
                 };
-                dagFormBill.UpdateGyMSellSummany(db, summanyinfo, henID);
+                dagFormBill.UpdateGyMSellSummany(db, summanyinfo, u_m_sell_id);
 
                 //校验单据日期
                 CloudParamEntity paramsInfo2 = new CloudParamEntity();
                 paramsInfo2.UserId = user_id;
                 paramsInfo2.UserName = user_name;
-                paramsInfo2.Set("id", henID, CloudDataType.StringType);
+                paramsInfo2.Set("id", u_m_sell_id, CloudDataType.StringType);
                 BLFormCheckCommon blFormCheckCommon1 = new BLFormCheckCommon(paramsInfo2);
                 blFormCheckCommon1.CheckLockzmDate(db, setdepot_id, setdate);
 
                 //生成后审核登帐
                 BLFormSureDomain blSure1 = new BLFormSureDomain(paramsInfo2, db);
-                blSure1.ChkSureMoveSell(EnumFormSureType.Sure, henID, setdate, "管易调拨发货单自动审核");
+                blSure1.ChkSureMoveSell(EnumFormSureType.Sure, u_m_sell_id, setdate, "管易调拨发货单自动审核");
                 blSure1 = new BLFormSureDomain(paramsInfo2, db);
-                blSure1.ChkSureMoveSell(EnumFormSureType.SureApp, henID, setdate, "管易调拨发货单自动登帐");
+                blSure1.ChkSureMoveSell(EnumFormSureType.SureApp, u_m_sell_id, setdate, "管易调拨发货单自动登帐");
                 //加入收货收据的的情况
                 blSure1 = new BLFormSureDomain(paramsInfo2, db);
-                blSure1.ChkSureMoveSellGet(EnumFormSureType.SureAppY, henID, setdate, "管易调拨收货单自动审核");
+                blSure1.ChkSureMoveSellGet(EnumFormSureType.SureAppY, u_m_sell_id, setdate, "管易调拨收货单自动审核");
                 blSure1 = new BLFormSureDomain(paramsInfo2, db);
-                blSure1.ChkSureMoveSellGet(EnumFormSureType.SureAppD, henID, setdate, "管易调拨收货单自动登帐");
+                blSure1.ChkSureMoveSellGet(EnumFormSureType.SureAppD, u_m_sell_id, setdate, "管易调拨收货单自动登帐");
 
                 //更新关联单据
                 DbObject dbobj1 = new DbObject();

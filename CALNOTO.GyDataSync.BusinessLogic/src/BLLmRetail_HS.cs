@@ -30,7 +30,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
             DALog  dalogic = new DALog();
             #region 获取上下文
 
-            using (DbBase dbWhere = self.GetDbBase())
+            using (DbBase dbService = self.GetDbBase())
             {
 
                 DbLog log = self.GetDbLog();
@@ -56,7 +56,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 // When this returns null or no rows, countnew stays 0. The method then skips the
                 // loop and reports that no valid data was found.
-                DataTable sellTable = dalinfo.Sel_GYRetailSource(dbWhere);//获取需要同步的数据
+                DataTable sellTable = dalinfo.Sel_GYRetailSource(dbService);//获取需要同步的数据
                 if (sellTable != null && sellTable.Rows.Count > 0)
                 {
                     countnew = sellTable.Rows.Count;
@@ -130,7 +130,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             newobj.Set("gy_code", gy_code);
                             newobj.Set("retailid", "");
                             newobj.Set("isretail", "0");
-                            dalinfo.EditGYRetailState(dbWhere, newobj);
+                            dalinfo.EditGYRetailState(dbService, newobj);
                         }
                     }
 

@@ -31,7 +31,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
             DALog dalogic = new DALog();
             #region 获取上下文
 
-            using (DbBase dbWhere = self.GetDbBase())
+            using (DbBase dbService = self.GetDbBase())
             {
 
                 DbLog log = self.GetDbLog();
@@ -56,7 +56,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
 
                 // When this returns null or an empty table, the job reports that no valid data was
                 // found and returns success with RecordCount 0.
-                DataTable sellTable = dalinfo.Sel_GYSellSource(dbWhere);//获取需要同步的数据
+                DataTable sellTable = dalinfo.Sel_GYSellSource(dbService);//获取需要同步的数据
                 if (sellTable != null && sellTable.Rows.Count > 0)
                 {
                     countnew = sellTable.Rows.Count;
@@ -120,7 +120,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                             newobj.Set("gy_code", gy_code);
                             newobj.Set("sellid", "");
                             newobj.Set("ISSell", "0");
-                            dalinfo.EditGySellState(dbWhere, newobj);
+                            dalinfo.EditGySellState(dbService, newobj);
                         }
                     }
 
