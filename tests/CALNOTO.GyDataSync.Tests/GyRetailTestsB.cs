@@ -143,6 +143,7 @@ namespace CALNOTO.GyDataSync.Tests
             var sale = Document("inputno", "S1", "id", "d_id", 2, 3);
             Assert.Equal((3, 70m, 70m), (sale.GetInt32("znums"), sale.GetDecimal("spsums"), sale.GetDecimal("jsums")));
             Assert.Equal("D1", sale.GetString("warehouse_id"));
+            Assert.Equal(2, Db.Rows("SELECT * FROM u_retail").Count);
             Assert.Equal("1", Staged("O4").GetString("isretail"));
             Document("inputno", "M4", "id", "d_id", 2, 3);
             Assert.Equal(("1", sale.GetString("v_retail_no")), (Staged("O1").GetString("isretail"), Staged("O1").GetString("retailid")));
