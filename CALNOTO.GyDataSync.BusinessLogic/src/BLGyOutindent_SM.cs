@@ -196,9 +196,10 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                 string rId = this.self.NewId;
                 string wic_setBill = daFormBill.GetID(db, EnumFormType.u_outindentset, cr_user, rId);
 
-                // The posting date comes from set_date. It is used for both lock-date checks and
-                // for approving and posting both documents.
-                DateTime sellSureDate = Convert.ToDateTime(dobjGyOutindent.GetValue("set_date"));
+                // The posting date follows SellSureDate: 30 the system date, 20 the original order's
+                // delivery date, otherwise set_date. It is used for both lock-date checks and for
+                // approving and posting both documents.
+                DateTime sellSureDate = SellSureDate == 30 ? this.self.GetDate : Convert.ToDateTime(dobjGyOutindent.GetValue(SellSureDate == 20 ? "sell_date" : "set_date"));
                 //生成发货方单据
                 enum_u_outindentset_d_type outindentType = enum_u_outindentset_d_type.Type_OTHER;
 

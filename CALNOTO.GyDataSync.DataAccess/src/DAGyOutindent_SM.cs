@@ -72,6 +72,7 @@ namespace CALNOTO.GyDataSync.DataAccess
                             a.[receive_date] AS set_date,
     
                             a.[receive_date] AS get_date,
+                            ISNULL((SELECT TOP 1 S.[delivery_date] FROM [dbo].[BRILARO_GY_Sell] S WHERE S.[order_key]=A.[order_key]),a.[receive_date]) AS sell_date,
                             --[order_code] ,
 	                        a.[platform_code] AS comment,
 	                        U.userid AS [cr_user] ,

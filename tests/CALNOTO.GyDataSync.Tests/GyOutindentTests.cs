@@ -15,7 +15,7 @@ namespace CALNOTO.GyDataSync.Tests
         public GyOutindentTests()
         {
             Db.Clear("LZJ_GY_RetSell", "LZJ_GY_RetSellSub", "BRILARO_GY_RetSell", "BRILARO_GY_RetSellSub", "LZJ_GY_SellSubUnique",
-                "BRILARO_GY_SellSubUnique", "b_depot", "b_style", "b_clothing", "plat_user", "u_outindentset", "u_outindentsetstyle",
+                "BRILARO_GY_SellSubUnique", "BRILARO_GY_Sell", "b_depot", "b_style", "b_clothing", "plat_user", "u_outindentset", "u_outindentsetstyle",
                 "u_outindentsetsub", "u_outindent", "u_outindentstyle", "u_outindentsub");
             Db.Add("b_depot", new { id = "D1", depotid = "W1", ec_depotid = "W1", d_type = 1, merchant_id = "M1" },
                 new { id = "D2", depotid = "SH1", ec_depotid = "SH1", d_type = 3, merchant_id = "M2" },
@@ -93,6 +93,20 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal("生成出错:管易单据gy_code不能为空!", Db.Row("SELECT * FROM lzj_GY_WorkProgress WHERE NowStatus=-1").GetString("WorkInfo"));
             Assert.Equal(6, Db.Rows("SELECT * FROM lzj_GY_WorkProgress WHERE ProgressID='p1'").Count);
             Assert.Equal(2, Db.Rows("SELECT * FROM lzj_GY_InterfaceLog").Count);
+        }
+
+        [Fact]
+        public void SM_approves_and_posts_on_the_return_date_the_original_delivery_date_or_today_as_SellSureDate_says()
+        {
+            foreach (var (key, mode, date) in new[] { ("O1", 10, Day), ("O2", 20, Day.AddDays(-5)), ("O3", 30, DateTime.Today) })
+            {
+                Stage(key, "G" + key);
+                Db.Add("BRILARO_GY_Sell", new { order_key = key, code = "S" + key, delivery_date = Day.AddDays(-5), issell = 1 });
+                var (res, printed) = Db.Run("BLGyOutindent_SM.GYOutindentSource", "ProgressID=p1", "Post_feeCheck=0", "SellSureDate=" + mode);
+
+                Assert.Equal("处理完成,本次共获取1,成功1,失败0", res.Value);
+                Assert.Equal(4, Lines(printed, "ChkSureOutIndent", date.ToString("yyyy-MM-dd")));
+            }
         }
 
         [Fact]
