@@ -287,30 +287,9 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                         return result;
                     }
 
-                    // Header totals are recalculated only after all detail rows have been
-                    // inserted.
-                    dagy.Update_u_retail_Summany(db, Retailid);
-                    #region 审核与登账
-                    var cep = new CloudParamEntity();
-                    cep.UserId = cr_user;
-                    cep.UserName = cr_name;
-                    cep.Set("id", Retailid, CloudDataType.system_string);
-                    var blfck = new BLFormCheckCommon(cep);
-                    // The depot's lock date is checked before the audit. Audit (sure) then runs
-                    // before posting (fb), each with a fresh domain object.
-                    blfck.CheckLockzmDate(db, retaildepot, set_date);
-                    var blsure = new BLFormSureDomain(cep, db);
-
-                    blsure.ChkSureRetail(EnumFormSureType.sure, Retailid, set_date, "管易退货销售单自动审核");
-
-                    blsure = new BLFormSureDomain(cep, db);
-                    blsure.ChkSureRetail(EnumFormSureType.fb, Retailid, set_date, "管易退货销售单自动登帐");
-
-                    #endregion
-
                     #region V150110 退货单价格逻辑修改(检测是不是销售系统)
                     #region V150702 销售经理更改退货单价格修改
-                    // Repricing runs after posting, so it changes lines that are already posted.
+                    // Repricing runs before the totals and the posting, so both use the new prices.
                     // Any exception here is swallowed and the order still commits with its
                     // original prices.
                     try
@@ -343,7 +322,7 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                                         decimal styletjprice = dbo.GetDecimal("s_price");
 
                                         //5:修改价格
-                                        dagy.EditRetailSub(db, new { zjjg = zjjg1, s_price = styletjprice }, new { code = u_retail.id, clothing_id = itemEntity.GetString("clothing_id") });
+                                        dagy.EditRetailSub(db, new { zjjg = zjjg1, s_price = styletjprice, totalmoney = decimal.Parse(itemEntity.GetString("nums")) * styletjprice }, new { code = u_retail.id, clothing_id = itemEntity.GetString("clothing_id") });
                                     }
                                 }
                             }
@@ -354,6 +333,27 @@ namespace CALNOTO.GyDataSync.BusinessLogic
                     }
                     #endregion
                     #endregion
+                    // Header totals are recalculated only after all detail rows have been
+                    // inserted.
+                    dagy.Update_u_retail_Summany(db, Retailid);
+                    #region 审核与登账
+                    var cep = new CloudParamEntity();
+                    cep.UserId = cr_user;
+                    cep.UserName = cr_name;
+                    cep.Set("id", Retailid, CloudDataType.system_string);
+                    var blfck = new BLFormCheckCommon(cep);
+                    // The depot's lock date is checked before the audit. Audit (sure) then runs
+                    // before posting (fb), each with a fresh domain object.
+                    blfck.CheckLockzmDate(db, retaildepot, set_date);
+                    var blsure = new BLFormSureDomain(cep, db);
+
+                    blsure.ChkSureRetail(EnumFormSureType.sure, Retailid, set_date, "管易退货销售单自动审核");
+
+                    blsure = new BLFormSureDomain(cep, db);
+                    blsure.ChkSureRetail(EnumFormSureType.fb, Retailid, set_date, "管易退货销售单自动登帐");
+
+                    #endregion
+
                     DbObject dbgystate = new DbObject();
                     dbgystate.Set("order_key", order_key);
                     dbgystate.Set("gy_code", gy_code);

@@ -324,11 +324,11 @@ WHERE a.states>0 AND b.id=@style_id";
 
         /// <summary>
         /// Supplies the clothing, style and colour ids needed for the price and factor lookups
-        /// above, together with the current j_cost per retail line.
+        /// above, together with the current j_cost and nums per retail line.
         /// </summary>
         public DbArray GetRetailSub(DbBase db, string id)
         {
-            string sql = @"SELECT a.clothing_id,b.style_id,b.color_id,a.j_cost
+            string sql = @"SELECT a.clothing_id,b.style_id,b.color_id,a.j_cost,a.nums
 FROM dbo.u_retailsub a
 INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
 WHERE a.code=@id";

@@ -312,6 +312,9 @@ namespace CALNOTO.GyDataSync.Tests
             Assert.Equal((15m, 6m), (Line("C1").GetDecimal("s_price"), Line("C1").GetDecimal("zjjg")));
             Assert.Equal((20m, ""), (Line("C2").GetDecimal("s_price"), Line("C2").GetString("zjjg")));
             Assert.Equal((25m, 0m), (Line("C3").GetDecimal("s_price"), Line("C3").GetDecimal("zjjg")));
+            // the line totals and the header's sum, which are posted, follow the store prices
+            Assert.Equal((-15m, -20m, -25m), (Line("C1").GetDecimal("totalmoney"), Line("C2").GetDecimal("totalmoney"), Line("C3").GetDecimal("totalmoney")));
+            Assert.Equal(-60m, Db.Row("SELECT * FROM u_retail").GetDecimal("spsums"));
         }
     }
 }
